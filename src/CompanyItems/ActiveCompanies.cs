@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+using System.Linq;
+using Indexing;
+using PELDEBEX.Client.Framework.Business;
+
+namespace CompanyItems
+{
+    /// <summary>
+    /// Store that hides companies whose user type is neither ZALVODOR nor Customer from the full
+    /// listing only.
+    /// </summary>
+    internal class ActiveCompanies : IndexedEntityStore<CompanyItem>
+    {
+        public override IList<CompanyItem> GetAllItems()
+        {
+            return base.GetAllItems().Where(e => e.UserType == UserType.ZALVODOR || e.UserType == UserType.Customer).ToList();
+        }
+    }
+}

@@ -1,0 +1,967 @@
+namespace EntityCache
+{
+    class EntityRepository
+    {
+        /// <summary>
+        ///   This is the entity which is logged in
+        /// </summary>
+        public System.Guid currentContactId;
+
+        /// <summary>
+        ///   This is the user which is logged in.
+        /// </summary>
+        public System.Guid ownerId;
+
+        #region Data
+
+        private readonly System.Threading.ReaderWriterLock repositoryLock;
+
+        private readonly ItemTreeModel.ItemTree
+            categories;
+
+        private readonly Indexing.IndexedEntityStore
+            <
+                PELDEBEX.Client.Framework.Business.CompanyItem>
+            companies;
+
+        private readonly Indexing.IndexedEntityStore
+            <
+                PELDEBEX.Client.Framework.Business.ContactItem>
+                contacts;
+
+        private readonly ItemTreeModel.ItemTree
+            privateCategories;
+
+        private readonly EntityRelations.EntityRelationStore
+            relations;
+
+        private readonly
+            EntityStores.EntityStore
+                <
+                    PELDEBEX.Client.Framework.Business.ProjectItem>
+            projects;
+
+        private readonly
+            EntityStores.EntityStore
+                <
+                    PELDEBEX.Client.Framework.Business.UserItem>
+            users;
+
+        private readonly
+            ItemTreeModel.ItemTree
+            sharedCategories;
+
+        #endregion
+
+        public EntityRepository()
+        {
+            currentContactId = System.Guid.Empty;
+            ownerId = System.Guid.Empty;
+            repositoryLock = new System.Threading.ReaderWriterLock();
+            categories = new ItemTreeModel.ItemTree();
+            sharedCategories = new ItemTreeModel.ItemTree();
+            privateCategories = new ItemTreeModel.ItemTree();
+            companies =
+                new CompanyItems.ActiveCompanies();
+            contacts =
+                new ContactItems.ActiveContacts();
+            projects =
+                new EntityStores.EntityStore
+                    <
+                        PELDEBEX.Client.Framework.Business.ProjectItem>();
+            users =
+                new EntityStores.EntityStore
+                    <
+                        PELDEBEX.Client.Framework.Business.UserItem>();
+            relations =
+                new EntityRelations.EntityRelationStore();
+        }
+
+        public PELDEBEX.ServerCluster.Object.Entity GetOwnerEntity()
+        {
+            return new PELDEBEX.ServerCluster.Object.Entity(
+                PELDEBEX.ServerCluster.Object.EntityType.User,
+                this.ownerId);
+        }
+
+        public System.Threading.ReaderWriterLock GetLock()
+        {
+            return repositoryLock;
+        }
+
+        public ItemTreeModel.ItemTree GetCategories()
+        {
+            return categories;
+        }
+
+        public ItemTreeModel.ItemTree GetSharedCategories()
+        {
+            return sharedCategories;
+        }
+
+        public ItemTreeModel.ItemTree
+            GetPrivateCategories()
+        {
+            return privateCategories;
+        }
+
+        public
+            Indexing.IndexedEntityStore
+                <
+                    PELDEBEX.Client.Framework.Business.CompanyItem>
+            GetCompanies()
+        {
+            return companies;
+        }
+
+        public
+            Indexing.IndexedEntityStore
+                <
+                    PELDEBEX.Client.Framework.Business.ContactItem>
+                GetContacts()
+        {
+            return contacts;
+        }
+
+        public
+            EntityStores.EntityStore
+                <
+                    PELDEBEX.Client.Framework.Business.ProjectItem>
+            GetProjects()
+        {
+            return projects;
+        }
+
+        public
+            EntityStores.EntityStore
+                <
+                    PELDEBEX.Client.Framework.Business.UserItem>
+            GetUsers()
+        {
+            return users;
+        }
+
+        public EntityRelations.EntityRelationStore GetRelations()
+        {
+            return relations;
+        }
+
+        public void ClearCache()
+        {
+            GetCategories().Reset();
+            GetPrivateCategories().Reset();
+            GetSharedCategories().Reset();
+            GetCompanies().Reset();
+            GetContacts().Reset();
+            GetProjects().Reset();
+            GetUsers().Reset();
+            GetRelations().Clear();
+            ownerId = System.Guid.Empty;
+            currentContactId = System.Guid.Empty;
+        }
+
+        /// <summary>
+        ///   Retrieves an entity item from the repository
+        ///   It returns a clone so that editing it does not affect the version
+        ///   stored in the repository
+        /// </summary>
+        /// <param name = "e">Entity reference</param>
+        /// <returns>Entity item or null if not found</returns>
+        public PELDEBEX.Client.Framework.Business.IEntityItem GetEntity(PELDEBEX.ServerCluster.Object.Entity e)
+        {
+            // The timeout is in milliseconds. If the lock is not granted within 10 seconds,
+            // AcquireReaderLock throws ApplicationException before the try block is entered, so
+            // the finally never releases a lock that was not taken.
+            GetLock().AcquireReaderLock(10000);
+            try
+            {
+                switch (e.EntityType)
+                {
+                    case PELDEBEX.ServerCluster.Object.EntityType.Category:
+                        // The category tree is searched with a new CategoryItem built only from
+                        // the id, used as a probe key. The tree's lookup must match on id for this
+                        // to find the stored node.
+                        var categoryItem = (PELDEBEX.Client.Framework.Business.IEntityItem)this.GetCategories().GetItem(new PELDEBEX.Client.Framework.Business.CategoryItem(e.Id));
+                        // Each branch returns a clone, so callers can edit the result without
+                        // touching the stored record. A missing record yields null rather than an
+                        // exception.
+                        return
+                            categoryItem == null
+                                ? null
+                                : categoryItem.Clone();
+                    case PELDEBEX.ServerCluster.Object.EntityType.Company:
+                        var companyItem = (PELDEBEX.Client.Framework.Business.IEntityItem)this.GetCompanies().GetItem(e.Id);
+                        return
+                            companyItem == null
+                                ? null
+                                : companyItem.Clone();
+                    case PELDEBEX.ServerCluster.Object.EntityType.Contact:
+                        var contactItem = (PELDEBEX.Client.Framework.Business.IEntityItem)this.GetContacts().GetItem(e.Id);
+                        return
+                            contactItem == null
+                                ? null
+                                : contactItem.Clone();
+                    case PELDEBEX.ServerCluster.Object.EntityType.Project:
+                        var projectItem = (PELDEBEX.Client.Framework.Business.IEntityItem)this.GetProjects().GetItem(e.Id);
+                        return
+                            projectItem == null
+                                ? null
+                                : projectItem.Clone();
+                    case PELDEBEX.ServerCluster.Object.EntityType.User:
+                        var userItem = (PELDEBEX.Client.Framework.Business.IEntityItem)this.GetUsers().GetItem(e.Id);
+                        return
+                            userItem == null
+                                ? null
+                                : userItem.Clone();
+                    // User has no case here, so a user entity is not found by this method. It
+                    // returns null like any other unknown type.
+                    default:
+                        return null;
+                }
+            }
+            finally
+            {
+                GetLock().ReleaseReaderLock();
+            }
+        }
+
+        /// <summary>
+        ///   Retrieve an entity item from the cache and returns its name (or null
+        ///   if the entity is not found)
+        /// </summary>
+        public string GetEntityName(PELDEBEX.ServerCluster.Object.Entity e)
+        {
+            PELDEBEX.Client.Framework.Business.IEntityItem ei = this.GetEntity(e);
+            return ei != null
+                       ? ei.Name
+                       : null;
+        }
+
+        /// <summary>
+        ///   Retrieves a list of items with a certain name from the repository
+        /// </summary>
+        /// <param name = "t">If true must use the cache owner to filter the list</param>
+        public System.Collections.Generic.IList
+            <PELDEBEX.Client.Framework.Business.IEntityItem>
+            FindEntities(PELDEBEX.ServerCluster.Object.EntityType e, string o, bool t)
+        {
+            // This is the same 10-second reader lock rule as GetEntity: a timeout throws before
+            // the try block, so nothing is released.
+            GetLock().AcquireReaderLock(10000);
+            try
+            {
+                var l =
+                    new System.Collections.Generic.List
+                        <PELDEBEX.Client.Framework.Business.IEntityItem>();
+                // Name matching is ordinal and ignores case, so "ACME" and "acme" both match. A
+                // null search name matches only records whose name is also null. Types without a
+                // case leave the list empty.
+                switch (e)
+                {
+                    case PELDEBEX.ServerCluster.Object.EntityType.Category:
+                        foreach (
+                            PELDEBEX.Client.Framework.Business.ItemTreeNode i in
+                                this.GetCategories().GetAllItems())
+                        {
+                            var c =
+                                (PELDEBEX.Client.Framework.Business.IEntityItem)
+                                    i;
+                            if (
+                                string.Compare(c.Name, o,
+                                               System.
+                                                   StringComparison.
+                                                   OrdinalIgnoreCase) ==
+                                0)
+                            {
+                                // Categories and companies are not de-duplicated, so every
+                                // matching node is added, even if two share an id.
+                                l.Add(c.Clone());
+                            }
+                        }
+                        break;
+                    case PELDEBEX.ServerCluster.Object.EntityType.Company:
+                        foreach (
+                            PELDEBEX.Client.Framework.Business.CompanyItem c in
+                                this.GetCompanies().GetAllItems())
+                        {
+                            if (
+                                string.Compare(c.Name, o,
+                                               System.
+                                                   StringComparison.
+                                                   OrdinalIgnoreCase) ==
+                                0)
+                            {
+                                l.Add(c.Clone());
+                            }
+                        }
+                        break;
+                    case PELDEBEX.ServerCluster.Object.EntityType.Contact:
+                        System.Collections.
+                            Generic.IList
+                                <PELDEBEX.Client.Framework.Business.ContactItem>
+                            cList = this.GetContacts().GetAllItems();
+                        var gIds =
+                            new System.Collections.Generic.List<System.Guid>
+                                ();
+                        // A contact whose id was already taken is skipped, so at most one clone
+                        // per contact id is returned even if GetAllItems yields the same id twice.
+                        foreach (PELDEBEX.Client.Framework.Business.ContactItem c in cList)
+                        {
+                            if (
+                                string.Compare(c.Name, o,
+                                               System.
+                                                   StringComparison.
+                                                   OrdinalIgnoreCase) ==
+                                0 &&
+                                !gIds.Contains(c.Id))
+                            {
+                                l.Add(c.Clone());
+                                gIds.Add(c.Id);
+                            }
+                        }
+                        break;
+                    case PELDEBEX.ServerCluster.Object.EntityType.Project:
+                        System.Collections.
+                            Generic.IList
+                                <PELDEBEX.Client.Framework.Business.ProjectItem>
+                            pList = GetProjects().GetAllItems();
+                        var gxIds =
+                            new System.Collections.Generic.List<System.Guid>
+                                ();
+                        foreach (PELDEBEX.Client.Framework.Business.ProjectItem p in pList)
+                        {
+                            // Project duplicates are detected by ProjectId. The ownership filter
+                            // below matches by Id instead.
+                            if (
+                                string.Compare(p.Name, o,
+                                               System.
+                                                   StringComparison.
+                                                   OrdinalIgnoreCase) ==
+                                0 &&
+                                !gxIds.Contains(p.ProjectId))
+                            {
+                                l.Add(p.Clone());
+                                gxIds.Add(p.ProjectId);
+                            }
+                        }
+                        break;
+                }
+                // Ownership filtering runs after the name match, against the full store. It keeps
+                // only results whose Id belongs to a record whose OwnerId equals ownerId. With
+                // ownerId still Empty, only records whose OwnerId is also Empty survive.
+                if (t)
+                {
+                    System.Collections.Generic.IDictionary
+                        <System.Guid, System.Guid>
+                        dect;
+                    // With t true, a type outside these four throws ArgumentOutOfRangeException.
+                    // The same type with t false just returns an empty list.
+                    switch (e)
+                    {
+                        case PELDEBEX.ServerCluster.Object.EntityType.Category:
+                            // Every category node must implement IOwnerBase, or this cast throws
+                            // InvalidCastException.
+                            dect =
+                                System.Linq.Enumerable.ToDictionary(
+                                    System.Linq.Enumerable.Where(
+                                        System.Linq.Enumerable.Cast
+                                            <PELDEBEX.Client.Framework.Business.IEntityItem>(
+                                                this.GetCategories().
+                                                    GetAllItems()),
+                                        item => ((PELDEBEX.ServerCluster.Object.IOwnerBase)item).OwnerId == this.ownerId),
+                                    item => item.Id, item => item.Id);
+                            break;
+                        case PELDEBEX.ServerCluster.Object.EntityType.Company:
+                            dect =
+                                System.Linq.Enumerable.ToDictionary(
+                                    System.Linq.Enumerable.Where(
+                                        this.GetCompanies().GetAllItems(),
+                                        item => item.OwnerId == this.ownerId),
+                                    item => item.Id, item => item.Id);
+                            break;
+                        case PELDEBEX.ServerCluster.Object.EntityType.Contact:
+                            dect =
+                                System.Linq.Enumerable.ToDictionary(
+                                    System.Linq.Enumerable.Where(
+                                        this.GetContacts().GetAllItems(),
+                                        item => item.OwnerId == this.ownerId),
+                                    item => item.Id, item => item.Id);
+                            break;
+                        case PELDEBEX.ServerCluster.Object.EntityType.Project:
+                            dect =
+                                System.Linq.Enumerable.ToDictionary(
+                                    System.Linq.Enumerable.Where(
+                                        this.GetProjects().GetAllItems(),
+                                        item => item.OwnerId == this.ownerId),
+                                    item => item.Id, item => item.Id);
+                            break;
+                        default:
+                            throw new
+                                System.ArgumentOutOfRangeException();
+                    }
+                    // The loop walks backwards so that removing an element does not shift the
+                    // indices still to be visited. Remove drops the first element equal to idect,
+                    // which is the current one unless the list holds equal items.
+                    for (int hld = l.Count - 1; hld >= 0; hld--)
+                    {
+                        PELDEBEX.Client.Framework.Business.IEntityItem idect = l[hld];
+                        if (!dect.ContainsKey(idect.Id))
+                        {
+                            l.Remove(idect);
+                        }
+                    }
+                }
+                // The returned list is newly built and holds only clones, so callers may modify it
+                // and its items freely.
+                return l;
+            }
+            finally
+            {
+                GetLock().ReleaseReaderLock();
+            }
+        }
+
+        /// <summary>
+        ///   Checks if a certain entity is logged in.
+        /// </summary>
+        /// <param name = "e">Entity to check</param>
+        /// <returns>True if the entity is logged in</returns>
+        public bool IsOwner(PELDEBEX.ServerCluster.Object.Entity e)
+        {
+            // && binds tighter than ||, so this reads as (User and id equals ownerId) or (Contact
+            // and id equals currentContactId). Any other entity type is never treated as the
+            // owner.
+            return
+                e.EntityType == PELDEBEX.ServerCluster.Object.EntityType.User &&
+                e.Id == this.ownerId ||
+                e.EntityType == PELDEBEX.ServerCluster.Object.EntityType.Contact &&
+                e.Id ==
+                this.
+                    currentContactId;
+        }
+
+        /// <summary>
+        ///   Removes an item
+        /// </summary>
+        public void RemoveEntity(PELDEBEX.ServerCluster.Object.Entity e)
+        {
+            // Writers wait up to 10 seconds for all readers to leave. A timeout throws
+            // ApplicationException before the try block is entered.
+            GetLock().AcquireWriterLock(10000);
+            try
+            {
+                // Only category, company, contact and project are removed. Any other type, users
+                // included, returns without doing anything.
+                switch (e.EntityType)
+                {
+                    case PELDEBEX.ServerCluster.Object.EntityType.Category:
+                        // The category is identified by a probe item carrying only its id, as in
+                        // GetEntity.
+                        this.GetCategories().RemoveItem(new PELDEBEX.Client.Framework.Business.CategoryItem(e.Id));
+                        break;
+                    case PELDEBEX.ServerCluster.Object.EntityType.Company:
+                        this.GetCompanies().Remove(e.Id);
+                        break;
+                    case PELDEBEX.ServerCluster.Object.EntityType.Contact:
+                        this.GetContacts().Remove(e.Id);
+                        break;
+                    case PELDEBEX.ServerCluster.Object.EntityType.Project:
+                        this.GetProjects().Remove(e.Id);
+                        break;
+                }
+            }
+            finally
+            {
+                GetLock().ReleaseWriterLock();
+            }
+        }
+
+        /// <summary>
+        ///   Adds a new item
+        /// </summary>
+        public void AddEntity(PELDEBEX.Client.Framework.Business.IEntityItem e)
+        {
+            // Adding shares the writer-lock timeout rule of RemoveEntity. Types without a case are
+            // ignored without any error.
+            GetLock().AcquireWriterLock(10000);
+            try
+            {
+                switch (e.EntityType)
+                {
+                    case PELDEBEX.ServerCluster.Object.EntityType.Category:
+                        PELDEBEX.Client.Framework.Business.CategoryItem ci =
+                            (PELDEBEX.Client.Framework.Business.CategoryItem)
+                                e;
+                        // The new category is attached under its parent, found through a probe
+                        // item built from ParentId. The cast throws InvalidCastException if an
+                        // item reports Category but is not a CategoryItem.
+                        this.GetCategories().AddItem(
+                            (PELDEBEX.Client.Framework.Business.CategoryItem)
+                                e, new PELDEBEX.Client.Framework.Business.CategoryItem(ci.ParentId));
+                        break;
+                    case PELDEBEX.ServerCluster.Object.EntityType.Company:
+                        // The stored object is the caller's own instance, not a clone. Edits the
+                        // caller makes later reach the repository directly.
+                        this.GetCompanies().Insert(e.Id, e);
+                        break;
+                    case PELDEBEX.ServerCluster.Object.EntityType.Contact:
+                        this.GetContacts().Insert(e.Id, e);
+                        break;
+                    case PELDEBEX.ServerCluster.Object.EntityType.Project:
+                        this.GetProjects().Insert(e.Id, e);
+                        break;
+                }
+            }
+            finally
+            {
+                GetLock().ReleaseWriterLock();
+            }
+        }
+
+        /// <summary>
+        ///   Updates an item
+        /// </summary>
+        public void UpdateEntity(PELDEBEX.Client.Framework.Business.IEntityItem e)
+        {
+            // The writer lock has the same 10-second limit. Types without a case are ignored
+            // without any error.
+            GetLock().AcquireWriterLock(10000);
+            try
+            {
+                switch (e.EntityType)
+                {
+                    case PELDEBEX.ServerCluster.Object.EntityType.Category:
+                        // The category is updated from the item itself rather than by id, so it
+                        // must be a CategoryItem or the cast throws.
+                        this.GetCategories().UpdateItem(
+                            (PELDEBEX.Client.Framework.Business.CategoryItem)
+                                e);
+                        break;
+                    case PELDEBEX.ServerCluster.Object.EntityType.Company:
+                        this.GetCompanies().Update(e.Id, e);
+                        break;
+                    case PELDEBEX.ServerCluster.Object.EntityType.Contact:
+                        this.GetContacts().Update(e.Id, e);
+                        break;
+                    case PELDEBEX.ServerCluster.Object.EntityType.Project:
+                        this.GetProjects().Update(e.Id, e);
+                        break;
+                }
+            }
+            finally
+            {
+                GetLock().ReleaseWriterLock();
+            }
+        }
+
+        /// <summary>
+        ///   Gets the entities linked to a company, contact, project or category
+        /// </summary>
+        /// <param name = "e">Source entity to check</param>
+        /// <param name = "o">Type of the entities to collect when the source is a category</param>
+        /// <returns>List of entities matching the request</returns>
+        public System.Collections.Generic.IList
+            <PELDEBEX.Client.Framework.Business.IEntityItem>
+            GetRelatedEntities(PELDEBEX.Client.Framework.Business.IEntityItem e, PELDEBEX.ServerCluster.Object.EntityType o)
+        {
+            // The helpers called below call GetEntity, which takes the reader lock again on this
+            // thread. ReaderWriterLock allows a thread to take the reader lock recursively, and
+            // each acquire is matched by its own release.
+            GetLock().AcquireReaderLock(10000);
+            try
+            {
+                // Only the category case uses o. For companies, projects and contacts the type
+                // argument is ignored.
+                switch (e.EntityType)
+                {
+                    case PELDEBEX.ServerCluster.Object.EntityType.Company:
+                        return this.GetCompanyEntities(e.Id);
+                    case PELDEBEX.ServerCluster.Object.EntityType.Project:
+                        return this.GetProjectEntities(e.Id);
+                    case PELDEBEX.ServerCluster.Object.EntityType.Contact:
+                        return this.GetContactEntities(e.Id);
+                    case PELDEBEX.ServerCluster.Object.EntityType.Category:
+                        return this.GetCategoryEntitiesOfType(e.Id, o);
+                    default:
+                        // An unsupported type gets an empty array, never null. The array is
+                        // fixed-size, so callers must not add to it.
+                        return
+                            new PELDEBEX.Client.Framework.Business.
+                                    IEntityItem[0];
+                }
+            }
+            finally
+            {
+                GetLock().ReleaseReaderLock();
+            }
+        }
+
+        /// <summary>
+        ///   Gets all the entities linked to the given entity
+        /// </summary>
+        public System.Collections.Generic.IList
+            <PELDEBEX.Client.Framework.Business.IEntityItem>
+            GetChildEntities(PELDEBEX.Client.Framework.Business.IEntityItem e)
+        {
+            GetLock().AcquireReaderLock(10000);
+            try
+            {
+                // Unlike GetRelatedEntities, a category here collects companies, contacts and
+                // projects together rather than one chosen type.
+                switch (e.EntityType)
+                {
+                    case PELDEBEX.ServerCluster.Object.EntityType.Company:
+                        return this.GetCompanyEntities(e.Id);
+                    case PELDEBEX.ServerCluster.Object.EntityType.Project:
+                        return this.GetProjectEntities(e.Id);
+                    case PELDEBEX.ServerCluster.Object.EntityType.Contact:
+                        return this.GetContactEntities(e.Id);
+                    case PELDEBEX.ServerCluster.Object.EntityType.Category:
+                        return this.GetCategoryEntities(e.Id);
+                    default:
+                        return
+                            new PELDEBEX.Client.Framework.Business.
+                                    IEntityItem[0];
+                }
+            }
+            finally
+            {
+                GetLock().ReleaseReaderLock();
+            }
+        }
+
+
+        /// <summary>
+        /// The result is either the contact's own clone or an empty array. It is used so that
+        /// callers can treat "one contact" like any other list of related entities.
+        /// </summary>
+        private PELDEBEX.Client.Framework.Business.IEntityItem[] GetContactEntities(
+            System.
+                Guid e)
+        {
+            PELDEBEX.Client.Framework.Business.IEntityItem i = this.GetEntity(new PELDEBEX.ServerCluster.Object.Entity(PELDEBEX.ServerCluster.Object.EntityType.Contact,
+                                                                                                              e));
+            if (i != null)
+            {
+                return
+                    new PELDEBEX.Client.Framework.Business.IEntityItem[] {i};
+            }
+            else
+            {
+                return new PELDEBEX.Client.Framework.Business.IEntityItem[0];
+            }
+        }
+
+        private
+            System.Collections.Generic.IList
+                <PELDEBEX.Client.Framework.Business.IEntityItem>
+            GetCompanyEntities(System.Guid e)
+        {
+            // The relation is queried with the company as source, Contact as target type and
+            // BelongsTo as relation type. The result is the ids of contacts linked to this
+            // company.
+            System.Guid[] gList =
+                this.GetRelations().GetRelatedIds
+                    (PELDEBEX.ServerCluster.Object.EntityType.Company, e,
+                     PELDEBEX.ServerCluster.Object.EntityType.Contact,
+                     PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo);
+            PELDEBEX.Client.Framework.Business.IEntityItem cItem =
+                this.GetEntity(new PELDEBEX.ServerCluster.Object.Entity(PELDEBEX.ServerCluster.Object.EntityType.Company,
+                                                                   e));
+            var dict =
+                new System.Collections.Generic.Dictionary
+                    <PELDEBEX.Client.Framework.Business.IEntityItem
+                    , PELDEBEX.Client.Framework.Business.IEntityItem>();
+            // The company itself is put first, so the result always starts with the source company
+            // before its contacts.
+            dict.Add(cItem, cItem);
+
+            // Related ids whose contact is no longer in the store give null from GetEntity and are
+            // skipped. Duplicates are filtered by the item type's own equality, because every
+            // lookup returns a separate clone.
+            for (int i = 0; i < gList.Length; i++)
+            {
+                PELDEBEX.Client.Framework.Business.IEntityItem ei =
+                    this.GetEntity(new PELDEBEX.ServerCluster.Object.Entity(
+                                       PELDEBEX.ServerCluster.Object.EntityType.Contact,
+                                       gList[i]));
+                if (ei != null && !dict.ContainsKey(ei))
+                {
+                    dict.Add(ei, ei);
+                }
+            }
+            // The values are copied into a List so the caller does not hold a view onto the local
+            // dictionary.
+            return this.ToList(dict.Values);
+        }
+
+        private
+            System.Collections.Generic.IList
+                <PELDEBEX.Client.Framework.Business.IEntityItem>
+            GetProjectEntities(System.Guid e)
+        {
+            var dict =
+                new System.Collections.Generic.Dictionary
+                    <PELDEBEX.Client.Framework.Business.IEntityItem
+                    , PELDEBEX.Client.Framework.Business.IEntityItem>();
+            System.Guid[] gList =
+                this.GetRelations().GetRelatedIds
+                    (PELDEBEX.ServerCluster.Object.EntityType.Project, e,
+                     PELDEBEX.ServerCluster.Object.EntityType.Contact,
+                     PELDEBEX.ServerCluster.Object.EntityRelationType.
+                         Participant);
+            for (int i = 0; i < gList.Length; i++)
+            {
+                PELDEBEX.Client.Framework.Business.IEntityItem ei =
+                    this.GetEntity(
+                        new PELDEBEX.ServerCluster.Object.Entity(
+                            PELDEBEX.ServerCluster.Object.EntityType.Contact,
+                            gList[i]));
+                if (ei != null && !dict.ContainsKey(ei))
+                {
+                    dict.Add(ei, ei);
+                }
+            }
+            gList =
+                this.GetRelations().GetRelatedIds
+                    (PELDEBEX.ServerCluster.Object.EntityType.Project, e,
+                     PELDEBEX.ServerCluster.Object.EntityType.Company,
+                     PELDEBEX.ServerCluster.Object.EntityRelationType.Participant);
+            for (int i = 0; i < gList.Length; i++)
+            {
+                PELDEBEX.Client.Framework.Business.IEntityItem ei =
+                    this.GetEntity(
+                        new PELDEBEX.ServerCluster.Object.Entity(
+                            PELDEBEX.ServerCluster.Object.EntityType.Company,
+                            gList[i]));
+                if (ei != null && !dict.ContainsKey(ei))
+                {
+                    dict.Add(ei, ei);
+                }
+            }
+            return this.ToList(dict.Values);
+        }
+
+        private System.Collections.Generic.IList
+            <PELDEBEX.Client.Framework.Business.IEntityItem>
+            GetCategoryEntities(System.Guid e)
+        {
+            // The tree is read directly, without GetEntity. The category nodes collected here are
+            // the stored nodes themselves, not clones.
+            ItemTreeModel.ItemTree cc =
+                this.GetCategories();
+            var
+                cList = new System.Collections.Generic.List
+                                <PELDEBEX.Client.Framework.Business.IEntityItem>();
+            var cItem =
+                (PELDEBEX.Client.Framework.Business.CategoryItem)
+                    cc.GetItem(new PELDEBEX.Client.Framework.Business.CategoryItem(e));
+            // The starting category is included, so relations attached to the root of the subtree
+            // count, not only those of its descendants.
+            cList.Add(cItem);
+            foreach (
+                PELDEBEX.Client.Framework.Business.ItemTreeNode lN in
+                    cc.GetChildItemsRecursive(cItem))
+            {
+                var ic = (PELDEBEX.Client.Framework.Business.IEntityItem)lN;
+                cList.Add(ic);
+            }
+
+            var
+                resList = new System.Collections.Generic.List
+                                <PELDEBEX.Client.Framework.Business.IEntityItem>();
+
+            // Each category node must be a CategoryItem, or this cast throws InvalidCastException.
+            foreach (PELDEBEX.Client.Framework.Business.CategoryItem ci in cList)
+            {
+                // Relations are looked up by CategoryId, and each related company is expanded to
+                // the company plus its contacts through GetCompanyEntities.
+                foreach (
+                    System.Guid c in
+                        this.GetRelations().GetRelatedIds
+                            (
+                            PELDEBEX.ServerCluster.Object.EntityType.Category,
+                            ci.CategoryId, PELDEBEX.ServerCluster.Object.EntityType.Company,
+                            PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo))
+                {
+                    foreach (
+                        PELDEBEX.Client.Framework.Business.IEntityItem i in
+                            this.GetCompanyEntities(c))
+                    {
+                        // A List is used instead of a dictionary, so results keep the order
+                        // categories and relations were visited. Each Contains check is a linear
+                        // scan.
+                        if (!resList.Contains(i))
+                        {
+                            resList.Add(i);
+                        }
+                    }
+                }
+                foreach (
+                    System.Guid cc2 in
+                        this.GetRelations().GetRelatedIds
+                            (
+                            PELDEBEX.ServerCluster.Object.EntityType.Category,
+                            ci.CategoryId, PELDEBEX.ServerCluster.Object.EntityType.Contact,
+                            PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo))
+                {
+                    foreach (
+                        PELDEBEX.Client.Framework.Business.IEntityItem i in
+                            this.GetContactEntities(cc2))
+                    {
+                        if (!resList.Contains(i))
+                        {
+                            resList.Add(i);
+                        }
+                    }
+                }
+                foreach (
+                    System.Guid p in
+                        this.GetRelations().GetRelatedIds
+                            (
+                            PELDEBEX.ServerCluster.Object.EntityType.Category,
+                            ci.CategoryId, PELDEBEX.ServerCluster.Object.EntityType.Project,
+                            PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo))
+                {
+                    // Each project is expanded to its participants only. The project record itself
+                    // is not added to the result.
+                    foreach (
+                        PELDEBEX.Client.Framework.Business.IEntityItem i in
+                            this.GetProjectEntities(p))
+                    {
+                        if (!resList.Contains(i))
+                        {
+                            resList.Add(i);
+                        }
+                    }
+                }
+            }
+            return resList;
+        }
+
+        /// <summary>
+        /// This follows the same subtree walk as GetCategoryEntities but gathers only relations
+        /// whose target type is o. Any o other than company, contact or project yields an empty
+        /// list.
+        /// </summary>
+        private System.Collections.Generic.IList
+            <PELDEBEX.Client.Framework.Business.IEntityItem>
+            GetCategoryEntitiesOfType(
+            System.Guid e,
+            PELDEBEX.ServerCluster.Object.EntityType o)
+        {
+            ItemTreeModel.ItemTree cc =
+                this.GetCategories();
+            var
+                cList = new System.Collections.Generic.List
+                                <PELDEBEX.Client.Framework.Business.IEntityItem>();
+            var cItem =
+                (PELDEBEX.Client.Framework.Business.CategoryItem)
+                    cc.GetItem(new PELDEBEX.Client.Framework.Business.CategoryItem(e));
+            cList.Add(cItem);
+            foreach (
+                PELDEBEX.Client.Framework.Business.ItemTreeNode i1 in
+                    cc.GetChildItemsRecursive(cItem))
+            {
+                var ic = (PELDEBEX.Client.Framework.Business.IEntityItem)i1;
+                cList.Add(ic);
+            }
+
+            // A dictionary removes duplicates faster than the list used by GetCategoryEntities,
+            // but Dictionary enumeration order is not guaranteed to be insertion order.
+            var dict = new System.Collections.Generic.Dictionary
+                           <PELDEBEX.Client.Framework.Business.IEntityItem
+                               , PELDEBEX.Client.Framework.Business.IEntityItem>();
+            foreach (PELDEBEX.Client.Framework.Business.CategoryItem ci in cList)
+            {
+                if (o == PELDEBEX.ServerCluster.Object.EntityType.Company)
+                {
+                    foreach (
+                        System.Guid c in
+                            this.GetRelations().GetRelatedIds
+                                (
+                                PELDEBEX.ServerCluster.Object.EntityType.Category,
+                                ci.CategoryId, o,
+                                PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo))
+                    {
+                        // As in GetCategoryEntities, a company brings its BelongsTo contacts with
+                        // it, so asking for companies can also return contacts.
+                        foreach (
+                            PELDEBEX.Client.Framework.Business.IEntityItem i in
+                                this.GetCompanyEntities(c))
+                        {
+                            if (!dict.ContainsKey(i))
+                            {
+                                dict.Add(i, i);
+                            }
+                        }
+                    }
+                }
+                else if (o == PELDEBEX.ServerCluster.Object.EntityType.Contact)
+                {
+                    foreach (
+                        System.Guid cc2 in
+                            this.GetRelations().GetRelatedIds
+                                (
+                                PELDEBEX.ServerCluster.Object.EntityType.Category,
+                                ci.CategoryId, o,
+                                PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo))
+                    {
+                        foreach (
+                            PELDEBEX.Client.Framework.Business.IEntityItem i in
+                                this.GetContactEntities(cc2))
+                        {
+                            if (!dict.ContainsKey(i))
+                            {
+                                dict.Add(i, i);
+                            }
+                        }
+                    }
+                }
+                else if (o == PELDEBEX.ServerCluster.Object.EntityType.Project)
+                {
+                    foreach (
+                        System.Guid p in
+                            this.GetRelations().GetRelatedIds
+                                (
+                                PELDEBEX.ServerCluster.Object.EntityType.Category,
+                                ci.CategoryId, o,
+                                PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo))
+                    {
+                        // Asking for projects returns the participating contacts and companies of
+                        // each project, not the project records.
+                        foreach (
+                            PELDEBEX.Client.Framework.Business.IEntityItem i in
+                                this.GetProjectEntities(p))
+                        {
+                            if (!dict.ContainsKey(i))
+                            {
+                                dict.Add(i, i);
+                            }
+                        }
+                    }
+                }
+            }
+            return this.ToList(dict.Values);
+        }
+
+        /// <summary>
+        /// This copies the dictionary values into a new list, so the result can be modified without
+        /// affecting the dictionary it came from.
+        /// </summary>
+        private System.Collections.Generic.IList
+            <PELDEBEX.Client.Framework.Business.IEntityItem>
+            ToList(
+            System.Collections.Generic.Dictionary
+                <PELDEBEX.Client.Framework.Business.IEntityItem,
+                    PELDEBEX.Client.Framework.Business.IEntityItem>
+                .
+                ValueCollection e)
+        {
+            var l = new System.Collections.Generic.List
+                        <PELDEBEX.Client.Framework.Business.IEntityItem>();
+            l.AddRange(e);
+            return l;
+        }
+    }
+}

@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using EntityStores;
+using PELDEBEX.Client.Framework.Business;
+
+namespace Indexing
+{
+    /// <summary>
+    /// Adds a by-email lookup and a case-insensitive by-name lookup to the id store. Both indexes
+    /// must be kept in step in Insert, Update and Remove.
+    /// </summary>
+    internal class IndexedEntityStore<T> : EntityStore<T> where T : IEntityItem
+    {
+        private readonly ConcurrentDictionary<Guid, string> m_EntityEmailAddressMapping;
+        private readonly ConcurrentDictionary<string, List<Guid>> m_EntityNameMapping;
+
+        public IndexedEntityStore()
+        {
+            m_EntityEmailAddressMapping = new ConcurrentDictionary<Guid, string>();
+            // Names compare ordinally and ignore case, so "Acme" and "ACME" share one id list.
+            m_EntityNameMapping = new ConcurrentDictionary<string, List<Guid>>(StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Linear scan with a case-sensitive, ordinal comparison, unlike the name index. Returns
+        /// the first match in enumeration order, or Guid.Empty if none.
+        /// </summary>
+        public Guid GetIdByEmail(string emailAddress)
+        {
+            foreach (var kvp in m_EntityEmailAddressMapping)
+            {
+                if (!string.IsNullOrEmpty(kvp.Value) && kvp.Value.Equals(emailAddress))
+                {
+                    return kvp.Key;
+                }
+            }
+            return Guid.Empty;
+        }
+
+        public override void Insert(Guid key, IEntityItem t)
+        {
+            base.Insert(key, t);
+
+            // Empty addresses are not indexed. The name index below is still updated even when the
+            // base store already held the key, which can add the key to a list twice.
+            if (!string.IsNullOrEmpty(t.EmailAddress) && !m_EntityEmailAddressMapping.ContainsKey(key))
+            {
+                m_EntityEmailAddressMapping.TryAdd(key, t.EmailAddress);
+            }
+
+            var name = t.Name;
+            if (!m_EntityNameMapping.ContainsKey(name))
+            {
+                m_EntityNameMapping.TryAdd(name, new List<Guid>());
+            }
+            // The id lists are plain List instances, so changes made to them here are not
+            // thread-safe even though the dictionary is concurrent.
+            m_EntityNameMapping[name].Add(key);
+        }
+
+        public override void Update(Guid key, IEntityItem t)
+        {
+            // Unlike Insert, Update stores null or empty addresses too; GetIdByEmail skips those.
+            if (m_EntityEmailAddressMapping.ContainsKey(key))
+                m_EntityEmailAddressMapping[key] = t.EmailAddress;
+            else
+                m_EntityEmailAddressMapping.TryAdd(key, t.EmailAddress);
+
+            // The old item must be read before base.Update replaces it. The key must exist, or
+            // oldItem is null and this throws.
+            var oldItem = (IEntityItem)GetItem(key);
+            var name = oldItem.Name;
+            // Removes by the old item's Id rather than by key; the two are assumed to be equal.
+            if (m_EntityNameMapping.TryGetValue(name, out var oldIds))
+                oldIds.Remove((Guid)oldItem.Id);
+
+            name = t.Name;
+            if (!m_EntityNameMapping.ContainsKey(name))
+            {
+                m_EntityNameMapping.TryAdd(name, new List<Guid>());
+            }
+            m_EntityNameMapping[name].Add(key);
+
+            // Runs last so GetItem above still returns the previous item.
+            base.Update(key, t);
+        }
+
+        public override void Remove(Guid key)
+        {
+            // The item is read before base.Remove so its name is still known.
+            var item = GetItem(key);
+            if (item != null)
+            {
+                var removeItem = (IEntityItem)item;
+                var name = removeItem.Name;
+                if (m_EntityNameMapping.TryGetValue(name, out var ids))
+                    ids.Remove((Guid)removeItem.Id);
+            }
+            if (m_EntityEmailAddressMapping.ContainsKey(key))
+            {
+                m_EntityEmailAddressMapping.TryRemove(key, out var address);
+            }
+            base.Remove(key);
+        }
+
+        public override void Reset()
+        {
+            // Clears the base store and both indexes together so no stale ids are left behind.
+            base.Reset();
+            m_EntityEmailAddressMapping.Clear();
+            m_EntityNameMapping.Clear();
+        }
+
+        public IList<Guid> GetIdsByName(string name)
+        {
+            // Returns the live internal list rather than a copy, and an empty new list for unknown
+            // names.
+            if (m_EntityNameMapping.ContainsKey(name))
+                return m_EntityNameMapping[name];
+            return new List<Guid>();
+        }
+    }
+}

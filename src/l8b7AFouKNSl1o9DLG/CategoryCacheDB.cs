@@ -1,0 +1,1185 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Crownwood.DotNetMagic.Controls;
+using Microsoft.Extensions.Logging;
+using EntityCache;
+using ItemTreeModel;
+using Resources;
+using PELDEBEX.Client.Access.Cache;
+using PELDEBEX.Client.Access.Cache.Shared;
+using PELDEBEX.Client.Access.Proxy;
+using PELDEBEX.Client.Framework;
+using PELDEBEX.Client.Framework.Business;
+using PELDEBEX.Client.Framework.Default.EventArgs;
+using PELDEBEX.Client.Global;
+using PELDEBEX.Client.Icon;
+using PELDEBEX.ServerCluster.Client;
+using PELDEBEX.ServerCluster.Entity;
+using PELDEBEX.ServerCluster.Object;
+using PELDEBEX.Utils.Common;
+using EntityRelationDB = PELDEBEX.Client.Access.Cache.Shared.EntityRelationDB;
+using ServerProvider = PELDEBEX.Client.Access.Proxy.ServerProvider;
+
+namespace l8b7AFouKNSl1o9DLG;
+
+internal class CategoryCacheDB : ICategoryDB
+{
+    private static readonly ILogger logger = AppLogger.CreateLogger(typeof(CategoryCacheDB));
+
+    private int indexNode;
+    private int indexOpen;
+    private int indexRoot;
+
+    private readonly IClientImpl server;
+    private EntityRepository repository;
+    private Entity userEntity;
+    private static CategoryCacheDB instance;
+
+    private CategoryCacheDB()
+    {
+        server = ServerProvider.Server;
+
+        InitializeIcons();
+        RegisterEvents();
+    }
+
+    public static CategoryCacheDB Instance()
+    {
+        // The single shared instance. The constructor registers the synchronisation handler, so it
+        // runs only once per process.
+        return instance ?? (instance = new CategoryCacheDB());
+    }
+
+    private void InitializeIcons()
+    {
+        indexNode = ControlIconList.CategoryNode;
+        indexOpen = ControlIconList.CategoryNodeOpen;
+        indexRoot = ControlIconList.Category;
+    }
+
+    private void RegisterEvents()
+    {
+        // Server-pushed category changes reach OnSynchronizeCategory through this registration.
+        // The final false is passed through as it stands.
+        ModuleInfoCollection.DefaultModule.AddSupportedEvent(StringTable.SnOUnh2TeR(58), OnSynchronizeCategory, false);
+    }
+
+    public CategoryLong Read(Guid categoryId)
+    {
+        return server.CategoryDB.Read(categoryId);
+    }
+
+    public CategoryItem[] ReadAll()
+    {
+        // Waits up to 10000 ms for the repository's reader lock. The same timeout is used for
+        // every lock in this class.
+        repository.zienGLchy().AcquireReaderLock(10000);
+        try
+        {
+            var items = repository.GetCategories().GetAllItems();
+            var catalogs = new CategoryItem[items.Length];
+            // Copies into a typed array so callers get CategoryItem[] rather than the tree's
+            // untyped items.
+            for (var i = 0; i < items.Length; i++) catalogs[i] = (CategoryItem)items[i];
+
+            return catalogs;
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseReaderLock();
+        }
+    }
+
+    /// <summary>
+    ///     Lấy thông tin danh muc
+    /// </summary>
+    /// <param name="categoryId">Mã dinh danh của danh mục</param>
+    public CategoryItem CategoryFromCategoryId(Guid categoryId)
+    {
+        // Returns null when the category is not cached, which GetParentId and GetCategoryName rely
+        // on.
+        return (CategoryItem)repository.GetEntity(new Entity(EntityType.Category, categoryId));
+    }
+
+    /// <summary>
+    ///     Lấy danh muc root của người sử dụng
+    /// </summary>
+    public CategoryItem GetCategoryRoot()
+    {
+        repository.zienGLchy().AcquireReaderLock(10000);
+        try
+        {
+            // Returns a clone taken under the reader lock, so callers can use the root without
+            // holding the lock.
+            return (CategoryItem)repository.GetCategories().RootItem.Clone();
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseReaderLock();
+        }
+    }
+
+    /// <summary>
+    ///     Lấy mã dinh danh của danh muc root của người sử dụng
+    /// </summary>
+    public Guid GetRootCategoryId()
+    {
+        return GetCategoryRoot().CategoryId;
+    }
+
+    /// <summary>
+    ///     Hàm lấy Id danh muc cha của một danh mục
+    /// </summary>
+    /// <param name="categoryId">Id danh mục</param>
+    /// <returns>Id danh muc cha</returns>
+    public Guid GetParentId(Guid categoryId)
+    {
+        // Guid.Empty stands for an unknown category as well as for a missing parent.
+        return CategoryFromCategoryId(categoryId)?.ParentId ?? Guid.Empty;
+    }
+
+    /// <summary>
+    ///     Hàm lấy tên danh muc
+    /// </summary>
+    public string GetCategoryName(Guid categoryId)
+    {
+        return CategoryFromCategoryId(categoryId)?.Name;
+    }
+
+    public IItemTree Clone(IComparer comparer)
+    {
+        repository.zienGLchy().AcquireReaderLock(10000);
+        try
+        {
+            // Builds the copy under the reader lock so the tree cannot change while it is copied.
+            return repository.GetCategories().Clone(comparer);
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseReaderLock();
+        }
+    }
+
+    /// <summary>
+    ///     Hàm tạo mới danh mục
+    /// </summary>
+    /// <param name="sender">Form bắn event</param>
+    /// <param name="category">Thông tin danh mục</param>
+    /// <returns>Id danh muc</returns>
+    public Guid Insert(object sender, CategoryLong category)
+    {
+        // Captures the entities to link before the category object is replaced by the server's
+        // reread copy.
+        var tree = repository.GetCategories();
+        var relations = new ArrayList();
+        var entities = category.BusinessEntities;
+
+        repository.zienGLchy().AcquireWriterLock(10000);
+        CategoryItem item;
+        try
+        {
+            //Kiem tra trung ten
+            var id = GetCategoryId(category.Category.Name, category.Category.ParentId);
+            // Sibling names must be unique (case-insensitive) under one parent. The exception
+            // carries the existing folder's cached name.
+            if (id != Guid.Empty)
+            {
+                var value = repository.GetEntityName(new Entity(EntityType.Category, id));
+                throw new AccessCacheException(AccessCacheExceptionType.DuplicateName, value);
+            }
+
+            // The server assigns the id. It is rereading the category that gives the cached node
+            // the server's stored values.
+            category.Category.Id = server.CategoryDB.Insert(category);
+            category = server.CategoryDB.Read(category.Category.Id);
+            // A new CategoryItem built from the parent id serves as the lookup key for the parent
+            // node.
+            tree.AddItem(new CategoryItem(category.Category), new CategoryItem(category.Category.ParentId));
+            if (entities != null)
+                foreach (var entity in entities)
+                {
+                    var entityRelationItem = new EntityRelationItem(EntityType.Category, category.Category.Id,
+                        entity.EntityType, entity.Id, EntityRelationType.Own);
+                    // Each attached business entity is linked to the new folder with an Own
+                    // relation.
+                    repository.GetRelations().s6cppiTGsa(entityRelationItem);
+                    relations.Add(entityRelationItem);
+                }
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseWriterLock();
+        }
+
+        // Events are raised only after the writer lock is released, so handlers can read the
+        // cache. Events are not raised when the server call or the duplicate check fails.
+        foreach (EntityRelationItem relation in relations)
+            EntityRelationEvents.RaiseNewLink(sender, relation.Clone());
+
+        // The event carries the node as stored in the tree, not the locally built item.
+        item = (CategoryItem)tree.GetItem(new CategoryItem(category.Category.Id));
+        EntityItemEvents.RaiseAddEntityItem(sender, item, null);
+
+        return category.Category.Id;
+    }
+
+    /// <summary>
+    ///     Hàm move danh mục
+    /// </summary>
+    /// <param name="sender">Form bắn event</param>
+    /// <param name="categoryId">Id danh mục move</param>
+    /// <param name="targetId">Id danh mục cha mới</param>
+    public void Move(object sender, Guid categoryId, Guid targetId)
+    {
+        var tree = repository.GetCategories();
+
+        repository.zienGLchy().AcquireWriterLock(10000);
+        CategoryItem movedItem;
+        try
+        {
+            var data = (CategoryItem)tree.GetItem(new CategoryItem(categoryId));
+            var data2 = (CategoryItem)tree.GetItem(new CategoryItem(targetId));
+            // Moving a folder onto itself is refused before any server call.
+            if (categoryId == targetId)
+                throw new AccessCacheException(AccessCacheExceptionType.TargetSameAsSource);
+
+            // Refuses a target inside the moved folder's own subtree, which would make a cycle.
+            if (tree.IfIncludes(data, data2))
+                throw new AccessCacheException(AccessCacheExceptionType.TargetIsChildOfSource);
+
+            //kiem tra ton tai danh muc voi ten
+            var id = GetCategoryId(data.CategoryName, targetId);
+            if (id != Guid.Empty)
+            {
+                var value = repository.GetEntityName(new Entity(EntityType.Category, id));
+                throw new AccessCacheException(AccessCacheExceptionType.DuplicateName, value);
+            }
+
+            // The server is moved first, so a failed call leaves the local tree unchanged.
+            server.CategoryDB.Move(categoryId, targetId);
+            movedItem = (CategoryItem)tree.MoveItem(new CategoryItem(categoryId), new CategoryItem(targetId));
+            movedItem.ParentId = targetId;
+            var item = (CategoryItem)tree.GetItem(new CategoryItem(targetId));
+            // The path is the new parent's path, the separator string and the folder's name. For
+            // example, a parent path "A" and a folder named "B" give "A", separator, "B".
+            movedItem.Path = item.Path + StringTable.SnOUnh2TeR(136) + movedItem.Name;
+            tree.UpdateItem(movedItem);
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseWriterLock();
+        }
+
+        EntityItemEvents.RaiseMoveEntityItem(sender, movedItem, CategoryFromCategoryId(targetId));
+
+        // Descendant paths still hold the old prefix until they are rebuilt here, outside the
+        // lock.
+        UpdateChildPaths(movedItem);
+    }
+
+    /// <summary>
+    ///     Hàm update danh mục
+    /// </summary>
+    /// <param name="sender">Form bắn event</param>
+    /// <param name="category">Thông tin danh mục</param>
+    public void Update(object sender, CategoryLong category)
+    {
+        var id = category.Category.Id;
+
+        var tree = repository.GetCategories();
+        repository.zienGLchy().AcquireWriterLock(10000);
+        CategoryItem data2;
+        try
+        {
+            var data = (CategoryItem)tree.GetItem(new CategoryItem(id));
+            // A rename keeps the current parent, so duplicates are checked among the existing
+            // siblings.
+            var parentId = data.ParentId;
+            //kiem tra ton tai danh muc voi ten
+            var id2 = GetCategoryId(category.Category.Name, parentId);
+            // A match with the folder itself is allowed. Renaming "docs" to "Docs" passes because
+            // the comparison ignores case.
+            if (id2 != Guid.Empty && id2 != id)
+            {
+                var value = repository.GetEntityName(new Entity(EntityType.Category, id2));
+                throw new AccessCacheException(AccessCacheExceptionType.DuplicateName, value);
+            }
+
+            server.CategoryDB.Update(category);
+            // Name and path are taken from the server's reread copy rather than from the caller's
+            // object.
+            category = server.CategoryDB.Read(id);
+            data2 = (CategoryItem)tree.GetItem(new CategoryItem(id));
+            data2.CategoryName = category.Category.Name;
+            data2.Text = category.Category.Name;
+            data2.Path = category.Category.Path;
+            tree.UpdateItem(data2);
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseWriterLock();
+        }
+
+        EntityItemEvents.RaiseUpdateEntityItem(sender, data2);
+
+        // A rename changes the path prefix of every descendant, so all of them are recomputed.
+        UpdateChildPaths(data2);
+    }
+
+    /// <summary>
+    ///     Hàm delete danh mục
+    /// </summary>
+    /// <param name="sender">Form bắn event</param>
+    /// <param name="categoryId">Id danh mục</param>
+    public void Delete(object sender, Guid categoryId)
+    {
+        var tree = repository.GetCategories();
+        var removedRelations = new List<EntityRelationItem>();
+
+        repository.zienGLchy().AcquireWriterLock(10000);
+        try
+        {
+            // Only a category the current user owns may be deleted. Otherwise NotOwnEntity is
+            // thrown with the folder name.
+            if (!EntityRelationDB.IfOwnEntity(EntityType.Category, categoryId))
+            {
+                var value = repository.GetEntityName(new Entity(EntityType.Category, categoryId));
+                throw new AccessCacheException(AccessCacheExceptionType.NotOwnEntity, value);
+            }
+
+            var deletedIds = new List<Guid>();
+            // The folder and every descendant are deleted on the server one by one. The ids are
+            // kept so their relations can be dropped from the cache.
+            server.CategoryDB.Delete(categoryId, userEntity);
+            deletedIds.Add(categoryId);
+
+            foreach (CategoryItem childItem in tree.GetChildItemsRecursive(new CategoryItem(categoryId)))
+            {
+                server.CategoryDB.Delete(childItem.CategoryId, userEntity);
+                deletedIds.Add(childItem.CategoryId);
+            }
+
+            // Removes the folder node from the tree. Relations are handled separately below for
+            // each deleted id.
+            tree.RemoveItem(new CategoryItem(categoryId));
+            foreach (var deletedId in deletedIds)
+            {
+                // The relations are collected before they are cleared so that RemoveLink can be
+                // raised for each one after the lock is released.
+                removedRelations.AddRange(repository.GetRelations().EyoVq3JCY(EntityType.Category, deletedId));
+                repository.GetRelations().y6Lpq0cBDp(new Entity(EntityType.Category, deletedId));
+            }
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseWriterLock();
+        }
+
+        EntityItemEvents.RaiseRemoveEntityItem(sender, new CategoryItem(categoryId), null);
+
+        foreach (EntityRelationItem item in removedRelations)
+            EntityRelationEvents.RaiseRemoveLink(sender, item);
+    }
+
+    /// <summary>
+    ///     Lấy Id category cua category trùng vớ tên và Id category cha
+    /// </summary>
+    /// <param name="categoryName">Tên danh mục</param>
+    /// <param name="parentId">Id danh mục cha</param>
+    /// <returns>Id danh muc</returns>
+    public Guid GetCategoryId(string categoryName, Guid parentId)
+    {
+        var tree = repository.GetCategories();
+        repository.zienGLchy().AcquireReaderLock(10000);
+        try
+        {
+            // Only direct children of parentId are searched.
+            foreach (CategoryItem childItem in tree.GetChildItems(new CategoryItem(parentId)))
+                if (string.Compare(childItem.CategoryName, categoryName, StringComparison.OrdinalIgnoreCase) == 0)
+                    return childItem.CategoryId;
+
+            // Guid.Empty means that no sibling has that name.
+            return Guid.Empty;
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseReaderLock();
+        }
+    }
+
+    /// <summary>
+    ///     Share category cho các user khác
+    /// </summary>
+    /// <param name="categoryId">Id of category to be shared</param>
+    public void ShareToAllUsers(Guid categoryId)
+    {
+        var users = UserDB.ReadAll();
+
+        var category = Read(categoryId);
+        var sharedToUsers = category.SharedToUsers;
+        var flag = false;
+        foreach (UserItem item in users)
+        {
+            bool isShared = false;
+            foreach (var userId in sharedToUsers)
+                if (userId == item.Id)
+                    isShared = true;
+
+            // flag becomes true if any user other than the owner is still missing from the shared
+            // list.
+            if (!isShared && item.Id != category.Category.OwnerId) flag = true;
+        }
+
+        // The server is updated only when something is missing. In that case the list is replaced
+        // by all users except the owner.
+        if (flag)
+        {
+            List<Guid> userIds = new List<Guid>();
+            foreach (UserItem item in users)
+                if (item.Id != category.Category.OwnerId)
+                    userIds.Add(item.Id);
+
+            category.SharedToUsers = userIds;
+            server.CategoryDB.Update(category);
+        }
+    }
+
+    private EventArgs OnSynchronizeCategory(string _, object sender, EventArgs e)
+    {
+        SynchronizeCategoryArgs args = (SynchronizeCategoryArgs)e;
+        // Dispatches on the message type. ShareWithAll is handled like New, and Moved_Old_Parent
+        // like Delete, because the folder leaves that view. Unlisted types are ignored.
+        if (args.MessageType == CategoryMessageType.New)
+            OnNewCategory(args);
+        else if (args.MessageType == CategoryMessageType.NewRelation_Entity_Folder_Receive)
+            OnCategoryMoved(args);
+        else if (args.MessageType == CategoryMessageType.ShareWithAll)
+            OnNewCategory(args);
+        else if (args.MessageType == CategoryMessageType.Delete ||
+                 args.MessageType == CategoryMessageType.Moved_Old_Parent)
+            OnCategoryDeleted(args);
+        else if (args.MessageType == CategoryMessageType.Update)
+            OnCategoryUpdated(args);
+        else if (args.MessageType == CategoryMessageType.NewRelation_Entity_Folder_Notify)
+            OnNewEntityFolderRelation(args);
+        else if (args.MessageType == CategoryMessageType.NewRelation_Folder_Entity_Notify)
+            OnNewFolderEntityRelation(args);
+        else if (args.MessageType == CategoryMessageType.RemoveFor_NewRelation_Folder_Entity_Notify)
+            OnRemoveForNewFolderEntityRelation(args);
+        else if (args.MessageType == CategoryMessageType.UpdateRelation_Folder_Entity)
+        	OnUpdateFolderEntityRelation(args);
+        // The event pipeline expects a return value, and this handler always returns null.
+        return null;
+    }
+
+    private void OnUpdateFolderEntityRelation(SynchronizeCategoryArgs e)
+    {
+        repository.zienGLchy().AcquireWriterLock(10000);
+        try
+		{
+			// Replaces the old relation with the new one and raises both events under one writer
+			// lock.
+			repository.GetRelations().SBEpU40lvd(new EntityRelationItem(e.OldRelation));
+			EntityRelationEvents.RaiseRemoveLink(this, new EntityRelationItem(e.OldRelation));
+			repository.GetRelations().s6cppiTGsa(new EntityRelationItem(e.Relation));
+			EntityRelationEvents.RaiseNewLink(this, new EntityRelationItem(e.Relation));
+		}
+		finally
+		{
+			repository.zienGLchy().ReleaseWriterLock();
+		}
+    }
+    
+    private void OnRemoveForNewFolderEntityRelation(SynchronizeCategoryArgs e)
+    {
+        // The entity is whichever side of the relation is not the category.
+        var entityId = e.Relation.RightType != EntityType.Category ? e.Relation.RightId : e.Relation.LeftId;
+        var entityType = e.Relation.RightType != EntityType.Category ? e.Relation.RightType : e.Relation.LeftType;
+        var entityItem = repository.GetEntity(new Entity(entityType, entityId));
+        // Entities that are not cached need no cleanup.
+        if (entityItem == null)
+        {
+            return;
+        }
+        
+        bool flag = false;
+        // The entity stays only if the login user owns it or it is shared with them. Both are
+        // checked against the server's current copy for contacts, companies and projects.
+        if (entityItem.EntityType == EntityType.Contact)
+        {
+            var contact = server.ContactDB.Read(entityItem.Id);
+            foreach (var userId in contact.SharedToUsers)
+            {
+                if (userId == Global.LoginUserId)
+                {
+                    flag = true;
+                }
+            }
+
+            // Contacts and companies take the owner from the cached item, but projects take it
+            // from the server copy.
+            if (((IOwnerBase)entityItem).OwnerId == Global.LoginUserId)
+            {
+                flag = true;
+            }
+        }
+        else if (entityItem.EntityType == EntityType.Company)
+        {
+            var company = server.CompanyDB.Read(entityItem.Id);
+            foreach (var userId in company.SharedToUsers)
+            {
+                if (userId == Global.LoginUserId)
+                {
+                    flag = true;
+                }
+            }
+
+            if (((IOwnerBase)entityItem).OwnerId == Global.LoginUserId)
+            {
+                flag = true;
+            }
+        }
+        else if (entityItem.EntityType == EntityType.Project)
+        {
+            var project = server.ProjectDB.Read(entityItem.Id);
+            foreach (var userId in project.SharedToUsers)
+            {
+                if (userId == Global.LoginUserId)
+                {
+                    flag = true;
+                }
+            }
+
+            if (project.Project.OwnerId == Global.LoginUserId)
+            {
+                flag = true;
+            }
+        }
+
+        // When the user has no remaining access, the entity is removed from the cache and the
+        // views are told.
+        if (!flag)
+        {
+            repository.RemoveEntity(new Entity(entityItem.EntityType, entityItem.Id));
+            // For a project, the folder's Own link to it is also removed and announced.
+            if (entityItem.EntityType == EntityType.Project)
+            {
+                EntityRelationItem entityRelationItem = new EntityRelationItem(EntityType.Category, e.Relation.LeftId,
+                    entityItem.EntityType, entityItem.Id, EntityRelationType.Own);
+                repository.GetRelations().SBEpU40lvd(entityRelationItem);
+                EntityRelationEvents.RaiseRemoveLink(this, entityRelationItem);
+            }
+            
+            EntityItemEvents.RaiseRemoveEntityItem(this, entityItem.Clone(), null);
+        }
+    }
+
+    private void OnNewFolderEntityRelation(SynchronizeCategoryArgs e)
+    {
+        var entityId = e.Relation.RightType != EntityType.Category ? e.Relation.RightId : e.Relation.LeftId;
+        var entityType = e.Relation.RightType != EntityType.Category ? e.Relation.RightType : e.Relation.LeftType;
+        var entityItem = repository.GetEntity(new Entity(entityType, entityId));
+        if (entityItem == null)
+        {
+            return;
+        }
+
+        EntityRelationItem entityRelationItem = new EntityRelationItem(e.Relation);    
+        // The pushed relation is removed from the cache before access is checked. RemoveLink is
+        // raised in every case.
+        repository.GetRelations().SBEpU40lvd(entityRelationItem);
+        EntityRelationEvents.RaiseRemoveLink(this, entityRelationItem);
+        
+        bool flag = false;
+        if (entityItem.EntityType == EntityType.Contact)
+        {
+            var contact = server.ContactDB.Read(entityItem.Id);
+            foreach (var userId in contact.SharedToUsers)
+            {
+                if (userId == Global.LoginUserId)
+                {
+                    flag = true;
+                }
+            }
+
+            if (((IOwnerBase)entityItem).OwnerId == Global.LoginUserId)
+            {
+                flag = true;
+            }
+        }
+        else if (entityItem.EntityType == EntityType.Company)
+        {
+            var company = server.CompanyDB.Read(entityItem.Id);
+            foreach (var userId in company.SharedToUsers)
+            {
+                if (userId == Global.LoginUserId)
+                {
+                    flag = true;
+                }
+            }
+
+            if (((IOwnerBase)entityItem).OwnerId == Global.LoginUserId)
+            {
+                flag = true;
+            }
+        }
+        else if (entityItem.EntityType == EntityType.Project)
+        {
+            var project = server.ProjectDB.Read(entityItem.Id);
+            foreach (var userId in project.SharedToUsers)
+            {
+                if (userId == Global.LoginUserId)
+                {
+                    flag = true;
+                }
+            }
+
+            if (project.Project.OwnerId == Global.LoginUserId)
+            {
+                flag = true;
+            }
+        }
+
+        // The entity is dropped only when neither ownership nor sharing gives the user access.
+        if (!flag)
+        {
+            repository.RemoveEntity(new Entity(entityItem.EntityType, entityItem.Id));
+            EntityItemEvents.RaiseRemoveEntityItem(this, entityItem.Clone(), null);
+        }
+    }
+    
+    private void OnNewEntityFolderRelation(SynchronizeCategoryArgs e)
+    {
+        var entityId = e.Relation.RightType != EntityType.Category ? e.Relation.RightId : e.Relation.LeftId;
+        var entityType = e.Relation.RightType != EntityType.Category ? e.Relation.RightType : e.Relation.LeftType;
+
+        // The entity is fetched from the server and cached before any lock is taken.
+        var newItem = CommonDB.GetItemFromServer(new Entity(entityType, entityId));
+        repository.AddEntity(newItem);
+        
+        List<EntityRelationItem> l = new List<EntityRelationItem>();
+        
+        repository.zienGLchy().AcquireWriterLock(10000);
+        try
+        {
+            if (entityType == EntityType.Project)
+            {
+                var project = server.ProjectDB.Read(entityId);
+                // Participant data is loaded only for projects that allow editing by all.
+                if (project.Project.AllowEditAll)
+                {
+                    var participants = server.ProjectDB.FindAllParticipantsFromProjectId(project.Project.Id);
+                    var contactIds = new List<Guid>();
+                    var companyIds = new List<Guid>();
+                    foreach (var pa in participants)
+                    {
+                        if (pa.ParticipantType == UserEntityType.User)
+                        {
+                            // Collects participant contacts and companies that are not cached and
+                            // not owned by the repository owner. The Contains checks keep the id
+                            // lists free of duplicates.
+                            if (pa.OwnerId != repository.GetOwnerEntity().Id &&
+                                repository.GetEntity(pa.ParticipantEntity) == null)
+                            {
+                                if (pa.ParticipantEntity.EntityType == EntityType.Contact)
+                                {
+                                    if (!contactIds.Contains(pa.ParticipantEntity.Id))
+                                        contactIds.Add(pa.ParticipantEntity.Id);
+                                } else if (pa.ParticipantEntity.EntityType == EntityType.Company)
+                                {
+                                    if (!companyIds.Contains(pa.ParticipantEntity.Id))
+                                        companyIds.Add(pa.ParticipantEntity.Id);
+                                }
+                            }
+                        }
+                    }
+
+                    
+                    foreach (var pa in participants)
+                    {
+                        EntityRelationItem r = null;
+                        if (pa.ParticipantType == UserEntityType.User)
+                        {
+                            r = new EntityRelationItem(EntityType.Project, pa.ProjectId, pa.ParticipantEntity.EntityType,
+                                pa.ParticipantEntity.Id, EntityRelationType.Participant);
+                        }
+                        // Only participant relations that are not already cached are added and
+                        // later announced.
+                        if (r != null && !repository.GetRelations().OD8z1UcIh(r))
+                        {
+                            repository.GetRelations().s6cppiTGsa(r);
+                            l.Add(r);
+                        }
+                    }
+                    
+                    // Missing participants are fetched in one batch per type, and only when there
+                    // are any.
+                    if (contactIds.Count > 0)
+                    {
+                        var contacts = server.ContactDB.ContactFromIds(contactIds);
+                        foreach (var item in contacts)
+                        {
+                            repository.AddEntity(new ContactItem(item));
+                        }
+                    }
+
+                    if (companyIds.Count > 0)
+                    {
+                        var companies = server.CompanyDB.CompanyFromIds(companyIds);
+                        foreach (var item in companies)
+                        {
+                            repository.AddEntity(new CompanyItem(item));
+                        }
+                    }
+                }
+            }
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseWriterLock();
+        }
+
+        // Events are raised after the lock is released. Participant links go out only for
+        // projects.
+        if (entityType == EntityType.Company || entityType == EntityType.Contact)
+        {
+            EntityItemEvents.RaiseAddEntityItem(this, newItem.Clone(), null);
+        }   
+        else if (entityType == EntityType.Project)
+        {
+            //Gui tin hieu cap nhat project
+            EntityItemEvents.RaiseAddEntityItem(this, newItem.Clone(), null);
+            
+            foreach (var item in l)
+            {
+                EntityRelationEvents.RaiseNewLink(this,
+                    item.Clone());
+            }
+        }
+        
+        // The pushed folder relation itself is stored and announced after the entity events.
+        EntityRelationItem relation = new EntityRelationItem(e.Relation);
+        repository.zienGLchy().AcquireWriterLock(10000);
+        try
+        {
+            repository.GetRelations().s6cppiTGsa(relation);
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseWriterLock();
+        }
+        EntityRelationEvents.RaiseNewLink(this, relation);
+        
+        AddEntityRelations(newItem);
+    }
+
+    /// <summary>
+    /// Links the item to whatever it owns on the server, but only to records that are already
+    /// cached.
+    /// </summary>
+    private void AddEntityRelations(IEntityItem item)
+    {
+        if (item == null)
+        {
+            return;
+        }
+
+        //Them cac record lien quan
+        try
+        {
+            var relations = ServerProvider.Server.EntityRelationDB.ListAllEntities(item.EntityType, item.Id, EntityRelationType.Own);
+            if (relations != null)
+            {
+                ArrayList r = new ArrayList();
+                foreach (var en in relations)
+                {
+                    var relation = new EntityRelationItem(item.EntityType, item.Id, en.EntityType, en.Id, EntityRelationType.Own);
+                    var record = repository.GetEntity(en);
+                    // Skipping existing relations keeps repeated pushes from adding or announcing
+                    // a link twice.
+                    if (record != null && !repository.GetRelations().OD8z1UcIh(relation))
+                    {
+                        repository.zienGLchy().AcquireWriterLock(10000);
+                        try
+                        {
+                            repository.GetRelations().s6cppiTGsa(relation);
+                        }
+                        finally
+                        {
+                            repository.zienGLchy().ReleaseWriterLock();
+                        }
+                        r.Add(relation);
+                    }
+                }
+
+                foreach (EntityRelationItem addedRelation in r)
+                {
+                    EntityRelationEvents.RaiseNewLink(this,
+                        addedRelation.Clone());
+                }
+            }
+        }
+        catch (Exception e)
+        {
+            logger.LogError(e, StringTable.SnOUnh2TeR(142));
+        }
+    }
+    
+    private void OnNewCategory(SynchronizeCategoryArgs e)
+    {
+        logger.LogDebug(StringTable.SnOUnh2TeR(206));
+        IEntityItem item = null;
+        repository.zienGLchy().AcquireWriterLock(10000);
+        try
+        {
+            Entity entity = new Entity(EntityType.Category, e.Category.Id);
+            // A category that is already cached is ignored. In that case item stays null and no
+            // event is raised.
+            if (repository.GetEntity(entity) == null)
+            {
+                item = CommonDB.GetItemFromServer(entity);
+                repository.AddEntity(item);
+                // The user's full category list is loaded so the new folder's whole subtree can be
+                // built.
+                var l = server.CategoryDB.LoadAllCategoriesByUserId(userEntity.Id);
+                AddChildItems(repository.GetCategories(), (CategoryItem)item, l);
+            }
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseWriterLock();
+        }
+
+        if (item != null)
+        {
+            RaiseCategoryAdded(item,
+                CategoryFromCategoryId(e.Category.ParentId));
+        }
+    }
+
+    private void RaiseCategoryAdded(IEntityItem catalogToAdd, IEntityItem targetCategory)
+    {
+        if (catalogToAdd != null)
+        {
+            // Handlers receive clones with Nodes cleared, so each event describes one folder.
+            // Children follow through the recursion below.
+            CategoryItem item = (CategoryItem)catalogToAdd.Clone();
+            item.Nodes.Clear();
+            // targetCategory must be non-null. For a new category, that means its parent must
+            // already be cached.
+            CategoryItem target = (CategoryItem)targetCategory.Clone();
+            target.Nodes.Clear();
+
+            EntityItemEvents.RaiseAddEntityItem(this, item, target);
+            var contacts = server.EntityRelationDB.ListAllIds(EntityType.Category,
+                catalogToAdd.Id,
+                EntityType.Contact, EntityRelationType.Own);
+
+            // Contacts and companies the folder owns on the server are cached and linked.
+            AddCategoryEntities(catalogToAdd.Id,
+                EntityType.Contact, contacts);
+            
+            contacts = server.EntityRelationDB.ListAllIds(EntityType.Category,
+                catalogToAdd.Id,
+                EntityType.Company, EntityRelationType.Own);
+
+            AddCategoryEntities(catalogToAdd.Id,
+                EntityType.Company, contacts);
+
+            foreach (CategoryItem childItem in repository.GetCategories().GetChildItems((CategoryItem)catalogToAdd))
+            {
+                CategoryItem child = (CategoryItem)childItem.Clone();
+                child.Nodes.Clear();
+                // Each child is announced with the cleared clone of its parent as the target.
+                RaiseCategoryAdded(child, item);
+            }
+        }
+    }
+
+    private void AddCategoryEntities(Guid sourceId, EntityType entityType, IEnumerable<Guid> entityIds)
+    {
+        foreach (Guid entityId in entityIds)
+        {
+            IEntityItem entityItem = repository.GetEntity(new Entity(entityType, entityId));
+            // Entities that are not yet cached are fetched, cached and announced before they are
+            // linked.
+            if (entityItem == null)
+            {
+                entityItem = CommonDB.GetItemFromServer(new Entity(entityType, entityId));
+                repository.AddEntity(entityItem);
+                EntityItemEvents.RaiseAddEntityItem(this, entityItem.Clone(), null);
+            }
+
+            EntityRelationItem item = new EntityRelationItem(EntityType.Category, sourceId, entityType, entityId,
+                EntityRelationType.Own);
+
+            repository.zienGLchy().AcquireWriterLock(10000);
+            try
+            {
+                repository.GetRelations().s6cppiTGsa(item);
+            }
+            finally
+            {
+                repository.zienGLchy().ReleaseWriterLock();
+            }
+            EntityRelationEvents.RaiseNewLink(this, item);
+        }
+    }
+
+    private void OnCategoryUpdated(SynchronizeCategoryArgs e)
+    {
+        logger.LogDebug(StringTable.SnOUnh2TeR(250));
+        var tree = repository.GetCategories();
+
+        CategoryItem data;
+        repository.zienGLchy().AcquireWriterLock(10000);
+        try
+        {
+            data = (CategoryItem)tree.GetItem(new CategoryItem(e.Category.Id));
+            // Updates for folders that are not cached are ignored.
+            if (data != null)
+            {
+                data.CategoryName = e.Category.Name;
+                data.Path = e.Category.Path;
+                data.Text = e.Category.Name;
+                tree.UpdateItem(data);
+                // A changed parent id means the folder was moved elsewhere. The move is applied
+                // only if the new parent is cached.
+                if (data.ParentId != e.Category.ParentId)
+                {
+                    Entity entity = new Entity(EntityType.Category, e.Category.ParentId);
+                    CategoryItem item = (CategoryItem)repository.GetEntity(entity);
+                    if (item != null)
+                    {
+                        CategoryItem data2 = (CategoryItem)tree.MoveItem(data, item);
+                        data2.ParentId = item.CategoryId;
+                        // The path is rebuilt from the new parent's path, the separator and the
+                        // folder's name, as in Move.
+                        data2.Path = item.Path + StringTable.SnOUnh2TeR(136) + data2.Name;
+                        tree.UpdateItem(data2);
+                    }
+                }
+            }
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseWriterLock();
+        }
+
+        if (data != null)
+        {
+            EntityItemEvents.RaiseUpdateEntityItem(this, data);
+            // Descendant paths follow the renamed or moved folder's new path.
+            UpdateChildPaths(data);
+        }
+
+        if (data != null && data.ParentId != e.Category.ParentId)
+        {
+            EntityItemEvents.RaiseMoveEntityItem(this, (IEntityItem)data.Clone(),
+                (IEntityItem)CategoryFromCategoryId(e.Category.ParentId).Clone());
+            CategoryItem movedItem = (CategoryItem)tree.GetItem(data);
+            UpdateChildPaths(movedItem);
+        }
+    }
+
+    private void OnCategoryDeleted(SynchronizeCategoryArgs e)
+    {
+        logger.LogDebug(StringTable.SnOUnh2TeR(300));
+        var tree = repository.GetCategories();
+        CategoryItem data;
+        var l = new List<IEntityItem>();
+        repository.zienGLchy().AcquireWriterLock(10000);
+        try
+        {
+            Entity entity = new Entity(EntityType.Category, e.Category.Id);
+            data = (CategoryItem)repository.GetEntity(entity);
+            if (data != null)
+            {
+                // Descendant folders are scanned for items they own.
+                foreach (CategoryItem childItem in tree.GetChildItemsRecursive(data))
+                foreach (Entity relItem in EntityRelationDB.ListAllEntities(EntityType.Category,
+                             childItem.Id, EntityRelationType.Own))
+                {
+                    IEntityItem relEntity = CommonDB.GetEntityItem(relItem);
+                    // Candidates are entities owned by someone else that are not system entities.
+                    if (relEntity != null && ((IOwnerBase)relEntity).OwnerId != Global.LoginUserId && !relEntity.IfSystem)
+                    {
+                        var ids = EntityRelationDB.ListAllIds(relEntity.EntityType, relEntity.Id,
+                            EntityType.Category, EntityRelationType.Own);
+                        
+                        // The entity is dropped only when this folder was its only owning
+                        // category. Entities that other folders still hold are kept.
+                        bool delete = ids.Length == 1;
+                        if (delete)
+                        {
+                            repository.RemoveEntity(relItem);
+                            
+                            l.Add(relEntity);
+                        }
+                    }
+                }
+
+                // The folder and its subtree leave the tree only after their owned entities have
+                // been examined.
+                tree.RemoveItem(data);
+            }
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseWriterLock();
+        }
+
+        if (data != null)
+        {
+            // The removal event carries the cached parent as the target.
+            EntityItemEvents.RaiseRemoveEntityItem(this, data,
+                CategoryFromCategoryId(e.Category.ParentId));
+        }
+
+        // Removed entities are announced after the folder itself.
+        foreach (IEntityItem removedItem in l.ToArray())
+            EntityItemEvents.RaiseRemoveEntityItem(this, removedItem, null);
+    }
+
+    private void OnCategoryMoved(SynchronizeCategoryArgs e)
+    {
+        var tree = repository.GetCategories();
+        logger.LogDebug(StringTable.SnOUnh2TeR(350));
+
+        CategoryItem catalogMoved;
+        repository.zienGLchy().AcquireWriterLock(10000);
+        try
+        {
+            Entity entity = new Entity(EntityType.Category, e.Category.Id);
+            Entity entity2 = new Entity(EntityType.Category, e.Category.ParentId);
+            catalogMoved = (CategoryItem)repository.GetEntity(entity);
+            CategoryItem parentItem = (CategoryItem)repository.GetEntity(entity2);
+            // The move is applied only when both the folder and the new parent are cached.
+            if (catalogMoved != null && parentItem != null)
+            {
+                CategoryItem data = (CategoryItem)tree.MoveItem(catalogMoved, parentItem);
+                data.ParentId = parentItem.CategoryId;
+                data.Path = parentItem.Path + StringTable.SnOUnh2TeR(136) + data.Name;
+                tree.UpdateItem(data);
+            }
+        }
+        finally
+        {
+            repository.zienGLchy().ReleaseWriterLock();
+        }
+
+        if (catalogMoved != null)
+        {
+            EntityItemEvents.RaiseMoveEntityItem(this,
+                (IEntityItem)catalogMoved.Clone(), (IEntityItem)CategoryFromCategoryId(e.Category.ParentId).Clone());
+            CategoryItem movedItem = (CategoryItem)tree.GetItem(catalogMoved);
+            UpdateChildPaths(movedItem);
+        }
+    }
+
+    public void SetRepository(EntityRepository entityRepository)
+    {
+        repository = entityRepository;
+    }
+
+    public void Load()
+    {
+        // SetRepository must have been called first, because the user entity comes from the
+        // repository owner.
+        userEntity = new Entity(EntityType.User, repository.ownerId);
+        LoadTree(repository.GetCategories());
+    }
+
+    private void LoadTree(ItemTree tree)
+    {
+        try
+        {
+            // Times the server fetch and the tree build separately for the debug log.
+            var utcNow = DateTime.UtcNow;
+            logger.LogDebug(StringTable.SnOUnh2TeR(396));
+            var category = server.CategoryDB.CategoryRoot();
+            var l = server.CategoryDB.LoadAllCategoriesByUserId(userEntity.Id);
+            var timeSpan = DateTime.UtcNow - utcNow;
+            logger.LogDebug(
+                StringTable.SnOUnh2TeR(448),
+                new object[2] { timeSpan.TotalMilliseconds, l.Count });
+            logger.LogDebug(StringTable.SnOUnh2TeR(572));
+            utcNow = DateTime.UtcNow;
+            tree.IndexNode = indexNode;
+            tree.IndexOpen = indexOpen;
+            tree.IndexRoot = indexRoot;
+            // The root is marked OtherUser. Children get User or OtherUser from their owner in
+            // AddChildItems.
+            tree.RootItem = new CategoryItem(category) { UserType = UserType.OtherUser };
+            tree.RootItem.ImageIndex = tree.RootItem.SelectedImageIndex = indexRoot;
+            AddChildItems(tree, (CategoryItem)tree.RootItem, l);
+
+            var timeSpan2 = DateTime.UtcNow - utcNow;
+            logger.LogDebug(StringTable.SnOUnh2TeR(652),
+                new object[1] { timeSpan2.TotalMilliseconds });
+        }
+        catch (Exception e)
+        {
+            logger.LogError(e, StringTable.SnOUnh2TeR(750));
+        }
+    }
+
+    private static IList<Category> GetChildCategories(Guid parentId, IEnumerable<Category> categories)
+    {
+        // A category whose parent is itself is excluded, which keeps AddChildItems from recursing
+        // forever.
+        return categories.Where(t => t.ParentId == parentId && t.Id != parentId).ToList();
+    }
+
+    private void AddChildItems(ItemTree tree, CategoryItem category,
+        IList<Category> categories)
+    {
+        foreach (Category c in GetChildCategories(category.CategoryId, categories))
+        {
+            CategoryItem item = new CategoryItem(c)
+            {
+                UserType = c.OwnerId == Global.LoginUserId ? UserType.User : UserType.OtherUser
+            };
+            tree.AddItem(item, category);
+            // Depth-first build. Every level scans the whole list.
+            AddChildItems(tree, item, categories);
+        }
+    }
+
+    private void UpdateChildPaths(CategoryItem e)
+    {
+        ItemTree tree = repository.GetCategories();
+
+
+        // Each node is entered before its children are pushed, so a child's parent path is already
+        // updated when the child is popped.
+        IDictionary<Guid, CategoryItem> dictionary = new Dictionary<Guid, CategoryItem>();
+        dictionary.Add(e.CategoryId, e);
+        Stack<CategoryItem> stack = new Stack<CategoryItem>();
+        foreach (CategoryItem childItem in tree.GetChildItems(e))
+        {
+            // Add throws on a repeated id, so every id in the subtree must appear only once.
+            dictionary.Add(childItem.CategoryId, childItem);
+            stack.Push(childItem);
+        }
+
+        while (stack.Count > 0)
+        {
+            CategoryItem categoryItem = stack.Pop();
+            // The new path is the parent's path, the separator and the node's name. Under "A/B", a
+            // child "C" becomes "A/B" + separator + "C".
+            categoryItem.Path = dictionary[categoryItem.ParentId].Path + StringTable.SnOUnh2TeR(136) +
+                                categoryItem.Name;
+            // An update event is raised for every descendant, with no sender.
+            EntityItemEvents.RaiseUpdateEntityItem(null, categoryItem);
+            foreach (CategoryItem childItem2 in tree.GetChildItems(categoryItem))
+            {
+                dictionary.Add(childItem2.CategoryId, childItem2);
+                stack.Push(childItem2);
+            }
+        }
+    }
+}
