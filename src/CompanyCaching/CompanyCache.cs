@@ -13,7 +13,7 @@ using Microsoft.Extensions.Logging;
 using PELDEBEX.Client.Framework.Default.EventArgs;
 using PELDEBEX.Client.Global;
 using PELDEBEX.Client.Access.Cache;
-using PELDEBEX.Client.Access.Cache.Shared;
+using static PELDEBEX.Client.Access.Cache.Shared;
 using EntityCache;
 
 namespace CompanyCaching
@@ -59,7 +59,7 @@ namespace CompanyCaching
 
         public IList<CompanyItem?> LoadAllCompaniesByOwnerId(Guid ownerId)
         {
-            _shared.GetEntityLock().AcquireReaderLock(10000);
+            _shared.GetLock().AcquireReaderLock(10000);
 
             try
             {
@@ -69,26 +69,26 @@ namespace CompanyCaching
             }
             finally
             {
-                _shared.GetEntityLock().ReleaseReaderLock();
+                _shared.GetLock().ReleaseReaderLock();
             }
         }
 
         public CompanyItem?[] CompaniesFromEntity(IEntityItem e, EntityRelationType relation)
         {
-            _shared.GetEntityLock().AcquireReaderLock(10000);
+            _shared.GetLock().AcquireReaderLock(10000);
             try
             {
                 // Only Member and Default relations are resolved through links. Any other relation
                 // type returns every cached company. Ids whose company is not cached are dropped.
                 if (relation == EntityRelationType.Member || relation == EntityRelationType.Default)
-                    return _shared.GetRelations().ListRelatives(e.EntityType, e.Id, EntityType.Company, relation)
+                    return _shared.GetRelations().GetRelatedIds(e.EntityType, e.Id, EntityType.Company, relation)
                         .Select(CompanyFromCompanyId).Where(item => item != null).ToArray();
 
                 return _shared.GetCompanies().GetAllItems().ToArray();
             }
             finally
             {
-                _shared.GetEntityLock().ReleaseReaderLock();
+                _shared.GetLock().ReleaseReaderLock();
             }
         }
         /// <summary>
@@ -98,7 +98,7 @@ namespace CompanyCaching
         {
             List<EntityRelationItem> insertedList = new List<EntityRelationItem>();
 
-            _shared.GetEntityLock().AcquireWriterLock(10000);
+            _shared.GetLock().AcquireWriterLock(10000);
             CompanyItem newCompanyItem;
 
             try
@@ -193,14 +193,14 @@ namespace CompanyCaching
                         EntityRelationItem relation = new EntityRelationItem(EntityType.Company,
                             company.Company.Id, entity.EntityType,
                             entity.Id, EntityRelationType.Default);
-                        _shared.GetRelations().Insert(relation);
+                        _shared.GetRelations().AddRelationItem(relation);
                         insertedList.Add(relation);
                     }
                 }
             }
             finally
             {
-                _shared.GetEntityLock().ReleaseWriterLock();
+                _shared.GetLock().ReleaseWriterLock();
             }
 
             // Events are raised only after the writer lock is released, so handlers run without it
@@ -232,11 +232,11 @@ namespace CompanyCaching
 
             var companyId = company.Company.Id;
 
-            _shared.GetEntityLock().AcquireWriterLock(10000);
+            _shared.GetLock().AcquireWriterLock(10000);
 
             try
             {
-                var cItem = (CompanyItem)_shared.GetCompanies().GetItem(companyId);
+                var cItem = (CompanyItem)((CompanyItem)_shared.GetCompanies().GetItem(companyId)).Clone();
                 cItem.CompanyName = company.Company.CompanyName;
                 // Reset first, so a company with no default address ends up with null instead of
                 // keeping the old value.
@@ -263,10 +263,12 @@ namespace CompanyCaching
                 cItem.Facebook = company.IMAccount?.Facebook;
                 cItem.LinkedIn = company.IMAccount?.LinkedIn;
                 cItem.Twitter = company.IMAccount?.Twitter;
+                // The changed copy replaces the stored item, so the name and e-mail indexes follow.
+                _shared.GetCompanies().Update(companyId, cItem);
             }
             finally
             {
-                _shared.GetEntityLock().ReleaseWriterLock();
+                _shared.GetLock().ReleaseWriterLock();
             }
         }
 
@@ -363,7 +365,7 @@ namespace CompanyCaching
         /// </summary>
         public void Delete(object caller, Guid companyId)
         {
-            _shared.GetEntityLock().AcquireWriterLock(10000);
+            _shared.GetLock().AcquireWriterLock(10000);
 
             try
             {
@@ -383,7 +385,7 @@ namespace CompanyCaching
             }
             finally
             {
-                _shared.GetEntityLock().ReleaseWriterLock();
+                _shared.GetLock().ReleaseWriterLock();
             }
 
             // The server delete happens first. The cache is cleared only if it did not throw.
@@ -393,7 +395,7 @@ namespace CompanyCaching
 
         public void DeleteCache(object caller, Guid companyId)
         {
-            _shared.GetEntityLock().AcquireWriterLock(10000);
+            _shared.GetLock().AcquireWriterLock(10000);
 
             EntityRelationItem[] relations;
             try
@@ -401,13 +403,13 @@ namespace CompanyCaching
                 _shared.GetCompanies().Remove(companyId);
                 // Relations are captured before DeleteAllFrom removes them, so remove-link events
                 // can still report each one.
-                relations = _shared.GetRelations().ListRelations(EntityType.Company, companyId);
+                relations = _shared.GetRelations().GetAllRelations(EntityType.Company, companyId);
 
-                _shared.GetRelations().DeleteAllFrom(new Entity(EntityType.Company, companyId));
+                _shared.GetRelations().RemoveRelationsForEntity(new Entity(EntityType.Company, companyId));
             }
             finally
             {
-                _shared.GetEntityLock().ReleaseWriterLock();
+                _shared.GetLock().ReleaseWriterLock();
             }
 
             foreach (var relation in relations)
@@ -467,7 +469,7 @@ namespace CompanyCaching
             {
                 List<EntityRelationItem> insertedList = new List<EntityRelationItem>();
 
-                _shared.GetEntityLock().AcquireWriterLock(10000);
+                _shared.GetLock().AcquireWriterLock(10000);
 
                 try
                 {
@@ -481,12 +483,12 @@ namespace CompanyCaching
                     // notification.
                     EntityRelationItem relationDB = new EntityRelationItem(EntityType.Company, companyId, EntityType.Category,
                             propertyArgs.CategoryId, EntityRelationType.Default);
-                    _shared.GetRelations().Insert(relationDB);
+                    _shared.GetRelations().AddRelationItem(relationDB);
                     insertedList.Add(relationDB);
                 }
                 finally
                 {
-                    _shared.GetEntityLock().ReleaseWriterLock();
+                    _shared.GetLock().ReleaseWriterLock();
                 }
 
                 EntityItemEvents.RaiseAddEntityItem(caller, newCompanyItem, null);
@@ -498,7 +500,7 @@ namespace CompanyCaching
             }
             else if (propertyArgs.MessageType == CompanyMessageType.Update)
             {
-                _shared.GetEntityLock().AcquireWriterLock(10000);
+                _shared.GetLock().AcquireWriterLock(10000);
 
                 try
                 {
@@ -511,7 +513,7 @@ namespace CompanyCaching
                 }
                 finally
                 {
-                    _shared.GetEntityLock().ReleaseWriterLock();
+                    _shared.GetLock().ReleaseWriterLock();
                 }
 
                 EntityItemEvents.RaiseUpdateEntityItem(this, newCompanyItem);
@@ -520,7 +522,7 @@ namespace CompanyCaching
             {
                 ArrayList relations = new ArrayList();
 
-                _shared.GetEntityLock().AcquireWriterLock(10000);
+                _shared.GetLock().AcquireWriterLock(10000);
 
                 IEntityItem? old;
                 try
@@ -533,16 +535,16 @@ namespace CompanyCaching
                     _shared.GetCompanies().Remove(companyId);
                     // Only Default and Member relations are collected for events, although
                     // DeleteAllFrom removes every relation of the company.
-                    relations.AddRange(_shared.GetRelations().ListRelations(EntityType.Company,
+                    relations.AddRange(_shared.GetRelations().GetRelationsOfType(EntityType.Company,
                         companyId, EntityRelationType.Default));
-                    relations.AddRange(_shared.GetRelations().ListRelations(EntityType.Company,
+                    relations.AddRange(_shared.GetRelations().GetRelationsOfType(EntityType.Company,
                         companyId, EntityRelationType.Member));
 
-                    _shared.GetRelations().DeleteAllFrom(new Entity(EntityType.Company, companyId));
+                    _shared.GetRelations().RemoveRelationsForEntity(new Entity(EntityType.Company, companyId));
                 }
                 finally
                 {
-                    _shared.GetEntityLock().ReleaseWriterLock();
+                    _shared.GetLock().ReleaseWriterLock();
                 }
 
                 EntityItemEvents.RaiseRemoveEntityItem(caller, old, null);
@@ -582,15 +584,15 @@ namespace CompanyCaching
 
             EntityRelationItem relation = new EntityRelationItem(e.Relation);
 
-            _shared.GetEntityLock().AcquireWriterLock(10000);
+            _shared.GetLock().AcquireWriterLock(10000);
 
             try
             {
-                _shared.GetRelations().Remove(relation);
+                _shared.GetRelations().RemoveRelationItem(relation);
             }
             finally
             {
-                _shared.GetEntityLock().ReleaseWriterLock();
+                _shared.GetLock().ReleaseWriterLock();
             }
 
             EntityRelationEvents.RaiseRemoveLink(this, relation);
@@ -607,7 +609,7 @@ namespace CompanyCaching
             {
                 company = CommonDB.GetItemFromServer(new Entity(EntityType.Company, companyId));
 
-                _shared.GetEntityLock().AcquireWriterLock(10000);
+                _shared.GetLock().AcquireWriterLock(10000);
 
                 try
                 {
@@ -615,7 +617,7 @@ namespace CompanyCaching
                 }
                 finally
                 {
-                    _shared.GetEntityLock().ReleaseWriterLock();
+                    _shared.GetLock().ReleaseWriterLock();
                 }
 
                 EntityItemEvents.RaiseAddEntityItem(this, company.Clone(), null);
@@ -627,7 +629,7 @@ namespace CompanyCaching
             {
                 bizEntity = CommonDB.GetItemFromServer(new Entity(EntityType.Contact, bizEntityId));
 
-                _shared.GetEntityLock().AcquireWriterLock(10000);
+                _shared.GetLock().AcquireWriterLock(10000);
 
                 try
                 {
@@ -635,7 +637,7 @@ namespace CompanyCaching
                 }
                 finally
                 {
-                    _shared.GetEntityLock().ReleaseWriterLock();
+                    _shared.GetLock().ReleaseWriterLock();
                 }
 
                 EntityItemEvents.RaiseAddEntityItem(this, bizEntity.Clone(), null);
@@ -644,7 +646,7 @@ namespace CompanyCaching
             EntityRelationItem relation = new EntityRelationItem(e.Relation);
             // This relation insert is not wrapped in the entity lock, unlike the endpoint
             // additions above.
-            _shared.GetRelations().Insert(relation);
+            _shared.GetRelations().AddRelationItem(relation);
             EntityRelationEvents.RaiseNewLink(this, relation);
         }
         #endregion
@@ -682,11 +684,11 @@ namespace CompanyCaching
                         var newItem = new CompanyItem(companies[idx]);
                         // Items owned by the logged-in user are marked Self, and all others
                         // Others.
-                        newItem.UserType = newItem.OwnerId == PELDEBEX.Client.Global.Global.LoginUserId ? UserType.Self : UserType.Others;
+                        newItem.UserType = newItem.OwnerId == PELDEBEX.Client.Global.Global.LoginUserId ? UserType.Owner : UserType.Shared;
                         _shared.GetCompanies().Insert(newItem.CompanyId, newItem);
                         // OwnerOnly companies are stored a second time under CompanySystemId, so
                         // one item is reachable by two keys.
-                        if (companies[idx].UserEntityType == UserEntityType.OwnerOnly)
+                        if (companies[idx].UserEntityType == UserEntityType.System)
                         {
                             _shared.GetCompanies().Insert(newItem.CompanySystemId, newItem);
                         }
@@ -712,7 +714,7 @@ namespace CompanyCaching
         /// <returns>Companies' Id</returns>
         public IList<Guid> GetCompaniesFromName(string companyName)
         {
-            return _shared.GetCompanies().ListIdsFromName(companyName);
+            return _shared.GetCompanies().GetIdsByName(companyName);
         }
 
         public IList<CompanyItem?> GetLastModifiedCompanies(int qty)
@@ -725,7 +727,7 @@ namespace CompanyCaching
                 // skipped, so fewer than qty items can come back.
                 companies = _server.CompanyDB.GetLastModifiedIds(qty, _currentShared);
 
-                _shared.GetEntityLock().AcquireReaderLock(10000);
+                _shared.GetLock().AcquireReaderLock(10000);
                 try
                 {
                     foreach (Guid companyId in companies)
@@ -741,7 +743,7 @@ namespace CompanyCaching
                 }
                 finally
                 {
-                    _shared.GetEntityLock().ReleaseReaderLock();
+                    _shared.GetLock().ReleaseReaderLock();
                 }
             }
             catch (Exception e)

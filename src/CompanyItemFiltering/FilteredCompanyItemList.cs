@@ -1,12 +1,12 @@
 using PELDEBEX.Client.Framework.Business;
-using PELDEBEX.Client.Business.Cache;
+using PELDEBEX.Client.Access.Cache;
 
 namespace CompanyItemFiltering
 {
     /// <summary>
-    /// A list that returns only companies of type <see cref="UserType.Company"/> and <see cref="UserType.Regional"/>.
+    /// A list that returns only companies of type <see cref="UserType.Owner"/> and <see cref="UserType.Shared"/>.
     /// </summary>
-    internal class FilteredCompanyItemList : ItemListBase<CompanyItem>
+    internal class FilteredCompanyItemList : ItemList<CompanyItem>
     {
         /// <summary>
         /// Returns a new list, so changes to it never reach the base list; the order of the base
@@ -18,8 +18,8 @@ namespace CompanyItemFiltering
 
             return System.Linq.Enumerable.ToList(
                 System.Linq.Enumerable.Where(original, e =>
-                e.UserType == UserType.Company
-                || e.UserType == UserType.Regional
+                e.UserType == UserType.Owner
+                || e.UserType == UserType.Shared
                 ));
         }
     }

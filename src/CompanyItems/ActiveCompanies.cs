@@ -13,7 +13,7 @@ namespace CompanyItems
     {
         public override IList<CompanyItem> GetAllItems()
         {
-            return base.GetAllItems().Where(e => e.UserType == UserType.ZALVODOR || e.UserType == UserType.Customer).ToList();
+            return base.GetAllItems().Where(e => e.UserType == UserType.Owner || e.UserType == UserType.Shared).ToList();
         }
     }
 }

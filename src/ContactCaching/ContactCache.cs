@@ -4,7 +4,7 @@ namespace ContactCaching
     using System.Collections.Generic;
     using PELDEBEX.Client.Framework.Business;
     using PELDEBEX.Client.Access.Cache;
-    using PELDEBEX.Client.Access.Cache.Shared;
+    using static PELDEBEX.Client.Access.Cache.Shared;
     using PELDEBEX.Utils.Common;
     using PELDEBEX.ServerCluster.Object;
     using PELDEBEX.Library.AutoCompleteTextbox;

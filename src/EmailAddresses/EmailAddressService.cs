@@ -101,9 +101,14 @@ namespace EmailAddresses
 
             // A default address is copied onto the cached contact so the cache matches the server
             // without reloading it. This needs SetContactProvider to have been called; otherwise
-            // it throws after the server insert has already been made.
+            // it throws after the server insert has already been made. GetEntity hands out a
+            // clone, so the changed copy is written back.
             if (emailAddressItem.IsDefault)
-                _contactProvider.GetEntity(ownerId).EmailAddress = emailAddressItem.Email;
+            {
+                var item = _contactProvider.GetEntity(ownerId);
+                item.EmailAddress = emailAddressItem.Email;
+                _contactProvider.UpdateEntity(item);
+            }
 
             return id;
         }

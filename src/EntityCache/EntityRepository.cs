@@ -664,7 +664,7 @@ namespace EntityCache
                 this.GetRelations().GetRelatedIds
                     (PELDEBEX.ServerCluster.Object.EntityType.Company, e,
                      PELDEBEX.ServerCluster.Object.EntityType.Contact,
-                     PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo);
+                     PELDEBEX.ServerCluster.Object.EntityRelationType.Default);
             PELDEBEX.Client.Framework.Business.IEntityItem cItem =
                 this.GetEntity(new PELDEBEX.ServerCluster.Object.Entity(PELDEBEX.ServerCluster.Object.EntityType.Company,
                                                                    e));
@@ -709,7 +709,7 @@ namespace EntityCache
                     (PELDEBEX.ServerCluster.Object.EntityType.Project, e,
                      PELDEBEX.ServerCluster.Object.EntityType.Contact,
                      PELDEBEX.ServerCluster.Object.EntityRelationType.
-                         Participant);
+                         RelateProject);
             for (int i = 0; i < gList.Length; i++)
             {
                 PELDEBEX.Client.Framework.Business.IEntityItem ei =
@@ -726,7 +726,7 @@ namespace EntityCache
                 this.GetRelations().GetRelatedIds
                     (PELDEBEX.ServerCluster.Object.EntityType.Project, e,
                      PELDEBEX.ServerCluster.Object.EntityType.Company,
-                     PELDEBEX.ServerCluster.Object.EntityRelationType.Participant);
+                     PELDEBEX.ServerCluster.Object.EntityRelationType.RelateProject);
             for (int i = 0; i < gList.Length; i++)
             {
                 PELDEBEX.Client.Framework.Business.IEntityItem ei =
@@ -782,7 +782,7 @@ namespace EntityCache
                             (
                             PELDEBEX.ServerCluster.Object.EntityType.Category,
                             ci.CategoryId, PELDEBEX.ServerCluster.Object.EntityType.Company,
-                            PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo))
+                            PELDEBEX.ServerCluster.Object.EntityRelationType.Default))
                 {
                     foreach (
                         PELDEBEX.Client.Framework.Business.IEntityItem i in
@@ -803,7 +803,7 @@ namespace EntityCache
                             (
                             PELDEBEX.ServerCluster.Object.EntityType.Category,
                             ci.CategoryId, PELDEBEX.ServerCluster.Object.EntityType.Contact,
-                            PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo))
+                            PELDEBEX.ServerCluster.Object.EntityRelationType.Default))
                 {
                     foreach (
                         PELDEBEX.Client.Framework.Business.IEntityItem i in
@@ -821,7 +821,7 @@ namespace EntityCache
                             (
                             PELDEBEX.ServerCluster.Object.EntityType.Category,
                             ci.CategoryId, PELDEBEX.ServerCluster.Object.EntityType.Project,
-                            PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo))
+                            PELDEBEX.ServerCluster.Object.EntityRelationType.Default))
                 {
                     // Each project is expanded to its participants only. The project record itself
                     // is not added to the result.
@@ -882,7 +882,7 @@ namespace EntityCache
                                 (
                                 PELDEBEX.ServerCluster.Object.EntityType.Category,
                                 ci.CategoryId, o,
-                                PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo))
+                                PELDEBEX.ServerCluster.Object.EntityRelationType.Default))
                     {
                         // As in GetCategoryEntities, a company brings its BelongsTo contacts with
                         // it, so asking for companies can also return contacts.
@@ -905,7 +905,7 @@ namespace EntityCache
                                 (
                                 PELDEBEX.ServerCluster.Object.EntityType.Category,
                                 ci.CategoryId, o,
-                                PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo))
+                                PELDEBEX.ServerCluster.Object.EntityRelationType.Default))
                     {
                         foreach (
                             PELDEBEX.Client.Framework.Business.IEntityItem i in
@@ -926,7 +926,7 @@ namespace EntityCache
                                 (
                                 PELDEBEX.ServerCluster.Object.EntityType.Category,
                                 ci.CategoryId, o,
-                                PELDEBEX.ServerCluster.Object.EntityRelationType.BelongsTo))
+                                PELDEBEX.ServerCluster.Object.EntityRelationType.Default))
                     {
                         // Asking for projects returns the participating contacts and companies of
                         // each project, not the project records.

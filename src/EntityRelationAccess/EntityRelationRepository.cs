@@ -51,29 +51,29 @@ namespace EntityRelationAccess
         {
             // AcquireReaderLock throws ApplicationException after 10000 ms; it sits outside the
             // try so a timeout never reaches the release in finally.
-            m_Data.GetDataLock().AcquireReaderLock(10000);
+            m_Data.GetLock().AcquireReaderLock(10000);
             try
             {
-                return m_Data.GetRelations().Contains(e);
+                return m_Data.GetRelations().ContainsRelation(e);
             }
             finally
             {
-                m_Data.GetDataLock().ReleaseReaderLock();
+                m_Data.GetLock().ReleaseReaderLock();
             }
         }
 
         public bool IfOwnEntity(EntityType e, Guid o)
         {
-            m_Data.GetDataLock().AcquireReaderLock(10000);
+            m_Data.GetLock().AcquireReaderLock(10000);
             try
             {
                 // Only a PlatformSide user type counts as not owned; any other type returns true.
                 return m_Data.GetEntity(new Entity(e, o)).UserType !=
-                       UserType.PlatformSide;
+                       UserType.Shared;
             }
             finally
             {
-                m_Data.GetDataLock().ReleaseReaderLock();
+                m_Data.GetLock().ReleaseReaderLock();
             }
         }
 
@@ -84,31 +84,31 @@ namespace EntityRelationAccess
 
         public Entity GetLinkEntity(EntityType e, Guid o)
         {
-            m_Data.GetDataLock().AcquireReaderLock(10000);
+            m_Data.GetLock().AcquireReaderLock(10000);
             try
             {
                 // Left and right type are both e; the first matching owner link wins and any
                 // further ones are ignored.
-                Guid[] wLinkEntity = m_Data.GetRelations().GetData(e, o, e,
+                Guid[] wLinkEntity = m_Data.GetRelations().GetRelatedIds(e, o, e,
                     EntityRelationType.OwnerLink);
                 return wLinkEntity.Length == 0 ? null : new Entity(e, wLinkEntity[0]);
             }
             finally
             {
-                m_Data.GetDataLock().ReleaseReaderLock();
+                m_Data.GetLock().ReleaseReaderLock();
             }
         }
 
         public Guid[] ListAllIds(EntityType e, Guid o, EntityType t, EntityRelationType s)
         {
-            m_Data.GetDataLock().AcquireReaderLock(10000);
+            m_Data.GetLock().AcquireReaderLock(10000);
             try
             {
-                return m_Data.GetRelations().GetData(e, o, t, s);
+                return m_Data.GetRelations().GetRelatedIds(e, o, t, s);
             }
             finally
             {
-                m_Data.GetDataLock().ReleaseReaderLock();
+                m_Data.GetLock().ReleaseReaderLock();
             }
         }
 
@@ -116,14 +116,14 @@ namespace EntityRelationAccess
                                         Guid o,
                                         EntityRelationType t)
         {
-            m_Data.GetDataLock().AcquireReaderLock(10000);
+            m_Data.GetLock().AcquireReaderLock(10000);
             try
             {
-                return m_Data.GetRelations().GetData(e, o, t);
+                return m_Data.GetRelations().GetRelatedEntities(e, o, t);
             }
             finally
             {
-                m_Data.GetDataLock().ReleaseReaderLock();
+                m_Data.GetLock().ReleaseReaderLock();
             }
         }
 
@@ -131,15 +131,15 @@ namespace EntityRelationAccess
         {
 	       // Server insert runs first under the writer lock; if it throws, the cache is left
 	       // unchanged and no event is raised.
-	       m_Data.GetDataLock().AcquireWriterLock(10000);
+	       m_Data.GetLock().AcquireWriterLock(10000);
             try
             {
                 m_ClientImpl.EntityRelationDB.Insert(r.EntityRelation);
-                m_Data.GetRelations().AddEntityRelationItem(r);
+                m_Data.GetRelations().AddRelationItem(r);
             }
             finally
             {
-                m_Data.GetDataLock().ReleaseWriterLock();
+                m_Data.GetLock().ReleaseWriterLock();
             }
 
             // Template-to-document links inserted through DocumentOperationHandlerProxy raise no
@@ -163,7 +163,7 @@ namespace EntityRelationAccess
                                  Guid ro,
                                  EntityRelationType s)
         {
-            m_Data.GetDataLock().AcquireWriterLock(10000);
+            m_Data.GetLock().AcquireWriterLock(10000);
 
 	       // Built before the try but after the lock is taken; if the constructor throws, the
 	       // writer lock is never released.
@@ -172,18 +172,18 @@ namespace EntityRelationAccess
             {
                 m_ClientImpl.EntityRelationDB.Delete(wEntityRelationItem.LeftType, wEntityRelationItem.LeftId,
                     wEntityRelationItem.RightType, wEntityRelationItem.RightId, wEntityRelationItem.Type);
-                m_Data.GetRelations().RemoveEntityRelationItem(wEntityRelationItem);
+                m_Data.GetRelations().RemoveRelationItem(wEntityRelationItem);
             }
             finally
             {
-                m_Data.GetDataLock().ReleaseWriterLock();
+                m_Data.GetLock().ReleaseWriterLock();
             }
             EntityRelationEvents.RaiseRemoveLink(sender, wEntityRelationItem);
         }
 
         public void DeleteRemove(object sender, EntityRelationItem r)
         {
-            m_Data.GetDataLock().AcquireWriterLock(10000);
+            m_Data.GetLock().AcquireWriterLock(10000);
             // A copy of r is removed from the cache and passed to handlers, so they never receive
             // the caller's instance.
             var wEntityRelationItem = new EntityRelationItem(r.LeftType,
@@ -195,11 +195,11 @@ namespace EntityRelationAccess
             {
                 m_ClientImpl.EntityRelationDB.Delete(r.LeftType, r.LeftId, r.RightType,
                     r.RightId, r.Type);
-                m_Data.GetRelations().RemoveEntityRelationItem(wEntityRelationItem);
+                m_Data.GetRelations().RemoveRelationItem(wEntityRelationItem);
             }
             finally
             {
-                m_Data.GetDataLock().ReleaseWriterLock();
+                m_Data.GetLock().ReleaseWriterLock();
             }
             EntityRelationEvents.RaiseRemoveLink(sender, wEntityRelationItem);
         }
@@ -209,17 +209,17 @@ namespace EntityRelationAccess
             EntityRelationItem o,
             EntityRelationItem r)
         {
-            m_Data.GetDataLock().AcquireWriterLock(10000);
+            m_Data.GetLock().AcquireWriterLock(10000);
             try
             {
                 m_ClientImpl.EntityRelationDB.MoveLink(o.EntityRelation, r.EntityRelation);
                 // Remove then add, so a move onto an identical link still leaves it in the cache.
-                m_Data.GetRelations().RemoveEntityRelationItem(o);
-                m_Data.GetRelations().AddEntityRelationItem(r);
+                m_Data.GetRelations().RemoveRelationItem(o);
+                m_Data.GetRelations().AddRelationItem(r);
             }
             finally
             {
-                m_Data.GetDataLock().ReleaseWriterLock();
+                m_Data.GetLock().ReleaseWriterLock();
             }
             // Handlers see the removal before the addition, matching the cache order.
             EntityRelationEvents.RaiseRemoveLink(sender, o);
@@ -259,7 +259,7 @@ namespace EntityRelationAccess
                 {
                     try
                     {
-                        m_Data.GetRelations().AddEntityRelationItem(
+                        m_Data.GetRelations().AddRelationItem(
                             new EntityRelationItem(
                                 r));
                     }
@@ -304,17 +304,17 @@ namespace EntityRelationAccess
         private void InternalSynchronize(object sender,
                                         SynchronizeEntityRelationArgs p)
         {
-            m_Data.GetDataLock().AcquireWriterLock(10000);
+            m_Data.GetLock().AcquireWriterLock(10000);
             // Separate item from the one stored, used only for the event.
             var wEntityRelationItem = new EntityRelationItem(p.Relation);
 
             try
             {
-                m_Data.GetRelations().AddEntityRelationItem(new EntityRelationItem(p.Relation));
+                m_Data.GetRelations().AddRelationItem(new EntityRelationItem(p.Relation));
             }
             finally
             {
-                m_Data.GetDataLock().ReleaseWriterLock();
+                m_Data.GetLock().ReleaseWriterLock();
             }
             EntityRelationEvents.RaiseNewLink(sender, wEntityRelationItem);
         }

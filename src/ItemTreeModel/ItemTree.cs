@@ -427,8 +427,9 @@ namespace ItemTreeModel
                 return false;
             }
             existingItem.Parent.Nodes.Remove(existingItem);
-            // Only the item's own entry is removed. Descendants leave the tree with it but keep
-            // their lookup entries.
+            // Descendants leave the tree with the item, so their lookup entries go too.
+            foreach (ItemTreeNode childItem in GetChildItemsRecursive(existingItem))
+                itemLookup.Remove(childItem);
             itemLookup.Remove(existingItem);
 
             return true;

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using PELDEBEX.Client.Access.Cache;
-using PELDEBEX.Client.Access.Cache.Shared;
+using static PELDEBEX.Client.Access.Cache.Shared;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Framework.Business;
@@ -85,17 +85,17 @@ namespace ProjectManagement
       _cache.GetLock().AcquireReaderLock(10000);
       try
       {
-        if (o == EntityRelationType.OwnerProject || o == EntityRelationType.RelateProject)
+        if (o == EntityRelationType.Default || o == EntityRelationType.RelateProject)
         {
           Guid[] list;
-          if (o == EntityRelationType.OwnerProject)
-            list = _cache.GetRelations().GetRelationFromFirst(e.EntityType, e.Id, EntityType.Project,
-                                                              EntityRelationType.OwnerProject);
+          if (o == EntityRelationType.Default)
+            list = _cache.GetRelations().GetRelatedIds(e.EntityType, e.Id, EntityType.Project,
+                                                              EntityRelationType.Default);
           else if (e.IfSystem)
-            list = _cache.GetRelations().GetRelationFromFirst(e.EntityType, e.SystemId, EntityType.Project,
+            list = _cache.GetRelations().GetRelatedIds(e.EntityType, e.SystemId, EntityType.Project,
                                                               EntityRelationType.RelateProject);
           else
-            list = _cache.GetRelations().GetRelationFromFirst(e.EntityType, e.Id, EntityType.Project,
+            list = _cache.GetRelations().GetRelatedIds(e.EntityType, e.Id, EntityType.Project,
                                                               EntityRelationType.RelateProject);
 
           List<ProjectItem> businessEntities = new List<ProjectItem>();
@@ -174,8 +174,8 @@ namespace ProjectManagement
         {
           EntityRelationItem entityRelationItem = new EntityRelationItem(EntityType.Project, tProject.Project.Id,
                                                                          entity.EntityType, entity.Id,
-                                                                         EntityRelationType.OwnerProject);
-          _cache.GetRelations().AddRelation(entityRelationItem);
+                                                                         EntityRelationType.Default);
+          _cache.GetRelations().AddRelationItem(entityRelationItem);
           list.Add(entityRelationItem);
         }
 
@@ -184,7 +184,7 @@ namespace ProjectManagement
           EntityRelationItem entityRelationItem = new EntityRelationItem(EntityType.Project, tProject.Project.Id,
                                                                          entity.EntityType, entity.Id,
                                                                          EntityRelationType.RelateProject);
-          _cache.GetRelations().AddRelation(entityRelationItem);
+          _cache.GetRelations().AddRelationItem(entityRelationItem);
           list.Add(entityRelationItem);
         }
       }
@@ -278,7 +278,7 @@ namespace ProjectManagement
       {
         foreach (
           Entity entity in
-            _cache.GetRelations().GetRelationFromFirst(EntityType.Project, projectId,
+            _cache.GetRelations().GetRelatedEntities(EntityType.Project, projectId,
                                                        EntityRelationType.RelateProject))
         {
           if (entity.EntityType == entityType)
@@ -462,13 +462,13 @@ namespace ProjectManagement
         ProjectParticipant participant = new ProjectParticipant(projectItem.ProjectId, participantEntity, Guid.Empty) { SendNotification = sendNotifyEmail };
         // The relation is keyed by relateEntityItem.Id, not by its SystemId, unlike the
         // participant entity.
-        EntityRelation newRelation = new EntityRelation(relateEntityItem.EntityType, relateEntityItem.Id, participantEntity.EntityType, participantEntity.Id, EntityRelationType.OwnerProject);
+        EntityRelation newRelation = new EntityRelation(relateEntityItem.EntityType, relateEntityItem.Id, participantEntity.EntityType, participantEntity.Id, EntityRelationType.Default);
         _server.ProjectDB.MoveParticipantFromEntity(projectItem.ProjectId, participant, newRelation);
         EntityRelationItem ritem = new EntityRelationItem(newRelation);
         // The new relation built here is removed from the cache and a RemoveLink event is raised,
         // unlike MoveParticipantFromProject, which adds it. Events raised here fire while the
         // writer lock is still held.
-        _cache.GetRelations().RemoveRelation(ritem);
+        _cache.GetRelations().RemoveRelationItem(ritem);
         EntityRelationEvents.RaiseRemoveLink(obj, ritem);
       }
       finally
@@ -504,10 +504,10 @@ namespace ProjectManagement
         Project targetProject = new Project { Id = projectItem.ProjectId, OwnerId = projectItem.OwnerId, Name = projectItem.Name };
         // This relation uses entityItem.Id even for system items, while the participant sent to
         // the server uses SystemId.
-        EntityRelation newRelation = new EntityRelation(relateEntityItem.EntityType, relateEntityItem.Id, entityItem.EntityType, entityItem.Id, EntityRelationType.OwnerProject);
+        EntityRelation newRelation = new EntityRelation(relateEntityItem.EntityType, relateEntityItem.Id, entityItem.EntityType, entityItem.Id, EntityRelationType.Default);
         _server.ProjectDB.MoveProjectParticipantFromProject(targetProject.Id, participant, newRelation);
         EntityRelationItem ritem = new EntityRelationItem(newRelation);
-        _cache.GetRelations().AddRelation(ritem);
+        _cache.GetRelations().AddRelationItem(ritem);
         EntityRelationEvents.RaiseNewLink(obj, ritem);
       }
       finally
@@ -660,9 +660,9 @@ namespace ProjectManagement
             }
           }
           var bisRelation = new EntityRelationItem(EntityType.Project, par.ProjectId, par.ParticipantEntity.EntityType, par.ParticipantEntity.Id, EntityRelationType.RelateProject);
-          if (_cache.GetRelations().RelationExistInCache(bisRelation) == false)
+          if (_cache.GetRelations().ContainsRelation(bisRelation) == false)
           {
-            _cache.GetRelations().AddRelation(bisRelation);
+            _cache.GetRelations().AddRelationItem(bisRelation);
             businessEntityRelationToCache.Add(bisRelation);
           }
         }
@@ -686,8 +686,8 @@ namespace ProjectManagement
         //加载业务数据关系
         foreach (var entity in businessEntities)
         {
-          EntityRelationItem businessRelation = new EntityRelationItem(EntityType.Project, id, entity.EntityType, entity.Id, EntityRelationType.OwnerProject);
-          _cache.GetRelations().AddRelation(businessRelation);
+          EntityRelationItem businessRelation = new EntityRelationItem(EntityType.Project, id, entity.EntityType, entity.Id, EntityRelationType.Default);
+          _cache.GetRelations().AddRelationItem(businessRelation);
           businessEntityRelationToCache.Add(businessRelation);
         }
       }
@@ -721,13 +721,13 @@ namespace ProjectManagement
             bisRelation = new EntityRelationItem(EntityType.Project, id, par.ParticipantEntity.EntityType, par.ParticipantEntity.Id, EntityRelationType.RelateProject);
           else
             bisRelation = new EntityRelationItem(EntityType.Project, id, par.LinkEntity.EntityType, par.LinkEntity.Id, EntityRelationType.RelateProject);
-          _cache.GetRelations().RemoveRelation(bisRelation);
+          _cache.GetRelations().RemoveRelationItem(bisRelation);
           relationshipToRemove.Add(bisRelation);
         }
         foreach (var entity in businessEntities)
         {
-          var businessRelation = new EntityRelationItem(EntityType.Project, id, entity.EntityType, entity.Id, EntityRelationType.OwnerProject);
-          _cache.GetRelations().RemoveRelation(businessRelation);
+          var businessRelation = new EntityRelationItem(EntityType.Project, id, entity.EntityType, entity.Id, EntityRelationType.Default);
+          _cache.GetRelations().RemoveRelationItem(businessRelation);
           relationshipToRemove.Add(businessRelation);
         }
         // Reading before removing lets the remove event carry the item. A project that is not
@@ -783,9 +783,9 @@ namespace ProjectManagement
             eItem = new EntityRelationItem(EntityType.Project, par.ProjectId, par.ParticipantEntity.EntityType, par.ParticipantEntity.Id, EntityRelationType.RelateProject);
           else
             eItem = new EntityRelationItem(EntityType.Project, par.ProjectId, par.LinkEntity.EntityType, par.LinkEntity.Id, EntityRelationType.RelateProject);
-          if (_cache.GetRelations().RelationExistInCache(eItem) == false)
+          if (_cache.GetRelations().ContainsRelation(eItem) == false)
           {
-            _cache.GetRelations().AddRelation(eItem);
+            _cache.GetRelations().AddRelationItem(eItem);
             eRelationItems.Add(eItem);
           }
         }
@@ -836,15 +836,15 @@ namespace ProjectManagement
             eItem = new EntityRelationItem(EntityType.Project, par.ProjectId, par.ParticipantEntity.EntityType, par.ParticipantEntity.Id, EntityRelationType.RelateProject);
           else
             eItem = new EntityRelationItem(EntityType.Project, par.ProjectId, par.LinkEntity.EntityType, par.LinkEntity.Id, EntityRelationType.RelateProject);
-          if (_cache.GetRelations().RelationExistInCache(eItem))
+          if (_cache.GetRelations().ContainsRelation(eItem))
           {
-            _cache.GetRelations().RemoveRelation(eItem);
+            _cache.GetRelations().RemoveRelationItem(eItem);
             eRelationItems.Add(eItem);
           }
         }
         if (isOwner)
         {
-          foreach (var entity in _cache.GetRelations().GetRelationFromFirst(EntityType.Project, id, EntityRelationType.RelateProject))
+          foreach (var entity in _cache.GetRelations().GetRelatedEntities(EntityType.Project, id, EntityRelationType.RelateProject))
           {
             // Ids taken from the cache are mapped back to the SystemId key for system items, so
             // that the removal matches how those links were stored.
@@ -857,7 +857,7 @@ namespace ProjectManagement
             {
               eItem = new EntityRelationItem(EntityType.Project, id, entityItem.EntityType, entityItem.Id, EntityRelationType.RelateProject);
             }
-            _cache.GetRelations().RemoveRelation(eItem);
+            _cache.GetRelations().RemoveRelationItem(eItem);
             eRelationItems.Add(eItem);
           }
         }
@@ -890,7 +890,7 @@ namespace ProjectManagement
         project = (ProjectItem)CommonDB.GetItemFromServer(et);
         _cache.UpdateEntity(project);
 
-        var oldList = new List<Entity>(_cache.GetRelations().GetRelationFromFirst(EntityType.Project, projectId, EntityRelationType.RelateProject));
+        var oldList = new List<Entity>(_cache.GetRelations().GetRelatedEntities(EntityType.Project, projectId, EntityRelationType.RelateProject));
         foreach (var par in pars)
         {
           Entity key;
@@ -927,11 +927,11 @@ namespace ProjectManagement
 
         foreach (var entityRelationItem in relationshipToRemove)
         {
-          _cache.GetRelations().RemoveRelation(entityRelationItem);
+          _cache.GetRelations().RemoveRelationItem(entityRelationItem);
         }
         foreach (var entityRelationItem in relationshipToAdd)
         {
-          _cache.GetRelations().AddRelation(entityRelationItem);
+          _cache.GetRelations().AddRelationItem(entityRelationItem);
         }
       }
       finally
@@ -1001,7 +1001,7 @@ namespace ProjectManagement
           {
             // Projects owned by the login user are marked Own, and all others are marked
             // Subscribe.
-            var project = new ProjectItem(item) { UserType = item.OwnerId == Global.LoginUserId ? UserType.Own : UserType.Subscribe };
+            var project = new ProjectItem(item) { UserType = item.OwnerId == Global.LoginUserId ? UserType.Owner : UserType.Shared };
             _cache.GetProjects().Insert(project.ProjectId, project);
           }
           catch (Exception ex)

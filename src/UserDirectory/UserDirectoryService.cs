@@ -68,7 +68,7 @@ namespace UserDirectory
                 // the second exception.
                 if (_currentUserEntity != null)
                 {
-                    UserItem itemByEntity = (UserItem)_repository.GetUsers().FindById(_currentUserEntity.Id);
+                    UserItem itemByEntity = (UserItem)_repository.GetUsers().GetItem(_currentUserEntity.Id);
                     if (itemByEntity != null)
                     {
                         // A clone is returned so callers cannot change the cached user.
@@ -320,7 +320,7 @@ namespace UserDirectory
                 {
                     UserTreeItem userTreeItem = new UserTreeItem(item2);
                     userTreeItem.ImageIndex = ControlIconList.User;
-                    tree.AddItem(userTreeItem, rootItem);
+                    tree.AddItem(userTreeItem, item);
                     // The icon is set after AddItem, on the same item instance that was added.
                     if (item2.Id == _currentUserEntity.Id)
                     {

@@ -9,7 +9,7 @@ using EntityCache;
 using ItemTreeModel;
 using Resources;
 using PELDEBEX.Client.Access.Cache;
-using PELDEBEX.Client.Access.Cache.Shared;
+using static PELDEBEX.Client.Access.Cache.Shared;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Framework.Business;
@@ -20,14 +20,13 @@ using PELDEBEX.ServerCluster.Client;
 using PELDEBEX.ServerCluster.Entity;
 using PELDEBEX.ServerCluster.Object;
 using PELDEBEX.Utils.Common;
-using EntityRelationDB = PELDEBEX.Client.Access.Cache.Shared.EntityRelationDB;
 using ServerProvider = PELDEBEX.Client.Access.Proxy.ServerProvider;
 
 namespace l8b7AFouKNSl1o9DLG;
 
-internal class CategoryCacheDB : ICategoryDB
+internal class ReferenceDB : ICategoryDB
 {
-    private static readonly ILogger logger = AppLogger.CreateLogger(typeof(CategoryCacheDB));
+    private static readonly ILogger logger = AppLogger.CreateLogger(typeof(ReferenceDB));
 
     private int indexNode;
     private int indexOpen;
@@ -36,9 +35,9 @@ internal class CategoryCacheDB : ICategoryDB
     private readonly IClientImpl server;
     private EntityRepository repository;
     private Entity userEntity;
-    private static CategoryCacheDB instance;
+    private static ReferenceDB instance;
 
-    private CategoryCacheDB()
+    private ReferenceDB()
     {
         server = ServerProvider.Server;
 
@@ -46,11 +45,11 @@ internal class CategoryCacheDB : ICategoryDB
         RegisterEvents();
     }
 
-    public static CategoryCacheDB Instance()
+    public static ReferenceDB Instance()
     {
         // The single shared instance. The constructor registers the synchronisation handler, so it
         // runs only once per process.
-        return instance ?? (instance = new CategoryCacheDB());
+        return instance ?? (instance = new ReferenceDB());
     }
 
     private void InitializeIcons()
@@ -64,7 +63,7 @@ internal class CategoryCacheDB : ICategoryDB
     {
         // Server-pushed category changes reach OnSynchronizeCategory through this registration.
         // The final false is passed through as it stands.
-        ModuleInfoCollection.DefaultModule.AddSupportedEvent(StringTable.SnOUnh2TeR(58), OnSynchronizeCategory, false);
+        ModuleInfoCollection.DefaultModule.AddSupportedEvent(StringTable.GetString(58), OnSynchronizeCategory, false);
     }
 
     public CategoryLong Read(Guid categoryId)
@@ -76,7 +75,7 @@ internal class CategoryCacheDB : ICategoryDB
     {
         // Waits up to 10000 ms for the repository's reader lock. The same timeout is used for
         // every lock in this class.
-        repository.zienGLchy().AcquireReaderLock(10000);
+        repository.GetLock().AcquireReaderLock(10000);
         try
         {
             var items = repository.GetCategories().GetAllItems();
@@ -89,7 +88,7 @@ internal class CategoryCacheDB : ICategoryDB
         }
         finally
         {
-            repository.zienGLchy().ReleaseReaderLock();
+            repository.GetLock().ReleaseReaderLock();
         }
     }
 
@@ -109,7 +108,7 @@ internal class CategoryCacheDB : ICategoryDB
     /// </summary>
     public CategoryItem GetCategoryRoot()
     {
-        repository.zienGLchy().AcquireReaderLock(10000);
+        repository.GetLock().AcquireReaderLock(10000);
         try
         {
             // Returns a clone taken under the reader lock, so callers can use the root without
@@ -118,7 +117,7 @@ internal class CategoryCacheDB : ICategoryDB
         }
         finally
         {
-            repository.zienGLchy().ReleaseReaderLock();
+            repository.GetLock().ReleaseReaderLock();
         }
     }
 
@@ -151,7 +150,7 @@ internal class CategoryCacheDB : ICategoryDB
 
     public IItemTree Clone(IComparer comparer)
     {
-        repository.zienGLchy().AcquireReaderLock(10000);
+        repository.GetLock().AcquireReaderLock(10000);
         try
         {
             // Builds the copy under the reader lock so the tree cannot change while it is copied.
@@ -159,7 +158,7 @@ internal class CategoryCacheDB : ICategoryDB
         }
         finally
         {
-            repository.zienGLchy().ReleaseReaderLock();
+            repository.GetLock().ReleaseReaderLock();
         }
     }
 
@@ -177,7 +176,7 @@ internal class CategoryCacheDB : ICategoryDB
         var relations = new ArrayList();
         var entities = category.BusinessEntities;
 
-        repository.zienGLchy().AcquireWriterLock(10000);
+        repository.GetLock().AcquireWriterLock(10000);
         CategoryItem item;
         try
         {
@@ -202,16 +201,16 @@ internal class CategoryCacheDB : ICategoryDB
                 foreach (var entity in entities)
                 {
                     var entityRelationItem = new EntityRelationItem(EntityType.Category, category.Category.Id,
-                        entity.EntityType, entity.Id, EntityRelationType.Own);
+                        entity.EntityType, entity.Id, EntityRelationType.Default);
                     // Each attached business entity is linked to the new folder with an Own
                     // relation.
-                    repository.GetRelations().s6cppiTGsa(entityRelationItem);
+                    repository.GetRelations().AddRelationItem(entityRelationItem);
                     relations.Add(entityRelationItem);
                 }
         }
         finally
         {
-            repository.zienGLchy().ReleaseWriterLock();
+            repository.GetLock().ReleaseWriterLock();
         }
 
         // Events are raised only after the writer lock is released, so handlers can read the
@@ -236,7 +235,7 @@ internal class CategoryCacheDB : ICategoryDB
     {
         var tree = repository.GetCategories();
 
-        repository.zienGLchy().AcquireWriterLock(10000);
+        repository.GetLock().AcquireWriterLock(10000);
         CategoryItem movedItem;
         try
         {
@@ -265,12 +264,12 @@ internal class CategoryCacheDB : ICategoryDB
             var item = (CategoryItem)tree.GetItem(new CategoryItem(targetId));
             // The path is the new parent's path, the separator string and the folder's name. For
             // example, a parent path "A" and a folder named "B" give "A", separator, "B".
-            movedItem.Path = item.Path + StringTable.SnOUnh2TeR(136) + movedItem.Name;
+            movedItem.Path = item.Path + StringTable.GetString(136) + movedItem.Name;
             tree.UpdateItem(movedItem);
         }
         finally
         {
-            repository.zienGLchy().ReleaseWriterLock();
+            repository.GetLock().ReleaseWriterLock();
         }
 
         EntityItemEvents.RaiseMoveEntityItem(sender, movedItem, CategoryFromCategoryId(targetId));
@@ -290,7 +289,7 @@ internal class CategoryCacheDB : ICategoryDB
         var id = category.Category.Id;
 
         var tree = repository.GetCategories();
-        repository.zienGLchy().AcquireWriterLock(10000);
+        repository.GetLock().AcquireWriterLock(10000);
         CategoryItem data2;
         try
         {
@@ -320,7 +319,7 @@ internal class CategoryCacheDB : ICategoryDB
         }
         finally
         {
-            repository.zienGLchy().ReleaseWriterLock();
+            repository.GetLock().ReleaseWriterLock();
         }
 
         EntityItemEvents.RaiseUpdateEntityItem(sender, data2);
@@ -339,7 +338,7 @@ internal class CategoryCacheDB : ICategoryDB
         var tree = repository.GetCategories();
         var removedRelations = new List<EntityRelationItem>();
 
-        repository.zienGLchy().AcquireWriterLock(10000);
+        repository.GetLock().AcquireWriterLock(10000);
         try
         {
             // Only a category the current user owns may be deleted. Otherwise NotOwnEntity is
@@ -369,13 +368,13 @@ internal class CategoryCacheDB : ICategoryDB
             {
                 // The relations are collected before they are cleared so that RemoveLink can be
                 // raised for each one after the lock is released.
-                removedRelations.AddRange(repository.GetRelations().EyoVq3JCY(EntityType.Category, deletedId));
-                repository.GetRelations().y6Lpq0cBDp(new Entity(EntityType.Category, deletedId));
+                removedRelations.AddRange(repository.GetRelations().GetAllRelations(EntityType.Category, deletedId));
+                repository.GetRelations().RemoveRelationsForEntity(new Entity(EntityType.Category, deletedId));
             }
         }
         finally
         {
-            repository.zienGLchy().ReleaseWriterLock();
+            repository.GetLock().ReleaseWriterLock();
         }
 
         EntityItemEvents.RaiseRemoveEntityItem(sender, new CategoryItem(categoryId), null);
@@ -393,7 +392,7 @@ internal class CategoryCacheDB : ICategoryDB
     public Guid GetCategoryId(string categoryName, Guid parentId)
     {
         var tree = repository.GetCategories();
-        repository.zienGLchy().AcquireReaderLock(10000);
+        repository.GetLock().AcquireReaderLock(10000);
         try
         {
             // Only direct children of parentId are searched.
@@ -406,7 +405,7 @@ internal class CategoryCacheDB : ICategoryDB
         }
         finally
         {
-            repository.zienGLchy().ReleaseReaderLock();
+            repository.GetLock().ReleaseReaderLock();
         }
     }
 
@@ -477,19 +476,19 @@ internal class CategoryCacheDB : ICategoryDB
 
     private void OnUpdateFolderEntityRelation(SynchronizeCategoryArgs e)
     {
-        repository.zienGLchy().AcquireWriterLock(10000);
+        repository.GetLock().AcquireWriterLock(10000);
         try
 		{
 			// Replaces the old relation with the new one and raises both events under one writer
 			// lock.
-			repository.GetRelations().SBEpU40lvd(new EntityRelationItem(e.OldRelation));
+			repository.GetRelations().RemoveRelationItem(new EntityRelationItem(e.OldRelation));
 			EntityRelationEvents.RaiseRemoveLink(this, new EntityRelationItem(e.OldRelation));
-			repository.GetRelations().s6cppiTGsa(new EntityRelationItem(e.Relation));
+			repository.GetRelations().AddRelationItem(new EntityRelationItem(e.Relation));
 			EntityRelationEvents.RaiseNewLink(this, new EntityRelationItem(e.Relation));
 		}
 		finally
 		{
-			repository.zienGLchy().ReleaseWriterLock();
+			repository.GetLock().ReleaseWriterLock();
 		}
     }
     
@@ -568,8 +567,8 @@ internal class CategoryCacheDB : ICategoryDB
             if (entityItem.EntityType == EntityType.Project)
             {
                 EntityRelationItem entityRelationItem = new EntityRelationItem(EntityType.Category, e.Relation.LeftId,
-                    entityItem.EntityType, entityItem.Id, EntityRelationType.Own);
-                repository.GetRelations().SBEpU40lvd(entityRelationItem);
+                    entityItem.EntityType, entityItem.Id, EntityRelationType.Default);
+                repository.GetRelations().RemoveRelationItem(entityRelationItem);
                 EntityRelationEvents.RaiseRemoveLink(this, entityRelationItem);
             }
             
@@ -590,7 +589,7 @@ internal class CategoryCacheDB : ICategoryDB
         EntityRelationItem entityRelationItem = new EntityRelationItem(e.Relation);    
         // The pushed relation is removed from the cache before access is checked. RemoveLink is
         // raised in every case.
-        repository.GetRelations().SBEpU40lvd(entityRelationItem);
+        repository.GetRelations().RemoveRelationItem(entityRelationItem);
         EntityRelationEvents.RaiseRemoveLink(this, entityRelationItem);
         
         bool flag = false;
@@ -662,7 +661,7 @@ internal class CategoryCacheDB : ICategoryDB
         
         List<EntityRelationItem> l = new List<EntityRelationItem>();
         
-        repository.zienGLchy().AcquireWriterLock(10000);
+        repository.GetLock().AcquireWriterLock(10000);
         try
         {
             if (entityType == EntityType.Project)
@@ -704,13 +703,13 @@ internal class CategoryCacheDB : ICategoryDB
                         if (pa.ParticipantType == UserEntityType.User)
                         {
                             r = new EntityRelationItem(EntityType.Project, pa.ProjectId, pa.ParticipantEntity.EntityType,
-                                pa.ParticipantEntity.Id, EntityRelationType.Participant);
+                                pa.ParticipantEntity.Id, EntityRelationType.RelateProject);
                         }
                         // Only participant relations that are not already cached are added and
                         // later announced.
-                        if (r != null && !repository.GetRelations().OD8z1UcIh(r))
+                        if (r != null && !repository.GetRelations().ContainsRelation(r))
                         {
-                            repository.GetRelations().s6cppiTGsa(r);
+                            repository.GetRelations().AddRelationItem(r);
                             l.Add(r);
                         }
                     }
@@ -739,7 +738,7 @@ internal class CategoryCacheDB : ICategoryDB
         }
         finally
         {
-            repository.zienGLchy().ReleaseWriterLock();
+            repository.GetLock().ReleaseWriterLock();
         }
 
         // Events are raised after the lock is released. Participant links go out only for
@@ -762,14 +761,14 @@ internal class CategoryCacheDB : ICategoryDB
         
         // The pushed folder relation itself is stored and announced after the entity events.
         EntityRelationItem relation = new EntityRelationItem(e.Relation);
-        repository.zienGLchy().AcquireWriterLock(10000);
+        repository.GetLock().AcquireWriterLock(10000);
         try
         {
-            repository.GetRelations().s6cppiTGsa(relation);
+            repository.GetRelations().AddRelationItem(relation);
         }
         finally
         {
-            repository.zienGLchy().ReleaseWriterLock();
+            repository.GetLock().ReleaseWriterLock();
         }
         EntityRelationEvents.RaiseNewLink(this, relation);
         
@@ -790,26 +789,26 @@ internal class CategoryCacheDB : ICategoryDB
         //Them cac record lien quan
         try
         {
-            var relations = ServerProvider.Server.EntityRelationDB.ListAllEntities(item.EntityType, item.Id, EntityRelationType.Own);
+            var relations = ServerProvider.Server.EntityRelationDB.ListAllEntities(item.EntityType, item.Id, EntityRelationType.Default);
             if (relations != null)
             {
                 ArrayList r = new ArrayList();
                 foreach (var en in relations)
                 {
-                    var relation = new EntityRelationItem(item.EntityType, item.Id, en.EntityType, en.Id, EntityRelationType.Own);
+                    var relation = new EntityRelationItem(item.EntityType, item.Id, en.EntityType, en.Id, EntityRelationType.Default);
                     var record = repository.GetEntity(en);
                     // Skipping existing relations keeps repeated pushes from adding or announcing
                     // a link twice.
-                    if (record != null && !repository.GetRelations().OD8z1UcIh(relation))
+                    if (record != null && !repository.GetRelations().ContainsRelation(relation))
                     {
-                        repository.zienGLchy().AcquireWriterLock(10000);
+                        repository.GetLock().AcquireWriterLock(10000);
                         try
                         {
-                            repository.GetRelations().s6cppiTGsa(relation);
+                            repository.GetRelations().AddRelationItem(relation);
                         }
                         finally
                         {
-                            repository.zienGLchy().ReleaseWriterLock();
+                            repository.GetLock().ReleaseWriterLock();
                         }
                         r.Add(relation);
                     }
@@ -824,15 +823,15 @@ internal class CategoryCacheDB : ICategoryDB
         }
         catch (Exception e)
         {
-            logger.LogError(e, StringTable.SnOUnh2TeR(142));
+            logger.LogError(e, StringTable.GetString(142));
         }
     }
     
     private void OnNewCategory(SynchronizeCategoryArgs e)
     {
-        logger.LogDebug(StringTable.SnOUnh2TeR(206));
+        logger.LogDebug(StringTable.GetString(206));
         IEntityItem item = null;
-        repository.zienGLchy().AcquireWriterLock(10000);
+        repository.GetLock().AcquireWriterLock(10000);
         try
         {
             Entity entity = new Entity(EntityType.Category, e.Category.Id);
@@ -850,7 +849,7 @@ internal class CategoryCacheDB : ICategoryDB
         }
         finally
         {
-            repository.zienGLchy().ReleaseWriterLock();
+            repository.GetLock().ReleaseWriterLock();
         }
 
         if (item != null)
@@ -876,7 +875,7 @@ internal class CategoryCacheDB : ICategoryDB
             EntityItemEvents.RaiseAddEntityItem(this, item, target);
             var contacts = server.EntityRelationDB.ListAllIds(EntityType.Category,
                 catalogToAdd.Id,
-                EntityType.Contact, EntityRelationType.Own);
+                EntityType.Contact, EntityRelationType.Default);
 
             // Contacts and companies the folder owns on the server are cached and linked.
             AddCategoryEntities(catalogToAdd.Id,
@@ -884,7 +883,7 @@ internal class CategoryCacheDB : ICategoryDB
             
             contacts = server.EntityRelationDB.ListAllIds(EntityType.Category,
                 catalogToAdd.Id,
-                EntityType.Company, EntityRelationType.Own);
+                EntityType.Company, EntityRelationType.Default);
 
             AddCategoryEntities(catalogToAdd.Id,
                 EntityType.Company, contacts);
@@ -914,16 +913,16 @@ internal class CategoryCacheDB : ICategoryDB
             }
 
             EntityRelationItem item = new EntityRelationItem(EntityType.Category, sourceId, entityType, entityId,
-                EntityRelationType.Own);
+                EntityRelationType.Default);
 
-            repository.zienGLchy().AcquireWriterLock(10000);
+            repository.GetLock().AcquireWriterLock(10000);
             try
             {
-                repository.GetRelations().s6cppiTGsa(item);
+                repository.GetRelations().AddRelationItem(item);
             }
             finally
             {
-                repository.zienGLchy().ReleaseWriterLock();
+                repository.GetLock().ReleaseWriterLock();
             }
             EntityRelationEvents.RaiseNewLink(this, item);
         }
@@ -931,11 +930,11 @@ internal class CategoryCacheDB : ICategoryDB
 
     private void OnCategoryUpdated(SynchronizeCategoryArgs e)
     {
-        logger.LogDebug(StringTable.SnOUnh2TeR(250));
+        logger.LogDebug(StringTable.GetString(250));
         var tree = repository.GetCategories();
 
         CategoryItem data;
-        repository.zienGLchy().AcquireWriterLock(10000);
+        repository.GetLock().AcquireWriterLock(10000);
         try
         {
             data = (CategoryItem)tree.GetItem(new CategoryItem(e.Category.Id));
@@ -958,7 +957,7 @@ internal class CategoryCacheDB : ICategoryDB
                         data2.ParentId = item.CategoryId;
                         // The path is rebuilt from the new parent's path, the separator and the
                         // folder's name, as in Move.
-                        data2.Path = item.Path + StringTable.SnOUnh2TeR(136) + data2.Name;
+                        data2.Path = item.Path + StringTable.GetString(136) + data2.Name;
                         tree.UpdateItem(data2);
                     }
                 }
@@ -966,7 +965,7 @@ internal class CategoryCacheDB : ICategoryDB
         }
         finally
         {
-            repository.zienGLchy().ReleaseWriterLock();
+            repository.GetLock().ReleaseWriterLock();
         }
 
         if (data != null)
@@ -987,28 +986,28 @@ internal class CategoryCacheDB : ICategoryDB
 
     private void OnCategoryDeleted(SynchronizeCategoryArgs e)
     {
-        logger.LogDebug(StringTable.SnOUnh2TeR(300));
+        logger.LogDebug(StringTable.GetString(300));
         var tree = repository.GetCategories();
         CategoryItem data;
         var l = new List<IEntityItem>();
-        repository.zienGLchy().AcquireWriterLock(10000);
+        repository.GetLock().AcquireWriterLock(10000);
         try
         {
             Entity entity = new Entity(EntityType.Category, e.Category.Id);
             data = (CategoryItem)repository.GetEntity(entity);
             if (data != null)
             {
-                // Descendant folders are scanned for items they own.
-                foreach (CategoryItem childItem in tree.GetChildItemsRecursive(data))
+                // The folder and its descendants are scanned for items they own.
+                foreach (CategoryItem childItem in tree.GetChildItemsRecursive(data).Prepend(data))
                 foreach (Entity relItem in EntityRelationDB.ListAllEntities(EntityType.Category,
-                             childItem.Id, EntityRelationType.Own))
+                             childItem.Id, EntityRelationType.Default))
                 {
                     IEntityItem relEntity = CommonDB.GetEntityItem(relItem);
                     // Candidates are entities owned by someone else that are not system entities.
                     if (relEntity != null && ((IOwnerBase)relEntity).OwnerId != Global.LoginUserId && !relEntity.IfSystem)
                     {
                         var ids = EntityRelationDB.ListAllIds(relEntity.EntityType, relEntity.Id,
-                            EntityType.Category, EntityRelationType.Own);
+                            EntityType.Category, EntityRelationType.Default);
                         
                         // The entity is dropped only when this folder was its only owning
                         // category. Entities that other folders still hold are kept.
@@ -1029,7 +1028,7 @@ internal class CategoryCacheDB : ICategoryDB
         }
         finally
         {
-            repository.zienGLchy().ReleaseWriterLock();
+            repository.GetLock().ReleaseWriterLock();
         }
 
         if (data != null)
@@ -1047,10 +1046,10 @@ internal class CategoryCacheDB : ICategoryDB
     private void OnCategoryMoved(SynchronizeCategoryArgs e)
     {
         var tree = repository.GetCategories();
-        logger.LogDebug(StringTable.SnOUnh2TeR(350));
+        logger.LogDebug(StringTable.GetString(350));
 
         CategoryItem catalogMoved;
-        repository.zienGLchy().AcquireWriterLock(10000);
+        repository.GetLock().AcquireWriterLock(10000);
         try
         {
             Entity entity = new Entity(EntityType.Category, e.Category.Id);
@@ -1062,13 +1061,13 @@ internal class CategoryCacheDB : ICategoryDB
             {
                 CategoryItem data = (CategoryItem)tree.MoveItem(catalogMoved, parentItem);
                 data.ParentId = parentItem.CategoryId;
-                data.Path = parentItem.Path + StringTable.SnOUnh2TeR(136) + data.Name;
+                data.Path = parentItem.Path + StringTable.GetString(136) + data.Name;
                 tree.UpdateItem(data);
             }
         }
         finally
         {
-            repository.zienGLchy().ReleaseWriterLock();
+            repository.GetLock().ReleaseWriterLock();
         }
 
         if (catalogMoved != null)
@@ -1099,31 +1098,31 @@ internal class CategoryCacheDB : ICategoryDB
         {
             // Times the server fetch and the tree build separately for the debug log.
             var utcNow = DateTime.UtcNow;
-            logger.LogDebug(StringTable.SnOUnh2TeR(396));
+            logger.LogDebug(StringTable.GetString(396));
             var category = server.CategoryDB.CategoryRoot();
             var l = server.CategoryDB.LoadAllCategoriesByUserId(userEntity.Id);
             var timeSpan = DateTime.UtcNow - utcNow;
             logger.LogDebug(
-                StringTable.SnOUnh2TeR(448),
+                StringTable.GetString(448),
                 new object[2] { timeSpan.TotalMilliseconds, l.Count });
-            logger.LogDebug(StringTable.SnOUnh2TeR(572));
+            logger.LogDebug(StringTable.GetString(572));
             utcNow = DateTime.UtcNow;
             tree.IndexNode = indexNode;
             tree.IndexOpen = indexOpen;
             tree.IndexRoot = indexRoot;
             // The root is marked OtherUser. Children get User or OtherUser from their owner in
             // AddChildItems.
-            tree.RootItem = new CategoryItem(category) { UserType = UserType.OtherUser };
+            tree.RootItem = new CategoryItem(category) { UserType = UserType.Shared };
             tree.RootItem.ImageIndex = tree.RootItem.SelectedImageIndex = indexRoot;
             AddChildItems(tree, (CategoryItem)tree.RootItem, l);
 
             var timeSpan2 = DateTime.UtcNow - utcNow;
-            logger.LogDebug(StringTable.SnOUnh2TeR(652),
+            logger.LogDebug(StringTable.GetString(652),
                 new object[1] { timeSpan2.TotalMilliseconds });
         }
         catch (Exception e)
         {
-            logger.LogError(e, StringTable.SnOUnh2TeR(750));
+            logger.LogError(e, StringTable.GetString(750));
         }
     }
 
@@ -1141,7 +1140,7 @@ internal class CategoryCacheDB : ICategoryDB
         {
             CategoryItem item = new CategoryItem(c)
             {
-                UserType = c.OwnerId == Global.LoginUserId ? UserType.User : UserType.OtherUser
+                UserType = c.OwnerId == Global.LoginUserId ? UserType.Owner : UserType.Shared
             };
             tree.AddItem(item, category);
             // Depth-first build. Every level scans the whole list.
@@ -1171,7 +1170,7 @@ internal class CategoryCacheDB : ICategoryDB
             CategoryItem categoryItem = stack.Pop();
             // The new path is the parent's path, the separator and the node's name. Under "A/B", a
             // child "C" becomes "A/B" + separator + "C".
-            categoryItem.Path = dictionary[categoryItem.ParentId].Path + StringTable.SnOUnh2TeR(136) +
+            categoryItem.Path = dictionary[categoryItem.ParentId].Path + StringTable.GetString(136) +
                                 categoryItem.Name;
             // An update event is raised for every descendant, with no sender.
             EntityItemEvents.RaiseUpdateEntityItem(null, categoryItem);

@@ -6,7 +6,7 @@ namespace App.Contacts {
     using System.Collections.Generic;
     using System.Linq;
     using PELDEBEX.Client.Access.Cache;
-    using PELDEBEX.Client.Access.Cache.Shared;
+    using static PELDEBEX.Client.Access.Cache.Shared;
     using PELDEBEX.Client.Access.Proxy;
     using PELDEBEX.Client.Framework;
     using PELDEBEX.Client.Framework.Business;
@@ -86,8 +86,8 @@ namespace App.Contacts {
             _repository.GetLock().AcquireReaderLock(10000);
 
             try {
-                if (relationType == EntityRelationType.Email || relationType == EntityRelationType.Staff) {
-                    IList<Guid> ids = _repository.GetRelations().ListRightIds
+                if (relationType == EntityRelationType.Default || relationType == EntityRelationType.Staff) {
+                    IList<Guid> ids = _repository.GetRelations().GetRelatedIds
                         (parentEntity.EntityType, parentEntity.Id, EntityType.Contact, relationType);
                     return ids.Select(ContactFromContactId).Where(item => item != null).ToArray();
                 }
@@ -162,8 +162,8 @@ namespace App.Contacts {
                 if (contact.BusinessEntities != null) {
                     for (int i = 0; i < contact.BusinessEntities.Count; i++) {
                         EntityRelationItem relation = new EntityRelationItem(
-                            EntityType.Contact, contact.Contact.Id, contact.BusinessEntities[i].EntityType, contact.BusinessEntities[i].Id, EntityRelationType.Email);
-                        _repository.GetRelations().Insert(relation);
+                            EntityType.Contact, contact.Contact.Id, contact.BusinessEntities[i].EntityType, contact.BusinessEntities[i].Id, EntityRelationType.Default);
+                        _repository.GetRelations().AddRelationItem(relation);
                         relations.Add(relation);
                     }
                 }
@@ -213,7 +213,7 @@ namespace App.Contacts {
 
                 try {
                     //cache data has been updated by relation handler
-                    ContactItem item = (ContactItem)_repository.GetContacts().GetItem(id);
+                    ContactItem item = (ContactItem)((ContactItem)_repository.GetContacts().GetItem(id)).Clone();
 
                     //update basic information
                     item.FirstName = contact.Contact.FirstName;
@@ -244,6 +244,8 @@ namespace App.Contacts {
 
                     item.IsPurchased = contact.Contact.IsPurchased;
                     item.Prohibited = contact.Contact.Prohibited;
+                    // The changed copy replaces the stored item, so the name and e-mail indexes follow.
+                    _repository.GetContacts().Update(id, item);
                 }
                 finally {
                     _repository.GetLock().ReleaseWriterLock();
@@ -272,7 +274,7 @@ namespace App.Contacts {
                             //insert new relation...(if any)
                             EntityRelationItem cr = new EntityRelationItem( //book-contact 节点关系
                                 EntityType.Contact,
-                                contact.Contact.Id, entity.EntityType, entity.Id, EntityRelationType.Email);
+                                contact.Contact.Id, entity.EntityType, entity.Id, EntityRelationType.Default);
 
                             if (!EntityRelationDB.Contains(cr)) {
                                 EntityRelationDB.Insert(this, cr);
@@ -287,11 +289,11 @@ namespace App.Contacts {
                     (EntityType.Contact,
                     contact.Contact.Id,
                     EntityType.Category,
-                    EntityRelationType.Email)) {
+                    EntityRelationType.Default)) {
                     if (!newCategoryIds.ContainsKey(entityId)) {
                         EntityRelationDB.DeleteRemove
                             (this, new EntityRelationItem //删除book-contact关系
-                            (EntityType.Contact, contact.Contact.Id, EntityType.Category, entityId, EntityRelationType.Email));
+                            (EntityType.Contact, contact.Contact.Id, EntityType.Category, entityId, EntityRelationType.Default));
                     }
                 }
 
@@ -305,7 +307,7 @@ namespace App.Contacts {
                             //insert new relation...(if any)
                             EntityRelationItem cr = new EntityRelationItem(
                                 EntityType.Contact,
-                                contact.Contact.Id, entity.EntityType, entity.Id, EntityRelationType.Email);
+                                contact.Contact.Id, entity.EntityType, entity.Id, EntityRelationType.Default);
 
                             if (!EntityRelationDB.Contains(cr)) {
                                 EntityRelationDB.Insert(this, cr);
@@ -317,11 +319,11 @@ namespace App.Contacts {
                 //remove obsolete relation
                 foreach (Guid entityId in
                     EntityRelationDB.ListAllIds
-                    (EntityType.Contact, contact.Contact.Id, EntityType.Staff, EntityRelationType.Email)) {
+                    (EntityType.Contact, contact.Contact.Id, EntityType.Staff, EntityRelationType.Default)) {
                     if (!newUserIds.ContainsKey(entityId)) {
                         EntityRelationDB.DeleteRemove
                             (this, new EntityRelationItem
-                            (EntityType.Contact, contact.Contact.Id, EntityType.Staff, entityId, EntityRelationType.Email));
+                            (EntityType.Contact, contact.Contact.Id, EntityType.Staff, entityId, EntityRelationType.Default));
                     }
                 }
             }
@@ -371,11 +373,11 @@ namespace App.Contacts {
             EntityRelationItem[] relations;
             try {
                 //remove from cache
-                _repository.GetContacts().Delete(id);
+                _repository.GetContacts().Remove(id);
 
                 //remove from relation cache
-                relations = _repository.GetRelations().GetEntityRelations(EntityType.Contact, id);
-                _repository.GetRelations().DeleteContract(new Entity(EntityType.Contact, id));
+                relations = _repository.GetRelations().GetAllRelations(EntityType.Contact, id);
+                _repository.GetRelations().RemoveRelationsForEntity(new Entity(EntityType.Contact, id));
             }
             finally {
                 _repository.GetLock().ReleaseWriterLock();
@@ -442,8 +444,8 @@ namespace App.Contacts {
                     // A newly auto-added contact is linked to the category given in the event,
                     // whether or not that category is cached.
                     EntityRelationItem relation = new EntityRelationItem(
-                        EntityType.Contact, id, EntityType.Category, ce.CategoryId, EntityRelationType.Email); //建立新添加contact到默认分类的关系
-                    _repository.GetRelations().Insert(relation);
+                        EntityType.Contact, id, EntityType.Category, ce.CategoryId, EntityRelationType.Default); //建立新添加contact到默认分类的关系
+                    _repository.GetRelations().AddRelationItem(relation);
                     relations.Add(relation);
                 }
                 finally {
@@ -490,12 +492,12 @@ namespace App.Contacts {
                         return null; //cache not exist
 
                     //remove contact and all of relations
-                    _repository.GetContacts().Delete(id);
+                    _repository.GetContacts().Remove(id);
                     // Email and Staff relations are collected before DeleteContract removes them,
                     // so RemoveLink events can be raised afterwards.
-                    relations.AddRange(_repository.GetRelations().GetRelationsOfType(EntityType.Contact, id, EntityRelationType.Email));
+                    relations.AddRange(_repository.GetRelations().GetRelationsOfType(EntityType.Contact, id, EntityRelationType.Default));
                     relations.AddRange(_repository.GetRelations().GetRelationsOfType(EntityType.Contact, id, EntityRelationType.Staff));
-                    _repository.GetRelations().DeleteContract(new Entity(EntityType.Contact, id));
+                    _repository.GetRelations().RemoveRelationsForEntity(new Entity(EntityType.Contact, id));
                 }
                 finally {
                     _repository.GetLock().ReleaseWriterLock();
@@ -523,7 +525,7 @@ namespace App.Contacts {
                 //since all cache data relative with the event object has been updated by background handler
                 //we can safe use the updated cache data to rebuild relative events
                 IList<Entity> staffs = ServerProvider.Server.EntityRelationDB
-                    .ListAllEntities(entityItem.EntityType, entityItem.Id, EntityRelationType.Email); //相关的staff关系都发出来了
+                    .ListAllEntities(entityItem.EntityType, entityItem.Id, EntityRelationType.Default); //相关的staff关系都发出来了
 
                 if (staffs != null) {
                     ArrayList addRelations = new ArrayList();
@@ -531,16 +533,16 @@ namespace App.Contacts {
                     //create new relations for this contact
                     foreach (Entity staff in staffs) {
                         EntityRelationItem relation = new EntityRelationItem
-                            (entityItem.EntityType, entityItem.Id, staff.EntityType, staff.Id, EntityRelationType.Email);
+                            (entityItem.EntityType, entityItem.Id, staff.EntityType, staff.Id, EntityRelationType.Default);
 
                         // A link is added only when the staff entity is already cached and the
                         // link does not exist yet, so repeated calls add nothing twice.
                         if (_repository.GetEntity(staff) != null //item cache exists
-                            && !_repository.GetRelations().Contains(relation)) { //与contact还没有建立关系
+                            && !_repository.GetRelations().ContainsRelation(relation)) { //与contact还没有建立关系
                             _repository.GetLock().AcquireWriterLock(10000);
 
                             try {
-                                _repository.GetRelations().Insert(relation);
+                                _repository.GetRelations().AddRelationItem(relation);
                             }
                             finally {
                                 _repository.GetLock().ReleaseWriterLock();
@@ -551,11 +553,11 @@ namespace App.Contacts {
                     }
 
                     //remove relations not exist in new provided staffs,没有建立staff和contact关系的就要删除掉
-                    List<EntityRelationItem> removeRelations = _repository.GetRelations().GetRelationsTo
+                    List<EntityRelationItem> removeRelations = _repository.GetRelations().GetRelationsAnyRelation
                     (entityItem.EntityType, entityItem.Id, EntityType.Category)
-                    .Select(r => new Entity(r.LeftType, r.LeftId))
+                    .Select(r => r.LeftType == entityItem.EntityType && r.LeftId == entityItem.Id ? new Entity(r.RightType, r.RightId) : new Entity(r.LeftType, r.LeftId))
                     .Except(staffs)
-                    .Select(entity => new EntityRelationItem(entityItem.EntityType, entityItem.Id, entity.EntityType, entity.Id, EntityRelationType.Email))
+                    .Select(entity => new EntityRelationItem(entityItem.EntityType, entityItem.Id, entity.EntityType, entity.Id, EntityRelationType.Default))
                     .ToList();
 
                     foreach (EntityRelationItem relation in addRelations) {
@@ -565,7 +567,7 @@ namespace App.Contacts {
                     // The remove event is raised before the link is deleted from the cache.
                     foreach (EntityRelationItem relation in removeRelations) {
                         EntityRelationEvents.RaiseRemoveLink(this, relation.Clone());
-                        _repository.GetRelations().Delete(relation);
+                        _repository.GetRelations().RemoveRelationItem(relation);
                     }
                 }
             }
@@ -651,11 +653,11 @@ namespace App.Contacts {
         }
 
         public Guid GetContactIdFromDefaultEmailAddress(string email) {
-            return _repository.GetContacts().GetContactIdByEmailAddress(email);
+            return _repository.GetContacts().GetIdByEmail(email);
         }
 
         public IList<Guid> GetContactsFromName(string name) {
-            return _repository.GetContacts().GetContactsFromName(name);
+            return _repository.GetContacts().GetIdsByName(name);
         }
 
         public IList<string> GetAllEmailAddresses() {

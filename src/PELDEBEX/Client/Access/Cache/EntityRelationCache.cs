@@ -4,7 +4,6 @@ using PELDEBEX.ServerCluster.Object;
 
 namespace PELDEBEX.Client.Access.Cache
 {
-    public delegate void LinkEventHandler(object sender, LinkEventArgs e);
     /// <summary>
     /// Handlers run synchronously on the raising thread, in subscription order, so an exception in
     /// one handler reaches the raiser and stops any later handlers.

@@ -81,12 +81,12 @@ namespace PELDEBEX.Client.Access.Cache
 
     public class ReloadEventArgs : EventArgs
     {
-        public ReloadEventArgs(ServerCluster.Common.EntityType panelType)
+        public ReloadEventArgs(ServerCluster.Object.EntityType panelType)
         {
             PanelType = panelType;
         }
 
-        public ServerCluster.Common.EntityType PanelType
+        public ServerCluster.Object.EntityType PanelType
         {
             get;
             private set;

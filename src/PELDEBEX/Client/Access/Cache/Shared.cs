@@ -1,7 +1,6 @@
 using System;
 using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.Client.Framework;
-using PELDEBEX.Client.Framework.Property;
 using PELDEBEX.Client.Language;
 using l8b7AFouKNSl1o9DLG;
 
@@ -49,7 +48,7 @@ namespace PELDEBEX.Client.Access.Cache
 			shared = new EntityCache.EntityRepository();
 
 			CategoryDBPrivate = ReferenceDB.Instance();
-			CategoryDBPrivate.SetCache(shared);
+			CategoryDBPrivate.SetRepository(shared);
 
 			CompanyDBPrivate = CompanyCaching.CompanyCache.GetInstance();
 			CompanyDBPrivate.SetCache(shared);

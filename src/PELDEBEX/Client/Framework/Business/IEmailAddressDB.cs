@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+using PELDEBEX.ServerCluster.Object;
+using PELDEBEX.ServerCluster.Property;
+
+namespace PELDEBEX.Client.Framework.Business
+{
+	/// <summary>
+	/// E-mail addresses of entities, as the server keeps them.
+	/// </summary>
+	public interface IEmailAddressDB
+	{
+		EmailAddress Read(Guid id);
+
+		IList<EmailAddress> ReadAll(Entity ownerId);
+
+		EmailAddress ReadDefault(Entity ownerId);
+
+		IList<EmailAddressLong> ReadDefault(Entity[] ownerIds);
+
+		Entity FindSenderFromEmailAddress(Guid ownerId, string emailAddress);
+
+		IList<Entity> FindEntitiesFromEmailAddress(Guid ownerId, string emailAddress);
+
+		IList<string> ReadAllEmailAddresses(Guid ownerId);
+
+		Guid Insert(Entity ownerId, EmailAddress emailAddressItem);
+	}
+}

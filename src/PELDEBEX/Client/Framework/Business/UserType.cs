@@ -1,0 +1,15 @@
+namespace PELDEBEX.Client.Framework.Business;
+
+/// <summary>
+/// Whose an entity is, seen from the login user. Owner is the zero value, so an item built without
+/// it counts as the user's own.
+/// </summary>
+public enum UserType
+{
+	/// <summary>The login user's own.</summary>
+	Owner,
+	/// <summary>Someone else's, shared to the login user.</summary>
+	Shared,
+	/// <summary>Loaded only because it takes part in a project.</summary>
+	Participant
+}

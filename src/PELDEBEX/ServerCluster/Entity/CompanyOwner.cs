@@ -1,0 +1,23 @@
+using System;
+using PELDEBEX.ServerCluster.Object;
+using PELDEBEX.ServerCluster.Property;
+
+namespace PELDEBEX.ServerCluster.Entity
+{
+	/// <summary>
+	/// A company as the server lists it for a user, with its default addresses.
+	/// </summary>
+	[Serializable]
+	public class CompanyOwner
+	{
+		public Company Company { get; set; } = new Company();
+
+		public UserEntityType UserEntityType { get; set; }
+
+		public Guid SystemId { get; set; }
+
+		public string EmailAddress { get; set; }
+
+		public PostAddress PostAddress { get; set; }
+	}
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace PELDEBEX.ServerCluster.Module
+{
+	[Serializable]
+	public class EmailAccount : AccountBase
+	{
+		public bool IsBulkEmailAccount { get; set; }
+	}
+}

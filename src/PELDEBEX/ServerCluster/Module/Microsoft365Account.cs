@@ -1,0 +1,9 @@
+using System;
+
+namespace PELDEBEX.ServerCluster.Module
+{
+	[Serializable]
+	public class Microsoft365Account : AccountBase
+	{
+	}
+}

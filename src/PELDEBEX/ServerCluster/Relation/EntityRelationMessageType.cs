@@ -1,0 +1,9 @@
+namespace PELDEBEX.ServerCluster.Relation;
+
+/// <summary>
+/// Kinds of link sync message.
+/// </summary>
+public enum EntityRelationMessageType
+{
+	Synchronize
+}
