@@ -152,12 +152,12 @@ namespace EmailAddressCache
                 // Are there surviving log entries?
                 foreach (var list in entries)
                 {
-                    // An external address is added to the collection only, and never to the
-                    // dictionary. It therefore stays out of the later lookups, and Insert treats
-                    // it as new.
+                    // An external address is added to the collection and the dictionary, so the
+                    // later lookups and Insert find it.
                     if (!_dictionaryEmailAddresses.ContainsKey(list))
                     {
                         autoCompleteEntry = new AutoCompleteEntry(DateTime.MinValue, list, list);
+                        _dictionaryEmailAddresses[list] = autoCompleteEntry;
                         Collection.Add(autoCompleteEntry);
                     }
 
