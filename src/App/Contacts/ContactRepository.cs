@@ -250,6 +250,7 @@ namespace App.Contacts {
                 finally {
                     _repository.GetLock().ReleaseWriterLock();
                 }
+                EntityItemEvents.RaiseUpdateEntityItem(sender, ContactFromContactId(id));
             }
         }
 
