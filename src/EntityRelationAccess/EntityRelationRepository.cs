@@ -67,7 +67,7 @@ namespace EntityRelationAccess
             m_Data.GetLock().AcquireReaderLock(10000);
             try
             {
-                // Only a PlatformSide user type counts as not owned; any other type returns true.
+                // Only a Shared user type counts as not owned; any other type returns true.
                 return m_Data.GetEntity(new Entity(e, o)).UserType !=
                        UserType.Shared;
             }
