@@ -297,7 +297,7 @@ namespace CompanyCaching
                                 item.Id, EntityRelationType.Default);
 
                             // insert new categories to DB, so I do not do it through server commands
-                            if (!EntityRelationDB.Contains(relation))
+                            if (!EntityRelationDB.ListAllIds(EntityType.Company, companyObject.Company.Id, item.EntityType, EntityRelationType.Default).Contains(item.Id))
                                 EntityRelationDB.Insert(this, relation);
                         }
                     }
@@ -310,7 +310,7 @@ namespace CompanyCaching
                     // Example: listed {A, B} and stored {B, C} gives an insert of A, a deletion of
                     // C, and no change to B.
                     if (!companyCategories.ContainsKey(id))
-                        EntityRelationDB.DeleteRemove(this, new EntityRelationItem(EntityType.Company, companyObject.Company.Id, EntityType.Category, id, EntityRelationType.Default));
+                        EntityRelationDB.DeleteRemove(this, _shared.GetRelations().GetRelations(EntityType.Company, companyObject.Company.Id, EntityType.Category, EntityRelationType.Default).First(r => r.LeftId == id || r.RightId == id));
                 }
 
                 // Arrange contact and company now only Default relation
@@ -330,7 +330,7 @@ namespace CompanyCaching
                                 item.Id, EntityRelationType.Default);
 
                             // insert new contacts to DB, so I do not do it through server commands
-                            if (!EntityRelationDB.Contains(relation))
+                            if (!EntityRelationDB.ListAllIds(EntityType.Company, companyObject.Company.Id, item.EntityType, EntityRelationType.Default).Contains(item.Id))
                                 EntityRelationDB.Insert(this, relation);
                         }
                     }
@@ -341,7 +341,7 @@ namespace CompanyCaching
                     EntityType.Contact, EntityRelationType.Default))
                 {
                     if (!contactCompanies.ContainsKey(id))
-                        EntityRelationDB.DeleteRemove(this, new EntityRelationItem(EntityType.Company, companyObject.Company.Id, EntityType.Contact, id, EntityRelationType.Default));
+                        EntityRelationDB.DeleteRemove(this, _shared.GetRelations().GetRelations(EntityType.Company, companyObject.Company.Id, EntityType.Contact, EntityRelationType.Default).First(r => r.LeftId == id || r.RightId == id));
                 }
             }
             catch (Exception e)
