@@ -167,9 +167,9 @@ namespace PELDEBEX.Client.Access.Cache.Tests
         {
             Login(Alice);
             Server.CompanyDB.Update(Server.CompanyDB.Read(Globex));
-            Server.CompanyDB.Update(Server.CompanyDB.Read(Initech));
+            AddCompany(Alice.Id, "Not cached", "late@acme.com", new Guid[0]);
             Assert.Equal(new[] { Globex, Acme }, Shared.CompanyDB.GetLastModifiedCompanies(5).Select(c => c.Id));
-            Assert.Equal(new[] { Globex }, Shared.CompanyDB.GetLastModifiedCompanies(1).Select(c => c.Id));
+            Assert.Equal(new[] { Globex }, Shared.CompanyDB.GetLastModifiedCompanies(2).Select(c => c.Id));
         }
     }
 

@@ -276,7 +276,7 @@ namespace App.Contacts {
                                 EntityType.Contact,
                                 contact.Contact.Id, entity.EntityType, entity.Id, EntityRelationType.Default);
 
-                            if (!EntityRelationDB.Contains(cr)) {
+                            if (!EntityRelationDB.ListAllIds(EntityType.Contact, contact.Contact.Id, EntityType.Category, EntityRelationType.Default).Contains(entity.Id)) {
                                 EntityRelationDB.Insert(this, cr);
                             }
                         }
@@ -292,8 +292,8 @@ namespace App.Contacts {
                     EntityRelationType.Default)) {
                     if (!newCategoryIds.ContainsKey(entityId)) {
                         EntityRelationDB.DeleteRemove
-                            (this, new EntityRelationItem //删除book-contact关系
-                            (EntityType.Contact, contact.Contact.Id, EntityType.Category, entityId, EntityRelationType.Default));
+                            (this, _repository.GetRelations().GetRelations //删除book-contact关系
+                            (EntityType.Contact, contact.Contact.Id, EntityType.Category, EntityRelationType.Default).First(r => r.LeftId == entityId || r.RightId == entityId));
                     }
                 }
 
