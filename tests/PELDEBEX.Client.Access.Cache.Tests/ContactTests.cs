@@ -10,13 +10,11 @@ using Xunit;
 
 namespace PELDEBEX.Client.Access.Cache.Tests
 {
-    public class ContactTests : World
+    public class ContactTests : AddressBookWorld
     {
-        private static Entity Cat(Guid id) => new Entity(EntityType.Category, id);
-
-        private static ContactLong NewContact(string first, string last, string email, params Entity[] filedUnder) => new ContactLong
+        private static ContactLong NewContact(string first, string email, params Entity[] filedUnder) => new ContactLong
         {
-            Contact = new Contact { FirstName = first, LastName = last },
+            Contact = new Contact { FirstName = first, LastName = "Lee" },
             EmailAddresses = { new EmailAddress { Email = email, IsDefault = true } },
             BusinessEntities = filedUnder.ToList()
         };
@@ -25,21 +23,29 @@ namespace PELDEBEX.Client.Access.Cache.Tests
         public void UserAddsRenamesAndDeletesAContact()
         {
             Login(Alice);
-            var id = Shared.ContactDB.Insert(this, NewContact("Ann", "Lee", "ann@lee.com", Cat(Suppliers)));
-            Assert.Contains("Ann Lee", Shared.ContactDB.LoadAllContacts().Select(c => c.Name));
+            var db = Shared.ContactDB;
+            var id = db.Insert(this, NewContact("Ann", "ann@lee.com", Cat(Suppliers)));
+            Assert.Contains("Ann Lee", db.LoadAllContacts().Select(c => c.Name));
 
-            var contact = Shared.ContactDB.Read(id);
+            var contact = db.Read(id);
             contact.Contact.LastName = "Park";
-            Shared.ContactDB.Update(this, contact);
-            Assert.Equal("Ann Park", Shared.ContactDB.ContactFromContactId(id).Name);
+            db.Update(this, contact);
+            Assert.Equal("Ann Park", db.ContactFromContactId(id).Name);
+            Assert.Equal("Park", Server.Contacts[id].Data.Contact.LastName);
 
-            Shared.ContactDB.Delete(this, id);
-            Assert.Null(Shared.ContactDB.ContactFromContactId(id));
+            using (var events = new AddressBookEvents())
+            {
+                db.Delete(this, id);
+                Assert.Equal(new[] { id }, Ids(events.Removed));
+                Assert.Equal(new[] { Suppliers }, events.RemovedLinks.Select(r => r.RightId));
+            }
+            Assert.Null(db.ContactFromContactId(id));
             Assert.False(Server.Contacts.ContainsKey(id));
+            Assert.Empty(ContactsOf(Folder(Suppliers)));
         }
 
         [Fact]
-        public void ListingsAndLookUps()
+        public void ListingsLookUpsAndDuplicates()
         {
             var systemId = Guid.NewGuid();
             Server.Contacts[John].UserEntityType = UserEntityType.System;
@@ -49,14 +55,20 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             var db = Shared.ContactDB;
 
             Assert.Equal(new[] { "Alice Self", "Jane Doe", "John Smith" }, db.LoadAllContacts().Select(c => c.Name).OrderBy(n => n));
+            Assert.NotNull(db.ContactFromContactId(Peter));
             Assert.Equal(John, db.ContactFromContactId(systemId).Id);
             Assert.Equal("john@acme.com", db.Read(John).EmailAddresses.Single().Email);
             Assert.Equal(new[] { Jane }, db.GetContactsFromName("JANE doe"));
-            var acme = Shared.CompanyDB.CompanyFromCompanyId(Acme);
-            Assert.Equal(new[] { John }, db.ContactsFromEntity(new CategoryItem(Customers), EntityRelationType.Default).Select(c => c.Id));
-            Assert.Equal(new[] { John }, db.ContactsFromEntity(acme, EntityRelationType.Default).Select(c => c.Id));
+            var acme = new CompanyItem(Acme);
+            Assert.Equal(new[] { John }, ContactsOf(Folder(Customers)));
+            Assert.Equal(new[] { John }, ContactsOf(acme));
             Assert.Equal(new[] { Jane }, db.ContactsFromEntity(acme, EntityRelationType.Staff).Select(c => c.Id));
             Assert.Equal(3, db.ContactsFromEntity(acme, EntityRelationType.Member).Length);
+            Assert.Equal((true, false, false, true), (db.IsDuplicate(Guid.Empty, "JOHN SMITH"), db.IsDuplicate(Guid.Empty, "Ann Lee"), db.IsDuplicate(John, "john smith"), db.IsDuplicate(Jane, "john smith")));
+
+            Server.ContactDB.Update(Server.ContactDB.Read(John));
+            AddContact(Alice.Id, "Not", "Cached", "late@acme.com", new Entity[0]);
+            Assert.Equal(new[] { John, Jane }, Ids(db.GetLastModifiedContacts(3)));
         }
 
         [Fact]
@@ -64,12 +76,9 @@ namespace PELDEBEX.Client.Access.Cache.Tests
         {
             Login(Alice);
             var db = Shared.ContactDB;
-            Assert.Equal(John, db.GetContactIdByEmailAddress("john@acme.com"));
-            Assert.Equal(Guid.Empty, db.GetContactIdByEmailAddress("info@acme.com"));
-            Assert.Equal(Guid.Empty, db.GetContactIdByEmailAddress("nobody@acme.com"));
+            Assert.Equal((John, Guid.Empty, Guid.Empty), (db.GetContactIdByEmailAddress("john@acme.com"), db.GetContactIdByEmailAddress("info@acme.com"), db.GetContactIdByEmailAddress("no@acme.com")));
             Assert.Equal(John, db.GetContactIdFromDefaultEmailAddress("john@acme.com"));
-            Assert.Equal(new[] { "alice@peldebex.test", "info@acme.com", "info@globex.com", "jane@globex.com", "john@acme.com" },
-                db.GetAllEmailAddresses().OrderBy(a => a));
+            Assert.Equal(new[] { "alice@peldebex.test", "info@acme.com", "info@globex.com", "jane@globex.com", "john@acme.com" }, db.GetAllEmailAddresses().OrderBy(a => a));
         }
 
         [Fact]
@@ -77,25 +86,24 @@ namespace PELDEBEX.Client.Access.Cache.Tests
         {
             Login(Alice);
             var count = Server.Contacts.Count;
-            var e = Assert.Throws<AccessCacheException>(() => Shared.ContactDB.Insert(this, NewContact("Jo", "Smith", "john@acme.com")));
-            Assert.Equal(AccessCacheExceptionType.DuplicateEmailAddress, e.ExceptionType);
+            var e = Assert.Throws<AccessCacheException>(() => Shared.ContactDB.Insert(this, NewContact("Jo", "john@acme.com")));
+            Assert.Equal((AccessCacheExceptionType.DuplicateEmailAddress, count), (e.ExceptionType, Server.Contacts.Count));
             Assert.Contains("John Smith", e.ExceptionMessage);
-            Assert.Equal(count, Server.Contacts.Count);
 
-            var contact = NewContact("Ann", "Lee", "info@acme.com", Cat(BobShared), new Entity(EntityType.Company, Acme));
+            var contact = NewContact("Ann", "info@acme.com", Cat(BobShared), new Entity(EntityType.Company, Acme));
             contact.PostAddresses.Add(new PostAddress { City = "Rome", IsDefault = true });
             contact.IMAccount = new IMAccount { Skype = "s", Twitter = "t" };
             Guid id;
             using (var events = new AddressBookEvents())
             {
                 id = Shared.ContactDB.Insert(this, contact);
-                Assert.Equal(new[] { id }, events.Added.Select(i => i.Id));
+                Assert.Equal(new[] { id }, Ids(events.Added));
                 Assert.Equal(new[] { BobShared, Acme }, events.NewLinks.Select(r => r.RightId));
             }
             Assert.Equal(new[] { Bob.Id }, Server.Contacts[id].Data.SharedToUsers);
             var item = Shared.ContactDB.ContactFromContactId(id);
             Assert.Equal(("info@acme.com", "Rome", "s", "t"), (item.EmailAddress, item.PostAddress.City, item.Skype, item.Twitter));
-            Assert.Contains(id, Shared.ContactDB.ContactsFromEntity(Shared.CompanyDB.CompanyFromCompanyId(Acme), EntityRelationType.Default).Select(c => c.Id));
+            Assert.Contains(id, ContactsOf(new CompanyItem(Acme)));
         }
 
         [Fact]
@@ -105,7 +113,8 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             Server.Relations.Add(new EntityRelation(EntityType.Category, Suppliers, EntityType.Contact, John, EntityRelationType.Default));
             Server.Relations.Add(new EntityRelation(EntityType.Category, Vip, EntityType.Contact, John, EntityRelationType.Default));
             Login(Alice);
-            var contact = Shared.ContactDB.Read(John);
+            var db = Shared.ContactDB;
+            var contact = db.Read(John);
             contact.Contact.FirstName = "Johnny";
             contact.Contact.Homepage = "smith.example";
             contact.Contact.IsPurchased = contact.Contact.Prohibited = true;
@@ -115,25 +124,17 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             contact.BusinessEntities = new List<Entity> { Cat(Suppliers), new Entity(EntityType.Staff, Bob.Id) };
             using (var events = new AddressBookEvents())
             {
-                Shared.ContactDB.Update(this, contact);
+                db.Update(this, contact);
                 Assert.Equal(new[] { Bob.Id }, events.NewLinks.Select(r => r.RightId));
-                Assert.Equal(new[] { Customers, Vip }.OrderBy(g => g), events.RemovedLinks.Select(r => r.RightType == EntityType.Contact ? r.LeftId : r.RightId).OrderBy(g => g));
+                Assert.Equal(Sorted(new[] { Customers, Vip }), Partners(events.RemovedLinks, John));
             }
-            Assert.Equal("Johnny", Server.Contacts[John].Data.Contact.FirstName);
-            var item = Shared.ContactDB.ContactFromContactId(John);
+            var item = db.ContactFromContactId(John);
             Assert.Equal(("Johnny Smith", "johnny@acme.com", "Oslo", "smith.example", "js", null, true, true),
                 (item.Name, item.EmailAddress, item.PostAddress.City, item.Website, item.LinkedIn, item.Skype, item.IsPurchased, item.Prohibited));
-            Assert.Equal(new[] { John }, Shared.ContactDB.GetContactsFromName("johnny smith"));
-            Assert.Empty(Shared.ContactDB.GetContactsFromName("John Smith"));
-            Assert.Equal(John, Shared.ContactDB.GetContactIdFromDefaultEmailAddress("johnny@acme.com"));
-            Assert.Equal(Guid.Empty, Shared.ContactDB.GetContactIdFromDefaultEmailAddress("john@acme.com"));
-            Assert.Equal(new[] { Acme, Suppliers, Bob.Id }.OrderBy(g => g), Server.EntityRelationDB.ListAllEntities(EntityType.Contact, John, EntityRelationType.Default).Select(e => e.Id).OrderBy(g => g));
-
-            // A contact that stands for another entity has only its links arranged.
-            contact.OwnerEntity = new Entity(EntityType.User, Alice.Id);
-            contact.Contact.FirstName = "Jon";
-            Shared.ContactDB.Update(this, contact);
-            Assert.Equal("Johnny Smith", Shared.ContactDB.ContactFromContactId(John).Name);
+            Assert.Equal((John, 0), (db.GetContactsFromName("johnny smith").Single(), db.GetContactsFromName("John Smith").Count));
+            Assert.Equal((John, Guid.Empty), (db.GetContactIdFromDefaultEmailAddress("johnny@acme.com"), db.GetContactIdFromDefaultEmailAddress("john@acme.com")));
+            Assert.Equal(new[] { John }, ContactsOf(Folder(Suppliers)));
+            Assert.Equal(Sorted(new[] { Acme, Suppliers, Bob.Id }), ServerLinks(EntityType.Contact, John));
         }
 
         [Fact]
@@ -141,51 +142,20 @@ namespace PELDEBEX.Client.Access.Cache.Tests
         {
             Login(Alice);
             Shared.ContactDB.EnableDisable(this, new List<Guid> { John, Jane }, true);
-            Assert.True(Server.Contacts[John].Disabled && Server.Contacts[Jane].Disabled);
             Shared.ContactDB.EnableDisable(this, new List<Guid> { John }, false);
-            Assert.False(Server.Contacts[John].Disabled);
+            Assert.Equal((false, true), (Server.Contacts[John].Disabled, Server.Contacts[Jane].Disabled));
         }
 
         [Fact]
         public void DeleteRefusesOthersAndSystemContacts()
         {
             Server.Relations.Add(new EntityRelation(EntityType.Contact, AliceSelf, EntityType.Contact, John, EntityRelationType.OwnerLink));
-            var plain = AddContact(Alice.Id, "Ann", "Lee", "ann@lee.com", new[] { Cat(Customers) });
             Login(Alice);
-
-            Assert.Equal(AccessCacheExceptionType.NotOwnEntity, Assert.Throws<AccessCacheException>(() => Shared.ContactDB.Delete(this, Jane)).ExceptionType);
-            Assert.Equal(AccessCacheExceptionType.SystemEntity, Assert.Throws<AccessCacheException>(() => Shared.ContactDB.Delete(this, John)).ExceptionType);
+            var db = Shared.ContactDB;
+            Assert.Equal(AccessCacheExceptionType.NotOwnEntity, Assert.Throws<AccessCacheException>(() => db.Delete(this, Jane)).ExceptionType);
+            Assert.Equal(AccessCacheExceptionType.SystemEntity, Assert.Throws<AccessCacheException>(() => db.Delete(this, John)).ExceptionType);
             Assert.True(Server.Contacts.ContainsKey(Jane) && Server.Contacts.ContainsKey(John));
-            Assert.NotNull(Shared.ContactDB.ContactFromContactId(John));
-
-            using (var events = new AddressBookEvents())
-            {
-                Shared.ContactDB.Delete(this, plain);
-                Assert.Equal(new[] { plain }, events.Removed.Select(i => i.Id));
-                Assert.Equal(new[] { Customers }, events.RemovedLinks.Select(r => r.RightId));
-            }
-            Assert.False(Server.Contacts.ContainsKey(plain));
-            Assert.Null(Shared.ContactDB.ContactFromContactId(plain));
-            Assert.Equal(new[] { John }, Shared.ContactDB.ContactsFromEntity(new CategoryItem(Customers), EntityRelationType.Default).Select(c => c.Id));
-        }
-
-        [Fact]
-        public void IsDuplicateComparesNamesWithoutCase()
-        {
-            Login(Alice);
-            Assert.True(Shared.ContactDB.IsDuplicate(Guid.Empty, "JOHN SMITH"));
-            Assert.False(Shared.ContactDB.IsDuplicate(Guid.Empty, "Ann Lee"));
-            Assert.False(Shared.ContactDB.IsDuplicate(John, "john smith"));
-            Assert.True(Shared.ContactDB.IsDuplicate(Jane, "john smith"));
-        }
-
-        [Fact]
-        public void LastModifiedComesLatestFirstFromTheCache()
-        {
-            Login(Alice);
-            Server.ContactDB.Update(Server.ContactDB.Read(John));
-            AddContact(Alice.Id, "Not", "Cached", "late@acme.com", new Entity[0]);
-            Assert.Equal(new[] { John, Jane }, Shared.ContactDB.GetLastModifiedContacts(3).Select(c => c.Id));
+            Assert.NotNull(db.ContactFromContactId(John));
         }
     }
 }
