@@ -401,7 +401,7 @@ namespace CompanyCaching
             try
             {
                 _shared.GetCompanies().Remove(companyId);
-                // Relations are captured before DeleteAllFrom removes them, so remove-link events
+                // Relations are captured before RemoveRelationsForEntity removes them, so remove-link events
                 // can still report each one.
                 relations = _shared.GetRelations().GetAllRelations(EntityType.Company, companyId);
 
@@ -534,7 +534,7 @@ namespace CompanyCaching
                         return null;
                     _shared.GetCompanies().Remove(companyId);
                     // Only Default and Member relations are collected for events, although
-                    // DeleteAllFrom removes every relation of the company.
+                    // RemoveRelationsForEntity removes every relation of the company.
                     relations.AddRange(_shared.GetRelations().GetRelationsOfType(EntityType.Company,
                         companyId, EntityRelationType.Default));
                     relations.AddRange(_shared.GetRelations().GetRelationsOfType(EntityType.Company,
@@ -682,11 +682,11 @@ namespace CompanyCaching
                     try
                     {
                         var newItem = new CompanyItem(companies[idx]);
-                        // Items owned by the logged-in user are marked Self, and all others
-                        // Others.
+                        // Items owned by the logged-in user are marked Owner, and all others
+                        // Shared.
                         newItem.UserType = newItem.OwnerId == PELDEBEX.Client.Global.Global.LoginUserId ? UserType.Owner : UserType.Shared;
                         _shared.GetCompanies().Insert(newItem.CompanyId, newItem);
-                        // OwnerOnly companies are stored a second time under CompanySystemId, so
+                        // System companies are stored a second time under CompanySystemId, so
                         // one item is reachable by two keys.
                         if (companies[idx].UserEntityType == UserEntityType.System)
                         {

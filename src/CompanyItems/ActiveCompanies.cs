@@ -6,7 +6,7 @@ using PELDEBEX.Client.Framework.Business;
 namespace CompanyItems
 {
     /// <summary>
-    /// Store that hides companies whose user type is neither ZALVODOR nor Customer from the full
+    /// Store that hides companies whose user type is neither Owner nor Shared from the full
     /// listing only.
     /// </summary>
     internal class ActiveCompanies : IndexedEntityStore<CompanyItem>

@@ -6,7 +6,7 @@ using PELDEBEX.Client.Framework.Business;
 namespace ContactItems
 {
     /// <summary>
-    /// Store that hides contacts whose user type is neither ZALVODOR nor Customer from the full
+    /// Store that hides contacts whose user type is neither Owner nor Shared from the full
     /// listing only.
     /// </summary>
     internal class ActiveContacts : IndexedEntityStore<ContactItem>

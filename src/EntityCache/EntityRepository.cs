@@ -658,7 +658,7 @@ namespace EntityCache
             GetCompanyEntities(System.Guid e)
         {
             // The relation is queried with the company as source, Contact as target type and
-            // BelongsTo as relation type. The result is the ids of contacts linked to this
+            // Default as relation type. The result is the ids of contacts linked to this
             // company.
             System.Guid[] gList =
                 this.GetRelations().GetRelatedIds
@@ -884,7 +884,7 @@ namespace EntityCache
                                 ci.CategoryId, o,
                                 PELDEBEX.ServerCluster.Object.EntityRelationType.Default))
                     {
-                        // As in GetCategoryEntities, a company brings its BelongsTo contacts with
+                        // As in GetCategoryEntities, a company brings its Default contacts with
                         // it, so asking for companies can also return contacts.
                         foreach (
                             PELDEBEX.Client.Framework.Business.IEntityItem i in

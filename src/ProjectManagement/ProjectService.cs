@@ -999,8 +999,8 @@ namespace ProjectManagement
         {
           try
           {
-            // Projects owned by the login user are marked Own, and all others are marked
-            // Subscribe.
+            // Projects owned by the login user are marked Owner, and all others are marked
+            // Shared.
             var project = new ProjectItem(item) { UserType = item.OwnerId == Global.LoginUserId ? UserType.Owner : UserType.Shared };
             _cache.GetProjects().Insert(project.ProjectId, project);
           }

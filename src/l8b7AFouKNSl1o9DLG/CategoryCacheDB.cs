@@ -202,7 +202,7 @@ internal class ReferenceDB : ICategoryDB
                 {
                     var entityRelationItem = new EntityRelationItem(EntityType.Category, category.Category.Id,
                         entity.EntityType, entity.Id, EntityRelationType.Default);
-                    // Each attached business entity is linked to the new folder with an Own
+                    // Each attached business entity is linked to the new folder with a Default
                     // relation.
                     repository.GetRelations().AddRelationItem(entityRelationItem);
                     relations.Add(entityRelationItem);
@@ -563,7 +563,7 @@ internal class ReferenceDB : ICategoryDB
         if (!flag)
         {
             repository.RemoveEntity(new Entity(entityItem.EntityType, entityItem.Id));
-            // For a project, the folder's Own link to it is also removed and announced.
+            // For a project, the folder's Default link to it is also removed and announced.
             if (entityItem.EntityType == EntityType.Project)
             {
                 EntityRelationItem entityRelationItem = new EntityRelationItem(EntityType.Category, e.Relation.LeftId,
@@ -1110,7 +1110,7 @@ internal class ReferenceDB : ICategoryDB
             tree.IndexNode = indexNode;
             tree.IndexOpen = indexOpen;
             tree.IndexRoot = indexRoot;
-            // The root is marked OtherUser. Children get User or OtherUser from their owner in
+            // The root is marked Shared. Children get Owner or Shared from their owner in
             // AddChildItems.
             tree.RootItem = new CategoryItem(category) { UserType = UserType.Shared };
             tree.RootItem.ImageIndex = tree.RootItem.SelectedImageIndex = indexRoot;

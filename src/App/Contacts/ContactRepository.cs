@@ -494,7 +494,7 @@ namespace App.Contacts {
 
                     //remove contact and all of relations
                     _repository.GetContacts().Remove(id);
-                    // Email and Staff relations are collected before DeleteContract removes them,
+                    // Default and Staff relations are collected before RemoveRelationsForEntity removes them,
                     // so RemoveLink events can be raised afterwards.
                     relations.AddRange(_repository.GetRelations().GetRelationsOfType(EntityType.Contact, id, EntityRelationType.Default));
                     relations.AddRange(_repository.GetRelations().GetRelationsOfType(EntityType.Contact, id, EntityRelationType.Staff));
