@@ -24,46 +24,47 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             var owner = Server.CompanyDB.CompanyFromCompanyId(id);
             var ken = AddContact(Bob.Id, "Ken", "Lee", "ken@umbrella.com", new Entity[0]);
             var staff = new EntityRelation(EntityType.Contact, ken, EntityType.Company, id, EntityRelationType.Default);
+            var filed = Link(EntityType.Company, id, EntityType.Category, BobShared);
             void Push(CompanyMessageType type) => ModuleInfoCollection.DefaultModule.RaiseSupportedEvent("DefaultCompanyEvent", this,
                 new SynchronizeCompanyArgs { MessageType = type, CompanyOwner = owner, CategoryId = BobShared, Relation = staff });
 
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 Push(CompanyMessageType.Insert);
                 Assert.Contains("Umbrella", Shared.CompanyDB.LoadAllCompanies().Select(c => c.Name));
                 Assert.Contains(id, CompaniesOf(Folder(BobShared)));
-                Assert.Equal((id, BobShared), (Ids(events.Added).Single(), events.NewLinks.Single().RightId));
+                Assert.Equal(new[] { "Add " + id, "NewLink " + filed }, events.Log);
             }
 
             Server.Companies[id].Data.Company.CompanyName = owner.Company.CompanyName = "Umbrella Corp";
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 Push(CompanyMessageType.Update);
-                Assert.Equal((id, "Umbrella Corp"), (Shared.CompanyDB.GetCompaniesFromName("umbrella corp").Single(), events.Updated.Single().Name));
+                Assert.Equal((id, "Umbrella Corp", "Update " + id), (Shared.CompanyDB.GetCompaniesFromName("umbrella corp").Single(), events.Items.Single().Name, events.Log.Single()));
             }
 
             Server.Relations.Add(staff);
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 Push(CompanyMessageType.InsertBusiness);
-                Assert.Equal((ken, ken), (Ids(events.Added).Single(), events.NewLinks.Single().LeftId));
+                Assert.Equal(new[] { "Add " + ken, "NewLink " + new EntityRelationItem(staff) }, events.Log);
                 Assert.Equal(new[] { ken }, ContactsOf(new CompanyItem(id)));
             }
 
             Server.Relations.Remove(staff);
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 Push(CompanyMessageType.RemoveBusiness);
-                Assert.Equal(ken, events.RemovedLinks.Single().LeftId);
+                Assert.Equal(new[] { "RemoveLink " + new EntityRelationItem(staff) }, events.Log);
                 Assert.Empty(ContactsOf(new CompanyItem(id)));
             }
 
             Server.CompanyDB.Delete(id);
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 Push(CompanyMessageType.Delete);
                 Assert.Null(Shared.CompanyDB.CompanyFromCompanyId(id));
-                Assert.Equal((id, BobShared), (Ids(events.Removed).Single(), events.RemovedLinks.Single().RightId));
+                Assert.Equal(new[] { "Remove " + id, "RemoveLink " + filed }, events.Log);
                 Assert.DoesNotContain(id, CompaniesOf(Folder(BobShared)));
             }
         }
@@ -76,13 +77,13 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             var owner = Server.ContactDB.ContactFromContactId(ken);
             void Push(ContactMessageType type) => ModuleInfoCollection.DefaultModule.RaiseSupportedEvent(ClientEventArgs.SynchronizeContact, this,
                 new SynchronizeContactArgs { MessageType = type, ContactOwner = owner, CategoryId = BobShared });
+            string Filed(string kind, EntityType type, Guid other) => kind + Link(EntityType.Contact, ken, type, other);
 
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 Push(ContactMessageType.AutoAdd);
                 Assert.Contains("Ken Lee", Shared.ContactDB.LoadAllContacts().Select(c => c.Name));
-                Assert.Equal(new[] { ken }, Ids(events.Added));
-                Assert.Equal(Sorted(new[] { BobShared, Globex }), Partners(events.NewLinks, ken));
+                events.Unordered("Add " + ken, Filed("NewLink ", EntityType.Category, BobShared), Filed("NewLink ", EntityType.Company, Globex));
                 Assert.Contains(ken, ContactsOf(new CompanyItem(Globex)));
             }
 
@@ -90,22 +91,21 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             Server.Contacts[ken].Data.Contact.FirstName = owner.Contact.FirstName = "Kenny";
             Server.Relations.RemoveAll(r => r.LeftId == ken && r.RightId == BobShared);
             Server.Relations.Add(new EntityRelation(EntityType.Category, Customers, EntityType.Contact, ken, EntityRelationType.Default));
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 Push(ContactMessageType.Updated);
-                Assert.Equal((ken, "Kenny Lee"), (Shared.ContactDB.GetContactsFromName("kenny lee").Single(), events.Updated.Single().Name));
-                Assert.Equal((Customers, BobShared), (Partners(events.NewLinks, ken).Single(), Partners(events.RemovedLinks, ken).Single()));
+                Assert.Equal((ken, "Kenny Lee"), (Shared.ContactDB.GetContactsFromName("kenny lee").Single(), events.Items.Single().Name));
+                events.Unordered("Update " + ken, Filed("NewLink ", EntityType.Category, Customers), Filed("RemoveLink ", EntityType.Category, BobShared));
                 Assert.DoesNotContain(ken, ContactsOf(Folder(BobShared)));
                 Assert.Contains(ken, ContactsOf(Folder(Customers)));
             }
 
             Server.ContactDB.Delete(ken);
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 Push(ContactMessageType.Deleted);
                 Assert.Null(Shared.ContactDB.ContactFromContactId(ken));
-                Assert.Equal(new[] { ken }, Ids(events.Removed));
-                Assert.Equal(Sorted(new[] { Customers, Globex }), Partners(events.RemovedLinks, ken));
+                events.Unordered("Remove " + ken, Filed("RemoveLink ", EntityType.Company, Globex), Filed("RemoveLink ", EntityType.Category, Customers));
             }
         }
     }
@@ -126,45 +126,12 @@ namespace PELDEBEX.Client.Access.Cache.Tests
 
         protected static Guid[] ContactsOf(IEntityItem e) => Ids(Shared.ContactDB.ContactsFromEntity(e, EntityRelationType.Default));
 
-        /// <summary>The other sides of the links, in order.</summary>
-        protected static Guid[] Partners(IEnumerable<EntityRelationItem> links, Guid self) => Sorted(links.Select(r => r.LeftId == self ? r.RightId : r.LeftId));
+        protected static EntityRelationItem Link(EntityType type, Guid id, EntityType otherType, Guid other) =>
+            new EntityRelationItem(type, id, otherType, other, EntityRelationType.Default);
 
         /// <summary>What the server links to the entity by Default links, in order.</summary>
         protected static Guid[] ServerLinks(EntityType type, Guid id) => Sorted(Server.EntityRelationDB.ListAllEntities(type, id, EntityRelationType.Default).Select(e => e.Id));
 
         protected static Guid[] Sorted(IEnumerable<Guid> ids) => ids.OrderBy(g => g).ToArray();
-    }
-
-    /// <summary>
-    /// Records the change events raised while it lives.
-    /// </summary>
-    internal sealed class AddressBookEvents : IDisposable
-    {
-        public readonly List<IEntityItem> Added = new List<IEntityItem>(), Updated = new List<IEntityItem>(), Removed = new List<IEntityItem>();
-        public readonly List<EntityRelationItem> NewLinks = new List<EntityRelationItem>(), RemovedLinks = new List<EntityRelationItem>();
-
-        public AddressBookEvents()
-        {
-            EntityItemEvents.AddEntityItem += OnAdd;
-            EntityItemEvents.UpdateEntityItem += OnUpdate;
-            EntityItemEvents.RemoveEntityItem += OnRemove;
-            EntityRelationEvents.NewLink += OnNewLink;
-            EntityRelationEvents.RemoveLink += OnRemoveLink;
-        }
-
-        private void OnAdd(object sender, IEntityItem item, IEntityItem parent) => Added.Add(item);
-        private void OnUpdate(object sender, IEntityItem item) => Updated.Add(item);
-        private void OnRemove(object sender, IEntityItem item, IEntityItem parent) => Removed.Add(item);
-        private void OnNewLink(object sender, LinkEventArgs e) => NewLinks.Add(e.EntityRelation);
-        private void OnRemoveLink(object sender, LinkEventArgs e) => RemovedLinks.Add(e.EntityRelation);
-
-        public void Dispose()
-        {
-            EntityItemEvents.AddEntityItem -= OnAdd;
-            EntityItemEvents.UpdateEntityItem -= OnUpdate;
-            EntityItemEvents.RemoveEntityItem -= OnRemove;
-            EntityRelationEvents.NewLink -= OnNewLink;
-            EntityRelationEvents.RemoveLink -= OnRemoveLink;
-        }
     }
 }

@@ -97,7 +97,7 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             using (var events = new EventLog())
             {
                 Raise(CategoryMessageType.Delete, partners);
-                Assert.Equal(new[] { "Remove " + BobShared, "Remove " + Globex, "Remove " + ken }.OrderBy(s => s), events.Log.OrderBy(s => s));
+                events.Unordered("Remove " + BobShared, "Remove " + Globex, "Remove " + ken);
             }
             Raise(CategoryMessageType.Moved_Old_Parent, Copy(Suppliers));
 

@@ -11,42 +11,6 @@ using Xunit;
 
 namespace PELDEBEX.Client.Access.Cache.Tests
 {
-    /// <summary>
-    /// Records the change events while it lives: "Add id", "Update id", "Move id", "Remove id",
-    /// "NewLink relation", "RemoveLink relation".
-    /// </summary>
-    internal sealed class EventLog : IDisposable
-    {
-        public readonly List<string> Log = new List<string>();
-
-        public EventLog()
-        {
-            EntityItemEvents.AddEntityItem += OnAdd;
-            EntityItemEvents.UpdateEntityItem += OnUpdate;
-            EntityItemEvents.MoveEntityItem += OnMove;
-            EntityItemEvents.RemoveEntityItem += OnRemove;
-            EntityRelationEvents.NewLink += OnNewLink;
-            EntityRelationEvents.RemoveLink += OnRemoveLink;
-        }
-
-        public void Dispose()
-        {
-            EntityItemEvents.AddEntityItem -= OnAdd;
-            EntityItemEvents.UpdateEntityItem -= OnUpdate;
-            EntityItemEvents.MoveEntityItem -= OnMove;
-            EntityItemEvents.RemoveEntityItem -= OnRemove;
-            EntityRelationEvents.NewLink -= OnNewLink;
-            EntityRelationEvents.RemoveLink -= OnRemoveLink;
-        }
-
-        private void OnAdd(object sender, IEntityItem item, IEntityItem parent) => Log.Add("Add " + item.Id);
-        private void OnUpdate(object sender, IEntityItem item) => Log.Add("Update " + item.Id);
-        private void OnMove(object sender, IEntityItem item, IEntityItem parent) => Log.Add("Move " + item.Id);
-        private void OnRemove(object sender, IEntityItem item, IEntityItem parent) => Log.Add("Remove " + item.Id);
-        private void OnNewLink(object sender, LinkEventArgs e) => Log.Add("NewLink " + e.EntityRelation);
-        private void OnRemoveLink(object sender, LinkEventArgs e) => Log.Add("RemoveLink " + e.EntityRelation);
-    }
-
     public class CategoryTests : World
     {
         internal static readonly string Sep = StringTable.GetString(136);

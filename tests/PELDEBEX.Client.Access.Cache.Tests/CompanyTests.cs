@@ -33,11 +33,10 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             Assert.Equal("Hooli Inc", db.CompanyFromCompanyId(id).Name);
             Assert.Equal("Hooli Inc", Server.Companies[id].Data.Company.CompanyName);
 
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 db.Delete(this, id);
-                Assert.Equal(new[] { id }, Ids(events.Removed));
-                Assert.Equal(new[] { Suppliers }, events.RemovedLinks.Select(r => r.RightId));
+                Assert.Equal(new[] { "RemoveLink " + Link(EntityType.Company, id, EntityType.Category, Suppliers), "Remove " + id }, events.Log);
             }
             Assert.Null(db.CompanyFromCompanyId(id));
             Assert.False(Server.Companies.ContainsKey(id));
@@ -87,11 +86,10 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             company.IMAccount = new IMAccount { Skype = "s", Twitter = "t" };
             company.Company.IsPurchased = true;
             Guid id;
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 id = Shared.CompanyDB.Insert(this, company);
-                Assert.Equal(new[] { id }, Ids(events.Added));
-                Assert.Equal(new[] { BobShared, Suppliers }, events.NewLinks.Select(r => r.RightId));
+                Assert.Equal(new[] { "Add " + id, "NewLink " + Link(EntityType.Company, id, EntityType.Category, BobShared), "NewLink " + Link(EntityType.Company, id, EntityType.Category, Suppliers) }, events.Log);
             }
             Assert.Equal(new[] { Bob.Id }, Server.Companies[id].Data.SharedToUsers);
             var item = Shared.CompanyDB.CompanyFromCompanyId(id);
@@ -112,11 +110,12 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             company.EmailAddresses[0].IsDefault = false;
             company.IMAccount = new IMAccount { Skype = "acme" };
             company.BusinessEntities = new List<Entity> { Cat(Suppliers), new Entity(EntityType.Contact, Jane) };
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 db.Update(this, company);
-                Assert.Equal(new[] { Jane }, events.NewLinks.Select(r => r.RightId));
-                Assert.Equal(Sorted(new[] { Customers, John }), Partners(events.RemovedLinks, Acme));
+                var links = new[] { "NewLink " + Link(EntityType.Company, Acme, EntityType.Contact, Jane),
+                    "RemoveLink " + Link(EntityType.Company, Acme, EntityType.Category, Customers), "RemoveLink " + Link(EntityType.Contact, John, EntityType.Company, Acme) };
+                Assert.Equal(links.OrderBy(l => l), events.Log.Where(l => l.Contains("Link ")).OrderBy(l => l));
             }
             var item = db.CompanyFromCompanyId(Acme);
             Assert.Equal(("Acme Corp", null, "acme.example", "acme", null), (item.Name, item.EmailAddress, item.Website, item.Skype, item.Twitter));

@@ -33,11 +33,10 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             Assert.Equal("Ann Park", db.ContactFromContactId(id).Name);
             Assert.Equal("Park", Server.Contacts[id].Data.Contact.LastName);
 
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 db.Delete(this, id);
-                Assert.Equal(new[] { id }, Ids(events.Removed));
-                Assert.Equal(new[] { Suppliers }, events.RemovedLinks.Select(r => r.RightId));
+                Assert.Equal(new[] { "RemoveLink " + Link(EntityType.Contact, id, EntityType.Category, Suppliers), "Remove " + id }, events.Log);
             }
             Assert.Null(db.ContactFromContactId(id));
             Assert.False(Server.Contacts.ContainsKey(id));
@@ -94,11 +93,10 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             contact.PostAddresses.Add(new PostAddress { City = "Rome", IsDefault = true });
             contact.IMAccount = new IMAccount { Skype = "s", Twitter = "t" };
             Guid id;
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 id = Shared.ContactDB.Insert(this, contact);
-                Assert.Equal(new[] { id }, Ids(events.Added));
-                Assert.Equal(new[] { BobShared, Acme }, events.NewLinks.Select(r => r.RightId));
+                Assert.Equal(new[] { "Add " + id, "NewLink " + Link(EntityType.Contact, id, EntityType.Category, BobShared), "NewLink " + Link(EntityType.Contact, id, EntityType.Company, Acme) }, events.Log);
             }
             Assert.Equal(new[] { Bob.Id }, Server.Contacts[id].Data.SharedToUsers);
             var item = Shared.ContactDB.ContactFromContactId(id);
@@ -122,11 +120,11 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             contact.PostAddresses.Add(new PostAddress { City = "Oslo", IsDefault = true });
             contact.IMAccount = new IMAccount { LinkedIn = "js" };
             contact.BusinessEntities = new List<Entity> { Cat(Suppliers), new Entity(EntityType.Staff, Bob.Id) };
-            using (var events = new AddressBookEvents())
+            using (var events = new EventLog())
             {
                 db.Update(this, contact);
-                Assert.Equal(new[] { Bob.Id }, events.NewLinks.Select(r => r.RightId));
-                Assert.Equal(Sorted(new[] { Customers, Vip }), Partners(events.RemovedLinks, John));
+                events.Unordered("Update " + John, "NewLink " + Link(EntityType.Contact, John, EntityType.Staff, Bob.Id),
+                    "RemoveLink " + Link(EntityType.Contact, John, EntityType.Category, Customers), "RemoveLink " + Link(EntityType.Category, Vip, EntityType.Contact, John));
             }
             var item = db.ContactFromContactId(John);
             Assert.Equal(("Johnny Smith", "johnny@acme.com", "Oslo", "smith.example", "js", null, true, true),

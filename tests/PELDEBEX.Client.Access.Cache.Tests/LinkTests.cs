@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Framework.Business;
@@ -12,30 +11,6 @@ namespace PELDEBEX.Client.Access.Cache.Tests
 {
     public class LinkTests : World
     {
-        private readonly List<string> events = new List<string>();
-
-        private void OnNewLink(object sender, LinkEventArgs e) => events.Add("new " + e.EntityRelation);
-
-        private void OnRemoveLink(object sender, LinkEventArgs e) => events.Add("remove " + e.EntityRelation);
-
-        /// <summary>
-        /// Runs the action with the link events recorded in <see cref="events"/>.
-        /// </summary>
-        private void Recording(Action action)
-        {
-            EntityRelationEvents.NewLink += OnNewLink;
-            EntityRelationEvents.RemoveLink += OnRemoveLink;
-            try
-            {
-                action();
-            }
-            finally
-            {
-                EntityRelationEvents.NewLink -= OnNewLink;
-                EntityRelationEvents.RemoveLink -= OnRemoveLink;
-            }
-        }
-
         private bool OnServer(EntityRelationItem link) => Server.Relations.Any(r => new EntityRelationItem(r).Equals(link));
 
         private EntityRelationItem Filed(EntityType type, Guid id, Guid category) => new EntityRelationItem(type, id, EntityType.Category, category, EntityRelationType.Default);
@@ -46,11 +21,14 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             Login(Alice);
             var link = Filed(EntityType.Contact, John, Vip);
 
-            Recording(() => Shared.EntityRelationDB.Insert(this, link));
+            using (var events = new EventLog())
+            {
+                Shared.EntityRelationDB.Insert(this, link);
+                Assert.Equal(new[] { "NewLink " + link }, events.Log);
+            }
 
             Assert.True(OnServer(link));
             Assert.True(Shared.EntityRelationDB.Contains(link));
-            Assert.Equal(new[] { "new " + link }, events);
             Assert.Equal(new[] { John }, Shared.EntityRelationDB.ListAllIds(EntityType.Category, Vip, EntityType.Contact, EntityRelationType.Default));
             Assert.Equal(new[] { Customers, Vip }.OrderBy(g => g), Shared.EntityRelationDB.ListAllIds(EntityType.Contact, John, EntityType.Category, EntityRelationType.Default).OrderBy(g => g));
             Assert.Equal(new[] { new Entity(EntityType.Category, Customers), new Entity(EntityType.Category, Vip), new Entity(EntityType.Company, Acme) }.OrderBy(e => e.Id),
@@ -66,12 +44,13 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             var oldLink = Filed(EntityType.Contact, John, Customers);
             var newLink = Filed(EntityType.Contact, John, Vip);
 
-            Recording(() =>
+            using (var events = new EventLog())
             {
                 Shared.EntityRelationDB.DeleteRemove(this, EntityType.Company, Acme, EntityType.Category, Customers, EntityRelationType.Default);
                 Shared.EntityRelationDB.DeleteRemove(this, johnAtAcme);
                 Shared.EntityRelationDB.MoveLink(this, oldLink, newLink);
-            });
+                Assert.Equal(new[] { "RemoveLink " + acme, "RemoveLink " + johnAtAcme, "RemoveLink " + oldLink, "NewLink " + newLink }, events.Log);
+            }
 
             foreach (var gone in new[] { acme, johnAtAcme, oldLink })
             {
@@ -79,7 +58,6 @@ namespace PELDEBEX.Client.Access.Cache.Tests
                 Assert.False(Shared.EntityRelationDB.Contains(gone));
             }
             Assert.True(OnServer(newLink) && Shared.EntityRelationDB.Contains(newLink));
-            Assert.Equal(new[] { "remove " + acme, "remove " + johnAtAcme, "remove " + oldLink, "new " + newLink }, events);
         }
 
         [Fact]
@@ -105,10 +83,13 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             var relation = new EntityRelation(EntityType.Contact, Jane, EntityType.Category, Customers, EntityRelationType.Default);
             var args = new SynchronizeEntityRelationArgs { MessageType = EntityRelationMessageType.Synchronize, Relation = relation };
 
-            Recording(() => ModuleInfoCollection.DefaultModule.RaiseSupportedEvent("PELDEBEX.Client.SynchronizeEntityRelation", this, args));
+            using (var events = new EventLog())
+            {
+                ModuleInfoCollection.DefaultModule.RaiseSupportedEvent("PELDEBEX.Client.SynchronizeEntityRelation", this, args);
+                Assert.Equal(new[] { "NewLink " + new EntityRelationItem(relation) }, events.Log);
+            }
 
             Assert.True(Shared.EntityRelationDB.Contains(new EntityRelationItem(relation)));
-            Assert.Equal(new[] { "new " + new EntityRelationItem(relation) }, events);
         }
     }
 }

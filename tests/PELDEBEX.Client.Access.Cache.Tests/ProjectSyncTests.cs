@@ -17,8 +17,6 @@ namespace PELDEBEX.Client.Access.Cache.Tests
     /// </summary>
     public class ProjectSyncTests : World
     {
-        private readonly List<string> events = new List<string>();
-
         private void Push(ProjectMessageType type, Guid project, IList<ProjectParticipant> changed = null)
         {
             var args = new SynchronizeProjectArgs
@@ -29,31 +27,10 @@ namespace PELDEBEX.Client.Access.Cache.Tests
                 ChangedProjectParticipants = changed ?? new List<ProjectParticipant>(),
                 BusinessEntities = Server.ProjectDB.Read(project)?.BusinessEntities ?? new List<Entity>()
             };
-            AddEntityItemEventHandler onAdd = (s, item, parent) => events.Add("add " + item.Name);
-            UpdateEntityItemEventHandler onUpdate = (s, item) => events.Add("update " + item.Name);
-            RemoveEntityItemEventHandler onRemove = (s, item, parent) => events.Add("remove " + item.Name);
-            LinkEventHandler onNewLink = (s, e) => events.Add("new " + e.EntityRelation);
-            LinkEventHandler onRemoveLink = (s, e) => events.Add("drop " + e.EntityRelation);
-            EntityItemEvents.AddEntityItem += onAdd;
-            EntityItemEvents.UpdateEntityItem += onUpdate;
-            EntityItemEvents.RemoveEntityItem += onRemove;
-            EntityRelationEvents.NewLink += onNewLink;
-            EntityRelationEvents.RemoveLink += onRemoveLink;
-            try
-            {
-                ModuleInfoCollection.DefaultModule.RaiseSupportedEvent(EventConstString.EVENT_SYNCHRONIZEPROJECT, this, args);
-            }
-            finally
-            {
-                EntityItemEvents.AddEntityItem -= onAdd;
-                EntityItemEvents.UpdateEntityItem -= onUpdate;
-                EntityItemEvents.RemoveEntityItem -= onRemove;
-                EntityRelationEvents.NewLink -= onNewLink;
-                EntityRelationEvents.RemoveLink -= onRemoveLink;
-            }
+            ModuleInfoCollection.DefaultModule.RaiseSupportedEvent(EventConstString.EVENT_SYNCHRONIZEPROJECT, this, args);
         }
 
-        private static EntityRelationItem Link(Guid project, EntityType type, Guid id, EntityRelationType relation = EntityRelationType.RelateProject) =>
+        internal static EntityRelationItem Link(Guid project, EntityType type, Guid id, EntityRelationType relation = EntityRelationType.RelateProject) =>
             new EntityRelationItem(EntityType.Project, project, type, id, relation);
 
         private static Guid[] Participants(Guid project) =>
@@ -70,13 +47,17 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             Login(Alice);
             var deal = AddBobsDeal();
 
-            Push(ProjectMessageType.Get, deal);
-            Push(ProjectMessageType.Get, deal);
+            using (var events = new EventLog())
+            {
+                Push(ProjectMessageType.Get, deal);
+                Push(ProjectMessageType.Get, deal);
+                Assert.Equal(new[] { "Add " + deal, "NewLink " + Link(deal, EntityType.Contact, BobSelf), "NewLink " + Link(deal, EntityType.Category, BobShared, EntityRelationType.Default) }, events.Log);
+                Assert.Equal("Deal", events.Items.Single().Name);
+            }
 
             Assert.Equal("Deal", Shared.ProjectDB.ProjectFromProjectId(deal).Name);
             Assert.Equal(new[] { BobSelf }, Participants(deal));
             Assert.True(Shared.EntityRelationDB.Contains(Link(deal, EntityType.Category, BobShared, EntityRelationType.Default)));
-            Assert.Equal(new[] { "add Deal", "new " + Link(deal, EntityType.Contact, BobSelf), "new " + Link(deal, EntityType.Category, BobShared, EntityRelationType.Default) }, events);
         }
 
         [Fact]
@@ -84,11 +65,15 @@ namespace PELDEBEX.Client.Access.Cache.Tests
         {
             Login(Alice);
 
-            Push(ProjectMessageType.Share, Merger);
+            using (var events = new EventLog())
+            {
+                Push(ProjectMessageType.Share, Merger);
+                Assert.Equal(new[] { "RemoveLink " + Link(Merger, EntityType.Contact, Peter), "Remove " + Merger }, events.Log);
+                Assert.Equal("Merger", events.Items.Single().Name);
+            }
 
             Assert.Null(Shared.ProjectDB.ProjectFromProjectId(Merger));
             Assert.Empty(Participants(Merger));
-            Assert.Equal(new[] { "drop " + Link(Merger, EntityType.Contact, Peter), "remove Merger" }, events);
         }
 
         [Fact]
@@ -97,12 +82,15 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             Login(Alice);
             var deal = AddBobsDeal();
 
-            Push(ProjectMessageType.Subscribe, deal);
+            using (var events = new EventLog())
+            {
+                Push(ProjectMessageType.Subscribe, deal);
+                Assert.Equal(new[] { "NewLink " + Link(deal, EntityType.Contact, BobSelf) }, events.Log);
+            }
 
             Assert.Equal("Deal", Shared.ProjectDB.ProjectFromProjectId(deal).Name);
             Assert.Equal(new[] { BobSelf }, Participants(deal));
             Assert.Equal("Bob Self", Shared.GetEntityName(new Entity(EntityType.Contact, BobSelf)));
-            Assert.Equal(new[] { "new " + Link(deal, EntityType.Contact, BobSelf) }, events);
         }
 
         [Fact]
@@ -113,12 +101,15 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             var johnLeft = new ProjectParticipant(Launch, new Entity(EntityType.Contact, John), Guid.Empty);
             var aliceLeft = new ProjectParticipant(Merger, new Entity(EntityType.Contact, AliceSelf), Guid.Empty);
 
-            Push(ProjectMessageType.getall, Launch, new[] { johnLeft });
-            Push(ProjectMessageType.getall, Merger, new[] { aliceLeft });
+            using (var events = new EventLog())
+            {
+                Push(ProjectMessageType.getall, Launch, new[] { johnLeft });
+                Push(ProjectMessageType.getall, Merger, new[] { aliceLeft });
+                Assert.Equal(new[] { "RemoveLink " + Link(Launch, EntityType.Contact, John), "RemoveLink " + Link(Merger, EntityType.Contact, AliceSelf), "RemoveLink " + Link(Merger, EntityType.Contact, Peter) }, events.Log);
+            }
 
             Assert.Empty(Participants(Launch));
             Assert.Empty(Participants(Merger));
-            Assert.Equal(new[] { "drop " + Link(Launch, EntityType.Contact, John), "drop " + Link(Merger, EntityType.Contact, AliceSelf), "drop " + Link(Merger, EntityType.Contact, Peter) }, events);
         }
 
         [Fact]
@@ -129,11 +120,15 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             Server.Participants.RemoveAll(p => p.ProjectId == Launch && p.ParticipantEntity.Id == John);
             ProjectTests.Join(Launch, AliceSelf);
 
-            Push(ProjectMessageType.RefreshProjectParticipants, Launch);
+            using (var events = new EventLog())
+            {
+                Push(ProjectMessageType.RefreshProjectParticipants, Launch);
+                Assert.Equal(new[] { "Update " + Launch, "RemoveLink " + Link(Launch, EntityType.Contact, John), "NewLink " + Link(Launch, EntityType.Contact, AliceSelf) }, events.Log);
+                Assert.Equal("Relaunch", events.Items.Single().Name);
+            }
 
             Assert.Equal("Relaunch", Shared.ProjectDB.ProjectFromProjectId(Launch).Name);
             Assert.Equal(new[] { AliceSelf }, Participants(Launch));
-            Assert.Equal(new[] { "update Relaunch", "drop " + Link(Launch, EntityType.Contact, John), "new " + Link(Launch, EntityType.Contact, AliceSelf) }, events);
         }
     }
 }

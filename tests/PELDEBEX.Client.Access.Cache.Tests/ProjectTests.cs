@@ -16,7 +16,6 @@ namespace PELDEBEX.Client.Access.Cache.Tests
         private static IProjectDB Projects => Shared.ProjectDB;
 
         private static IEntityItem Item(EntityType type, Guid id) => Shared.CommonDB.GetEntityItem(new Entity(type, id));
-
         private IEnumerable<Guid> ServerParticipants(Guid project) =>
             Server.Participants.Where(p => p.ProjectId == project).Select(p => p.ParticipantEntity.Id);
 
@@ -77,34 +76,24 @@ namespace PELDEBEX.Client.Access.Cache.Tests
         public void InsertStoresTheProjectWithItsLinksAndAnnouncesThem()
         {
             Login(Alice);
-            var added = new List<IEntityItem>();
-            var links = new List<EntityRelationItem>();
-            AddEntityItemEventHandler onAdd = (s, item, parent) => added.Add(item);
-            LinkEventHandler onLink = (s, e) => links.Add(e.EntityRelation);
-            EntityItemEvents.AddEntityItem += onAdd;
-            EntityRelationEvents.NewLink += onLink;
-            try
+            var project = new ProjectLong
             {
-                var project = new ProjectLong
-                {
-                    Project = new Project { Name = "Alpha" },
-                    BusinessEntities = { new Entity(EntityType.Category, BobShared) },
-                    MemberEntities = { new Entity(EntityType.Contact, John) }
-                };
-                var id = Projects.Insert(this, project).Project.Id;
+                Project = new Project { Name = "Alpha" },
+                BusinessEntities = { new Entity(EntityType.Category, BobShared) },
+                MemberEntities = { new Entity(EntityType.Contact, John) }
+            };
+            Guid id;
+            using (var events = new EventLog())
+            {
+                id = Projects.Insert(this, project).Project.Id;
+                Assert.Equal(new[] { "Add " + id, "NewLink " + ProjectSyncTests.Link(id, EntityType.Category, BobShared, EntityRelationType.Default),
+                    "NewLink " + ProjectSyncTests.Link(id, EntityType.Contact, John) }, events.Log);
+            }
 
-                Assert.Equal(new[] { Bob.Id }, Server.Projects[id].Data.SharedToUsers);
-                Assert.Equal(Alice.Id, Projects.ProjectFromProjectId(id).OwnerId);
-                Assert.Equal(new[] { id }, Projects.ProjectsFromEntity(Item(EntityType.Category, BobShared), EntityRelationType.Default).Select(p => p.Id));
-                Assert.Equal(new[] { John }, Projects.FindProjectParticipants(id, EntityType.Contact).Select(e => e.Id));
-                Assert.Equal(new[] { id }, added.Select(p => p.Id));
-                Assert.Equal(new[] { "Default", "RelateProject" }, links.Select(l => l.Type.ToString()));
-            }
-            finally
-            {
-                EntityItemEvents.AddEntityItem -= onAdd;
-                EntityRelationEvents.NewLink -= onLink;
-            }
+            Assert.Equal(new[] { Bob.Id }, Server.Projects[id].Data.SharedToUsers);
+            Assert.Equal(Alice.Id, Projects.ProjectFromProjectId(id).OwnerId);
+            Assert.Equal(new[] { id }, Projects.ProjectsFromEntity(Item(EntityType.Category, BobShared), EntityRelationType.Default).Select(p => p.Id));
+            Assert.Equal(new[] { John }, Projects.FindProjectParticipants(id, EntityType.Contact).Select(e => e.Id));
         }
 
         [Fact]
@@ -238,13 +227,8 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             Login(Alice);
             var launch = Projects.ProjectFromProjectId(Launch);
             var john = Item(EntityType.Contact, John);
-            var link = new EntityRelationItem(EntityType.Project, Launch, EntityType.Contact, John, EntityRelationType.Default);
-            var events = new List<string>();
-            LinkEventHandler onNew = (s, e) => events.Add("new " + e.EntityRelation);
-            LinkEventHandler onRemove = (s, e) => events.Add("remove " + e.EntityRelation);
-            EntityRelationEvents.NewLink += onNew;
-            EntityRelationEvents.RemoveLink += onRemove;
-            try
+            var link = ProjectSyncTests.Link(Launch, EntityType.Contact, John, EntityRelationType.Default);
+            using (var events = new EventLog())
             {
                 Projects.MoveParticipantFromProject(this, launch, john, launch, false);
                 Assert.Empty(ServerParticipants(Launch));
@@ -253,12 +237,7 @@ namespace PELDEBEX.Client.Access.Cache.Tests
                 Projects.MoveParticipantFromEntity(this, launch, john, launch, false);
                 Assert.Equal(new[] { John }, ServerParticipants(Launch));
                 Assert.False(Shared.EntityRelationDB.Contains(link));
-                Assert.Equal(new[] { "new " + link, "remove " + link }, events);
-            }
-            finally
-            {
-                EntityRelationEvents.NewLink -= onNew;
-                EntityRelationEvents.RemoveLink -= onRemove;
+                Assert.Equal(new[] { "NewLink " + link, "RemoveLink " + link }, events.Log);
             }
         }
     }
