@@ -26,9 +26,7 @@ namespace Stubs.Server
                 return null;
             }
             var project = InMemoryServer.Copy(stored.Data);
-            project.BusinessEntities = server.Relations
-                .Where(r => r.Type == EntityRelationType.Default && r.LeftType == EntityType.Project && r.LeftId == projectId)
-                .Select(r => new Entity(r.RightType, r.RightId)).ToList();
+            project.BusinessEntities = server.EntityRelationDB.ListAllEntities(EntityType.Project, projectId, EntityRelationType.Default);
             project.MemberEntities = FindAllParticipantsFromProjectId(projectId).Select(p => p.ParticipantEntity).ToList();
             return project;
         }
