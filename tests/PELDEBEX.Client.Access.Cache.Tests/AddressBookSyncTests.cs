@@ -42,6 +42,8 @@ namespace PELDEBEX.Client.Access.Cache.Tests
                 Push(CompanyMessageType.Update);
                 Assert.Equal((id, "Umbrella Corp", "Update " + id), (Shared.CompanyDB.GetCompaniesFromName("umbrella corp").Single(), events.Items.Single().Name, events.Log.Single()));
             }
+            // Bob's company stays his after the push.
+            Assert.Equal(AccessCacheExceptionType.NotOwnEntity, Assert.Throws<AccessCacheException>(() => Shared.CompanyDB.Delete(this, id)).ExceptionType);
 
             Server.Relations.Add(staff);
             using (var events = new EventLog())

@@ -18,6 +18,7 @@ namespace PELDEBEX.Client.Framework.Business
 		{
 			ParentId = category.ParentId;
 			OwnerId = category.OwnerId;
+			UserType = OwnerId == Global.Global.LoginUserId ? UserType.Owner : UserType.Shared;
 			CategoryName = category.Name;
 			Text = category.Name;
 			Path = category.Path;

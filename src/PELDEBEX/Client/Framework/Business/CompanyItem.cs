@@ -15,6 +15,7 @@ namespace PELDEBEX.Client.Framework.Business
 		public CompanyItem(Company company) : base(company.Id)
 		{
 			OwnerId = company.OwnerId;
+			UserType = OwnerId == Global.Global.LoginUserId ? UserType.Owner : UserType.Shared;
 			CompanyName = company.CompanyName;
 			Website = company.Homepage;
 			IsPurchased = company.IsPurchased;

@@ -16,6 +16,7 @@ namespace PELDEBEX.Client.Framework.Business
 		public ContactItem(Contact contact) : base(contact.Id)
 		{
 			OwnerId = contact.OwnerId;
+			UserType = OwnerId == Global.Global.LoginUserId ? UserType.Owner : UserType.Shared;
 			FirstName = contact.FirstName;
 			LastName = contact.LastName;
 			Website = contact.Homepage;

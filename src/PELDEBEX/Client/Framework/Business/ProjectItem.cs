@@ -10,6 +10,7 @@ namespace PELDEBEX.Client.Framework.Business
 		public ProjectItem(Project project) : base(project.Id)
 		{
 			OwnerId = project.OwnerId;
+			UserType = OwnerId == Global.Global.LoginUserId ? UserType.Owner : UserType.Shared;
 			ProjectName = project.Name;
 			TypeId = project.TypeId;
 			IconIndex = project.IconIndex;

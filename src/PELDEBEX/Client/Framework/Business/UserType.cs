@@ -1,8 +1,7 @@
 namespace PELDEBEX.Client.Framework.Business;
 
 /// <summary>
-/// Whose an entity is, seen from the login user. Owner is the zero value, so an item built without
-/// it counts as the user's own.
+/// Whose an entity is, seen from the login user.
 /// </summary>
 public enum UserType
 {
