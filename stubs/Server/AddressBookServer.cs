@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PELDEBEX.ServerCluster.Object;
+using PELDEBEX.ServerCluster.Property;
 
 namespace Stubs.Server
 {
@@ -30,6 +31,8 @@ namespace Stubs.Server
         protected abstract IList<Entity> BusinessEntitiesOf(TLong record);
 
         protected abstract void SetBusinessEntities(TLong record, IList<Entity> entities);
+
+        protected abstract IList<EmailAddress> EmailAddressesOf(TLong record);
 
         protected abstract TOwner ToOwner(Stored<TLong> stored);
 
@@ -72,6 +75,10 @@ namespace Stubs.Server
         {
             var stored = new Stored<TLong>(InMemoryServer.Copy(record)) { Modified = server.NextStamp() };
             Identify(stored.Data, Guid.NewGuid());
+            foreach (var address in EmailAddressesOf(stored.Data))
+            {
+                address.Id = Guid.NewGuid();
+            }
             var id = IdOf(stored.Data);
             Table.Add(id, stored);
             server.RelateAll(Type, id, BusinessEntitiesOf(record), EntityRelationType.Default);
@@ -85,6 +92,10 @@ namespace Stubs.Server
         {
             var stored = Find(IdOf(record));
             stored.Data = InMemoryServer.Copy(record);
+            foreach (var address in EmailAddressesOf(stored.Data).Where(e => e.Id == Guid.Empty))
+            {
+                address.Id = Guid.NewGuid();
+            }
             stored.Modified = server.NextStamp();
         }
 

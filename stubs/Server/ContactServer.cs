@@ -5,6 +5,7 @@ using System.Linq;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.ServerCluster.Entity;
 using PELDEBEX.ServerCluster.Object;
+using PELDEBEX.ServerCluster.Property;
 
 namespace Stubs.Server
 {
@@ -32,6 +33,8 @@ namespace Stubs.Server
         protected override IList<Entity> BusinessEntitiesOf(ContactLong record) => record.BusinessEntities;
 
         protected override void SetBusinessEntities(ContactLong record, IList<Entity> entities) => record.BusinessEntities = entities;
+
+        protected override IList<EmailAddress> EmailAddressesOf(ContactLong record) => record.EmailAddresses;
 
         protected override ContactOwner ToOwner(Stored<ContactLong> stored)
         {
