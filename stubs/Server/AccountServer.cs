@@ -16,11 +16,11 @@ namespace Stubs.Server
             this.server = server;
         }
 
-        public IList<AccountBase> LoadAll(bool onlyEnabled) => LoadAll(InMemoryServer.SessionUserId, onlyEnabled);
+        public IList<AccountBase> LoadAll(bool includeDisabled) => LoadAll(InMemoryServer.SessionUserId, includeDisabled);
 
-        public IList<AccountBase> LoadAll(Guid userId, bool onlyEnabled)
+        public IList<AccountBase> LoadAll(Guid userId, bool includeDisabled)
         {
-            return AccountsOf(userId).Where(a => a.Enabled || !onlyEnabled).Select(InMemoryServer.Copy).ToList();
+            return AccountsOf(userId).Where(a => a.Enabled || includeDisabled).Select(InMemoryServer.Copy).ToList();
         }
 
         public UpdateBag<AccountBase> Update(UpdateBag<AccountBase> updates)
@@ -29,7 +29,7 @@ namespace Stubs.Server
             {
                 Update(account);
             }
-            return new UpdateBag<AccountBase> { ItemList = LoadAll(false) };
+            return new UpdateBag<AccountBase> { ItemList = LoadAll(true) };
         }
 
         /// <summary>

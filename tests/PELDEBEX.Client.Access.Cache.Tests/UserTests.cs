@@ -60,6 +60,9 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             Login(Alice);
             var signature = Path.Combine(LogFolder, "signature.htm");
             File.WriteAllText(signature, "");
+            // No other test reads the account list, so this first call loads it from the server.
+            Server.Accounts[Alice.Id] = new List<AccountBase> { new EmailAccount { Enabled = false, EmailAddress = "old@mail.test" } };
+            Assert.Empty(Shared.UserDB.CurrentUserAddressList());
             var bag = new UpdateBag<AccountBase>
             {
                 ItemList =
@@ -68,12 +71,11 @@ namespace PELDEBEX.Client.Access.Cache.Tests
                     new Microsoft365Account { Enabled = true, EmailAddress = "alice@m365.test" },
                     new GoogleAccount { Enabled = true, EmailAddress = "alice@google.test" },
                     new OutlookAccount { Enabled = true, SignatureServerFile = new ServerFile { FileFullPath = Path.Combine(LogFolder, "missing.htm") } },
-                    new OutlookAccount { Enabled = true, SignatureServerFile = new ServerFile { FileFullPath = signature } },
-                    new EmailAccount { Enabled = false, EmailAddress = "old@mail.test" }
+                    new OutlookAccount { Enabled = true, SignatureServerFile = new ServerFile { FileFullPath = signature } }
                 }
             };
 
-            Shared.UserDB.UpdateAccounts(bag);
+            Assert.Equal(6, Shared.UserDB.UpdateAccounts(bag).ItemList.Count);
 
             Assert.Equal(5, Global.Global.Accounts.Count);
             var list = Shared.UserDB.CurrentUserAddressList();

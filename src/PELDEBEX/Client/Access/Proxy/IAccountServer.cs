@@ -12,9 +12,9 @@ namespace PELDEBEX.Client.Access.Proxy
 		/// <summary>
 		/// The session user's accounts.
 		/// </summary>
-		IList<AccountBase> LoadAll(bool onlyEnabled);
+		IList<AccountBase> LoadAll(bool includeDisabled);
 
-		IList<AccountBase> LoadAll(Guid userId, bool onlyEnabled);
+		IList<AccountBase> LoadAll(Guid userId, bool includeDisabled);
 
 		/// <summary>
 		/// Stores the accounts and answers with all of the session user's accounts.
