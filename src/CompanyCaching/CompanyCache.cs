@@ -145,10 +145,9 @@ namespace CompanyCaching
                                 {
                                     shareToUsers.Add(category.Category.OwnerId);
                                 }
-                                // SharedToUsers is overwritten for each shared category, so when
-                                // several categories are shared only the last one in
-                                // BusinessEntities decides the list.
-                                company.SharedToUsers = shareToUsers.ToArray();
+                                // When several categories are shared, the users of each one are
+                                // added to SharedToUsers.
+                                company.SharedToUsers = company.SharedToUsers.Union(shareToUsers).ToArray();
                             }
                         }
                     }
@@ -644,9 +643,16 @@ namespace CompanyCaching
             }
 
             EntityRelationItem relation = new EntityRelationItem(e.Relation);
-            // This relation insert is not wrapped in the entity lock, unlike the endpoint
-            // additions above.
-            _shared.GetRelations().AddRelationItem(relation);
+            _shared.GetLock().AcquireWriterLock(10000);
+
+            try
+            {
+                _shared.GetRelations().AddRelationItem(relation);
+            }
+            finally
+            {
+                _shared.GetLock().ReleaseWriterLock();
+            }
             EntityRelationEvents.RaiseNewLink(this, relation);
         }
         #endregion

@@ -170,20 +170,20 @@ namespace ContactCaching
         }
 
         /// <summary>
-        /// The fields are replaced before the lock is taken, so a handler running at that moment
-        /// can write into collections that AddContacts then fills again. Until Load runs, they are
-        /// null and every handler or GetLastNameCollection call throws.
+        /// The fields are replaced under the lock, so a handler running at that moment writes into
+        /// the old or the new collections, never a mix. Until Load runs, they are null and every
+        /// handler or GetLastNameCollection call throws.
         /// </summary>
         public void Load()
         {
-            firstNameCollection = new AutoCompleteEntryCollection();
-            firstNameEntries = new Dictionary<string, AutoCompleteEntry>();
-            lastNameCollection = new AutoCompleteEntryCollection();
-            lastNameEntries = new Dictionary<string, AutoCompleteEntry>();
-            lastNamesByFirstName = new Dictionary<string, AutoCompleteEntryCollection>();
             IList<ContactItem> contacts = contactSource.GetContacts().GetAllItems();
             using (TimedLock lockHandle = TimedLock.Lock(SyncRoot))
             {
+                firstNameCollection = new AutoCompleteEntryCollection();
+                firstNameEntries = new Dictionary<string, AutoCompleteEntry>();
+                lastNameCollection = new AutoCompleteEntryCollection();
+                lastNameEntries = new Dictionary<string, AutoCompleteEntry>();
+                lastNamesByFirstName = new Dictionary<string, AutoCompleteEntryCollection>();
                 AddContacts(contacts);
             }
         }

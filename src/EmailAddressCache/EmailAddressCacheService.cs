@@ -193,11 +193,12 @@ namespace EmailAddressCache
                 }
                 else
                 {
-                    // Item (previously) missing: create new
+                    // Item (previously) missing: create new; it matches on the address, and on the
+                    // name (kept at [1]) when there is one
                     if (!string.IsNullOrEmpty(contactItem.Name))
-                        autoCompleteEntry = new AutoCompleteEntry(DateTime.MinValue, contactItem.EmailAddress, contactItem.Name);
+                        autoCompleteEntry = new AutoCompleteEntry(DateTime.MinValue, contactItem.EmailAddress, contactItem.EmailAddress, contactItem.Name);
                     else
-                        autoCompleteEntry = new AutoCompleteEntry(DateTime.MinValue, contactItem.EmailAddress);
+                        autoCompleteEntry = new AutoCompleteEntry(DateTime.MinValue, contactItem.EmailAddress, contactItem.EmailAddress);
 
                     _dictionaryEmailAddresses[autoCompleteEntry.DisplayName] = autoCompleteEntry;
                     Collection.Add(autoCompleteEntry);

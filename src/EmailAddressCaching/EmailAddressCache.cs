@@ -220,8 +220,9 @@ namespace EmailAddressCaching
                     {
                         entry = new AutoCompleteEntry(
                             System.DateTime.MinValue, item, item);
-                        // External-only entries go into cache but not hashTable, so a contact with
-                        // the same address adds a second entry later.
+                        // External-only entries go into hashTable as well, so a contact with the
+                        // same address or a later insert finds them.
+                        this.hashTable[item] = entry;
                         this.cache.Add(entry);
                     }
                     // Records every external address so that contacts already in hashTable can be
@@ -262,12 +263,12 @@ namespace EmailAddressCaching
                     if (!string.IsNullOrEmpty(item.Name))
                     {
                         entry = new AutoCompleteEntry(System.DateTime.MinValue,
-                            item.EmailAddress, item.Name);
+                            item.EmailAddress, item.EmailAddress, item.Name);
                     }
                     else
                     {
                         entry = new AutoCompleteEntry(System.DateTime.MinValue,
-                            item.EmailAddress);
+                            item.EmailAddress, item.EmailAddress);
                     }
 
                     this.hashTable[entry.DisplayName] = entry;

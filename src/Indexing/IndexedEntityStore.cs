@@ -40,10 +40,12 @@ namespace Indexing
 
         public override void Insert(Guid key, IEntityItem t)
         {
+            // The base store keeps an existing key, so the indexes keep theirs as well.
+            if (GetItem(key) != null)
+                return;
             base.Insert(key, t);
 
-            // Empty addresses are not indexed. The name index below is still updated even when the
-            // base store already held the key, which can add the key to a list twice.
+            // Empty addresses are not indexed.
             if (!string.IsNullOrEmpty(t.EmailAddress) && !m_EntityEmailAddressMapping.ContainsKey(key))
             {
                 m_EntityEmailAddressMapping.TryAdd(key, t.EmailAddress);
@@ -61,19 +63,22 @@ namespace Indexing
 
         public override void Update(Guid key, IEntityItem t)
         {
+            // An unknown key is ignored, as in the base store.
+            if (GetItem(key) == null)
+                return;
             // Unlike Insert, Update stores null or empty addresses too; GetIdByEmail skips those.
             if (m_EntityEmailAddressMapping.ContainsKey(key))
                 m_EntityEmailAddressMapping[key] = t.EmailAddress;
             else
                 m_EntityEmailAddressMapping.TryAdd(key, t.EmailAddress);
 
-            // The old item must be read before base.Update replaces it. The key must exist, or
-            // oldItem is null and this throws.
+            // The old item must be read before base.Update replaces it.
             var oldItem = (IEntityItem)GetItem(key);
             var name = oldItem.Name;
-            // Removes by the old item's Id rather than by key; the two are assumed to be equal.
+            // Removes by the key the item is stored under, which differs from its Id for a system
+            // entity's second key.
             if (m_EntityNameMapping.TryGetValue(name, out var oldIds))
-                oldIds.Remove((Guid)oldItem.Id);
+                oldIds.Remove(key);
 
             name = t.Name;
             if (!m_EntityNameMapping.ContainsKey(name))
@@ -95,7 +100,7 @@ namespace Indexing
                 var removeItem = (IEntityItem)item;
                 var name = removeItem.Name;
                 if (m_EntityNameMapping.TryGetValue(name, out var ids))
-                    ids.Remove((Guid)removeItem.Id);
+                    ids.Remove(key);
             }
             if (m_EntityEmailAddressMapping.ContainsKey(key))
             {

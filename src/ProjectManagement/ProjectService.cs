@@ -150,16 +150,16 @@ namespace ProjectManagement
             //对于节点项目需要增加节点共享用户
             Guid id = c.Id;
             CategoryLong categoryLong = CategoryDB.Read(id);
-            // With several Category entities, each one that has shared users replaces
-            // SharedToUsers, so the last such category wins. The login user is dropped from the
-            // list and the category owner is added when it is someone else. Example: shared {A,
-            // Me} with owner B gives [A, B].
+            // With several Category entities, the users of each one that has shared users are
+            // added to SharedToUsers. The login user is dropped from the list and the category
+            // owner is added when it is someone else. Example: shared {A, Me} with owner B gives
+            // [A, B].
             if (categoryLong.SharedToUsers.Count > 0)
             {
               List<Guid> arrUserId = categoryLong.SharedToUsers.Where(p => p != Global.LoginUserId).ToList();
               if (categoryLong.Category.OwnerId != Global.LoginUserId)
                 arrUserId.Add(categoryLong.Category.OwnerId);
-              project.SharedToUsers = arrUserId.ToArray();
+              project.SharedToUsers = project.SharedToUsers.Union(arrUserId).ToArray();
             }
           }
         }

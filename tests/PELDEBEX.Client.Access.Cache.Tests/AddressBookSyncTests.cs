@@ -89,16 +89,18 @@ namespace PELDEBEX.Client.Access.Cache.Tests
                 Assert.Contains(ken, ContactsOf(new CompanyItem(Globex)));
             }
 
-            // Filed under Customers instead of Partners, and renamed.
+            // Filed under Customers instead of Partners, no longer staff of Globex, and renamed.
             Server.Contacts[ken].Data.Contact.FirstName = owner.Contact.FirstName = "Kenny";
-            Server.Relations.RemoveAll(r => r.LeftId == ken && r.RightId == BobShared);
+            Server.Relations.RemoveAll(r => r.LeftId == ken && (r.RightId == BobShared || r.RightId == Globex));
             Server.Relations.Add(new EntityRelation(EntityType.Category, Customers, EntityType.Contact, ken, EntityRelationType.Default));
             using (var events = new EventLog())
             {
                 Push(ContactMessageType.Updated);
                 Assert.Equal((ken, "Kenny Lee"), (Shared.ContactDB.GetContactsFromName("kenny lee").Single(), events.Items.Single().Name));
-                events.Unordered("Update " + ken, Filed("NewLink ", EntityType.Category, Customers), Filed("RemoveLink ", EntityType.Category, BobShared));
+                events.Unordered("Update " + ken, Filed("NewLink ", EntityType.Category, Customers), Filed("RemoveLink ", EntityType.Category, BobShared),
+                    Filed("RemoveLink ", EntityType.Company, Globex));
                 Assert.DoesNotContain(ken, ContactsOf(Folder(BobShared)));
+                Assert.DoesNotContain(ken, ContactsOf(new CompanyItem(Globex)));
                 Assert.Contains(ken, ContactsOf(Folder(Customers)));
             }
 
@@ -107,7 +109,7 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             {
                 Push(ContactMessageType.Deleted);
                 Assert.Null(Shared.ContactDB.ContactFromContactId(ken));
-                events.Unordered("Remove " + ken, Filed("RemoveLink ", EntityType.Company, Globex), Filed("RemoveLink ", EntityType.Category, Customers));
+                events.Unordered("Remove " + ken, Filed("RemoveLink ", EntityType.Category, Customers));
             }
         }
     }

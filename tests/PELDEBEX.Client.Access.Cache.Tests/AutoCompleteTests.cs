@@ -35,7 +35,7 @@ namespace PELDEBEX.Client.Access.Cache.Tests
 
             Assert.Equal(new[] { "ann@example.com", "Ann Example" }, Entries("ann@example.com").Single().MatchStrings);
             Assert.Single(Entries("carl@example.org"));
-            Assert.Contains("John Smith", Entries("john@acme.com").Single().MatchStrings);
+            Assert.Equal(new[] { "john@acme.com", "John Smith" }, Entries("john@acme.com").Single().MatchStrings);
             Assert.Equal(new[] { "carl@example.org", "ann@example.com" }, new LogList<string>(G.ExternalEmailAddressesPath).LoadList(true));
         }
 

@@ -147,6 +147,12 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             Assert.True(Cached(EntityType.Project, venture) && Cached(EntityType.Contact, ken) && Cached(EntityType.Company, Initech));
             Assert.True(Shared.EntityRelationDB.Contains(new EntityRelationItem(link)));
             Assert.True(Shared.EntityRelationDB.Contains(new EntityRelationItem(EntityType.Project, venture, EntityType.Company, Initech, EntityRelationType.RelateProject)));
+
+            // A company that is already cached keeps one entry under its name.
+            var acme = new EntityRelation(EntityType.Company, Acme, EntityType.Category, Suppliers, EntityRelationType.Default);
+            Server.EntityRelationDB.Insert(acme);
+            Raise(CategoryMessageType.NewRelation_Entity_Folder_Notify, null, acme);
+            Assert.Equal(new[] { Acme }, Shared.CompanyDB.GetCompaniesFromName("acme"));
         }
 
         [Fact]

@@ -81,6 +81,8 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             var e = Assert.Throws<AccessCacheException>(() => Shared.CompanyDB.Insert(this, NewCompany("Acme 2", "info@acme.com")));
             Assert.Equal((AccessCacheExceptionType.DuplicateEmailAddress, "Acme", count), (e.ExceptionType, e.ExceptionMessage, Server.Companies.Count));
 
+            var carol = Guid.NewGuid();
+            Server.Categories[Suppliers].SharedToUsers.Add(carol);
             var company = NewCompany("Hooli", "john@acme.com", BobShared, Suppliers);
             company.PostAddresses.Add(new PostAddress { City = "Paris", IsDefault = true });
             company.IMAccount = new IMAccount { Skype = "s", Twitter = "t" };
@@ -91,7 +93,7 @@ namespace PELDEBEX.Client.Access.Cache.Tests
                 id = Shared.CompanyDB.Insert(this, company);
                 Assert.Equal(new[] { "Add " + id, "NewLink " + Link(EntityType.Company, id, EntityType.Category, BobShared), "NewLink " + Link(EntityType.Company, id, EntityType.Category, Suppliers) }, events.Log);
             }
-            Assert.Equal(new[] { Bob.Id }, Server.Companies[id].Data.SharedToUsers);
+            Assert.Equal(new[] { Bob.Id, carol }, Server.Companies[id].Data.SharedToUsers);
             var item = Shared.CompanyDB.CompanyFromCompanyId(id);
             Assert.Equal(("john@acme.com", "Paris", "s", "t", true), (item.EmailAddress, item.PostAddress.City, item.Skype, item.Twitter, item.IsPurchased));
             Assert.Contains(id, CompaniesOf(Folder(Suppliers)));

@@ -89,16 +89,19 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             Assert.Equal((AccessCacheExceptionType.DuplicateEmailAddress, count), (e.ExceptionType, Server.Contacts.Count));
             Assert.Contains("John Smith", e.ExceptionMessage);
 
-            var contact = NewContact("Ann", "info@acme.com", Cat(BobShared), new Entity(EntityType.Company, Acme));
+            var carol = Guid.NewGuid();
+            Server.Categories[Suppliers].SharedToUsers.Add(carol);
+            var contact = NewContact("Ann", "info@acme.com", Cat(BobShared), Cat(Suppliers), new Entity(EntityType.Company, Acme));
             contact.PostAddresses.Add(new PostAddress { City = "Rome", IsDefault = true });
             contact.IMAccount = new IMAccount { Skype = "s", Twitter = "t" };
             Guid id;
             using (var events = new EventLog())
             {
                 id = Shared.ContactDB.Insert(this, contact);
-                Assert.Equal(new[] { "Add " + id, "NewLink " + Link(EntityType.Contact, id, EntityType.Category, BobShared), "NewLink " + Link(EntityType.Contact, id, EntityType.Company, Acme) }, events.Log);
+                Assert.Equal(new[] { "Add " + id, "NewLink " + Link(EntityType.Contact, id, EntityType.Category, BobShared),
+                    "NewLink " + Link(EntityType.Contact, id, EntityType.Category, Suppliers), "NewLink " + Link(EntityType.Contact, id, EntityType.Company, Acme) }, events.Log);
             }
-            Assert.Equal(new[] { Bob.Id }, Server.Contacts[id].Data.SharedToUsers);
+            Assert.Equal(new[] { Bob.Id, carol }, Server.Contacts[id].Data.SharedToUsers);
             var item = Shared.ContactDB.ContactFromContactId(id);
             Assert.Equal(("info@acme.com", "Rome", "s", "t"), (item.EmailAddress, item.PostAddress.City, item.Skype, item.Twitter));
             Assert.Contains(id, ContactsOf(new CompanyItem(Acme)));

@@ -75,11 +75,13 @@ namespace PELDEBEX.Client.Access.Cache.Tests
         [Fact]
         public void InsertStoresTheProjectWithItsLinksAndAnnouncesThem()
         {
+            var carol = Guid.NewGuid();
+            Server.Categories[Suppliers].SharedToUsers.Add(carol);
             Login(Alice);
             var project = new ProjectLong
             {
                 Project = new Project { Name = "Alpha" },
-                BusinessEntities = { new Entity(EntityType.Category, BobShared) },
+                BusinessEntities = { new Entity(EntityType.Category, BobShared), new Entity(EntityType.Category, Suppliers) },
                 MemberEntities = { new Entity(EntityType.Contact, John) }
             };
             Guid id;
@@ -87,10 +89,10 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             {
                 id = Projects.Insert(this, project).Project.Id;
                 Assert.Equal(new[] { "Add " + id, "NewLink " + ProjectSyncTests.Link(id, EntityType.Category, BobShared, EntityRelationType.Default),
-                    "NewLink " + ProjectSyncTests.Link(id, EntityType.Contact, John) }, events.Log);
+                    "NewLink " + ProjectSyncTests.Link(id, EntityType.Category, Suppliers, EntityRelationType.Default), "NewLink " + ProjectSyncTests.Link(id, EntityType.Contact, John) }, events.Log);
             }
 
-            Assert.Equal(new[] { Bob.Id }, Server.Projects[id].Data.SharedToUsers);
+            Assert.Equal(new[] { Bob.Id, carol }, Server.Projects[id].Data.SharedToUsers);
             Assert.Equal(Alice.Id, Projects.ProjectFromProjectId(id).OwnerId);
             Assert.Equal(new[] { id }, Projects.ProjectsFromEntity(Item(EntityType.Category, BobShared), EntityRelationType.Default).Select(p => p.Id));
             Assert.Equal(new[] { John }, Projects.FindProjectParticipants(id, EntityType.Contact).Select(e => e.Id));

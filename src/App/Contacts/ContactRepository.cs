@@ -130,9 +130,8 @@ namespace App.Contacts {
                         if (contact.BusinessEntities[i].EntityType == EntityType.Category) {
                             Guid cId = contact.BusinessEntities[i].Id;
                             CategoryLong category = CategoryDB.Read(cId);
-                            // When several shared categories are attached, each one overwrites
-                            // SharedToUsers, so only the last shared category in BusinessEntities
-                            // decides the list.
+                            // When several shared categories are attached, the users of each one
+                            // are added to SharedToUsers.
                             if (category.SharedToUsers.Count > 0) {
                                 List<Guid> shareToUsers = new List<Guid>();
                                 foreach (Guid userId in category.SharedToUsers) {
@@ -145,7 +144,7 @@ namespace App.Contacts {
                                 if (category.Category.OwnerId != PELDEBEX.Client.Global.Global.LoginUserId)
                                     shareToUsers.Add(category.Category.OwnerId); //add category owner to shared list
 
-                                contact.SharedToUsers = shareToUsers;
+                                contact.SharedToUsers = contact.SharedToUsers.Union(shareToUsers).ToList();
                             }
                         }
                     }
@@ -515,8 +514,8 @@ namespace App.Contacts {
 
         /// <summary>
         /// Rebuilds this contact's staff links from the server. The existence and Contains checks
-        /// run without the lock, which is taken only around each single insert; errors are logged
-        /// and swallowed.
+        /// run without the lock, which is taken only around each single insert or removal; errors
+        /// are logged and swallowed.
         /// </summary>
         private void AttachStaffRelationForContact(IEntityItem entityItem) {
             if (entityItem == null)
@@ -554,11 +553,9 @@ namespace App.Contacts {
                     }
 
                     //remove relations not exist in new provided staffs,没有建立staff和contact关系的就要删除掉
-                    List<EntityRelationItem> removeRelations = _repository.GetRelations().GetRelationsAnyRelation
-                    (entityItem.EntityType, entityItem.Id, EntityType.Category)
-                    .Select(r => r.LeftType == entityItem.EntityType && r.LeftId == entityItem.Id ? new Entity(r.RightType, r.RightId) : new Entity(r.LeftType, r.LeftId))
-                    .Except(staffs)
-                    .Select(entity => new EntityRelationItem(entityItem.EntityType, entityItem.Id, entity.EntityType, entity.Id, EntityRelationType.Default))
+                    List<EntityRelationItem> removeRelations = _repository.GetRelations().GetRelationsOfType
+                    (entityItem.EntityType, entityItem.Id, EntityRelationType.Default)
+                    .Where(r => !staffs.Contains(r.LeftType == entityItem.EntityType && r.LeftId == entityItem.Id ? new Entity(r.RightType, r.RightId) : new Entity(r.LeftType, r.LeftId)))
                     .ToList();
 
                     foreach (EntityRelationItem relation in addRelations) {
@@ -568,7 +565,14 @@ namespace App.Contacts {
                     // The remove event is raised before the link is deleted from the cache.
                     foreach (EntityRelationItem relation in removeRelations) {
                         EntityRelationEvents.RaiseRemoveLink(this, relation.Clone());
-                        _repository.GetRelations().RemoveRelationItem(relation);
+                        _repository.GetLock().AcquireWriterLock(10000);
+
+                        try {
+                            _repository.GetRelations().RemoveRelationItem(relation);
+                        }
+                        finally {
+                            _repository.GetLock().ReleaseWriterLock();
+                        }
                     }
                 }
             }

@@ -47,10 +47,10 @@ namespace PELDEBEX.Client.Access.Cache
         // Special method for caching entity name and email address
         public override void Insert(Guid id, IEntityItem obj)
         {
+            // The base ignores a duplicate id, so both indexes keep theirs as well.
+            if (Contains(id)) return;
             base.Insert(id, obj);
 
-            // The base ignores a duplicate id, so the email and name indexes are guarded the same
-            // way only for email; a repeated insert of one id adds it to the name list again.
             if (!string.IsNullOrEmpty(obj.EmailAddress) && !m_emails.ContainsKey(id))
             {
                 m_emails.Add(id, obj.EmailAddress);
@@ -63,6 +63,8 @@ namespace PELDEBEX.Client.Access.Cache
         // Special method for caching entity name and email address
         public override void Update(Guid id, IEntityItem obj)
         {
+            // An id absent from the table is ignored, as in the base.
+            if (!Contains(id)) return;
             // Unlike insert, an empty or null email is stored here as well.
             if (m_emails.ContainsKey(id))
             {
@@ -73,8 +75,7 @@ namespace PELDEBEX.Client.Access.Cache
                 m_emails.Add(id, obj.EmailAddress);
             }
 
-            // Reads the old entry before base.Update replaces it; an id absent from the table
-            // makes this cast null and Name throws.
+            // Reads the old entry before base.Update replaces it.
             var existing = (IEntityItem)GetItemFromId(id);
             var oldName = existing.Name.ToUpperInvariant();
             // Names compared upper-cased, so "acme" renamed to "ACME" leaves the name index
@@ -87,7 +88,7 @@ namespace PELDEBEX.Client.Access.Cache
 
             if (m_names.ContainsKey(oldName))
             {
-                m_names[oldName].Remove(existing.Id);
+                m_names[oldName].Remove(id);
             }
 
             var newName = obj.Name.ToUpperInvariant();
@@ -107,7 +108,7 @@ namespace PELDEBEX.Client.Access.Cache
                 var name = entity.Name.ToUpperInvariant();
                 if (m_names.ContainsKey(name))
                 {
-                    m_names[name].Remove(entity.Id);
+                    m_names[name].Remove(id);
                 }
             }
             if (m_emails.ContainsKey(id))
