@@ -672,9 +672,10 @@ namespace EntityCache
                 new System.Collections.Generic.Dictionary
                     <PELDEBEX.Client.Framework.Business.IEntityItem
                     , PELDEBEX.Client.Framework.Business.IEntityItem>();
-            // The company itself is put first, so the result always starts with the source company
-            // before its contacts.
-            dict.Add(cItem, cItem);
+            // The company itself is put first, so the result starts with the source company
+            // before its contacts; a company no longer in the store is left out.
+            if (cItem != null)
+                dict.Add(cItem, cItem);
 
             // Related ids whose contact is no longer in the store give null from GetEntity and are
             // skipped. Duplicates are filtered by the item type's own equality, because every

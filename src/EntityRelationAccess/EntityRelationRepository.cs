@@ -304,9 +304,10 @@ namespace EntityRelationAccess
         private void InternalSynchronize(object sender,
                                         SynchronizeEntityRelationArgs p)
         {
-            m_Data.GetLock().AcquireWriterLock(10000);
-            // Separate item from the one stored, used only for the event.
+            // Separate item from the one stored, used only for the event. Built before the lock
+            // is taken, so a bad relation that throws leaves no lock behind.
             var wEntityRelationItem = new EntityRelationItem(p.Relation);
+            m_Data.GetLock().AcquireWriterLock(10000);
 
             try
             {

@@ -379,6 +379,9 @@ namespace ItemTreeModel
             // it raises ItemNotFound.
             if (isFound == false || formerParentItem == null)
                 throw new AccessCacheException(AccessCacheExceptionType.ItemNotFound);
+            // A node cannot be moved onto itself or under one of its own descendants.
+            if (IfIncludes(existingItem, existingParentItem))
+                throw new AccessCacheException(AccessCacheExceptionType.TargetIsChildOfSource);
 
             //from current parent remove
             formerParentItem.Nodes.Remove(existingItem);
@@ -406,7 +409,6 @@ namespace ItemTreeModel
                     }
                 }
             }
-            // No check stops a node from being moved under one of its own descendants.
             return existingItem;
         }
 

@@ -125,10 +125,9 @@ namespace ProjectManagement
     public ProjectLong Insert(object obj, ProjectLong project)
     {
       ArrayList list = new ArrayList();
-      // Only a reader lock is held here, although the project and its relations are added to the
-      // cache under it. Writers are excluded, but other readers can run at the same time as these
-      // inserts.
-      _cache.GetLock().AcquireReaderLock(10000);
+      // The writer lock is held, because the project and its relations are added to the cache
+      // under it.
+      _cache.GetLock().AcquireWriterLock(10000);
       ProjectItem projectItem;
       ProjectLong tProject;
       try
@@ -190,9 +189,9 @@ namespace ProjectManagement
       }
       finally
       {
-        _cache.GetLock().ReleaseReaderLock();
+        _cache.GetLock().ReleaseWriterLock();
       }
-      // Events fire after the reader lock is released, so handlers that take the cache lock cannot
+      // Events fire after the writer lock is released, so handlers that take the cache lock cannot
       // deadlock against it. They get clones, so handlers never touch the cached instances.
       EntityItemEvents.RaiseAddEntityItem(this, projectItem.Clone(), null);
       foreach (EntityRelationItem item in list)
@@ -426,19 +425,20 @@ namespace ProjectManagement
       try
       {
         // Moving the owner's contact to another system contact hands over ownership. OwnerId is
-        // changed on the cached item before the call, and it stays changed even if the server call
-        // throws.
+        // changed on the item only after the server call succeeds.
+        var ownerId = file.OwnerId;
         if (fromOption.IfSystem && fromOption.SystemId == currentUser.ContactId && toOption.IfSystem)
         {
           var mebUser = _server.UserDB.UserFromContactId(toOption.SystemId);
-          file.OwnerId = mebUser.Id;
+          ownerId = mebUser.Id;
         }
         Entity sourceEntity = new Entity(fromOption.EntityType, fromOption.IfSystem ? fromOption.SystemId : fromOption.Id);
         ProjectParticipant sourceParticipant = new ProjectParticipant(file.ProjectId, sourceEntity, Guid.Empty) { SendNotification = sendNotifyEmail };
-        Project project = new Project { Id = file.ProjectId, OwnerId = file.OwnerId, Name = file.Name };
+        Project project = new Project { Id = file.ProjectId, OwnerId = ownerId, Name = file.Name };
         Entity targetEntity = new Entity(toOption.EntityType, toOption.IfSystem ? toOption.SystemId : toOption.Id);
         ProjectParticipant targetParticipant = new ProjectParticipant(file.ProjectId, targetEntity, Guid.Empty);
         _server.ProjectDB.MoveProject(project, sourceParticipant, targetParticipant);
+        file.OwnerId = ownerId;
       }
       finally
       {

@@ -975,7 +975,8 @@ internal class ReferenceDB : ICategoryDB
             UpdateChildPaths(data);
         }
 
-        if (data != null && data.ParentId != e.Category.ParentId)
+        // The move was applied, and is announced, only when the new parent is cached.
+        if (data != null && data.ParentId != e.Category.ParentId && CategoryFromCategoryId(e.Category.ParentId) != null)
         {
             EntityItemEvents.RaiseMoveEntityItem(this, (IEntityItem)data.Clone(),
                 (IEntityItem)CategoryFromCategoryId(e.Category.ParentId).Clone());
@@ -1070,7 +1071,8 @@ internal class ReferenceDB : ICategoryDB
             repository.GetLock().ReleaseWriterLock();
         }
 
-        if (catalogMoved != null)
+        // The move was applied, and is announced, only when the new parent is cached.
+        if (catalogMoved != null && CategoryFromCategoryId(e.Category.ParentId) != null)
         {
             EntityItemEvents.RaiseMoveEntityItem(this,
                 (IEntityItem)catalogMoved.Clone(), (IEntityItem)CategoryFromCategoryId(e.Category.ParentId).Clone());

@@ -80,6 +80,15 @@ namespace PELDEBEX.Client.Access.Cache.Tests
         {
             var gold = AddCategory(Alice.Id, Vip, "Gold");
             Login(Alice);
+            // Neither under its own child nor under a folder that is not cached.
+            var customers = Copy(Customers);
+            customers.ParentId = Vip;
+            Assert.Equal(AccessCacheExceptionType.TargetIsChildOfSource,
+                Assert.Throws<AccessCacheException>(() => Raise(CategoryMessageType.NewRelation_Entity_Folder_Receive, customers)).ExceptionType);
+            var lost = Copy(gold);
+            lost.ParentId = BobPrivate;
+            Raise(CategoryMessageType.NewRelation_Entity_Folder_Receive, lost);
+            Assert.Equal((Root, Customers, Vip), (Db.GetParentId(Customers), Db.GetParentId(Vip), Db.GetParentId(gold)));
 
             AssertVipMovedBy(CategoryMessageType.NewRelation_Entity_Folder_Receive, gold, "VIP");
         }
@@ -125,6 +134,12 @@ namespace PELDEBEX.Client.Access.Cache.Tests
 
             Server.Categories[Vip].Category.Name = "Premium";
             AssertVipMovedBy(CategoryMessageType.Update, gold, "Premium");
+
+            // A new parent that is not cached leaves the folder where it is.
+            var lost = Copy(gold);
+            lost.ParentId = BobPrivate;
+            Raise(CategoryMessageType.Update, lost);
+            Assert.Equal(Vip, Db.GetParentId(gold));
         }
 
         [Fact]
@@ -179,6 +194,13 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             Assert.False(Cached(EntityType.Contact, Jane) || Cached(EntityType.Project, Merger));
             Assert.True(Cached(EntityType.Company, Globex));
             Assert.False(Shared.EntityRelationDB.Contains(new EntityRelationItem(mergerLink)));
+
+            // Globex leaves too once it is no longer shared, and Partners, still linked to it, lists nothing.
+            Server.Companies[Globex].Data.SharedToUsers.Clear();
+            Raise(CategoryMessageType.NewRelation_Folder_Entity_Notify, null,
+                new EntityRelation(EntityType.Category, BobPrivate, EntityType.Company, Globex, EntityRelationType.Default));
+            Assert.False(Cached(EntityType.Company, Globex));
+            Assert.Empty(Shared.CommonDB.GetBulkEntityItems(new CategoryItem(BobShared)));
         }
 
         [Fact]

@@ -90,6 +90,15 @@ namespace PELDEBEX.Client.Access.Cache.Tests
             }
 
             Assert.True(Shared.EntityRelationDB.Contains(new EntityRelationItem(relation)));
+
+            // A message without its link fails and leaves the cache open to other threads.
+            args.Relation = null;
+            Assert.Throws<NullReferenceException>(() => ModuleInfoCollection.DefaultModule.RaiseSupportedEvent("PELDEBEX.Client.SynchronizeEntityRelation", this, args));
+            Exception error = null;
+            var reader = new System.Threading.Thread(() => { try { Shared.EntityRelationDB.Contains(new EntityRelationItem(relation)); } catch (Exception e) { error = e; } });
+            reader.Start();
+            reader.Join();
+            Assert.Null(error);
         }
     }
 }

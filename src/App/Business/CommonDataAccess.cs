@@ -155,14 +155,13 @@ namespace App.Business
                     result.Add(owner);
                 }
 
-                // Co-workers are matched by id against the logged-in user only, not against the
-                // owner, so an owner listed among the shared users can appear twice.
+                // Co-workers leave out the logged-in user and the owner, so no user is listed twice.
                 var shareUserIds = m_Proxy.ProjectDB.FindAllUsersFromProjectId(entity.Id);
                 if (shareUserIds != null && shareUserIds.Count > 0)
                 {
                     foreach (var userId in shareUserIds)
                     {
-                        if (userId != Global.LoginUserId)
+                        if (userId != Global.LoginUserId && userId != ((IOwnerBase)entity).OwnerId)
                         {
                             var user = GetEntityItem(new Entity(EntityType.User, userId));
                             var defaultEmailAddress = m_Proxy.EmailAddressDB.ReadUserDefaultEmailAddress(userId);
