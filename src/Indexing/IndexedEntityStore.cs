@@ -46,7 +46,7 @@ namespace Indexing
             base.Insert(key, t);
 
             // Empty addresses are not indexed.
-            if (!string.IsNullOrEmpty(t.EmailAddress) && !m_EntityEmailAddressMapping.ContainsKey(key))
+            if (!string.IsNullOrEmpty(t.EmailAddress))
             {
                 m_EntityEmailAddressMapping.TryAdd(key, t.EmailAddress);
             }
@@ -63,8 +63,10 @@ namespace Indexing
 
         public override void Update(Guid key, IEntityItem t)
         {
-            // An unknown key is ignored, as in the base store.
-            if (GetItem(key) == null)
+            // The old item must be read before base.Update replaces it. An unknown key is ignored,
+            // as in the base store.
+            var oldItem = (IEntityItem)GetItem(key);
+            if (oldItem == null)
                 return;
             // Unlike Insert, Update stores null or empty addresses too; GetIdByEmail skips those.
             if (m_EntityEmailAddressMapping.ContainsKey(key))
@@ -72,8 +74,6 @@ namespace Indexing
             else
                 m_EntityEmailAddressMapping.TryAdd(key, t.EmailAddress);
 
-            // The old item must be read before base.Update replaces it.
-            var oldItem = (IEntityItem)GetItem(key);
             var name = oldItem.Name;
             // Removes by the key the item is stored under, which differs from its Id for a system
             // entity's second key.

@@ -976,10 +976,11 @@ internal class ReferenceDB : ICategoryDB
         }
 
         // The move was applied, and is announced, only when the new parent is cached.
-        if (data != null && data.ParentId != e.Category.ParentId && CategoryFromCategoryId(e.Category.ParentId) != null)
+        var target = CategoryFromCategoryId(e.Category.ParentId);
+        if (data != null && data.ParentId != e.Category.ParentId && target != null)
         {
             EntityItemEvents.RaiseMoveEntityItem(this, (IEntityItem)data.Clone(),
-                (IEntityItem)CategoryFromCategoryId(e.Category.ParentId).Clone());
+                (IEntityItem)target.Clone());
             CategoryItem movedItem = (CategoryItem)tree.GetItem(data);
             UpdateChildPaths(movedItem);
         }
@@ -1072,10 +1073,11 @@ internal class ReferenceDB : ICategoryDB
         }
 
         // The move was applied, and is announced, only when the new parent is cached.
-        if (catalogMoved != null && CategoryFromCategoryId(e.Category.ParentId) != null)
+        var target = CategoryFromCategoryId(e.Category.ParentId);
+        if (catalogMoved != null && target != null)
         {
             EntityItemEvents.RaiseMoveEntityItem(this,
-                (IEntityItem)catalogMoved.Clone(), (IEntityItem)CategoryFromCategoryId(e.Category.ParentId).Clone());
+                (IEntityItem)catalogMoved.Clone(), (IEntityItem)target.Clone());
             CategoryItem movedItem = (CategoryItem)tree.GetItem(catalogMoved);
             UpdateChildPaths(movedItem);
         }

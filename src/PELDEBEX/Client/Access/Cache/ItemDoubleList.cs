@@ -51,7 +51,7 @@ namespace PELDEBEX.Client.Access.Cache
             if (Contains(id)) return;
             base.Insert(id, obj);
 
-            if (!string.IsNullOrEmpty(obj.EmailAddress) && !m_emails.ContainsKey(id))
+            if (!string.IsNullOrEmpty(obj.EmailAddress))
             {
                 m_emails.Add(id, obj.EmailAddress);
             }
@@ -63,8 +63,10 @@ namespace PELDEBEX.Client.Access.Cache
         // Special method for caching entity name and email address
         public override void Update(Guid id, IEntityItem obj)
         {
-            // An id absent from the table is ignored, as in the base.
-            if (!Contains(id)) return;
+            // Reads the old entry before base.Update replaces it; an id absent from the table is
+            // ignored, as in the base.
+            var existing = (IEntityItem)GetItemFromId(id);
+            if (existing == null) return;
             // Unlike insert, an empty or null email is stored here as well.
             if (m_emails.ContainsKey(id))
             {
@@ -75,8 +77,6 @@ namespace PELDEBEX.Client.Access.Cache
                 m_emails.Add(id, obj.EmailAddress);
             }
 
-            // Reads the old entry before base.Update replaces it.
-            var existing = (IEntityItem)GetItemFromId(id);
             var oldName = existing.Name.ToUpperInvariant();
             // Names compared upper-cased, so "acme" renamed to "ACME" leaves the name index
             // unchanged.
