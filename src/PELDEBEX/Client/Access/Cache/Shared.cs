@@ -2,7 +2,7 @@ using System;
 using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Language;
-using l8b7AFouKNSl1o9DLG;
+using CategoryCaching;
 
 namespace PELDEBEX.Client.Access.Cache
 {
@@ -13,7 +13,7 @@ namespace PELDEBEX.Client.Access.Cache
 	public class Shared
 	{
 		#region Declarations
-		private static readonly ReferenceDB CategoryDBPrivate;
+		private static readonly CategoryCacheDB CategoryDBPrivate;
 
 		private static readonly CompanyCaching.CompanyCache CompanyDBPrivate;
 
@@ -47,7 +47,7 @@ namespace PELDEBEX.Client.Access.Cache
 			// SetCache-style call hands it this same instance.
 			shared = new EntityCache.EntityRepository();
 
-			CategoryDBPrivate = ReferenceDB.Instance();
+			CategoryDBPrivate = CategoryCacheDB.Instance();
 			CategoryDBPrivate.SetRepository(shared);
 
 			CompanyDBPrivate = CompanyCaching.CompanyCache.GetInstance();
@@ -92,7 +92,7 @@ namespace PELDEBEX.Client.Access.Cache
 		/// </summary>
 		public static void Init(Guid id, Guid contactId)
 		{
-      ModuleInfoCollection.OnModuleInitializing(typeof (ReferenceDB).Namespace, "Initialize Shared Cache...");
+      ModuleInfoCollection.OnModuleInitializing(typeof (CategoryCacheDB).Namespace, "Initialize Shared Cache...");
       // Clearing first means a reload for the same user starts from an empty store instead of
       // mixing old and new records.
       shared.ClearCache();
@@ -102,33 +102,33 @@ namespace PELDEBEX.Client.Access.Cache
 			shared.ownerId = id;
 			shared.currentContactId = contactId;
 
-      ModuleInfoCollection.OnModuleInitializing(typeof (ReferenceDB).Namespace, LanguageService.GetString("MsgLoadingReferenceDB"));
+      ModuleInfoCollection.OnModuleInitializing(typeof (CategoryCacheDB).Namespace, LanguageService.GetString("MsgLoadingReferenceDB"));
 			// Loaders run in this fixed order and each step posts its message to the startup
 			// screen first; change the order only knowing which loaders read data that earlier
 			// steps put in the shared store.
 			CategoryDBPrivate.Load();  
       
-      ModuleInfoCollection.OnModuleInitializing(typeof (ReferenceDB).Namespace, LanguageService.GetString("MsgLoadingCompanyDB")); 
+      ModuleInfoCollection.OnModuleInitializing(typeof (CategoryCacheDB).Namespace, LanguageService.GetString("MsgLoadingCompanyDB")); 
 			CompanyDBPrivate.Load();
 
-      ModuleInfoCollection.OnModuleInitializing(typeof (ReferenceDB).Namespace, LanguageService.GetString("MsgLoadingContactDB")); 
+      ModuleInfoCollection.OnModuleInitializing(typeof (CategoryCacheDB).Namespace, LanguageService.GetString("MsgLoadingContactDB")); 
 			ContactDBPrivate.Load(); 
 
-      ModuleInfoCollection.OnModuleInitializing(typeof (ReferenceDB).Namespace, LanguageService.GetString("MsgLoadingProjectDB"));
+      ModuleInfoCollection.OnModuleInitializing(typeof (CategoryCacheDB).Namespace, LanguageService.GetString("MsgLoadingProjectDB"));
 			ProjectDBPrivate.Load();
 
-      ModuleInfoCollection.OnModuleInitializing(typeof (ReferenceDB).Namespace, LanguageService.GetString("MsgLoadingUserDB"));
+      ModuleInfoCollection.OnModuleInitializing(typeof (CategoryCacheDB).Namespace, LanguageService.GetString("MsgLoadingUserDB"));
       UserDBPrivate.Load();
 
-      ModuleInfoCollection.OnModuleInitializing(typeof (ReferenceDB).Namespace, LanguageService.GetString("MsgLoadingEntityRelationDB"));
+      ModuleInfoCollection.OnModuleInitializing(typeof (CategoryCacheDB).Namespace, LanguageService.GetString("MsgLoadingEntityRelationDB"));
       EntityRelationDBPrivate.Load();
 
-      ModuleInfoCollection.OnModuleInitializing(typeof (ReferenceDB).Namespace, LanguageService.GetString("MsgLoadingEmailAddressCache"));
+      ModuleInfoCollection.OnModuleInitializing(typeof (CategoryCacheDB).Namespace, LanguageService.GetString("MsgLoadingEmailAddressCache"));
       // EmailAddressCache and ContactCache load last, after the contacts and relations they draw
       // on through the shared repository.
       EmailAddressCachePrivate.Load();
 
-      ModuleInfoCollection.OnModuleInitializing(typeof (ReferenceDB).Namespace, LanguageService.GetString("MsgLoadingContactCache"));
+      ModuleInfoCollection.OnModuleInitializing(typeof (CategoryCacheDB).Namespace, LanguageService.GetString("MsgLoadingContactCache"));
       ContactCachePrivate.Load();
 		}
     #endregion

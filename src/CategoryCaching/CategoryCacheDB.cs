@@ -22,11 +22,11 @@ using PELDEBEX.ServerCluster.Object;
 using PELDEBEX.Utils.Common;
 using ServerProvider = PELDEBEX.Client.Access.Proxy.ServerProvider;
 
-namespace l8b7AFouKNSl1o9DLG;
+namespace CategoryCaching;
 
-internal class ReferenceDB : ICategoryDB
+internal class CategoryCacheDB : ICategoryDB
 {
-    private static readonly ILogger logger = AppLogger.CreateLogger(typeof(ReferenceDB));
+    private static readonly ILogger logger = AppLogger.CreateLogger(typeof(CategoryCacheDB));
 
     private int indexNode;
     private int indexOpen;
@@ -35,9 +35,9 @@ internal class ReferenceDB : ICategoryDB
     private readonly IClientImpl server;
     private EntityRepository repository;
     private Entity userEntity;
-    private static ReferenceDB instance;
+    private static CategoryCacheDB instance;
 
-    private ReferenceDB()
+    private CategoryCacheDB()
     {
         server = ServerProvider.Server;
 
@@ -45,11 +45,11 @@ internal class ReferenceDB : ICategoryDB
         RegisterEvents();
     }
 
-    public static ReferenceDB Instance()
+    public static CategoryCacheDB Instance()
     {
         // The single shared instance. The constructor registers the synchronisation handler, so it
         // runs only once per process.
-        return instance ?? (instance = new ReferenceDB());
+        return instance ?? (instance = new CategoryCacheDB());
     }
 
     private void InitializeIcons()
