@@ -1108,7 +1108,7 @@ internal class CategoryCacheDB : ICategoryDB
             var timeSpan = DateTime.UtcNow - utcNow;
             logger.LogDebug(
                 StringTable.GetString(448),
-                new object[2] { timeSpan.TotalMilliseconds, l.Count });
+                timeSpan.TotalMilliseconds, l.Count);
             logger.LogDebug(StringTable.GetString(572));
             utcNow = DateTime.UtcNow;
             tree.IndexNode = indexNode;
@@ -1122,7 +1122,7 @@ internal class CategoryCacheDB : ICategoryDB
 
             var timeSpan2 = DateTime.UtcNow - utcNow;
             logger.LogDebug(StringTable.GetString(652),
-                new object[1] { timeSpan2.TotalMilliseconds });
+                timeSpan2.TotalMilliseconds);
         }
         catch (Exception e)
         {

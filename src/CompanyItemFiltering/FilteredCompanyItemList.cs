@@ -14,10 +14,8 @@ namespace CompanyItemFiltering
         /// </summary>
         public override System.Collections.Generic.IList<CompanyItem> GetAllItems()
         {
-            var original = base.GetAllItems();
-
             return System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Where(original, e =>
+                System.Linq.Enumerable.Where(base.GetAllItems(), e =>
                 e.UserType == UserType.Owner
                 || e.UserType == UserType.Shared
                 ));

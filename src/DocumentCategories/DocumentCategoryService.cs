@@ -88,7 +88,7 @@ namespace DocumentCategories
                 // Descendants are collected from a fresh tree read here. If ReadTree fails it
                 // returns null, and the NullReferenceException is caught below, so the method
                 // returns false.
-                var items = (DocumentCategoryItem[])new ArrayList((ICollection)tree.GetChildItemsRecursive(new DocumentCategoryItem(documentCategoryId))).ToArray(typeof(DocumentCategoryItem));
+                var items = (DocumentCategoryItem[])new ArrayList(tree.GetChildItemsRecursive(new DocumentCategoryItem(documentCategoryId))).ToArray(typeof(DocumentCategoryItem));
                 // Deletes run from the end of the collected list toward the start, and the
                 // category itself goes last. If one call fails, the remaining deletes are skipped,
                 // but the ones already done stay done.

@@ -72,8 +72,7 @@ namespace EmailAddressCache
                 {
                     // Insert both name & address
                     var cacheItem = new EmailAddressCacheItem(DateTime.UtcNow, emailaddressName, emailAddressString);
-                    var logEntry = new LogEntry<string>(emailAddressString, LogType.Insert, emailAddressString);
-                    _logExternal.Insert(logEntry);
+                    _logExternal.Insert(new LogEntry<string>(emailAddressString, LogType.Insert, emailAddressString));
 
                     // Name set?
                     AutoCompleteEntry autoCompleteEntry;
@@ -87,8 +86,7 @@ namespace EmailAddressCache
                     _dictionaryEmailAddresses[autoCompleteEntry.DisplayName] = autoCompleteEntry;
                     Collection.Add(autoCompleteEntry);
 
-                    var logEntry2 = new LogEntry<EmailAddressCacheItem>(emailAddressString, LogType.Insert, cacheItem);
-                    _log.Insert(logEntry2);
+                    _log.Insert(new LogEntry<EmailAddressCacheItem>(emailAddressString, LogType.Insert, cacheItem));
                 }
             }
         }
@@ -130,9 +128,9 @@ namespace EmailAddressCache
                 {
                     // Name set?
                     if (string.IsNullOrEmpty(list.Name))
-                        autoCompleteEntry = new AutoCompleteEntry(((EmailAddressCacheItem)list).Timestamp, list.Address, list.Address);
+                        autoCompleteEntry = new AutoCompleteEntry(list.Timestamp, list.Address, list.Address);
                     else
-                        autoCompleteEntry = new AutoCompleteEntry(((EmailAddressCacheItem)list).Timestamp, list.Address, list.Address, list.Name);
+                        autoCompleteEntry = new AutoCompleteEntry(list.Timestamp, list.Address, list.Address, list.Name);
 
                     // Entries with a blank display name are dropped, so an empty address never
                     // becomes a key.
@@ -216,8 +214,7 @@ namespace EmailAddressCache
         /// <param name="name">Name belonging to address (may be null)</param>
         public void Insert(string emailAddress, string name)
         {
-            var cacheItemsList = new List<EmailAddressItem> { new EmailAddressItem(name, emailAddress) };
-            InsertHelper(cacheItemsList);
+            InsertHelper(new List<EmailAddressItem> { new EmailAddressItem(name, emailAddress) });
         }
 
         /// <summary>

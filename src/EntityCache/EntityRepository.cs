@@ -496,8 +496,7 @@ namespace EntityCache
                         // item built from ParentId. The cast throws InvalidCastException if an
                         // item reports Category but is not a CategoryItem.
                         this.GetCategories().AddItem(
-                            (PELDEBEX.Client.Framework.Business.CategoryItem)
-                                e, new PELDEBEX.Client.Framework.Business.CategoryItem(ci.ParentId));
+                                ci, new PELDEBEX.Client.Framework.Business.CategoryItem(ci.ParentId));
                         break;
                     case PELDEBEX.ServerCluster.Object.EntityType.Company:
                         // The stored object is the caller's own instance, not a clone. Edits the
@@ -764,8 +763,7 @@ namespace EntityCache
                 PELDEBEX.Client.Framework.Business.ItemTreeNode lN in
                     cc.GetChildItemsRecursive(cItem))
             {
-                var ic = (PELDEBEX.Client.Framework.Business.IEntityItem)lN;
-                cList.Add(ic);
+                cList.Add((PELDEBEX.Client.Framework.Business.IEntityItem)lN);
             }
 
             var
@@ -864,8 +862,7 @@ namespace EntityCache
                 PELDEBEX.Client.Framework.Business.ItemTreeNode i1 in
                     cc.GetChildItemsRecursive(cItem))
             {
-                var ic = (PELDEBEX.Client.Framework.Business.IEntityItem)i1;
-                cList.Add(ic);
+                cList.Add((PELDEBEX.Client.Framework.Business.IEntityItem)i1);
             }
 
             // A dictionary removes duplicates faster than the list used by GetCategoryEntities,

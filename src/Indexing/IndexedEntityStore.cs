@@ -94,17 +94,16 @@ namespace Indexing
         public override void Remove(Guid key)
         {
             // The item is read before base.Remove so its name is still known.
-            var item = GetItem(key);
+            var item = (IEntityItem)GetItem(key);
             if (item != null)
             {
-                var removeItem = (IEntityItem)item;
-                var name = removeItem.Name;
+                var name = item.Name;
                 if (m_EntityNameMapping.TryGetValue(name, out var ids))
                     ids.Remove(key);
             }
             if (m_EntityEmailAddressMapping.ContainsKey(key))
             {
-                m_EntityEmailAddressMapping.TryRemove(key, out var address);
+                m_EntityEmailAddressMapping.TryRemove(key, out _);
             }
             base.Remove(key);
         }

@@ -483,8 +483,7 @@ namespace ItemTreeModel
 
             foreach (ItemTreeNode treeItem in treeItems)
             {
-                ItemTreeNode item = treeItem;
-                if (itemsToCheck.ContainsKey(item))
+                if (itemsToCheck.ContainsKey(treeItem))
                 {
                     treeItem.Checked = check;
                     returnValue.Add(treeItem);

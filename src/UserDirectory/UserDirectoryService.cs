@@ -153,7 +153,7 @@ namespace UserDirectory
             {
                 // A probe item carrying only the Id locates the user node. That node's parent is
                 // the user's role node, whose role is cloned.
-                return (RoleItem)((UserTreeItem)_repository.GetSharedCategories().GetItem(new UserTreeItem(new UserItem(userId))).Parent).RoleItem.Clone();
+                return ((UserTreeItem)_repository.GetSharedCategories().GetItem(new UserTreeItem(new UserItem(userId))).Parent).RoleItem.Clone();
             }
             finally
             {

@@ -101,11 +101,10 @@ namespace PELDEBEX.Client.Access.Cache
         public override void Remove(Guid id)
         {
             // Name is read before base.Remove so the id can still be taken out of its name list.
-            var item = GetItemFromId(id);
+            var item = (IEntityItem)GetItemFromId(id);
             if (item != null)
             {
-                var entity = (IEntityItem) item;
-                var name = entity.Name.ToUpperInvariant();
+                var name = item.Name.ToUpperInvariant();
                 if (m_names.ContainsKey(name))
                 {
                     m_names[name].Remove(id);

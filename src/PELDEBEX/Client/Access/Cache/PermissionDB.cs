@@ -31,11 +31,11 @@ namespace PELDEBEX.Client.Access.Cache
             {
                 // True when any bit of accessRight is set in the mask; passing several rights at
                 // once needs only one of them.
-                return ((wUserRole.OwnedEntity & accessRight) == 0) ? false : true;
+                return (wUserRole.OwnedEntity & accessRight) != 0;
             }
             else
             {
-                return ((wUserRole.SharedEntity & accessRight) == 0) ? false : true;
+                return (wUserRole.SharedEntity & accessRight) != 0;
             }
         }
 
@@ -53,11 +53,11 @@ namespace PELDEBEX.Client.Access.Cache
             if (item.OwnerId == Global.Global.LoginUserId ||
                 item.OwnerId == Guid.Empty)
             {
-                return ((wUserRole.OwnedItem & accessRight) == 0) ? false : true;
+                return (wUserRole.OwnedItem & accessRight) != 0;
             }
             else
             {
-                return ((wUserRole.SharedItem & accessRight) == 0) ? false : true;
+                return (wUserRole.SharedItem & accessRight) != 0;
             }
         }
 
