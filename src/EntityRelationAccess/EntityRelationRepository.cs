@@ -47,14 +47,14 @@ namespace EntityRelationAccess
         #endregion
 
         #region IEntityRelationDB Members
-        public bool Contains(EntityRelationItem e)
+        public bool Contains(EntityRelationItem relation)
         {
             // AcquireReaderLock throws ApplicationException after 10000 ms; it sits outside the
             // try so a timeout never reaches the release in finally.
             m_Data.GetLock().AcquireReaderLock(10000);
             try
             {
-                return m_Data.GetRelations().ContainsRelation(e);
+                return m_Data.GetRelations().ContainsRelation(relation);
             }
             finally
             {
@@ -62,13 +62,13 @@ namespace EntityRelationAccess
             }
         }
 
-        public bool IfOwnEntity(EntityType e, Guid o)
+        public bool IfOwnEntity(EntityType entityType, Guid entityId)
         {
             m_Data.GetLock().AcquireReaderLock(10000);
             try
             {
                 // Only a Shared user type counts as not owned; any other type returns true.
-                return m_Data.GetEntity(new Entity(e, o)).UserType !=
+                return m_Data.GetEntity(new Entity(entityType, entityId)).UserType !=
                        UserType.Shared;
             }
             finally
@@ -77,21 +77,21 @@ namespace EntityRelationAccess
             }
         }
 
-        public bool IfSystemEntity(EntityType e, Guid o)
+        public bool IfSystemEntity(EntityType entityType, Guid entityId)
         {
-            return GetLinkEntity(e, o) != null;
+            return GetLinkEntity(entityType, entityId) != null;
         }
 
-        public Entity GetLinkEntity(EntityType e, Guid o)
+        public Entity GetLinkEntity(EntityType entityType, Guid entityId)
         {
             m_Data.GetLock().AcquireReaderLock(10000);
             try
             {
-                // Left and right type are both e; the first matching owner link wins and any
+                // Left and right type are both entityType; the first matching owner link wins and any
                 // further ones are ignored.
-                Guid[] wLinkEntity = m_Data.GetRelations().GetRelatedIds(e, o, e,
+                Guid[] wLinkEntity = m_Data.GetRelations().GetRelatedIds(entityType, entityId, entityType,
                     EntityRelationType.OwnerLink);
-                return wLinkEntity.Length == 0 ? null : new Entity(e, wLinkEntity[0]);
+                return wLinkEntity.Length == 0 ? null : new Entity(entityType, wLinkEntity[0]);
             }
             finally
             {
@@ -99,12 +99,12 @@ namespace EntityRelationAccess
             }
         }
 
-        public Guid[] ListAllIds(EntityType e, Guid o, EntityType t, EntityRelationType s)
+        public Guid[] ListAllIds(EntityType entityType, Guid entityId, EntityType relatedType, EntityRelationType relationType)
         {
             m_Data.GetLock().AcquireReaderLock(10000);
             try
             {
-                return m_Data.GetRelations().GetRelatedIds(e, o, t, s);
+                return m_Data.GetRelations().GetRelatedIds(entityType, entityId, relatedType, relationType);
             }
             finally
             {
@@ -112,14 +112,14 @@ namespace EntityRelationAccess
             }
         }
 
-        public Entity[] ListAllEntities(EntityType e,
-                                        Guid o,
-                                        EntityRelationType t)
+        public Entity[] ListAllEntities(EntityType entityType,
+                                        Guid entityId,
+                                        EntityRelationType relationType)
         {
             m_Data.GetLock().AcquireReaderLock(10000);
             try
             {
-                return m_Data.GetRelations().GetRelatedEntities(e, o, t);
+                return m_Data.GetRelations().GetRelatedEntities(entityType, entityId, relationType);
             }
             finally
             {
@@ -127,15 +127,15 @@ namespace EntityRelationAccess
             }
         }
 
-        public void Insert(object sender, EntityRelationItem r)
+        public void Insert(object sender, EntityRelationItem relation)
         {
 	       // Server insert runs first under the writer lock; if it throws, the cache is left
 	       // unchanged and no event is raised.
 	       m_Data.GetLock().AcquireWriterLock(10000);
             try
             {
-                m_ClientImpl.EntityRelationDB.Insert(r.EntityRelation);
-                m_Data.GetRelations().AddRelationItem(r);
+                m_ClientImpl.EntityRelationDB.Insert(relation.EntityRelation);
+                m_Data.GetRelations().AddRelationItem(relation);
             }
             finally
             {
@@ -147,27 +147,27 @@ namespace EntityRelationAccess
             // that class silently turns the event back on.
             if (sender.GetType().ToString() ==
                 "PELDEBEX.Client.Operation.Handler.DocumentOperationHandlerProxy" &&
-                r.RightType == EntityType.Document && r.LeftType == EntityType.Template)
+                relation.RightType == EntityType.Document && relation.LeftType == EntityType.Template)
             {
                 return;
             }
             // Events are raised after the lock is released so handlers can read the cache without
             // deadlocking.
-            EntityRelationEvents.RaiseNewLink(sender, r);
+            EntityRelationEvents.RaiseNewLink(sender, relation);
         }
 
         public void DeleteRemove(object sender,
-                                 EntityType l,
-                                 Guid li,
-                                 EntityType ri,
-                                 Guid ro,
-                                 EntityRelationType s)
+                                 EntityType leftType,
+                                 Guid leftId,
+                                 EntityType rightType,
+                                 Guid rightId,
+                                 EntityRelationType relationType)
         {
             m_Data.GetLock().AcquireWriterLock(10000);
 
 	       // Built before the try but after the lock is taken; if the constructor throws, the
 	       // writer lock is never released.
-	       var wEntityRelationItem = new EntityRelationItem(l, li, ri, ro, s);
+	       var wEntityRelationItem = new EntityRelationItem(leftType, leftId, rightType, rightId, relationType);
             try
             {
                 m_ClientImpl.EntityRelationDB.Delete(wEntityRelationItem.LeftType, wEntityRelationItem.LeftId,
@@ -181,20 +181,20 @@ namespace EntityRelationAccess
             EntityRelationEvents.RaiseRemoveLink(sender, wEntityRelationItem);
         }
 
-        public void DeleteRemove(object sender, EntityRelationItem r)
+        public void DeleteRemove(object sender, EntityRelationItem relation)
         {
             m_Data.GetLock().AcquireWriterLock(10000);
-            // A copy of r is removed from the cache and passed to handlers, so they never receive
+            // A copy of relation is removed from the cache and passed to handlers, so they never receive
             // the caller's instance.
-            var wEntityRelationItem = new EntityRelationItem(r.LeftType,
-                                                             r.LeftId,
-                                                             r.RightType,
-                                                             r.RightId,
-                                                             r.Type);
+            var wEntityRelationItem = new EntityRelationItem(relation.LeftType,
+                                                             relation.LeftId,
+                                                             relation.RightType,
+                                                             relation.RightId,
+                                                             relation.Type);
             try
             {
-                m_ClientImpl.EntityRelationDB.Delete(r.LeftType, r.LeftId, r.RightType,
-                    r.RightId, r.Type);
+                m_ClientImpl.EntityRelationDB.Delete(relation.LeftType, relation.LeftId, relation.RightType,
+                    relation.RightId, relation.Type);
                 m_Data.GetRelations().RemoveRelationItem(wEntityRelationItem);
             }
             finally
@@ -206,32 +206,32 @@ namespace EntityRelationAccess
 
         public void MoveLink(
             object sender,
-            EntityRelationItem o,
-            EntityRelationItem r)
+            EntityRelationItem oldRelation,
+            EntityRelationItem newRelation)
         {
             m_Data.GetLock().AcquireWriterLock(10000);
             try
             {
-                m_ClientImpl.EntityRelationDB.MoveLink(o.EntityRelation, r.EntityRelation);
+                m_ClientImpl.EntityRelationDB.MoveLink(oldRelation.EntityRelation, newRelation.EntityRelation);
                 // Remove then add, so a move onto an identical link still leaves it in the cache.
-                m_Data.GetRelations().RemoveRelationItem(o);
-                m_Data.GetRelations().AddRelationItem(r);
+                m_Data.GetRelations().RemoveRelationItem(oldRelation);
+                m_Data.GetRelations().AddRelationItem(newRelation);
             }
             finally
             {
                 m_Data.GetLock().ReleaseWriterLock();
             }
             // Handlers see the removal before the addition, matching the cache order.
-            EntityRelationEvents.RaiseRemoveLink(sender, o);
-            EntityRelationEvents.RaiseNewLink(sender, r);
+            EntityRelationEvents.RaiseRemoveLink(sender, oldRelation);
+            EntityRelationEvents.RaiseNewLink(sender, newRelation);
         }
 
         /// <summary>
         /// Must be called before any lookup or Load; every member dereferences m_Data.
         /// </summary>
-        public void SetRelationCache(EntityRepository d)
+        public void SetRelationCache(EntityRepository repository)
         {
-            m_Data = d;
+            m_Data = repository;
         }
         #endregion
 
@@ -255,13 +255,13 @@ namespace EntityRelationAccess
                 Logger.LogDebug("Cach EntityRelation fill start");
 
                 wStopwatch.Restart();
-                foreach (EntityRelation r in wList)
+                foreach (EntityRelation relation in wList)
                 {
                     try
                     {
                         m_Data.GetRelations().AddRelationItem(
                             new EntityRelationItem(
-                                r));
+                                relation));
                     }
                     catch (Exception wE)
                     {
@@ -302,16 +302,16 @@ namespace EntityRelationAccess
         }
 
         private void InternalSynchronize(object sender,
-                                        SynchronizeEntityRelationArgs p)
+                                        SynchronizeEntityRelationArgs args)
         {
             // Separate item from the one stored, used only for the event. Built before the lock
             // is taken, so a bad relation that throws leaves no lock behind.
-            var wEntityRelationItem = new EntityRelationItem(p.Relation);
+            var wEntityRelationItem = new EntityRelationItem(args.Relation);
             m_Data.GetLock().AcquireWriterLock(10000);
 
             try
             {
-                m_Data.GetRelations().AddRelationItem(new EntityRelationItem(p.Relation));
+                m_Data.GetRelations().AddRelationItem(new EntityRelationItem(args.Relation));
             }
             finally
             {

@@ -16,38 +16,38 @@ namespace PELDEBEX.Client.Access.Cache
 
         public static event RemoveEntityItemEventHandler RemoveEntityItem;
 
-        internal static void RaiseUpdateEntityItem(object e, IEntityItem o)
+        internal static void RaiseUpdateEntityItem(object sender, IEntityItem entityItem)
         {
             // Checking for null avoids a NullReferenceException when nothing is subscribed. The
             // event is read twice, so this is not atomic if a handler unsubscribes between the
             // check and the call.
             if (UpdateEntityItem != null)
             {
-                UpdateEntityItem(e, o);
+                UpdateEntityItem(sender, entityItem);
             }
         }
 
-        internal static void RaiseMoveEntityItem(object e, IEntityItem o, IEntityItem t)
+        internal static void RaiseMoveEntityItem(object sender, IEntityItem entityItem, IEntityItem parentItem)
         {
             if (MoveEntityItem != null)
             {
-                MoveEntityItem(e, o, t);
+                MoveEntityItem(sender, entityItem, parentItem);
             }
         }
 
-        internal static void RaiseAddEntityItem(object e, IEntityItem o, IEntityItem t)
+        internal static void RaiseAddEntityItem(object sender, IEntityItem entityItem, IEntityItem parentItem)
         {
             if (AddEntityItem != null)
             {
-                AddEntityItem(e, o, t);
+                AddEntityItem(sender, entityItem, parentItem);
             }
         }
 
-        internal static void RaiseRemoveEntityItem(object e, IEntityItem o, IEntityItem t)
+        internal static void RaiseRemoveEntityItem(object sender, IEntityItem entityItem, IEntityItem parentItem)
         {
             if (RemoveEntityItem != null)
             {
-                RemoveEntityItem(e, o, t);
+                RemoveEntityItem(sender, entityItem, parentItem);
             }
         }
     }

@@ -8,25 +8,25 @@ namespace PELDEBEX.Client.Framework.Business
 	/// </summary>
 	public interface IEntityRelationDB
 	{
-		bool Contains(EntityRelationItem e);
+		bool Contains(EntityRelationItem relation);
 
-		bool IfOwnEntity(EntityType e, Guid o);
+		bool IfOwnEntity(EntityType entityType, Guid entityId);
 
-		bool IfSystemEntity(EntityType e, Guid o);
+		bool IfSystemEntity(EntityType entityType, Guid entityId);
 
-		Entity GetLinkEntity(EntityType e, Guid o);
+		Entity GetLinkEntity(EntityType entityType, Guid entityId);
 
-		Guid[] ListAllIds(EntityType e, Guid o, EntityType t, EntityRelationType s);
+		Guid[] ListAllIds(EntityType entityType, Guid entityId, EntityType relatedType, EntityRelationType relationType);
 
-		Entity[] ListAllEntities(EntityType e, Guid o, EntityRelationType t);
+		Entity[] ListAllEntities(EntityType entityType, Guid entityId, EntityRelationType relationType);
 
-		void Insert(object sender, EntityRelationItem r);
+		void Insert(object sender, EntityRelationItem relation);
 
-		void DeleteRemove(object sender, EntityType l, Guid li, EntityType ri, Guid ro, EntityRelationType s);
+		void DeleteRemove(object sender, EntityType leftType, Guid leftId, EntityType rightType, Guid rightId, EntityRelationType relationType);
 
-		void DeleteRemove(object sender, EntityRelationItem r);
+		void DeleteRemove(object sender, EntityRelationItem relation);
 
-		void MoveLink(object sender, EntityRelationItem o, EntityRelationItem r);
+		void MoveLink(object sender, EntityRelationItem oldRelation, EntityRelationItem newRelation);
 
 		void Load();
 	}
