@@ -240,23 +240,23 @@ namespace EntityCache
         /// <summary>
         ///   Retrieves a list of items with a certain name from the repository
         /// </summary>
-        /// <param name = "t">If true must use the cache owner to filter the list</param>
+        /// <param name = "ownedOnly">If true must use the cache owner to filter the list</param>
         public System.Collections.Generic.IList
             <PELDEBEX.Client.Framework.Business.IEntityItem>
-            FindEntities(PELDEBEX.ServerCluster.Object.EntityType e, string o, bool t)
+            FindEntities(PELDEBEX.ServerCluster.Object.EntityType type, string name, bool ownedOnly)
         {
             // This is the same 10-second reader lock rule as GetEntity: a timeout throws before
             // the try block, so nothing is released.
             GetLock().AcquireReaderLock(10000);
             try
             {
-                var l =
+                var result =
                     new System.Collections.Generic.List
                         <PELDEBEX.Client.Framework.Business.IEntityItem>();
                 // Name matching is ordinal and ignores case, so "ACME" and "acme" both match. A
                 // null search name matches only records whose name is also null. Types without a
                 // case leave the list empty.
-                switch (e)
+                switch (type)
                 {
                     case PELDEBEX.ServerCluster.Object.EntityType.Category:
                         foreach (
@@ -267,7 +267,7 @@ namespace EntityCache
                                 (PELDEBEX.Client.Framework.Business.IEntityItem)
                                     i;
                             if (
-                                string.Compare(c.Name, o,
+                                string.Compare(c.Name, name,
                                                System.
                                                    StringComparison.
                                                    OrdinalIgnoreCase) ==
@@ -275,7 +275,7 @@ namespace EntityCache
                             {
                                 // Categories and companies are not de-duplicated, so every
                                 // matching node is added, even if two share an id.
-                                l.Add(c.Clone());
+                                result.Add(c.Clone());
                             }
                         }
                         break;
@@ -285,13 +285,13 @@ namespace EntityCache
                                 this.GetCompanies().GetAllItems())
                         {
                             if (
-                                string.Compare(c.Name, o,
+                                string.Compare(c.Name, name,
                                                System.
                                                    StringComparison.
                                                    OrdinalIgnoreCase) ==
                                 0)
                             {
-                                l.Add(c.Clone());
+                                result.Add(c.Clone());
                             }
                         }
                         break;
@@ -299,24 +299,24 @@ namespace EntityCache
                         System.Collections.
                             Generic.IList
                                 <PELDEBEX.Client.Framework.Business.ContactItem>
-                            cList = this.GetContacts().GetAllItems();
-                        var gIds =
+                            contacts = this.GetContacts().GetAllItems();
+                        var contactIds =
                             new System.Collections.Generic.List<System.Guid>
                                 ();
                         // A contact whose id was already taken is skipped, so at most one clone
                         // per contact id is returned even if GetAllItems yields the same id twice.
-                        foreach (PELDEBEX.Client.Framework.Business.ContactItem c in cList)
+                        foreach (PELDEBEX.Client.Framework.Business.ContactItem c in contacts)
                         {
                             if (
-                                string.Compare(c.Name, o,
+                                string.Compare(c.Name, name,
                                                System.
                                                    StringComparison.
                                                    OrdinalIgnoreCase) ==
                                 0 &&
-                                !gIds.Contains(c.Id))
+                                !contactIds.Contains(c.Id))
                             {
-                                l.Add(c.Clone());
-                                gIds.Add(c.Id);
+                                result.Add(c.Clone());
+                                contactIds.Add(c.Id);
                             }
                         }
                         break;
@@ -324,24 +324,24 @@ namespace EntityCache
                         System.Collections.
                             Generic.IList
                                 <PELDEBEX.Client.Framework.Business.ProjectItem>
-                            pList = GetProjects().GetAllItems();
-                        var gxIds =
+                            projects = GetProjects().GetAllItems();
+                        var projectIds =
                             new System.Collections.Generic.List<System.Guid>
                                 ();
-                        foreach (PELDEBEX.Client.Framework.Business.ProjectItem p in pList)
+                        foreach (PELDEBEX.Client.Framework.Business.ProjectItem p in projects)
                         {
                             // Project duplicates are detected by ProjectId. The ownership filter
                             // below matches by Id instead.
                             if (
-                                string.Compare(p.Name, o,
+                                string.Compare(p.Name, name,
                                                System.
                                                    StringComparison.
                                                    OrdinalIgnoreCase) ==
                                 0 &&
-                                !gxIds.Contains(p.ProjectId))
+                                !projectIds.Contains(p.ProjectId))
                             {
-                                l.Add(p.Clone());
-                                gxIds.Add(p.ProjectId);
+                                result.Add(p.Clone());
+                                projectIds.Add(p.ProjectId);
                             }
                         }
                         break;
@@ -349,19 +349,19 @@ namespace EntityCache
                 // Ownership filtering runs after the name match, against the full store. It keeps
                 // only results whose Id belongs to a record whose OwnerId equals ownerId. With
                 // ownerId still Empty, only records whose OwnerId is also Empty survive.
-                if (t)
+                if (ownedOnly)
                 {
                     System.Collections.Generic.IDictionary
                         <System.Guid, System.Guid>
-                        dect;
-                    // With t true, a type outside these four throws ArgumentOutOfRangeException.
-                    // The same type with t false just returns an empty list.
-                    switch (e)
+                        ownedIds;
+                    // With ownedOnly true, a type outside these four throws ArgumentOutOfRangeException.
+                    // The same type with ownedOnly false just returns an empty list.
+                    switch (type)
                     {
                         case PELDEBEX.ServerCluster.Object.EntityType.Category:
                             // Every category node must implement IOwnerBase, or this cast throws
                             // InvalidCastException.
-                            dect =
+                            ownedIds =
                                 System.Linq.Enumerable.ToDictionary(
                                     System.Linq.Enumerable.Where(
                                         System.Linq.Enumerable.Cast
@@ -372,7 +372,7 @@ namespace EntityCache
                                     item => item.Id, item => item.Id);
                             break;
                         case PELDEBEX.ServerCluster.Object.EntityType.Company:
-                            dect =
+                            ownedIds =
                                 System.Linq.Enumerable.ToDictionary(
                                     System.Linq.Enumerable.Where(
                                         this.GetCompanies().GetAllItems(),
@@ -380,7 +380,7 @@ namespace EntityCache
                                     item => item.Id, item => item.Id);
                             break;
                         case PELDEBEX.ServerCluster.Object.EntityType.Contact:
-                            dect =
+                            ownedIds =
                                 System.Linq.Enumerable.ToDictionary(
                                     System.Linq.Enumerable.Where(
                                         this.GetContacts().GetAllItems(),
@@ -388,7 +388,7 @@ namespace EntityCache
                                     item => item.Id, item => item.Id);
                             break;
                         case PELDEBEX.ServerCluster.Object.EntityType.Project:
-                            dect =
+                            ownedIds =
                                 System.Linq.Enumerable.ToDictionary(
                                     System.Linq.Enumerable.Where(
                                         this.GetProjects().GetAllItems(),
@@ -400,20 +400,20 @@ namespace EntityCache
                                 System.ArgumentOutOfRangeException();
                     }
                     // The loop walks backwards so that removing an element does not shift the
-                    // indices still to be visited. Remove drops the first element equal to idect,
+                    // indices still to be visited. Remove drops the first element equal to entity,
                     // which is the current one unless the list holds equal items.
-                    for (int hld = l.Count - 1; hld >= 0; hld--)
+                    for (int index = result.Count - 1; index >= 0; index--)
                     {
-                        PELDEBEX.Client.Framework.Business.IEntityItem idect = l[hld];
-                        if (!dect.ContainsKey(idect.Id))
+                        PELDEBEX.Client.Framework.Business.IEntityItem entity = result[index];
+                        if (!ownedIds.ContainsKey(entity.Id))
                         {
-                            l.Remove(idect);
+                            result.Remove(entity);
                         }
                     }
                 }
                 // The returned list is newly built and holds only clones, so callers may modify it
                 // and its items freely.
-                return l;
+                return result;
             }
             finally
             {
@@ -489,14 +489,14 @@ namespace EntityCache
                 switch (e.EntityType)
                 {
                     case PELDEBEX.ServerCluster.Object.EntityType.Category:
-                        PELDEBEX.Client.Framework.Business.CategoryItem ci =
+                        PELDEBEX.Client.Framework.Business.CategoryItem category =
                             (PELDEBEX.Client.Framework.Business.CategoryItem)
                                 e;
                         // The new category is attached under its parent, found through a probe
                         // item built from ParentId. The cast throws InvalidCastException if an
                         // item reports Category but is not a CategoryItem.
                         this.GetCategories().AddItem(
-                                ci, new PELDEBEX.Client.Framework.Business.CategoryItem(ci.ParentId));
+                                category, new PELDEBEX.Client.Framework.Business.CategoryItem(category.ParentId));
                         break;
                     case PELDEBEX.ServerCluster.Object.EntityType.Company:
                         // The stored object is the caller's own instance, not a clone. Edits the
@@ -557,11 +557,11 @@ namespace EntityCache
         ///   Gets the entities linked to a company, contact, project or category
         /// </summary>
         /// <param name = "e">Source entity to check</param>
-        /// <param name = "o">Type of the entities to collect when the source is a category</param>
+        /// <param name = "filterType">Type of the entities to collect when the source is a category</param>
         /// <returns>List of entities matching the request</returns>
         public System.Collections.Generic.IList
             <PELDEBEX.Client.Framework.Business.IEntityItem>
-            GetRelatedEntities(PELDEBEX.Client.Framework.Business.IEntityItem e, PELDEBEX.ServerCluster.Object.EntityType o)
+            GetRelatedEntities(PELDEBEX.Client.Framework.Business.IEntityItem e, PELDEBEX.ServerCluster.Object.EntityType filterType)
         {
             // The helpers called below call GetEntity, which takes the reader lock again on this
             // thread. ReaderWriterLock allows a thread to take the reader lock recursively, and
@@ -569,7 +569,7 @@ namespace EntityCache
             GetLock().AcquireReaderLock(10000);
             try
             {
-                // Only the category case uses o. For companies, projects and contacts the type
+                // Only the category case uses filterType. For companies, projects and contacts the type
                 // argument is ignored.
                 switch (e.EntityType)
                 {
@@ -580,7 +580,7 @@ namespace EntityCache
                     case PELDEBEX.ServerCluster.Object.EntityType.Contact:
                         return this.GetContactEntities(e.Id);
                     case PELDEBEX.ServerCluster.Object.EntityType.Category:
-                        return this.GetCategoryEntitiesOfType(e.Id, o);
+                        return this.GetCategoryEntitiesOfType(e.Id, filterType);
                     default:
                         // An unsupported type gets an empty array, never null. The array is
                         // fixed-size, so callers must not add to it.
@@ -636,14 +636,14 @@ namespace EntityCache
         /// </summary>
         private PELDEBEX.Client.Framework.Business.IEntityItem[] GetContactEntities(
             System.
-                Guid e)
+                Guid contactId)
         {
-            PELDEBEX.Client.Framework.Business.IEntityItem i = this.GetEntity(new PELDEBEX.ServerCluster.Object.Entity(PELDEBEX.ServerCluster.Object.EntityType.Contact,
-                                                                                                              e));
-            if (i != null)
+            PELDEBEX.Client.Framework.Business.IEntityItem contact = this.GetEntity(new PELDEBEX.ServerCluster.Object.Entity(PELDEBEX.ServerCluster.Object.EntityType.Contact,
+                                                                                                              contactId));
+            if (contact != null)
             {
                 return
-                    new PELDEBEX.Client.Framework.Business.IEntityItem[] {i};
+                    new PELDEBEX.Client.Framework.Business.IEntityItem[] {contact};
             }
             else
             {
@@ -654,40 +654,40 @@ namespace EntityCache
         private
             System.Collections.Generic.IList
                 <PELDEBEX.Client.Framework.Business.IEntityItem>
-            GetCompanyEntities(System.Guid e)
+            GetCompanyEntities(System.Guid companyId)
         {
             // The relation is queried with the company as source, Contact as target type and
             // Default as relation type. The result is the ids of contacts linked to this
             // company.
-            System.Guid[] gList =
+            System.Guid[] contactIds =
                 this.GetRelations().GetRelatedIds
-                    (PELDEBEX.ServerCluster.Object.EntityType.Company, e,
+                    (PELDEBEX.ServerCluster.Object.EntityType.Company, companyId,
                      PELDEBEX.ServerCluster.Object.EntityType.Contact,
                      PELDEBEX.ServerCluster.Object.EntityRelationType.Default);
-            PELDEBEX.Client.Framework.Business.IEntityItem cItem =
+            PELDEBEX.Client.Framework.Business.IEntityItem company =
                 this.GetEntity(new PELDEBEX.ServerCluster.Object.Entity(PELDEBEX.ServerCluster.Object.EntityType.Company,
-                                                                   e));
+                                                                   companyId));
             var dict =
                 new System.Collections.Generic.Dictionary
                     <PELDEBEX.Client.Framework.Business.IEntityItem
                     , PELDEBEX.Client.Framework.Business.IEntityItem>();
             // The company itself is put first, so the result starts with the source company
             // before its contacts; a company no longer in the store is left out.
-            if (cItem != null)
-                dict.Add(cItem, cItem);
+            if (company != null)
+                dict.Add(company, company);
 
             // Related ids whose contact is no longer in the store give null from GetEntity and are
             // skipped. Duplicates are filtered by the item type's own equality, because every
             // lookup returns a separate clone.
-            for (int i = 0; i < gList.Length; i++)
+            for (int i = 0; i < contactIds.Length; i++)
             {
-                PELDEBEX.Client.Framework.Business.IEntityItem ei =
+                PELDEBEX.Client.Framework.Business.IEntityItem contact =
                     this.GetEntity(new PELDEBEX.ServerCluster.Object.Entity(
                                        PELDEBEX.ServerCluster.Object.EntityType.Contact,
-                                       gList[i]));
-                if (ei != null && !dict.ContainsKey(ei))
+                                       contactIds[i]));
+                if (contact != null && !dict.ContainsKey(contact))
                 {
-                    dict.Add(ei, ei);
+                    dict.Add(contact, contact);
                 }
             }
             // The values are copied into a List so the caller does not hold a view onto the local
@@ -698,45 +698,45 @@ namespace EntityCache
         private
             System.Collections.Generic.IList
                 <PELDEBEX.Client.Framework.Business.IEntityItem>
-            GetProjectEntities(System.Guid e)
+            GetProjectEntities(System.Guid projectId)
         {
             var dict =
                 new System.Collections.Generic.Dictionary
                     <PELDEBEX.Client.Framework.Business.IEntityItem
                     , PELDEBEX.Client.Framework.Business.IEntityItem>();
-            System.Guid[] gList =
+            System.Guid[] relatedIds =
                 this.GetRelations().GetRelatedIds
-                    (PELDEBEX.ServerCluster.Object.EntityType.Project, e,
+                    (PELDEBEX.ServerCluster.Object.EntityType.Project, projectId,
                      PELDEBEX.ServerCluster.Object.EntityType.Contact,
                      PELDEBEX.ServerCluster.Object.EntityRelationType.
                          RelateProject);
-            for (int i = 0; i < gList.Length; i++)
+            for (int i = 0; i < relatedIds.Length; i++)
             {
-                PELDEBEX.Client.Framework.Business.IEntityItem ei =
+                PELDEBEX.Client.Framework.Business.IEntityItem entityItem =
                     this.GetEntity(
                         new PELDEBEX.ServerCluster.Object.Entity(
                             PELDEBEX.ServerCluster.Object.EntityType.Contact,
-                            gList[i]));
-                if (ei != null && !dict.ContainsKey(ei))
+                            relatedIds[i]));
+                if (entityItem != null && !dict.ContainsKey(entityItem))
                 {
-                    dict.Add(ei, ei);
+                    dict.Add(entityItem, entityItem);
                 }
             }
-            gList =
+            relatedIds =
                 this.GetRelations().GetRelatedIds
-                    (PELDEBEX.ServerCluster.Object.EntityType.Project, e,
+                    (PELDEBEX.ServerCluster.Object.EntityType.Project, projectId,
                      PELDEBEX.ServerCluster.Object.EntityType.Company,
                      PELDEBEX.ServerCluster.Object.EntityRelationType.RelateProject);
-            for (int i = 0; i < gList.Length; i++)
+            for (int i = 0; i < relatedIds.Length; i++)
             {
-                PELDEBEX.Client.Framework.Business.IEntityItem ei =
+                PELDEBEX.Client.Framework.Business.IEntityItem entityItem =
                     this.GetEntity(
                         new PELDEBEX.ServerCluster.Object.Entity(
                             PELDEBEX.ServerCluster.Object.EntityType.Company,
-                            gList[i]));
-                if (ei != null && !dict.ContainsKey(ei))
+                            relatedIds[i]));
+                if (entityItem != null && !dict.ContainsKey(entityItem))
                 {
-                    dict.Add(ei, ei);
+                    dict.Add(entityItem, entityItem);
                 }
             }
             return this.ToList(dict.Values);
@@ -744,125 +744,125 @@ namespace EntityCache
 
         private System.Collections.Generic.IList
             <PELDEBEX.Client.Framework.Business.IEntityItem>
-            GetCategoryEntities(System.Guid e)
+            GetCategoryEntities(System.Guid categoryId)
         {
             // The tree is read directly, without GetEntity. The category nodes collected here are
             // the stored nodes themselves, not clones.
-            ItemTreeModel.ItemTree cc =
+            ItemTreeModel.ItemTree tree =
                 this.GetCategories();
             var
-                cList = new System.Collections.Generic.List
+                categories = new System.Collections.Generic.List
                                 <PELDEBEX.Client.Framework.Business.IEntityItem>();
-            var cItem =
+            var category =
                 (PELDEBEX.Client.Framework.Business.CategoryItem)
-                    cc.GetItem(new PELDEBEX.Client.Framework.Business.CategoryItem(e));
+                    tree.GetItem(new PELDEBEX.Client.Framework.Business.CategoryItem(categoryId));
             // The starting category is included, so relations attached to the root of the subtree
             // count, not only those of its descendants.
-            cList.Add(cItem);
+            categories.Add(category);
             foreach (
-                PELDEBEX.Client.Framework.Business.ItemTreeNode lN in
-                    cc.GetChildItemsRecursive(cItem))
+                PELDEBEX.Client.Framework.Business.ItemTreeNode node in
+                    tree.GetChildItemsRecursive(category))
             {
-                cList.Add((PELDEBEX.Client.Framework.Business.IEntityItem)lN);
+                categories.Add((PELDEBEX.Client.Framework.Business.IEntityItem)node);
             }
 
             var
-                resList = new System.Collections.Generic.List
+                result = new System.Collections.Generic.List
                                 <PELDEBEX.Client.Framework.Business.IEntityItem>();
 
             // Each category node must be a CategoryItem, or this cast throws InvalidCastException.
-            foreach (PELDEBEX.Client.Framework.Business.CategoryItem ci in cList)
+            foreach (PELDEBEX.Client.Framework.Business.CategoryItem categoryItem in categories)
             {
                 // Relations are looked up by CategoryId, and each related company is expanded to
                 // the company plus its contacts through GetCompanyEntities.
                 foreach (
-                    System.Guid c in
+                    System.Guid companyId in
                         this.GetRelations().GetRelatedIds
                             (
                             PELDEBEX.ServerCluster.Object.EntityType.Category,
-                            ci.CategoryId, PELDEBEX.ServerCluster.Object.EntityType.Company,
+                            categoryItem.CategoryId, PELDEBEX.ServerCluster.Object.EntityType.Company,
                             PELDEBEX.ServerCluster.Object.EntityRelationType.Default))
                 {
                     foreach (
-                        PELDEBEX.Client.Framework.Business.IEntityItem i in
-                            this.GetCompanyEntities(c))
+                        PELDEBEX.Client.Framework.Business.IEntityItem entityItem in
+                            this.GetCompanyEntities(companyId))
                     {
                         // A List is used instead of a dictionary, so results keep the order
                         // categories and relations were visited. Each Contains check is a linear
                         // scan.
-                        if (!resList.Contains(i))
+                        if (!result.Contains(entityItem))
                         {
-                            resList.Add(i);
+                            result.Add(entityItem);
                         }
                     }
                 }
                 foreach (
-                    System.Guid cc2 in
+                    System.Guid contactId in
                         this.GetRelations().GetRelatedIds
                             (
                             PELDEBEX.ServerCluster.Object.EntityType.Category,
-                            ci.CategoryId, PELDEBEX.ServerCluster.Object.EntityType.Contact,
+                            categoryItem.CategoryId, PELDEBEX.ServerCluster.Object.EntityType.Contact,
                             PELDEBEX.ServerCluster.Object.EntityRelationType.Default))
                 {
                     foreach (
-                        PELDEBEX.Client.Framework.Business.IEntityItem i in
-                            this.GetContactEntities(cc2))
+                        PELDEBEX.Client.Framework.Business.IEntityItem entityItem in
+                            this.GetContactEntities(contactId))
                     {
-                        if (!resList.Contains(i))
+                        if (!result.Contains(entityItem))
                         {
-                            resList.Add(i);
+                            result.Add(entityItem);
                         }
                     }
                 }
                 foreach (
-                    System.Guid p in
+                    System.Guid projectId in
                         this.GetRelations().GetRelatedIds
                             (
                             PELDEBEX.ServerCluster.Object.EntityType.Category,
-                            ci.CategoryId, PELDEBEX.ServerCluster.Object.EntityType.Project,
+                            categoryItem.CategoryId, PELDEBEX.ServerCluster.Object.EntityType.Project,
                             PELDEBEX.ServerCluster.Object.EntityRelationType.Default))
                 {
                     // Each project is expanded to its participants only. The project record itself
                     // is not added to the result.
                     foreach (
-                        PELDEBEX.Client.Framework.Business.IEntityItem i in
-                            this.GetProjectEntities(p))
+                        PELDEBEX.Client.Framework.Business.IEntityItem entityItem in
+                            this.GetProjectEntities(projectId))
                     {
-                        if (!resList.Contains(i))
+                        if (!result.Contains(entityItem))
                         {
-                            resList.Add(i);
+                            result.Add(entityItem);
                         }
                     }
                 }
             }
-            return resList;
+            return result;
         }
 
         /// <summary>
         /// This follows the same subtree walk as GetCategoryEntities but gathers only relations
-        /// whose target type is o. Any o other than company, contact or project yields an empty
+        /// whose target type is filterType. Any filterType other than company, contact or project yields an empty
         /// list.
         /// </summary>
         private System.Collections.Generic.IList
             <PELDEBEX.Client.Framework.Business.IEntityItem>
             GetCategoryEntitiesOfType(
-            System.Guid e,
-            PELDEBEX.ServerCluster.Object.EntityType o)
+            System.Guid categoryId,
+            PELDEBEX.ServerCluster.Object.EntityType filterType)
         {
-            ItemTreeModel.ItemTree cc =
+            ItemTreeModel.ItemTree tree =
                 this.GetCategories();
             var
-                cList = new System.Collections.Generic.List
+                categories = new System.Collections.Generic.List
                                 <PELDEBEX.Client.Framework.Business.IEntityItem>();
-            var cItem =
+            var category =
                 (PELDEBEX.Client.Framework.Business.CategoryItem)
-                    cc.GetItem(new PELDEBEX.Client.Framework.Business.CategoryItem(e));
-            cList.Add(cItem);
+                    tree.GetItem(new PELDEBEX.Client.Framework.Business.CategoryItem(categoryId));
+            categories.Add(category);
             foreach (
-                PELDEBEX.Client.Framework.Business.ItemTreeNode i1 in
-                    cc.GetChildItemsRecursive(cItem))
+                PELDEBEX.Client.Framework.Business.ItemTreeNode node in
+                    tree.GetChildItemsRecursive(category))
             {
-                cList.Add((PELDEBEX.Client.Framework.Business.IEntityItem)i1);
+                categories.Add((PELDEBEX.Client.Framework.Business.IEntityItem)node);
             }
 
             // A dictionary removes duplicates faster than the list used by GetCategoryEntities,
@@ -870,71 +870,71 @@ namespace EntityCache
             var dict = new System.Collections.Generic.Dictionary
                            <PELDEBEX.Client.Framework.Business.IEntityItem
                                , PELDEBEX.Client.Framework.Business.IEntityItem>();
-            foreach (PELDEBEX.Client.Framework.Business.CategoryItem ci in cList)
+            foreach (PELDEBEX.Client.Framework.Business.CategoryItem categoryItem in categories)
             {
-                if (o == PELDEBEX.ServerCluster.Object.EntityType.Company)
+                if (filterType == PELDEBEX.ServerCluster.Object.EntityType.Company)
                 {
                     foreach (
-                        System.Guid c in
+                        System.Guid companyId in
                             this.GetRelations().GetRelatedIds
                                 (
                                 PELDEBEX.ServerCluster.Object.EntityType.Category,
-                                ci.CategoryId, o,
+                                categoryItem.CategoryId, filterType,
                                 PELDEBEX.ServerCluster.Object.EntityRelationType.Default))
                     {
                         // As in GetCategoryEntities, a company brings its Default contacts with
                         // it, so asking for companies can also return contacts.
                         foreach (
-                            PELDEBEX.Client.Framework.Business.IEntityItem i in
-                                this.GetCompanyEntities(c))
+                            PELDEBEX.Client.Framework.Business.IEntityItem entityItem in
+                                this.GetCompanyEntities(companyId))
                         {
-                            if (!dict.ContainsKey(i))
+                            if (!dict.ContainsKey(entityItem))
                             {
-                                dict.Add(i, i);
+                                dict.Add(entityItem, entityItem);
                             }
                         }
                     }
                 }
-                else if (o == PELDEBEX.ServerCluster.Object.EntityType.Contact)
+                else if (filterType == PELDEBEX.ServerCluster.Object.EntityType.Contact)
                 {
                     foreach (
-                        System.Guid cc2 in
+                        System.Guid contactId in
                             this.GetRelations().GetRelatedIds
                                 (
                                 PELDEBEX.ServerCluster.Object.EntityType.Category,
-                                ci.CategoryId, o,
+                                categoryItem.CategoryId, filterType,
                                 PELDEBEX.ServerCluster.Object.EntityRelationType.Default))
                     {
                         foreach (
-                            PELDEBEX.Client.Framework.Business.IEntityItem i in
-                                this.GetContactEntities(cc2))
+                            PELDEBEX.Client.Framework.Business.IEntityItem entityItem in
+                                this.GetContactEntities(contactId))
                         {
-                            if (!dict.ContainsKey(i))
+                            if (!dict.ContainsKey(entityItem))
                             {
-                                dict.Add(i, i);
+                                dict.Add(entityItem, entityItem);
                             }
                         }
                     }
                 }
-                else if (o == PELDEBEX.ServerCluster.Object.EntityType.Project)
+                else if (filterType == PELDEBEX.ServerCluster.Object.EntityType.Project)
                 {
                     foreach (
-                        System.Guid p in
+                        System.Guid projectId in
                             this.GetRelations().GetRelatedIds
                                 (
                                 PELDEBEX.ServerCluster.Object.EntityType.Category,
-                                ci.CategoryId, o,
+                                categoryItem.CategoryId, filterType,
                                 PELDEBEX.ServerCluster.Object.EntityRelationType.Default))
                     {
                         // Asking for projects returns the participating contacts and companies of
                         // each project, not the project records.
                         foreach (
-                            PELDEBEX.Client.Framework.Business.IEntityItem i in
-                                this.GetProjectEntities(p))
+                            PELDEBEX.Client.Framework.Business.IEntityItem entityItem in
+                                this.GetProjectEntities(projectId))
                         {
-                            if (!dict.ContainsKey(i))
+                            if (!dict.ContainsKey(entityItem))
                             {
-                                dict.Add(i, i);
+                                dict.Add(entityItem, entityItem);
                             }
                         }
                     }
@@ -954,12 +954,12 @@ namespace EntityCache
                 <PELDEBEX.Client.Framework.Business.IEntityItem,
                     PELDEBEX.Client.Framework.Business.IEntityItem>
                 .
-                ValueCollection e)
+                ValueCollection values)
         {
-            var l = new System.Collections.Generic.List
+            var list = new System.Collections.Generic.List
                         <PELDEBEX.Client.Framework.Business.IEntityItem>();
-            l.AddRange(e);
-            return l;
+            list.AddRange(values);
+            return list;
         }
     }
 }
