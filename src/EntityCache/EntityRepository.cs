@@ -49,7 +49,7 @@ namespace EntityCache
 
         private readonly
             ItemTreeModel.ItemTree
-            sharedCategories;
+            roleTree;
 
         #endregion
 
@@ -59,7 +59,7 @@ namespace EntityCache
             ownerId = System.Guid.Empty;
             repositoryLock = new System.Threading.ReaderWriterLock();
             categories = new ItemTreeModel.ItemTree();
-            sharedCategories = new ItemTreeModel.ItemTree();
+            roleTree = new ItemTreeModel.ItemTree();
             privateCategories = new ItemTreeModel.ItemTree();
             companies =
                 new CompanyItems.ActiveCompanies();
@@ -94,9 +94,9 @@ namespace EntityCache
             return categories;
         }
 
-        public ItemTreeModel.ItemTree GetSharedCategories()
+        public ItemTreeModel.ItemTree GetRoleTree()
         {
-            return sharedCategories;
+            return roleTree;
         }
 
         public ItemTreeModel.ItemTree
@@ -150,7 +150,7 @@ namespace EntityCache
         {
             GetCategories().Reset();
             GetPrivateCategories().Reset();
-            GetSharedCategories().Reset();
+            GetRoleTree().Reset();
             GetCompanies().Reset();
             GetContacts().Reset();
             GetProjects().Reset();

@@ -51,7 +51,7 @@ namespace UserDirectory
             {
                 // Callers receive a copy of the tree, so sorting or editing it cannot disturb the
                 // shared one.
-                return _repository.GetSharedCategories().Clone(comparer);
+                return _repository.GetRoleTree().Clone(comparer);
             }
             finally
             {
@@ -68,11 +68,11 @@ namespace UserDirectory
                 // the second exception.
                 if (_currentUserEntity != null)
                 {
-                    UserItem itemByEntity = (UserItem)_repository.GetUsers().GetItem(_currentUserEntity.Id);
-                    if (itemByEntity != null)
+                    UserItem user = (UserItem)_repository.GetUsers().GetItem(_currentUserEntity.Id);
+                    if (user != null)
                     {
                         // A clone is returned so callers cannot change the cached user.
-                        return (UserItem)itemByEntity.Clone();
+                        return (UserItem)user.Clone();
                     }
                     throw new ApplicationException(string.Format(Resources.StringTable.GetString(4616), _currentUserEntity.Id));
                 }
@@ -153,7 +153,7 @@ namespace UserDirectory
             {
                 // A probe item carrying only the Id locates the user node. That node's parent is
                 // the user's role node, whose role is cloned.
-                return ((UserTreeItem)_repository.GetSharedCategories().GetItem(new UserTreeItem(new UserItem(userId))).Parent).RoleItem.Clone();
+                return ((UserTreeItem)_repository.GetRoleTree().GetItem(new UserTreeItem(new UserItem(userId))).Parent).RoleItem.Clone();
             }
             finally
             {
@@ -191,23 +191,23 @@ namespace UserDirectory
             _repository.GetLock().AcquireReaderLock(10000);
             try
             {
-                UserTreeItem userTreeItem = (UserTreeItem)_repository.GetSharedCategories().GetItem(new UserTreeItem(new RoleItem(roleId)));
-                ArrayList arrayList = new ArrayList();
+                UserTreeItem roleNode = (UserTreeItem)_repository.GetRoleTree().GetItem(new UserTreeItem(new RoleItem(roleId)));
+                ArrayList userList = new ArrayList();
                 // Only the role node's direct user children are collected; nested role nodes and
                 // their users are not included.
-                foreach (UserTreeItem item in userTreeItem.Nodes)
+                foreach (UserTreeItem item in roleNode.Nodes)
                 {
                     if (item.Type == UserTreeItem.ItemType.User)
                     {
-                        arrayList.Add(item.UserItem);
+                        userList.Add(item.UserItem);
                     }
                 }
-                UserItem[] array = (UserItem[])arrayList.ToArray(typeof(UserItem));
-                for (int i = 0; i < array.Length; i++)
+                UserItem[] users = (UserItem[])userList.ToArray(typeof(UserItem));
+                for (int i = 0; i < users.Length; i++)
                 {
-                    array[i] = (UserItem)array[i].Clone();
+                    users[i] = (UserItem)users[i].Clone();
                 }
-                return array;
+                return users;
             }
             finally
             {
@@ -222,9 +222,9 @@ namespace UserDirectory
             {
                 // Users are compared through their parent role nodes. The result is whether the
                 // first user's role node includes the second's.
-                UserTreeItem itemParent = (UserTreeItem)_repository.GetSharedCategories().GetItem(new UserTreeItem(new UserItem(userId))).Parent;
-                UserTreeItem itemParent2 = (UserTreeItem)_repository.GetSharedCategories().GetItem(new UserTreeItem(new UserItem(otherUserId))).Parent;
-                return _repository.GetSharedCategories().IfIncludes(itemParent, itemParent2);
+                UserTreeItem roleNode = (UserTreeItem)_repository.GetRoleTree().GetItem(new UserTreeItem(new UserItem(userId))).Parent;
+                UserTreeItem otherRoleNode = (UserTreeItem)_repository.GetRoleTree().GetItem(new UserTreeItem(new UserItem(otherUserId))).Parent;
+                return _repository.GetRoleTree().IfIncludes(roleNode, otherRoleNode);
             }
             finally
             {
@@ -238,9 +238,9 @@ namespace UserDirectory
             try
             {
                 // Same comparison as IfHigherUserLevel, applied directly to the two role nodes.
-                UserTreeItem firstItem = (UserTreeItem)_repository.GetSharedCategories().GetItem(new UserTreeItem(new RoleItem(roleId)));
-                UserTreeItem secondItem = (UserTreeItem)_repository.GetSharedCategories().GetItem(new UserTreeItem(new RoleItem(otherRoleId)));
-                return _repository.GetSharedCategories().IfIncludes(firstItem, secondItem);
+                UserTreeItem firstItem = (UserTreeItem)_repository.GetRoleTree().GetItem(new UserTreeItem(new RoleItem(roleId)));
+                UserTreeItem secondItem = (UserTreeItem)_repository.GetRoleTree().GetItem(new UserTreeItem(new RoleItem(otherRoleId)));
+                return _repository.GetRoleTree().IfIncludes(firstItem, secondItem);
             }
             finally
             {
@@ -264,18 +264,18 @@ namespace UserDirectory
                 _currentUserEntity = new Entity(EntityType.User, _repository.ownerId);
                 Logger.LogDebug(Resources.StringTable.GetString(4724));
                 DateTime utcNow = DateTime.UtcNow;
-                IList<UserShort> source = _server.UserDB.ReadAll();
-                IDictionary<Guid, Role> dictionary = new Dictionary<Guid, Role>();
-                foreach (UserShort item in source)
+                IList<UserShort> users = _server.UserDB.ReadAll();
+                IDictionary<Guid, Role> roles = new Dictionary<Guid, Role>();
+                foreach (UserShort user in users)
                 {
                     try
                     {
                         // A user that fails to insert is logged and skipped. Its role is recorded
                         // only when the insert succeeds.
-                        _repository.GetUsers().Insert(item.Id, new UserItem(item));
+                        _repository.GetUsers().Insert(user.Id, new UserItem(user));
                         // Keyed by role Id so each role appears once. When users share a role, the
                         // last user's Role object is the one kept.
-                        dictionary[item.Role.Id] = item.Role;
+                        roles[user.Role.Id] = user.Role;
                     }
                     catch (Exception ex)
                     {
@@ -284,16 +284,16 @@ namespace UserDirectory
                 }
                 // The root is a placeholder role with an empty Guid and empty name, under which
                 // every real role node is placed.
-                Role roleItem = new Role
+                Role rootRole = new Role
                 {
                     Id = Guid.Empty,
                     Name = string.Empty
                 };
-                _repository.GetSharedCategories().RootItem = new UserTreeItem(roleItem)
+                _repository.GetRoleTree().RootItem = new UserTreeItem(rootRole)
                 {
                     ImageIndex = ControlIconList.Group
                 };
-                BuildRoleTree(_repository.GetSharedCategories(), (UserTreeItem)_repository.GetSharedCategories().RootItem, dictionary.Values, source);
+                BuildRoleTree(_repository.GetRoleTree(), (UserTreeItem)_repository.GetRoleTree().RootItem, roles.Values, users);
                 TimeSpan timeSpan = (DateTime.UtcNow - utcNow);
                 Logger.LogDebug(Resources.StringTable.GetString(4826), timeSpan.TotalMilliseconds);
             }
@@ -305,26 +305,26 @@ namespace UserDirectory
             }
         }
 
-        private void BuildRoleTree(IItemTree tree, UserTreeItem rootItem, IEnumerable<Role> roles, IList<UserShort> source)
+        private void BuildRoleTree(IItemTree tree, UserTreeItem rootItem, IEnumerable<Role> roles, IList<UserShort> users)
         {
-            foreach (Role roleItem in roles)
+            foreach (Role role in roles)
             {
-                UserTreeItem item = new UserTreeItem(roleItem)
+                UserTreeItem roleNode = new UserTreeItem(role)
                 {
                     ImageIndex = ControlIconList.Group
                 };
-                tree.AddItem(item, rootItem);
+                tree.AddItem(roleNode, rootItem);
                 // Users are matched to this role by RoleId, so a user whose RoleId has no role in
                 // the list is never added to the tree.
-                foreach (UserShort item2 in source.Where(user => user.RoleId == roleItem.Id))
+                foreach (UserShort user in users.Where(user => user.RoleId == role.Id))
                 {
-                    UserTreeItem userTreeItem = new UserTreeItem(item2);
-                    userTreeItem.ImageIndex = ControlIconList.User;
-                    tree.AddItem(userTreeItem, item);
+                    UserTreeItem userNode = new UserTreeItem(user);
+                    userNode.ImageIndex = ControlIconList.User;
+                    tree.AddItem(userNode, roleNode);
                     // The icon is set after AddItem, on the same item instance that was added.
-                    if (item2.Id == _currentUserEntity.Id)
+                    if (user.Id == _currentUserEntity.Id)
                     {
-                        userTreeItem.ImageIndex = ControlIconList.UserSystemNode;
+                        userNode.ImageIndex = ControlIconList.UserSystemNode;
                     }
                 }
             }
@@ -396,9 +396,9 @@ namespace UserDirectory
         {
             // Loaded fresh from the server on every call and not cached; this does not touch the
             // current user's account list.
-            IList<AccountBase> list = _server.AccountDB.LoadAll(userId, false);
+            IList<AccountBase> accounts = _server.AccountDB.LoadAll(userId, false);
             List<EmailAddressItem> emlAdr = new List<EmailAddressItem>();
-            foreach (AccountBase accountBase in list)
+            foreach (AccountBase accountBase in accounts)
             {
                 EmailAccount emailAccount = accountBase as EmailAccount;
                 if (emailAccount != null)
