@@ -78,17 +78,17 @@ namespace ProjectManagement
       return _cache.GetProjects().GetAllItems();
     }
 
-    public IList<ProjectItem> ProjectsFromEntity(IEntityItem e, EntityRelationType o)
+    public IList<ProjectItem> ProjectsFromEntity(IEntityItem e, EntityRelationType relationType)
     {
       // All cache lock acquisitions here wait up to 10000 ms. When they time out, ReaderWriterLock
       // throws ApplicationException.
       _cache.GetLock().AcquireReaderLock(10000);
       try
       {
-        if (o == EntityRelationType.Default || o == EntityRelationType.RelateProject)
+        if (relationType == EntityRelationType.Default || relationType == EntityRelationType.RelateProject)
         {
           Guid[] list;
-          if (o == EntityRelationType.Default)
+          if (relationType == EntityRelationType.Default)
             list = _cache.GetRelations().GetRelatedIds(e.EntityType, e.Id, EntityType.Project,
                                                               EntityRelationType.Default);
           else if (e.IfSystem)
@@ -99,9 +99,9 @@ namespace ProjectManagement
                                                               EntityRelationType.RelateProject);
 
           List<ProjectItem> businessEntities = new List<ProjectItem>();
-          foreach (Guid tempId in list)
+          foreach (Guid projectId in list)
           {
-            var entity = ProjectFromProjectId(tempId);
+            var entity = ProjectFromProjectId(projectId);
             if (entity != null)
               businessEntities.Add(entity);
           }
@@ -124,12 +124,12 @@ namespace ProjectManagement
     /// </summary>
     public ProjectLong Insert(object obj, ProjectLong project)
     {
-      ArrayList list = new ArrayList();
+      ArrayList relations = new ArrayList();
       // The writer lock is held, because the project and its relations are added to the cache
       // under it.
       _cache.GetLock().AcquireWriterLock(10000);
       ProjectItem projectItem;
-      ProjectLong tProject;
+      ProjectLong insertedProject;
       try
       {
         var nameList = _cache.FindEntities(EntityType.Project, project.Project.Name, true);
@@ -138,8 +138,8 @@ namespace ProjectManagement
         Guid nameId = nameList.Count == 0 ? Guid.Empty : nameList[0].Id;
         if (nameId != Guid.Empty && nameId != project.Project.Id)
         {
-          var strId = _cache.GetEntityName(new Entity(EntityType.Project, nameId));
-          throw new AccessCacheException(AccessCacheExceptionType.DuplicateName, strId);
+          var name = _cache.GetEntityName(new Entity(EntityType.Project, nameId));
+          throw new AccessCacheException(AccessCacheExceptionType.DuplicateName, name);
         }
 
         foreach (Entity c in project.BusinessEntities)
@@ -163,28 +163,28 @@ namespace ProjectManagement
           }
         }
 
-        tProject = _server.ProjectDB.Insert(project);
-        Entity key = new Entity(EntityType.Project, tProject.Project.Id);
+        insertedProject = _server.ProjectDB.Insert(project);
+        Entity key = new Entity(EntityType.Project, insertedProject.Project.Id);
         // The cached item is fetched back from the server by the new Id, not built from the
         // ProjectLong that was sent.
         projectItem = (ProjectItem) CommonDB.GetItemFromServer(key);
-        _cache.GetProjects().Insert(tProject.Project.Id, projectItem);
+        _cache.GetProjects().Insert(insertedProject.Project.Id, projectItem);
         foreach (Entity entity in project.BusinessEntities)
         {
-          EntityRelationItem entityRelationItem = new EntityRelationItem(EntityType.Project, tProject.Project.Id,
+          EntityRelationItem entityRelationItem = new EntityRelationItem(EntityType.Project, insertedProject.Project.Id,
                                                                          entity.EntityType, entity.Id,
                                                                          EntityRelationType.Default);
           _cache.GetRelations().AddRelationItem(entityRelationItem);
-          list.Add(entityRelationItem);
+          relations.Add(entityRelationItem);
         }
 
         foreach (Entity entity in project.MemberEntities)
         {
-          EntityRelationItem entityRelationItem = new EntityRelationItem(EntityType.Project, tProject.Project.Id,
+          EntityRelationItem entityRelationItem = new EntityRelationItem(EntityType.Project, insertedProject.Project.Id,
                                                                          entity.EntityType, entity.Id,
                                                                          EntityRelationType.RelateProject);
           _cache.GetRelations().AddRelationItem(entityRelationItem);
-          list.Add(entityRelationItem);
+          relations.Add(entityRelationItem);
         }
       }
       finally
@@ -194,11 +194,11 @@ namespace ProjectManagement
       // Events fire after the writer lock is released, so handlers that take the cache lock cannot
       // deadlock against it. They get clones, so handlers never touch the cached instances.
       EntityItemEvents.RaiseAddEntityItem(this, projectItem.Clone(), null);
-      foreach (EntityRelationItem item in list)
+      foreach (EntityRelationItem item in relations)
       {
         EntityRelationEvents.RaiseNewLink(obj, item.Clone());
       }
-      return tProject;
+      return insertedProject;
     }
 
     /// <summary>
@@ -232,8 +232,8 @@ namespace ProjectManagement
         {
           // First throws if the TypeId is not among ProjectGlobal.ProjectTypes. With Guid.Empty
           // the old IconIndex is kept.
-          var st = ProjectGlobal.ProjectTypes.First(e => e.Id == project.Project.TypeId);
-          projectItem.IconIndex = st.IconIndex;
+          var projectType = ProjectGlobal.ProjectTypes.First(e => e.Id == project.Project.TypeId);
+          projectItem.IconIndex = projectType.IconIndex;
         }
       }
       finally
@@ -408,16 +408,16 @@ namespace ProjectManagement
       return _server.ProjectDB.GetSendNotifyEmail();
     }
 
-    public void MoveProject(ProjectItem file, IEntityItem fromOption, IEntityItem toOption, bool sendNotifyEmail)
+    public void MoveProject(ProjectItem projectItem, IEntityItem fromOption, IEntityItem toOption, bool sendNotifyEmail)
     {
-      if (file.OwnerId != _curEntity.Id && !file.AllowEditAll)
+      if (projectItem.OwnerId != _curEntity.Id && !projectItem.AllowEditAll)
       {
         throw new AccessCacheException(AccessCacheExceptionType.ProjectAuthorIsNotCurrentUser);
       }
-      var currentUser = _server.UserDB.UserFromUserId(file.OwnerId);
+      var owner = _server.UserDB.UserFromUserId(projectItem.OwnerId);
       // Stops moving the owner's contact to a target that is not a system entity, because
       // ownership could not follow it.
-      if (!toOption.IfSystem && fromOption.SystemId == currentUser.ContactId)
+      if (!toOption.IfSystem && fromOption.SystemId == owner.ContactId)
       {
         throw new AccessCacheException(AccessCacheExceptionType.MemberIsOwner);
       }
@@ -426,19 +426,19 @@ namespace ProjectManagement
       {
         // Moving the owner's contact to another system contact hands over ownership. OwnerId is
         // changed on the item only after the server call succeeds.
-        var ownerId = file.OwnerId;
-        if (fromOption.IfSystem && fromOption.SystemId == currentUser.ContactId && toOption.IfSystem)
+        var ownerId = projectItem.OwnerId;
+        if (fromOption.IfSystem && fromOption.SystemId == owner.ContactId && toOption.IfSystem)
         {
-          var mebUser = _server.UserDB.UserFromContactId(toOption.SystemId);
-          ownerId = mebUser.Id;
+          var memberUser = _server.UserDB.UserFromContactId(toOption.SystemId);
+          ownerId = memberUser.Id;
         }
         Entity sourceEntity = new Entity(fromOption.EntityType, fromOption.IfSystem ? fromOption.SystemId : fromOption.Id);
-        ProjectParticipant sourceParticipant = new ProjectParticipant(file.ProjectId, sourceEntity, Guid.Empty) { SendNotification = sendNotifyEmail };
-        Project project = new Project { Id = file.ProjectId, OwnerId = ownerId, Name = file.Name };
+        ProjectParticipant sourceParticipant = new ProjectParticipant(projectItem.ProjectId, sourceEntity, Guid.Empty) { SendNotification = sendNotifyEmail };
+        Project project = new Project { Id = projectItem.ProjectId, OwnerId = ownerId, Name = projectItem.Name };
         Entity targetEntity = new Entity(toOption.EntityType, toOption.IfSystem ? toOption.SystemId : toOption.Id);
-        ProjectParticipant targetParticipant = new ProjectParticipant(file.ProjectId, targetEntity, Guid.Empty);
+        ProjectParticipant targetParticipant = new ProjectParticipant(projectItem.ProjectId, targetEntity, Guid.Empty);
         _server.ProjectDB.MoveProject(project, sourceParticipant, targetParticipant);
-        file.OwnerId = ownerId;
+        projectItem.OwnerId = ownerId;
       }
       finally
       {
@@ -464,12 +464,12 @@ namespace ProjectManagement
         // participant entity.
         EntityRelation newRelation = new EntityRelation(relateEntityItem.EntityType, relateEntityItem.Id, participantEntity.EntityType, participantEntity.Id, EntityRelationType.Default);
         _server.ProjectDB.MoveParticipantFromEntity(projectItem.ProjectId, participant, newRelation);
-        EntityRelationItem ritem = new EntityRelationItem(newRelation);
+        EntityRelationItem relationItem = new EntityRelationItem(newRelation);
         // The new relation built here is removed from the cache and a RemoveLink event is raised,
         // unlike MoveParticipantFromProject, which adds it. Events raised here fire while the
         // writer lock is still held.
-        _cache.GetRelations().RemoveRelationItem(ritem);
-        EntityRelationEvents.RaiseRemoveLink(obj, ritem);
+        _cache.GetRelations().RemoveRelationItem(relationItem);
+        EntityRelationEvents.RaiseRemoveLink(obj, relationItem);
       }
       finally
       {
@@ -486,8 +486,8 @@ namespace ProjectManagement
       {
         throw new AccessCacheException(AccessCacheExceptionType.ProjectAuthorIsNotCurrentUser);
       }
-      var currentUser = _server.UserDB.UserFromUserId(projectItem.OwnerId);
-      if (entityItem.IfSystem && entityItem.SystemId == currentUser.ContactId)
+      var owner = _server.UserDB.UserFromUserId(projectItem.OwnerId);
+      if (entityItem.IfSystem && entityItem.SystemId == owner.ContactId)
       {
         throw new AccessCacheException(AccessCacheExceptionType.MemberIsOwner);
       }
@@ -506,9 +506,9 @@ namespace ProjectManagement
         // the server uses SystemId.
         EntityRelation newRelation = new EntityRelation(relateEntityItem.EntityType, relateEntityItem.Id, entityItem.EntityType, entityItem.Id, EntityRelationType.Default);
         _server.ProjectDB.MoveProjectParticipantFromProject(targetProject.Id, participant, newRelation);
-        EntityRelationItem ritem = new EntityRelationItem(newRelation);
-        _cache.GetRelations().AddRelationItem(ritem);
-        EntityRelationEvents.RaiseNewLink(obj, ritem);
+        EntityRelationItem relationItem = new EntityRelationItem(newRelation);
+        _cache.GetRelations().AddRelationItem(relationItem);
+        EntityRelationEvents.RaiseNewLink(obj, relationItem);
       }
       finally
       {
@@ -523,14 +523,14 @@ namespace ProjectManagement
         // Also sets the current user as a side effect, because the permission checks depend on
         // _curEntity.
         _curEntity = new Entity(EntityType.User, _cache.ownerId);
-        foreach (var contactItem in _cache.GetProjects().GetAllItems())
+        foreach (var projectItem in _cache.GetProjects().GetAllItems())
         {
           try
           {
             // Names are compared exactly and case-sensitively. The first match wins, and
             // Guid.Empty means there was no match or an error.
-            if (contactItem.ProjectName == oldName)
-              return contactItem.ProjectId;
+            if (projectItem.ProjectName == oldName)
+              return projectItem.ProjectId;
           }
           catch (Exception ex)
           {
@@ -554,7 +554,7 @@ namespace ProjectManagement
     /// Handles every project sync message. Each type with ExceptionMessage set only shows a message
     /// box to the user and leaves the cache as it is. The return value is always null.
     /// </summary>
-    private EventArgs OnContactsPurged(string module, object sender, EventArgs args)
+    private EventArgs OnSynchronizeProject(string module, object sender, EventArgs args)
     {
       var e = (SynchronizeProjectArgs)args;
       if (e.ProjectMessageType == ProjectMessageType.Get || e.ProjectMessageType == ProjectMessageType.Unshare)
@@ -628,20 +628,20 @@ namespace ProjectManagement
       _cache.GetLock().AcquireWriterLock(10000);
       try
       {
-        var et = new Entity(EntityType.Project, id);
+        var projectEntity = new Entity(EntityType.Project, id);
 
         //判断共享项目下载记录是否已经存在，如果已经存在则不用继续
-        project = _cache.GetEntity(et);
+        project = _cache.GetEntity(projectEntity);
         // The server may repeat a download message. A project already in the cache ends the call
         // early, so no events are raised for it.
         if (project != null)
           return;
 
-        project = CommonDB.GetItemFromServer(et);
+        project = CommonDB.GetItemFromServer(projectEntity);
         _cache.AddEntity(project);
         //加载参与者
-        var cList = new List<Guid>();
-        var pList = new List<Guid>();
+        var contactIds = new List<Guid>();
+        var companyIds = new List<Guid>();
         foreach (var par in pars)
         {
           // Only participants that are not yet cached are collected, and they are then fetched in
@@ -650,37 +650,37 @@ namespace ProjectManagement
           {
             if (par.ParticipantEntity.EntityType == EntityType.Contact)
             {
-              if (!cList.Contains(par.ParticipantEntity.Id))
-                cList.Add(par.ParticipantEntity.Id);
+              if (!contactIds.Contains(par.ParticipantEntity.Id))
+                contactIds.Add(par.ParticipantEntity.Id);
             }
             else if (par.ParticipantEntity.EntityType == EntityType.Company)
             {
-              if (!pList.Contains(par.ParticipantEntity.Id))
-                pList.Add(par.ParticipantEntity.Id);
+              if (!companyIds.Contains(par.ParticipantEntity.Id))
+                companyIds.Add(par.ParticipantEntity.Id);
             }
           }
-          var bisRelation = new EntityRelationItem(EntityType.Project, par.ProjectId, par.ParticipantEntity.EntityType, par.ParticipantEntity.Id, EntityRelationType.RelateProject);
-          if (_cache.GetRelations().ContainsRelation(bisRelation) == false)
+          var relation = new EntityRelationItem(EntityType.Project, par.ProjectId, par.ParticipantEntity.EntityType, par.ParticipantEntity.Id, EntityRelationType.RelateProject);
+          if (_cache.GetRelations().ContainsRelation(relation) == false)
           {
-            _cache.GetRelations().AddRelationItem(bisRelation);
-            businessEntityRelationToCache.Add(bisRelation);
+            _cache.GetRelations().AddRelationItem(relation);
+            businessEntityRelationToCache.Add(relation);
           }
         }
         //加载联系人和企业
-        if (cList.Count > 0)
+        if (contactIds.Count > 0)
         {
-          var retList = _server.ContactDB.ContactFromIds(cList);
-          foreach (var con in retList)
+          var contacts = _server.ContactDB.ContactFromIds(contactIds);
+          foreach (var contact in contacts)
           {
-            _cache.AddEntity(new ContactItem(con));
+            _cache.AddEntity(new ContactItem(contact));
           }
         }
-        if (pList.Count > 0)
+        if (companyIds.Count > 0)
         {
-          var retList = _server.CompanyDB.CompanyFromIds(pList);
-          foreach (var pro in retList)
+          var companies = _server.CompanyDB.CompanyFromIds(companyIds);
+          foreach (var company in companies)
           {
-            _cache.AddEntity(new CompanyItem(pro));
+            _cache.AddEntity(new CompanyItem(company));
           }
         }
         //加载业务数据关系
@@ -714,15 +714,15 @@ namespace ProjectManagement
       {
         foreach (var par in projectParticipants)
         {
-          EntityRelationItem bisRelation;
+          EntityRelationItem relation;
           // User participants are linked through ParticipantEntity, others through LinkEntity. The
           // insert paths use the same rule, so removal matches them.
           if (par.ParticipantType == UserEntityType.User)
-            bisRelation = new EntityRelationItem(EntityType.Project, id, par.ParticipantEntity.EntityType, par.ParticipantEntity.Id, EntityRelationType.RelateProject);
+            relation = new EntityRelationItem(EntityType.Project, id, par.ParticipantEntity.EntityType, par.ParticipantEntity.Id, EntityRelationType.RelateProject);
           else
-            bisRelation = new EntityRelationItem(EntityType.Project, id, par.LinkEntity.EntityType, par.LinkEntity.Id, EntityRelationType.RelateProject);
-          _cache.GetRelations().RemoveRelationItem(bisRelation);
-          relationshipToRemove.Add(bisRelation);
+            relation = new EntityRelationItem(EntityType.Project, id, par.LinkEntity.EntityType, par.LinkEntity.Id, EntityRelationType.RelateProject);
+          _cache.GetRelations().RemoveRelationItem(relation);
+          relationshipToRemove.Add(relation);
         }
         foreach (var entity in businessEntities)
         {
@@ -749,18 +749,18 @@ namespace ProjectManagement
 
     private void OnProjectSubscribeComplete(Guid id, IEnumerable<ProjectParticipant> pars)
     {
-      var eRelationItems = new List<EntityRelationItem>();
+      var relations = new List<EntityRelationItem>();
       _cache.GetLock().AcquireWriterLock(10000);
       try
       {
-        var et = new Entity(EntityType.Project, id);
-        if (_cache.GetEntity(et) == null)
+        var projectEntity = new Entity(EntityType.Project, id);
+        if (_cache.GetEntity(projectEntity) == null)
         {
-          IEntityItem project = CommonDB.GetItemFromServer(et);
+          IEntityItem project = CommonDB.GetItemFromServer(projectEntity);
           _cache.AddEntity(project);
         }
-        var cList = new List<Guid>();
-        var pList = new List<Guid>();
+        var contactIds = new List<Guid>();
+        var companyIds = new List<Guid>();
         foreach (var par in pars)
         {
           // Participants owned by the current owner entity are not fetched. The relation is still
@@ -769,40 +769,40 @@ namespace ProjectManagement
           {
             if (par.ParticipantEntity.EntityType == EntityType.Contact)
             {
-              if (!cList.Contains(par.ParticipantEntity.Id))
-                cList.Add(par.ParticipantEntity.Id);
+              if (!contactIds.Contains(par.ParticipantEntity.Id))
+                contactIds.Add(par.ParticipantEntity.Id);
             }
             else if (par.ParticipantEntity.EntityType == EntityType.Company)
             {
-              if (!pList.Contains(par.ParticipantEntity.Id))
-                pList.Add(par.ParticipantEntity.Id);
+              if (!companyIds.Contains(par.ParticipantEntity.Id))
+                companyIds.Add(par.ParticipantEntity.Id);
             }
           }
-          EntityRelationItem eItem;
+          EntityRelationItem relation;
           if (par.ParticipantType == UserEntityType.User)
-            eItem = new EntityRelationItem(EntityType.Project, par.ProjectId, par.ParticipantEntity.EntityType, par.ParticipantEntity.Id, EntityRelationType.RelateProject);
+            relation = new EntityRelationItem(EntityType.Project, par.ProjectId, par.ParticipantEntity.EntityType, par.ParticipantEntity.Id, EntityRelationType.RelateProject);
           else
-            eItem = new EntityRelationItem(EntityType.Project, par.ProjectId, par.LinkEntity.EntityType, par.LinkEntity.Id, EntityRelationType.RelateProject);
-          if (_cache.GetRelations().ContainsRelation(eItem) == false)
+            relation = new EntityRelationItem(EntityType.Project, par.ProjectId, par.LinkEntity.EntityType, par.LinkEntity.Id, EntityRelationType.RelateProject);
+          if (_cache.GetRelations().ContainsRelation(relation) == false)
           {
-            _cache.GetRelations().AddRelationItem(eItem);
-            eRelationItems.Add(eItem);
+            _cache.GetRelations().AddRelationItem(relation);
+            relations.Add(relation);
           }
         }
-        if (cList.Count > 0)
+        if (contactIds.Count > 0)
         {
-          var retList = _server.ContactDB.ContactFromIds(cList);
-          foreach (var con in retList)
+          var contacts = _server.ContactDB.ContactFromIds(contactIds);
+          foreach (var contact in contacts)
           {
-            _cache.AddEntity(new ContactItem(con));
+            _cache.AddEntity(new ContactItem(contact));
           }
         }
-        if (pList.Count > 0)
+        if (companyIds.Count > 0)
         {
-          var retList = _server.CompanyDB.CompanyFromIds(pList);
-          foreach (var pro in retList)
+          var companies = _server.CompanyDB.CompanyFromIds(companyIds);
+          foreach (var company in companies)
           {
-            _cache.AddEntity(new CompanyItem(pro));
+            _cache.AddEntity(new CompanyItem(company));
           }
         }
       }
@@ -810,20 +810,20 @@ namespace ProjectManagement
       {
         _cache.GetLock().ReleaseWriterLock();
       }
-      foreach (EntityRelationItem en in eRelationItems)
+      foreach (EntityRelationItem relation in relations)
       {
-        EntityRelationEvents.RaiseNewLink(this, en.Clone());
+        EntityRelationEvents.RaiseNewLink(this, relation.Clone());
       }
     }
 
     private void OnProjectGetUserComplete(Guid id, IEnumerable<ProjectParticipant> pars)
     {
-      var eRelationItems = new List<EntityRelationItem>();
+      var relations = new List<EntityRelationItem>();
       _cache.GetLock().AcquireWriterLock(10000);
       try
       {
         bool isOwner = false;
-        EntityRelationItem eItem;
+        EntityRelationItem relation;
         foreach (var par in pars)
         {
           // If any changed participant is the cache owner, the current user has left the project,
@@ -833,13 +833,13 @@ namespace ProjectManagement
             isOwner = true;
           }
           if (par.ParticipantType == UserEntityType.User)
-            eItem = new EntityRelationItem(EntityType.Project, par.ProjectId, par.ParticipantEntity.EntityType, par.ParticipantEntity.Id, EntityRelationType.RelateProject);
+            relation = new EntityRelationItem(EntityType.Project, par.ProjectId, par.ParticipantEntity.EntityType, par.ParticipantEntity.Id, EntityRelationType.RelateProject);
           else
-            eItem = new EntityRelationItem(EntityType.Project, par.ProjectId, par.LinkEntity.EntityType, par.LinkEntity.Id, EntityRelationType.RelateProject);
-          if (_cache.GetRelations().ContainsRelation(eItem))
+            relation = new EntityRelationItem(EntityType.Project, par.ProjectId, par.LinkEntity.EntityType, par.LinkEntity.Id, EntityRelationType.RelateProject);
+          if (_cache.GetRelations().ContainsRelation(relation))
           {
-            _cache.GetRelations().RemoveRelationItem(eItem);
-            eRelationItems.Add(eItem);
+            _cache.GetRelations().RemoveRelationItem(relation);
+            relations.Add(relation);
           }
         }
         if (isOwner)
@@ -851,14 +851,14 @@ namespace ProjectManagement
             var entityItem = CommonDB.GetEntityItem(entity);
             if (entityItem.IfSystem)
             {
-              eItem = new EntityRelationItem(EntityType.Project, id, entityItem.EntityType, entityItem.SystemId, EntityRelationType.RelateProject);
+              relation = new EntityRelationItem(EntityType.Project, id, entityItem.EntityType, entityItem.SystemId, EntityRelationType.RelateProject);
             }
             else
             {
-              eItem = new EntityRelationItem(EntityType.Project, id, entityItem.EntityType, entityItem.Id, EntityRelationType.RelateProject);
+              relation = new EntityRelationItem(EntityType.Project, id, entityItem.EntityType, entityItem.Id, EntityRelationType.RelateProject);
             }
-            _cache.GetRelations().RemoveRelationItem(eItem);
-            eRelationItems.Add(eItem);
+            _cache.GetRelations().RemoveRelationItem(relation);
+            relations.Add(relation);
           }
         }
       }
@@ -866,9 +866,9 @@ namespace ProjectManagement
       {
         _cache.GetLock().ReleaseWriterLock();
       }
-      foreach (EntityRelationItem en in eRelationItems)
+      foreach (EntityRelationItem relation in relations)
       {
-        EntityRelationEvents.RaiseRemoveLink(this, en);
+        EntityRelationEvents.RaiseRemoveLink(this, relation);
       }
     }
 
@@ -880,14 +880,14 @@ namespace ProjectManagement
       _cache.GetLock().AcquireWriterLock(10000);
       try
       {
-        var et = new Entity(EntityType.Project, projectId);
-        if (_cache.GetEntity(et) == null)
+        var projectEntity = new Entity(EntityType.Project, projectId);
+        if (_cache.GetEntity(projectEntity) == null)
         {
           // Messages for projects that are not cached are ignored, so a refresh never creates a
           // project here.
           return;
         }
-        project = (ProjectItem)CommonDB.GetItemFromServer(et);
+        project = (ProjectItem)CommonDB.GetItemFromServer(projectEntity);
         _cache.UpdateEntity(project);
 
         var oldList = new List<Entity>(_cache.GetRelations().GetRelatedEntities(EntityType.Project, projectId, EntityRelationType.RelateProject));
@@ -914,15 +914,15 @@ namespace ProjectManagement
             }
             else
             {
-              var bisRelation = new EntityRelationItem(EntityType.Project, projectId, key.EntityType, key.Id, EntityRelationType.RelateProject);
-              relationshipToAdd.Add(bisRelation);
+              var relation = new EntityRelationItem(EntityType.Project, projectId, key.EntityType, key.Id, EntityRelationType.RelateProject);
+              relationshipToAdd.Add(relation);
             }
           }
         }
         foreach (var key in oldList)
         {
-          var bisRelation = new EntityRelationItem(EntityType.Project, projectId, key.EntityType, key.Id, EntityRelationType.RelateProject);
-          relationshipToRemove.Add(bisRelation);
+          var relation = new EntityRelationItem(EntityType.Project, projectId, key.EntityType, key.Id, EntityRelationType.RelateProject);
+          relationshipToRemove.Add(relation);
         }
 
         foreach (var entityRelationItem in relationshipToRemove)
@@ -955,7 +955,7 @@ namespace ProjectManagement
     {
       // Registered once from the constructor. The handler reads _cache, so SetCache must be called
       // before any sync message arrives.
-      ModuleInfoCollection.DefaultModule.AddSupportedEvent(EventConstString.EVENT_SYNCHRONIZEPROJECT, OnContactsPurged, false);
+      ModuleInfoCollection.DefaultModule.AddSupportedEvent(EventConstString.EVENT_SYNCHRONIZEPROJECT, OnSynchronizeProject, false);
     }
     #endregion
 
@@ -972,29 +972,29 @@ namespace ProjectManagement
       {
         _curEntity = new Entity(EntityType.User, _cache.ownerId);
         //当前用户的设置
-        bool sendNofity = true;
+        bool sendNotify = true;
         // The stored value is XML. A missing setting or a null value keeps the default of true.
         var setting = _server.ServerSettingDB.Get(PELDEBEXConstStrings._QUERY_MODE_IN_COMMON + "." + PELDEBEXConstStrings.USER_SEND_PROJECT_NOFITY);
 
         if (setting != null && setting.Value != null)
         {
-          sendNofity = XmlDataClass.FromXml<bool>(setting.Value);
+          sendNotify = XmlDataClass.FromXml<bool>(setting.Value);
         }
-        var sp = Stopwatch.StartNew();
+        var stopwatch = Stopwatch.StartNew();
 
         logger.LogInformation("Fetching all projects..");
-        var projects = _server.ProjectDB.LoadAllProjectsByUserId(_cache.ownerId, sendNofity);
+        var projects = _server.ProjectDB.LoadAllProjectsByUserId(_cache.ownerId, sendNotify);
 
-        sp.Stop();
-        logger.LogInformation("Fetching all projects, {cost}ms, {count}", sp.ElapsedMilliseconds, projects.Count);
-        sp.Restart();
+        stopwatch.Stop();
+        logger.LogInformation("Fetching all projects, {cost}ms, {count}", stopwatch.ElapsedMilliseconds, projects.Count);
+        stopwatch.Restart();
         var projectPars = _server.ProjectDB.FindAllProjectParticipants(_cache.ownerId);
-        sp.Stop();
-        logger.LogInformation("Fetching all project participants, {cost}ms, {count}", sp.ElapsedMilliseconds, projectPars.Count);
+        stopwatch.Stop();
+        logger.LogInformation("Fetching all project participants, {cost}ms, {count}", stopwatch.ElapsedMilliseconds, projectPars.Count);
 
         logger.LogDebug("转换为WinForm对象Project...");
 
-        sp.Restart();
+        stopwatch.Restart();
         foreach (var item in projects)
         {
           try
@@ -1017,8 +1017,8 @@ namespace ProjectManagement
           }
         }
         //加载参与人
-        var cList = new List<Guid>();
-        var pList = new List<Guid>();
+        var contactIds = new List<Guid>();
+        var companyIds = new List<Guid>();
         foreach (var par in projectPars)
         {
           try
@@ -1027,13 +1027,13 @@ namespace ProjectManagement
             {
               if (par.ParticipantEntity.EntityType == EntityType.Contact)
               {
-                if (!cList.Contains(par.ParticipantEntity.Id))
-                  cList.Add(par.ParticipantEntity.Id);
+                if (!contactIds.Contains(par.ParticipantEntity.Id))
+                  contactIds.Add(par.ParticipantEntity.Id);
               }
               else if (par.ParticipantEntity.EntityType == EntityType.Company)
               {
-                if (!pList.Contains(par.ParticipantEntity.Id))
-                  pList.Add(par.ParticipantEntity.Id);
+                if (!companyIds.Contains(par.ParticipantEntity.Id))
+                  companyIds.Add(par.ParticipantEntity.Id);
               }
             }
             // This checks ParticipantType == Contact, while the other handlers check == User. Any
@@ -1049,25 +1049,25 @@ namespace ProjectManagement
             logger.LogError(ex, "");
           }
         }
-        if (cList.Count > 0)
+        if (contactIds.Count > 0)
         {
-          var retList = _server.ContactDB.ContactFromIds(cList);
-          foreach (var con in retList)
+          var contacts = _server.ContactDB.ContactFromIds(contactIds);
+          foreach (var contact in contacts)
           {
-            _cache.AddEntity(new ContactItem(con) { UserType = UserType.Participant });
+            _cache.AddEntity(new ContactItem(contact) { UserType = UserType.Participant });
           }
         }
-        if (pList.Count > 0)
+        if (companyIds.Count > 0)
         {
-          var retList = _server.CompanyDB.CompanyFromIds(pList);
-          foreach (var pro in retList)
+          var companies = _server.CompanyDB.CompanyFromIds(companyIds);
+          foreach (var company in companies)
           {
-            _cache.AddEntity(new CompanyItem(pro) { UserType = UserType.Participant });
+            _cache.AddEntity(new CompanyItem(company) { UserType = UserType.Participant });
           }
         }
 
-        sp.Stop();
-        logger.LogInformation("Load all projects, {elapsed}ms", sp.ElapsedMilliseconds);
+        stopwatch.Stop();
+        logger.LogInformation("Load all projects, {elapsed}ms", stopwatch.ElapsedMilliseconds);
       }
       catch (Exception ex)
       {

@@ -16,7 +16,7 @@ namespace PELDEBEX.Client.Framework.Business
 
 		IList<ProjectItem> LoadAllProjects();
 
-		IList<ProjectItem> ProjectsFromEntity(IEntityItem e, EntityRelationType o);
+		IList<ProjectItem> ProjectsFromEntity(IEntityItem e, EntityRelationType relationType);
 
 		ProjectLong Insert(object obj, ProjectLong project);
 
@@ -38,7 +38,7 @@ namespace PELDEBEX.Client.Framework.Business
 
 		bool GetSendNotifyEmail();
 
-		void MoveProject(ProjectItem file, IEntityItem fromOption, IEntityItem toOption, bool sendNotifyEmail);
+		void MoveProject(ProjectItem projectItem, IEntityItem fromOption, IEntityItem toOption, bool sendNotifyEmail);
 
 		void MoveParticipantFromEntity(object obj, ProjectItem projectItem, IEntityItem entityItem, IEntityItem relateEntityItem, bool sendNotifyEmail);
 
