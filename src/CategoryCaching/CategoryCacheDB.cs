@@ -239,18 +239,18 @@ internal class CategoryCacheDB : ICategoryDB
         CategoryItem movedItem;
         try
         {
-            var data = (CategoryItem)tree.GetItem(new CategoryItem(categoryId));
-            var data2 = (CategoryItem)tree.GetItem(new CategoryItem(targetId));
+            var category = (CategoryItem)tree.GetItem(new CategoryItem(categoryId));
+            var target = (CategoryItem)tree.GetItem(new CategoryItem(targetId));
             // Moving a folder onto itself is refused before any server call.
             if (categoryId == targetId)
                 throw new AccessCacheException(AccessCacheExceptionType.TargetSameAsSource);
 
             // Refuses a target inside the moved folder's own subtree, which would make a cycle.
-            if (tree.IfIncludes(data, data2))
+            if (tree.IfIncludes(category, target))
                 throw new AccessCacheException(AccessCacheExceptionType.TargetIsChildOfSource);
 
             //kiem tra ton tai danh muc voi ten
-            var id = GetCategoryId(data.CategoryName, targetId);
+            var id = GetCategoryId(category.CategoryName, targetId);
             if (id != Guid.Empty)
             {
                 var value = repository.GetEntityName(new Entity(EntityType.Category, id));
@@ -290,20 +290,20 @@ internal class CategoryCacheDB : ICategoryDB
 
         var tree = repository.GetCategories();
         repository.GetLock().AcquireWriterLock(10000);
-        CategoryItem data2;
+        CategoryItem updated;
         try
         {
-            var data = (CategoryItem)tree.GetItem(new CategoryItem(id));
+            var current = (CategoryItem)tree.GetItem(new CategoryItem(id));
             // A rename keeps the current parent, so duplicates are checked among the existing
             // siblings.
-            var parentId = data.ParentId;
+            var parentId = current.ParentId;
             //kiem tra ton tai danh muc voi ten
-            var id2 = GetCategoryId(category.Category.Name, parentId);
+            var existingId = GetCategoryId(category.Category.Name, parentId);
             // A match with the folder itself is allowed. Renaming "docs" to "Docs" passes because
             // the comparison ignores case.
-            if (id2 != Guid.Empty && id2 != id)
+            if (existingId != Guid.Empty && existingId != id)
             {
-                var value = repository.GetEntityName(new Entity(EntityType.Category, id2));
+                var value = repository.GetEntityName(new Entity(EntityType.Category, existingId));
                 throw new AccessCacheException(AccessCacheExceptionType.DuplicateName, value);
             }
 
@@ -311,21 +311,21 @@ internal class CategoryCacheDB : ICategoryDB
             // Name and path are taken from the server's reread copy rather than from the caller's
             // object.
             category = server.CategoryDB.Read(id);
-            data2 = (CategoryItem)tree.GetItem(new CategoryItem(id));
-            data2.CategoryName = category.Category.Name;
-            data2.Text = category.Category.Name;
-            data2.Path = category.Category.Path;
-            tree.UpdateItem(data2);
+            updated = (CategoryItem)tree.GetItem(new CategoryItem(id));
+            updated.CategoryName = category.Category.Name;
+            updated.Text = category.Category.Name;
+            updated.Path = category.Category.Path;
+            tree.UpdateItem(updated);
         }
         finally
         {
             repository.GetLock().ReleaseWriterLock();
         }
 
-        EntityItemEvents.RaiseUpdateEntityItem(sender, data2);
+        EntityItemEvents.RaiseUpdateEntityItem(sender, updated);
 
         // A rename changes the path prefix of every descendant, so all of them are recomputed.
-        UpdateChildPaths(data2);
+        UpdateChildPaths(updated);
     }
 
     /// <summary>
@@ -419,7 +419,7 @@ internal class CategoryCacheDB : ICategoryDB
 
         var category = Read(categoryId);
         var sharedToUsers = category.SharedToUsers;
-        var flag = false;
+        var anyMissing = false;
         foreach (UserItem item in users)
         {
             bool isShared = false;
@@ -427,14 +427,14 @@ internal class CategoryCacheDB : ICategoryDB
                 if (userId == item.Id)
                     isShared = true;
 
-            // flag becomes true if any user other than the owner is still missing from the shared
+            // anyMissing becomes true if any user other than the owner is still missing from the shared
             // list.
-            if (!isShared && item.Id != category.Category.OwnerId) flag = true;
+            if (!isShared && item.Id != category.Category.OwnerId) anyMissing = true;
         }
 
         // The server is updated only when something is missing. In that case the list is replaced
         // by all users except the owner.
-        if (flag)
+        if (anyMissing)
         {
             List<Guid> userIds = new List<Guid>();
             foreach (UserItem item in users)
@@ -504,7 +504,7 @@ internal class CategoryCacheDB : ICategoryDB
             return;
         }
         
-        bool flag = false;
+        bool hasAccess = false;
         // The entity stays only if the login user owns it or it is shared with them. Both are
         // checked against the server's current copy for contacts, companies and projects.
         if (entityItem.EntityType == EntityType.Contact)
@@ -514,7 +514,7 @@ internal class CategoryCacheDB : ICategoryDB
             {
                 if (userId == Global.LoginUserId)
                 {
-                    flag = true;
+                    hasAccess = true;
                 }
             }
 
@@ -522,7 +522,7 @@ internal class CategoryCacheDB : ICategoryDB
             // from the server copy.
             if (((IOwnerBase)entityItem).OwnerId == Global.LoginUserId)
             {
-                flag = true;
+                hasAccess = true;
             }
         }
         else if (entityItem.EntityType == EntityType.Company)
@@ -532,13 +532,13 @@ internal class CategoryCacheDB : ICategoryDB
             {
                 if (userId == Global.LoginUserId)
                 {
-                    flag = true;
+                    hasAccess = true;
                 }
             }
 
             if (((IOwnerBase)entityItem).OwnerId == Global.LoginUserId)
             {
-                flag = true;
+                hasAccess = true;
             }
         }
         else if (entityItem.EntityType == EntityType.Project)
@@ -548,19 +548,19 @@ internal class CategoryCacheDB : ICategoryDB
             {
                 if (userId == Global.LoginUserId)
                 {
-                    flag = true;
+                    hasAccess = true;
                 }
             }
 
             if (project.Project.OwnerId == Global.LoginUserId)
             {
-                flag = true;
+                hasAccess = true;
             }
         }
 
         // When the user has no remaining access, the entity is removed from the cache and the
         // views are told.
-        if (!flag)
+        if (!hasAccess)
         {
             repository.RemoveEntity(new Entity(entityItem.EntityType, entityItem.Id));
             // For a project, the folder's Default link to it is also removed and announced.
@@ -592,7 +592,7 @@ internal class CategoryCacheDB : ICategoryDB
         repository.GetRelations().RemoveRelationItem(entityRelationItem);
         EntityRelationEvents.RaiseRemoveLink(this, entityRelationItem);
         
-        bool flag = false;
+        bool hasAccess = false;
         if (entityItem.EntityType == EntityType.Contact)
         {
             var contact = server.ContactDB.Read(entityItem.Id);
@@ -600,13 +600,13 @@ internal class CategoryCacheDB : ICategoryDB
             {
                 if (userId == Global.LoginUserId)
                 {
-                    flag = true;
+                    hasAccess = true;
                 }
             }
 
             if (((IOwnerBase)entityItem).OwnerId == Global.LoginUserId)
             {
-                flag = true;
+                hasAccess = true;
             }
         }
         else if (entityItem.EntityType == EntityType.Company)
@@ -616,13 +616,13 @@ internal class CategoryCacheDB : ICategoryDB
             {
                 if (userId == Global.LoginUserId)
                 {
-                    flag = true;
+                    hasAccess = true;
                 }
             }
 
             if (((IOwnerBase)entityItem).OwnerId == Global.LoginUserId)
             {
-                flag = true;
+                hasAccess = true;
             }
         }
         else if (entityItem.EntityType == EntityType.Project)
@@ -632,18 +632,18 @@ internal class CategoryCacheDB : ICategoryDB
             {
                 if (userId == Global.LoginUserId)
                 {
-                    flag = true;
+                    hasAccess = true;
                 }
             }
 
             if (project.Project.OwnerId == Global.LoginUserId)
             {
-                flag = true;
+                hasAccess = true;
             }
         }
 
         // The entity is dropped only when neither ownership nor sharing gives the user access.
-        if (!flag)
+        if (!hasAccess)
         {
             repository.RemoveEntity(new Entity(entityItem.EntityType, entityItem.Id));
             EntityItemEvents.RaiseRemoveEntityItem(this, entityItem.Clone(), null);
@@ -659,7 +659,7 @@ internal class CategoryCacheDB : ICategoryDB
         var newItem = CommonDB.GetItemFromServer(new Entity(entityType, entityId));
         repository.AddEntity(newItem);
         
-        List<EntityRelationItem> l = new List<EntityRelationItem>();
+        List<EntityRelationItem> newRelations = new List<EntityRelationItem>();
         
         repository.GetLock().AcquireWriterLock(10000);
         try
@@ -673,44 +673,44 @@ internal class CategoryCacheDB : ICategoryDB
                     var participants = server.ProjectDB.FindAllParticipantsFromProjectId(project.Project.Id);
                     var contactIds = new List<Guid>();
                     var companyIds = new List<Guid>();
-                    foreach (var pa in participants)
+                    foreach (var participant in participants)
                     {
-                        if (pa.ParticipantType == UserEntityType.User)
+                        if (participant.ParticipantType == UserEntityType.User)
                         {
                             // Collects participant contacts and companies that are not cached and
                             // not owned by the repository owner. The Contains checks keep the id
                             // lists free of duplicates.
-                            if (pa.OwnerId != repository.GetOwnerEntity().Id &&
-                                repository.GetEntity(pa.ParticipantEntity) == null)
+                            if (participant.OwnerId != repository.GetOwnerEntity().Id &&
+                                repository.GetEntity(participant.ParticipantEntity) == null)
                             {
-                                if (pa.ParticipantEntity.EntityType == EntityType.Contact)
+                                if (participant.ParticipantEntity.EntityType == EntityType.Contact)
                                 {
-                                    if (!contactIds.Contains(pa.ParticipantEntity.Id))
-                                        contactIds.Add(pa.ParticipantEntity.Id);
-                                } else if (pa.ParticipantEntity.EntityType == EntityType.Company)
+                                    if (!contactIds.Contains(participant.ParticipantEntity.Id))
+                                        contactIds.Add(participant.ParticipantEntity.Id);
+                                } else if (participant.ParticipantEntity.EntityType == EntityType.Company)
                                 {
-                                    if (!companyIds.Contains(pa.ParticipantEntity.Id))
-                                        companyIds.Add(pa.ParticipantEntity.Id);
+                                    if (!companyIds.Contains(participant.ParticipantEntity.Id))
+                                        companyIds.Add(participant.ParticipantEntity.Id);
                                 }
                             }
                         }
                     }
 
                     
-                    foreach (var pa in participants)
+                    foreach (var participant in participants)
                     {
-                        EntityRelationItem r = null;
-                        if (pa.ParticipantType == UserEntityType.User)
+                        EntityRelationItem participantRelation = null;
+                        if (participant.ParticipantType == UserEntityType.User)
                         {
-                            r = new EntityRelationItem(EntityType.Project, pa.ProjectId, pa.ParticipantEntity.EntityType,
-                                pa.ParticipantEntity.Id, EntityRelationType.RelateProject);
+                            participantRelation = new EntityRelationItem(EntityType.Project, participant.ProjectId, participant.ParticipantEntity.EntityType,
+                                participant.ParticipantEntity.Id, EntityRelationType.RelateProject);
                         }
                         // Only participant relations that are not already cached are added and
                         // later announced.
-                        if (r != null && !repository.GetRelations().ContainsRelation(r))
+                        if (participantRelation != null && !repository.GetRelations().ContainsRelation(participantRelation))
                         {
-                            repository.GetRelations().AddRelationItem(r);
-                            l.Add(r);
+                            repository.GetRelations().AddRelationItem(participantRelation);
+                            newRelations.Add(participantRelation);
                         }
                     }
                     
@@ -752,7 +752,7 @@ internal class CategoryCacheDB : ICategoryDB
             //Gui tin hieu cap nhat project
             EntityItemEvents.RaiseAddEntityItem(this, newItem.Clone(), null);
             
-            foreach (var item in l)
+            foreach (var item in newRelations)
             {
                 EntityRelationEvents.RaiseNewLink(this,
                     item.Clone());
@@ -792,11 +792,11 @@ internal class CategoryCacheDB : ICategoryDB
             var relations = ServerProvider.Server.EntityRelationDB.ListAllEntities(item.EntityType, item.Id, EntityRelationType.Default);
             if (relations != null)
             {
-                ArrayList r = new ArrayList();
-                foreach (var en in relations)
+                ArrayList newRelations = new ArrayList();
+                foreach (var entity in relations)
                 {
-                    var relation = new EntityRelationItem(item.EntityType, item.Id, en.EntityType, en.Id, EntityRelationType.Default);
-                    var record = repository.GetEntity(en);
+                    var relation = new EntityRelationItem(item.EntityType, item.Id, entity.EntityType, entity.Id, EntityRelationType.Default);
+                    var record = repository.GetEntity(entity);
                     // Skipping existing relations keeps repeated pushes from adding or announcing
                     // a link twice.
                     if (record != null && !repository.GetRelations().ContainsRelation(relation))
@@ -810,11 +810,11 @@ internal class CategoryCacheDB : ICategoryDB
                         {
                             repository.GetLock().ReleaseWriterLock();
                         }
-                        r.Add(relation);
+                        newRelations.Add(relation);
                     }
                 }
 
-                foreach (EntityRelationItem addedRelation in r)
+                foreach (EntityRelationItem addedRelation in newRelations)
                 {
                     EntityRelationEvents.RaiseNewLink(this,
                         addedRelation.Clone());
@@ -843,8 +843,8 @@ internal class CategoryCacheDB : ICategoryDB
                 repository.AddEntity(item);
                 // The user's full category list is loaded so the new folder's whole subtree can be
                 // built.
-                var l = server.CategoryDB.LoadAllCategoriesByUserId(userEntity.Id);
-                AddChildItems(repository.GetCategories(), (CategoryItem)item, l);
+                var categories = server.CategoryDB.LoadAllCategoriesByUserId(userEntity.Id);
+                AddChildItems(repository.GetCategories(), (CategoryItem)item, categories);
             }
         }
         finally
@@ -873,20 +873,20 @@ internal class CategoryCacheDB : ICategoryDB
             target.Nodes.Clear();
 
             EntityItemEvents.RaiseAddEntityItem(this, item, target);
-            var contacts = server.EntityRelationDB.ListAllIds(EntityType.Category,
+            var entityIds = server.EntityRelationDB.ListAllIds(EntityType.Category,
                 catalogToAdd.Id,
                 EntityType.Contact, EntityRelationType.Default);
 
             // Contacts and companies the folder owns on the server are cached and linked.
             AddCategoryEntities(catalogToAdd.Id,
-                EntityType.Contact, contacts);
+                EntityType.Contact, entityIds);
             
-            contacts = server.EntityRelationDB.ListAllIds(EntityType.Category,
+            entityIds = server.EntityRelationDB.ListAllIds(EntityType.Category,
                 catalogToAdd.Id,
                 EntityType.Company, EntityRelationType.Default);
 
             AddCategoryEntities(catalogToAdd.Id,
-                EntityType.Company, contacts);
+                EntityType.Company, entityIds);
 
             foreach (CategoryItem childItem in repository.GetCategories().GetChildItems((CategoryItem)catalogToAdd))
             {
@@ -933,32 +933,32 @@ internal class CategoryCacheDB : ICategoryDB
         logger.LogDebug(StringTable.GetString(250));
         var tree = repository.GetCategories();
 
-        CategoryItem data;
+        CategoryItem category;
         repository.GetLock().AcquireWriterLock(10000);
         try
         {
-            data = (CategoryItem)tree.GetItem(new CategoryItem(e.Category.Id));
+            category = (CategoryItem)tree.GetItem(new CategoryItem(e.Category.Id));
             // Updates for folders that are not cached are ignored.
-            if (data != null)
+            if (category != null)
             {
-                data.CategoryName = e.Category.Name;
-                data.Path = e.Category.Path;
-                data.Text = e.Category.Name;
-                tree.UpdateItem(data);
+                category.CategoryName = e.Category.Name;
+                category.Path = e.Category.Path;
+                category.Text = e.Category.Name;
+                tree.UpdateItem(category);
                 // A changed parent id means the folder was moved elsewhere. The move is applied
                 // only if the new parent is cached.
-                if (data.ParentId != e.Category.ParentId)
+                if (category.ParentId != e.Category.ParentId)
                 {
                     Entity entity = new Entity(EntityType.Category, e.Category.ParentId);
-                    CategoryItem item = (CategoryItem)repository.GetEntity(entity);
-                    if (item != null)
+                    CategoryItem parent = (CategoryItem)repository.GetEntity(entity);
+                    if (parent != null)
                     {
-                        CategoryItem data2 = (CategoryItem)tree.MoveItem(data, item);
-                        data2.ParentId = item.CategoryId;
+                        CategoryItem moved = (CategoryItem)tree.MoveItem(category, parent);
+                        moved.ParentId = parent.CategoryId;
                         // The path is rebuilt from the new parent's path, the separator and the
                         // folder's name, as in Move.
-                        data2.Path = item.Path + StringTable.GetString(136) + data2.Name;
-                        tree.UpdateItem(data2);
+                        moved.Path = parent.Path + StringTable.GetString(136) + moved.Name;
+                        tree.UpdateItem(moved);
                     }
                 }
             }
@@ -968,20 +968,20 @@ internal class CategoryCacheDB : ICategoryDB
             repository.GetLock().ReleaseWriterLock();
         }
 
-        if (data != null)
+        if (category != null)
         {
-            EntityItemEvents.RaiseUpdateEntityItem(this, data);
+            EntityItemEvents.RaiseUpdateEntityItem(this, category);
             // Descendant paths follow the renamed or moved folder's new path.
-            UpdateChildPaths(data);
+            UpdateChildPaths(category);
         }
 
         // The move was applied, and is announced, only when the new parent is cached.
         var target = CategoryFromCategoryId(e.Category.ParentId);
-        if (data != null && data.ParentId != e.Category.ParentId && target != null)
+        if (category != null && category.ParentId != e.Category.ParentId && target != null)
         {
-            EntityItemEvents.RaiseMoveEntityItem(this, (IEntityItem)data.Clone(),
+            EntityItemEvents.RaiseMoveEntityItem(this, (IEntityItem)category.Clone(),
                 (IEntityItem)target.Clone());
-            CategoryItem movedItem = (CategoryItem)tree.GetItem(data);
+            CategoryItem movedItem = (CategoryItem)tree.GetItem(category);
             UpdateChildPaths(movedItem);
         }
     }
@@ -990,17 +990,17 @@ internal class CategoryCacheDB : ICategoryDB
     {
         logger.LogDebug(StringTable.GetString(300));
         var tree = repository.GetCategories();
-        CategoryItem data;
-        var l = new List<IEntityItem>();
+        CategoryItem category;
+        var removedItems = new List<IEntityItem>();
         repository.GetLock().AcquireWriterLock(10000);
         try
         {
             Entity entity = new Entity(EntityType.Category, e.Category.Id);
-            data = (CategoryItem)repository.GetEntity(entity);
-            if (data != null)
+            category = (CategoryItem)repository.GetEntity(entity);
+            if (category != null)
             {
                 // The folder and its descendants are scanned for items they own.
-                foreach (CategoryItem childItem in tree.GetChildItemsRecursive(data).Prepend(data))
+                foreach (CategoryItem childItem in tree.GetChildItemsRecursive(category).Prepend(category))
                 foreach (Entity relItem in EntityRelationDB.ListAllEntities(EntityType.Category,
                              childItem.Id, EntityRelationType.Default))
                 {
@@ -1018,14 +1018,14 @@ internal class CategoryCacheDB : ICategoryDB
                         {
                             repository.RemoveEntity(relItem);
                             
-                            l.Add(relEntity);
+                            removedItems.Add(relEntity);
                         }
                     }
                 }
 
                 // The folder and its subtree leave the tree only after their owned entities have
                 // been examined.
-                tree.RemoveItem(data);
+                tree.RemoveItem(category);
             }
         }
         finally
@@ -1033,15 +1033,15 @@ internal class CategoryCacheDB : ICategoryDB
             repository.GetLock().ReleaseWriterLock();
         }
 
-        if (data != null)
+        if (category != null)
         {
             // The removal event carries the cached parent as the target.
-            EntityItemEvents.RaiseRemoveEntityItem(this, data,
+            EntityItemEvents.RaiseRemoveEntityItem(this, category,
                 CategoryFromCategoryId(e.Category.ParentId));
         }
 
         // Removed entities are announced after the folder itself.
-        foreach (IEntityItem removedItem in l.ToArray())
+        foreach (IEntityItem removedItem in removedItems.ToArray())
             EntityItemEvents.RaiseRemoveEntityItem(this, removedItem, null);
     }
 
@@ -1055,16 +1055,16 @@ internal class CategoryCacheDB : ICategoryDB
         try
         {
             Entity entity = new Entity(EntityType.Category, e.Category.Id);
-            Entity entity2 = new Entity(EntityType.Category, e.Category.ParentId);
+            Entity parentEntity = new Entity(EntityType.Category, e.Category.ParentId);
             catalogMoved = (CategoryItem)repository.GetEntity(entity);
-            CategoryItem parentItem = (CategoryItem)repository.GetEntity(entity2);
+            CategoryItem parentItem = (CategoryItem)repository.GetEntity(parentEntity);
             // The move is applied only when both the folder and the new parent are cached.
             if (catalogMoved != null && parentItem != null)
             {
-                CategoryItem data = (CategoryItem)tree.MoveItem(catalogMoved, parentItem);
-                data.ParentId = parentItem.CategoryId;
-                data.Path = parentItem.Path + StringTable.GetString(136) + data.Name;
-                tree.UpdateItem(data);
+                CategoryItem moved = (CategoryItem)tree.MoveItem(catalogMoved, parentItem);
+                moved.ParentId = parentItem.CategoryId;
+                moved.Path = parentItem.Path + StringTable.GetString(136) + moved.Name;
+                tree.UpdateItem(moved);
             }
         }
         finally
@@ -1104,11 +1104,11 @@ internal class CategoryCacheDB : ICategoryDB
             var utcNow = DateTime.UtcNow;
             logger.LogDebug(StringTable.GetString(396));
             var category = server.CategoryDB.CategoryRoot();
-            var l = server.CategoryDB.LoadAllCategoriesByUserId(userEntity.Id);
-            var timeSpan = DateTime.UtcNow - utcNow;
+            var categories = server.CategoryDB.LoadAllCategoriesByUserId(userEntity.Id);
+            var fetchTime = DateTime.UtcNow - utcNow;
             logger.LogDebug(
                 StringTable.GetString(448),
-                timeSpan.TotalMilliseconds, l.Count);
+                fetchTime.TotalMilliseconds, categories.Count);
             logger.LogDebug(StringTable.GetString(572));
             utcNow = DateTime.UtcNow;
             tree.IndexNode = indexNode;
@@ -1118,11 +1118,11 @@ internal class CategoryCacheDB : ICategoryDB
             // AddChildItems.
             tree.RootItem = new CategoryItem(category) { UserType = UserType.Shared };
             tree.RootItem.ImageIndex = tree.RootItem.SelectedImageIndex = indexRoot;
-            AddChildItems(tree, (CategoryItem)tree.RootItem, l);
+            AddChildItems(tree, (CategoryItem)tree.RootItem, categories);
 
-            var timeSpan2 = DateTime.UtcNow - utcNow;
+            var buildTime = DateTime.UtcNow - utcNow;
             logger.LogDebug(StringTable.GetString(652),
-                timeSpan2.TotalMilliseconds);
+                buildTime.TotalMilliseconds);
         }
         catch (Exception e)
         {
@@ -1152,7 +1152,7 @@ internal class CategoryCacheDB : ICategoryDB
         }
     }
 
-    private void UpdateChildPaths(CategoryItem e)
+    private void UpdateChildPaths(CategoryItem category)
     {
         ItemTree tree = repository.GetCategories();
 
@@ -1160,9 +1160,9 @@ internal class CategoryCacheDB : ICategoryDB
         // Each node is entered before its children are pushed, so a child's parent path is already
         // updated when the child is popped.
         IDictionary<Guid, CategoryItem> dictionary = new Dictionary<Guid, CategoryItem>();
-        dictionary.Add(e.CategoryId, e);
+        dictionary.Add(category.CategoryId, category);
         Stack<CategoryItem> stack = new Stack<CategoryItem>();
-        foreach (CategoryItem childItem in tree.GetChildItems(e))
+        foreach (CategoryItem childItem in tree.GetChildItems(category))
         {
             // Add throws on a repeated id, so every id in the subtree must appear only once.
             dictionary.Add(childItem.CategoryId, childItem);
@@ -1178,10 +1178,10 @@ internal class CategoryCacheDB : ICategoryDB
                                 categoryItem.Name;
             // An update event is raised for every descendant, with no sender.
             EntityItemEvents.RaiseUpdateEntityItem(null, categoryItem);
-            foreach (CategoryItem childItem2 in tree.GetChildItems(categoryItem))
+            foreach (CategoryItem childItem in tree.GetChildItems(categoryItem))
             {
-                dictionary.Add(childItem2.CategoryId, childItem2);
-                stack.Push(childItem2);
+                dictionary.Add(childItem.CategoryId, childItem);
+                stack.Push(childItem);
             }
         }
     }
