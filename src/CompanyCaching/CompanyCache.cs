@@ -111,11 +111,11 @@ namespace CompanyCaching
                 {
                     // Only company-type owners of the address are considered, so an address
                     // already used by a contact does not block the insert.
-                    var email = CommonDB.GetEntitiesFromEmailAddress(_currentShared.Id, company.EmailAddresses[i].Email)
+                    var addressOwner = CommonDB.GetEntitiesFromEmailAddress(_currentShared.Id, company.EmailAddresses[i].Email)
                         .FirstOrDefault(e => e.EntityType == EntityType.Company);
-                    if (email != null && !email.Equals(new Entity(EntityType.Company, company.Company.Id)))
+                    if (addressOwner != null && !addressOwner.Equals(new Entity(EntityType.Company, company.Company.Id)))
                     {
-                        string message = _shared.GetEntityName(email);
+                        string message = _shared.GetEntityName(addressOwner);
                         throw new AccessCacheException(AccessCacheExceptionType.DuplicateEmailAddress, message);
                     }
                 }
@@ -457,14 +457,14 @@ namespace CompanyCaching
         /// </summary>
         private EventArgs? DefaultCompanyEventHandle(string eventName, object? caller, EventArgs? eventArgs)
         {
-            SynchronizeCompanyArgs? propertyArgs = (SynchronizeCompanyArgs?)eventArgs;
+            SynchronizeCompanyArgs? companyArgs = (SynchronizeCompanyArgs?)eventArgs;
 
 
             // The cache item is built from the notification payload, not read from the server.
-            CompanyItem newCompanyItem = new CompanyItem(propertyArgs.CompanyOwner);
+            CompanyItem newCompanyItem = new CompanyItem(companyArgs.CompanyOwner);
             Guid companyId = newCompanyItem.CompanyId;
 
-            if (propertyArgs.MessageType == CompanyMessageType.Insert)
+            if (companyArgs.MessageType == CompanyMessageType.Insert)
             {
                 List<EntityRelationItem> insertedList = new List<EntityRelationItem>();
 
@@ -480,10 +480,10 @@ namespace CompanyCaching
                     _shared.AddEntity(newCompanyItem);
                     // An inserted company is linked only to the single category carried by the
                     // notification.
-                    EntityRelationItem relationDB = new EntityRelationItem(EntityType.Company, companyId, EntityType.Category,
-                            propertyArgs.CategoryId, EntityRelationType.Default);
-                    _shared.GetRelations().AddRelationItem(relationDB);
-                    insertedList.Add(relationDB);
+                    EntityRelationItem relation = new EntityRelationItem(EntityType.Company, companyId, EntityType.Category,
+                            companyArgs.CategoryId, EntityRelationType.Default);
+                    _shared.GetRelations().AddRelationItem(relation);
+                    insertedList.Add(relation);
                 }
                 finally
                 {
@@ -497,7 +497,7 @@ namespace CompanyCaching
                     EntityRelationEvents.RaiseNewLink(caller, relationItem.Clone());
                 }
             }
-            else if (propertyArgs.MessageType == CompanyMessageType.Update)
+            else if (companyArgs.MessageType == CompanyMessageType.Update)
             {
                 _shared.GetLock().AcquireWriterLock(10000);
 
@@ -517,7 +517,7 @@ namespace CompanyCaching
 
                 EntityItemEvents.RaiseUpdateEntityItem(this, newCompanyItem);
             }
-            else if (propertyArgs.MessageType == CompanyMessageType.Delete)
+            else if (companyArgs.MessageType == CompanyMessageType.Delete)
             {
                 ArrayList relations = new ArrayList();
 
@@ -553,13 +553,13 @@ namespace CompanyCaching
                     EntityRelationEvents.RaiseRemoveLink(caller, relationItem);
                 }
             }
-            else if (propertyArgs.MessageType == CompanyMessageType.InsertBusiness)
+            else if (companyArgs.MessageType == CompanyMessageType.InsertBusiness)
             {
-                AddBusinessEntityToCompany(propertyArgs);
+                AddBusinessEntityToCompany(companyArgs);
             }
-            else if (propertyArgs.MessageType == CompanyMessageType.RemoveBusiness)
+            else if (companyArgs.MessageType == CompanyMessageType.RemoveBusiness)
             {
-                RemoveBusinessEntity(propertyArgs);
+                RemoveBusinessEntity(companyArgs);
             }
 
             return null;
@@ -660,9 +660,9 @@ namespace CompanyCaching
         /// <summary>
         /// Must be called before any other member, since every cache access goes through _shared.
         /// </summary>
-        public void SetCache(EntityRepository shared1)
+        public void SetCache(EntityRepository shared)
         {
-            _shared = shared1;
+            _shared = shared;
         }
 
         public void Load()
@@ -725,18 +725,18 @@ namespace CompanyCaching
 
         public IList<CompanyItem?> GetLastModifiedCompanies(int qty)
         {
-            IList<Guid> companies;
+            IList<Guid> companyIds;
             IList<CompanyItem?> companyItems = new List<CompanyItem?>();
             try
             {
                 // The server supplies the order and the ids. Ids not present in the cache are
                 // skipped, so fewer than qty items can come back.
-                companies = _server.CompanyDB.GetLastModifiedIds(qty, _currentShared);
+                companyIds = _server.CompanyDB.GetLastModifiedIds(qty, _currentShared);
 
                 _shared.GetLock().AcquireReaderLock(10000);
                 try
                 {
-                    foreach (Guid companyId in companies)
+                    foreach (Guid companyId in companyIds)
                     {
                         CompanyItem? newItem = _shared.GetCompanies().GetItem(companyId) as CompanyItem;
                         if (newItem != null)

@@ -33,21 +33,21 @@ namespace App.Business
         // Get Published interface
         private readonly IClientImpl m_Proxy;
 
-        private EntityRepository m_ItemFactory;
+        private EntityRepository m_Repository;
 
         /// <summary>
-        /// The proxy is read once, when the single instance is built. m_ItemFactory stays null
-        /// until SetItemFactory is called, and every store-backed method fails before then.
+        /// The proxy is read once, when the single instance is built. m_Repository stays null
+        /// until SetRepository is called, and every store-backed method fails before then.
         /// </summary>
         private CommonDataAccess()
         {
             m_Proxy = ServerProvider.Server;
         }
 
-        public Entity GetEntityFromEmailAddress(Guid loginUserId, string tempEmail)
+        public Entity GetEntityFromEmailAddress(Guid loginUserId, string emailAddress)
         {
             // Address is trimmed before lookup. A null address throws here.
-            return EmailAddressDB.FindSenderFromEmailAddress(loginUserId, tempEmail.Trim());
+            return EmailAddressDB.FindSenderFromEmailAddress(loginUserId, emailAddress.Trim());
         }
 
         public IList<Entity> GetEntitiesFromEmailAddress(Guid loginUserId, string emailAddress)
@@ -111,27 +111,27 @@ namespace App.Business
 
         public IEntityItem GetEntityItem(Entity e)
         {
-            return m_ItemFactory.GetEntity(e);
+            return m_Repository.GetEntity(e);
         }
 
         public string GetEntityName(Entity e)
         {
-            return m_ItemFactory.GetEntityName(e);
+            return m_Repository.GetEntityName(e);
         }
 
-        public IList<IEntityItem> GetEntityItemsFromName(EntityType type, string name, bool blLike)
+        public IList<IEntityItem> GetEntityItemsFromName(EntityType type, string name, bool ownedOnly)
         {
-            return m_ItemFactory.FindEntities(type, name, blLike);
+            return m_Repository.FindEntities(type, name, ownedOnly);
         }
 
         public bool IfCurrentUser(Entity e)
         {
-            return m_ItemFactory.IsOwner(e);
+            return m_Repository.IsOwner(e);
         }
 
         public IList<IEntityItem> GetBulkEntityItems(IEntityItem entity)
         {
-            return m_ItemFactory.GetChildEntities(entity);
+            return m_Repository.GetChildEntities(entity);
         }
 
         /// <summary>
@@ -173,14 +173,14 @@ namespace App.Business
             }
 
             // Related entities always come after the owner and co-workers, so users lead the list.
-            result.AddRange(m_ItemFactory.GetRelatedEntities(entity, filterType));
+            result.AddRange(m_Repository.GetRelatedEntities(entity, filterType));
 
             return result;
         }
 
-        public void SetItemFactory(EntityRepository itemFactory)
+        public void SetRepository(EntityRepository repository)
         {
-            m_ItemFactory = itemFactory;
+            m_Repository = repository;
         }
     }
 }

@@ -112,12 +112,12 @@ namespace App.Contacts {
                 for (int i = 0; i < contact.EmailAddresses.Count; i++) {
                     // Only the first Contact-type entity found for each address is checked;
                     // entities of other types sharing the address are ignored.
-                    Entity e1 = CommonDB.GetEntitiesFromEmailAddress(_addressBookEntity.Id, contact.EmailAddresses[i].Email)
+                    Entity addressOwner = CommonDB.GetEntitiesFromEmailAddress(_addressBookEntity.Id, contact.EmailAddresses[i].Email)
                         .FirstOrDefault(e => e.EntityType == EntityType.Contact); //这里为了创建新contact是否会造成重复的email
                     // A match on the contact's own id is allowed, so re-saving a contact with its
                     // existing address does not count as a duplicate.
-                    if (e1 != null && !e1.Equals(new Entity(EntityType.Contact, contact.Contact.Id))) {
-                        string entityName = _repository.GetEntityName(e1);
+                    if (addressOwner != null && !addressOwner.Equals(new Entity(EntityType.Contact, contact.Contact.Id))) {
+                        string entityName = _repository.GetEntityName(addressOwner);
                         _logger.LogError("信息管理--添加联系人】--[发生错误]--》错误信息:{EntityName} exists already.", entityName);
                         throw new AccessCacheException(AccessCacheExceptionType.DuplicateEmailAddress,
                             "“" + entityName + "” exists already.");
@@ -128,8 +128,8 @@ namespace App.Contacts {
                 if (contact.BusinessEntities != null) {
                     for (int i = 0; i < contact.BusinessEntities.Count; i++) {
                         if (contact.BusinessEntities[i].EntityType == EntityType.Category) {
-                            Guid cId = contact.BusinessEntities[i].Id;
-                            CategoryLong category = CategoryDB.Read(cId);
+                            Guid categoryId = contact.BusinessEntities[i].Id;
+                            CategoryLong category = CategoryDB.Read(categoryId);
                             // When several shared categories are attached, the users of each one
                             // are added to SharedToUsers.
                             if (category.SharedToUsers.Count > 0) {
@@ -272,12 +272,12 @@ namespace App.Contacts {
                             newCategoryIds[entity.Id] = entity.Id;
 
                             //insert new relation...(if any)
-                            EntityRelationItem cr = new EntityRelationItem( //book-contact 节点关系
+                            EntityRelationItem relation = new EntityRelationItem( //book-contact 节点关系
                                 EntityType.Contact,
                                 contact.Contact.Id, entity.EntityType, entity.Id, EntityRelationType.Default);
 
                             if (!EntityRelationDB.ListAllIds(EntityType.Contact, contact.Contact.Id, EntityType.Category, EntityRelationType.Default).Contains(entity.Id)) {
-                                EntityRelationDB.Insert(this, cr);
+                                EntityRelationDB.Insert(this, relation);
                             }
                         }
                     }
@@ -305,12 +305,12 @@ namespace App.Contacts {
                             newUserIds[entity.Id] = entity.Id;
 
                             //insert new relation...(if any)
-                            EntityRelationItem cr = new EntityRelationItem(
+                            EntityRelationItem relation = new EntityRelationItem(
                                 EntityType.Contact,
                                 contact.Contact.Id, entity.EntityType, entity.Id, EntityRelationType.Default);
 
-                            if (!EntityRelationDB.Contains(cr)) {
-                                EntityRelationDB.Insert(this, cr);
+                            if (!EntityRelationDB.Contains(relation)) {
+                                EntityRelationDB.Insert(this, relation);
                             }
                         }
                     }
@@ -422,13 +422,13 @@ namespace App.Contacts {
         private System.EventArgs OnSynchronizeContactEvent(string eventName, object sender, System.EventArgs e) {
             // The cast throws if the event carries any other EventArgs type; the handler always
             // returns null.
-            SynchronizeContactArgs ce = (SynchronizeContactArgs)e;
-            ContactItem contact = new ContactItem(ce.ContactOwner);
+            SynchronizeContactArgs contactArgs = (SynchronizeContactArgs)e;
+            ContactItem contact = new ContactItem(contactArgs.ContactOwner);
             Guid id = contact.Id; //对方主动友，被处理的
             ArrayList relations = new ArrayList();
 
             //handle add by other, auto add new contact or update contact?
-            if (ce.MessageType == ContactMessageType.AutoAdd) { //好友自动添加
+            if (contactArgs.MessageType == ContactMessageType.AutoAdd) { //好友自动添加
                 _repository.GetLock().AcquireWriterLock(10000);
 
                 try {
@@ -444,7 +444,7 @@ namespace App.Contacts {
                     // A newly auto-added contact is linked to the category given in the event,
                     // whether or not that category is cached.
                     EntityRelationItem relation = new EntityRelationItem(
-                        EntityType.Contact, id, EntityType.Category, ce.CategoryId, EntityRelationType.Default); //建立新添加contact到默认分类的关系
+                        EntityType.Contact, id, EntityType.Category, contactArgs.CategoryId, EntityRelationType.Default); //建立新添加contact到默认分类的关系
                     _repository.GetRelations().AddRelationItem(relation);
                     relations.Add(relation);
                 }
@@ -460,7 +460,7 @@ namespace App.Contacts {
 
                 AttachStaffRelationForContact(contact);
             }
-            else if (ce.MessageType == ContactMessageType.Updated) { //对方修改了信息
+            else if (contactArgs.MessageType == ContactMessageType.Updated) { //对方修改了信息
 
                 _repository.GetLock().AcquireWriterLock(10000);
                 try {
@@ -481,7 +481,7 @@ namespace App.Contacts {
 
                 AttachStaffRelationForContact(contact);
             }
-            else if (ce.MessageType == ContactMessageType.Deleted) {
+            else if (contactArgs.MessageType == ContactMessageType.Deleted) {
                 _repository.GetLock().AcquireWriterLock(10000);
 
                 IEntityItem oldContact;
@@ -601,19 +601,19 @@ namespace App.Contacts {
                 //create address book entity (account, department or contact)
                 _addressBookEntity = new Entity(EntityType.AddressBook, _repository.ownerId);
 
-                System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
+                System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
                 _logger.LogDebug("Loading contacts for current user.");
 
                 //非常耗时
                 IList<ContactOwner> contactList = _server.ContactDB.LoadAllContactsByUserId(_repository.ownerId);
 
                 
-                sw.Stop();
+                stopwatch.Stop();
                 _logger.LogInformation("Loaded contacts from server in {Elapsed}ms, {ContactCount} contacts.",
-                    sw.ElapsedMilliseconds, contactList.Count);
+                    stopwatch.ElapsedMilliseconds, contactList.Count);
 
                 _logger.LogInformation("Initializing contacts database...");
-                sw.Restart();
+                stopwatch.Restart();
 
                 // A contact that fails to build or insert is logged and skipped, so one bad record
                 // does not stop the rest from loading.
@@ -637,9 +637,9 @@ namespace App.Contacts {
                     }
                 }
 
-                sw.Stop();
+                stopwatch.Stop();
 
-                _logger.LogInformation("Initialized contacts database in {Elapsed}ms.", sw.ElapsedMilliseconds);
+                _logger.LogInformation("Initialized contacts database in {Elapsed}ms.", stopwatch.ElapsedMilliseconds);
                 
             }
             catch (Exception ex) {

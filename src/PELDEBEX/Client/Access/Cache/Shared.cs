@@ -73,7 +73,7 @@ namespace PELDEBEX.Client.Access.Cache
 			EmailAddressDBPrivate.SetContactProvider(shared);
 
 			CommonDBPrivate = App.Business.CommonDataAccess.GetInstance();
-			CommonDBPrivate.SetItemFactory(shared);
+			CommonDBPrivate.SetRepository(shared);
 
 			// DocumentCategoryDB is neither wired to the shared repository nor loaded in Init.
 			DocumentCategoryDBPrivate = DocumentCategories.DocumentCategoryService.GetInstance();

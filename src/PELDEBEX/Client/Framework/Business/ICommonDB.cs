@@ -9,7 +9,7 @@ namespace PELDEBEX.Client.Framework.Business
 	/// </summary>
 	public interface ICommonDB
 	{
-		Entity GetEntityFromEmailAddress(Guid loginUserId, string tempEmail);
+		Entity GetEntityFromEmailAddress(Guid loginUserId, string emailAddress);
 
 		IList<Entity> GetEntitiesFromEmailAddress(Guid loginUserId, string emailAddress);
 
@@ -23,7 +23,7 @@ namespace PELDEBEX.Client.Framework.Business
 
 		string GetEntityName(Entity e);
 
-		IList<IEntityItem> GetEntityItemsFromName(EntityType type, string name, bool blLike);
+		IList<IEntityItem> GetEntityItemsFromName(EntityType type, string name, bool ownedOnly);
 
 		bool IfCurrentUser(Entity e);
 
