@@ -42,11 +42,11 @@ namespace DocumentCategories
 
 
         /// <summary>
-        /// Despite the name this returns only the direct children of id. An item whose ParentId
+        /// Returns only the direct children of id. An item whose ParentId
         /// equals its own Id is the root and is skipped, so the root is never listed as its own
         /// child.
         /// </summary>
-        private static IList<DocumentCategory> GetChildItemsRecursive(Guid id, IList<DocumentCategory> listCategory)
+        private static IList<DocumentCategory> GetChildItems(Guid id, IList<DocumentCategory> listCategory)
         {
             var childItems = new List<DocumentCategory>();
             for (var index = 0; index < listCategory.Count; index++)
@@ -61,14 +61,14 @@ namespace DocumentCategories
         /// Builds the tree depth first by recursing into each child. A cycle in the server data
         /// other than the self-parented root would make this recurse without end.
         /// </summary>
-        private static void AddtreeViewItem(ItemTree itemTree, DocumentCategoryItem tvi, IList<DocumentCategory> listCategory)
+        private static void AddTreeViewItem(ItemTree itemTree, DocumentCategoryItem parentItem, IList<DocumentCategory> listCategory)
         {
-            var childItems = GetChildItemsRecursive(tvi.CategoryId, listCategory);
+            var childItems = GetChildItems(parentItem.CategoryId, listCategory);
             for (var index = 0; index < childItems.Count; index++)
             {
                 var treeItem = new DocumentCategoryItem(childItems[index]);
-                itemTree.AddItem(treeItem, tvi);
-                AddtreeViewItem(itemTree, treeItem, listCategory);
+                itemTree.AddItem(treeItem, parentItem);
+                AddTreeViewItem(itemTree, treeItem, listCategory);
             }
         }
 
@@ -152,7 +152,7 @@ namespace DocumentCategories
 
         public IItemTree ReadTree()
         {
-            var rootItems = new ItemTree();
+            var tree = new ItemTree();
             try
             {
                 var listCategory = _webService.DocumentCategoryDB.ReadAll();
@@ -162,16 +162,16 @@ namespace DocumentCategories
                 // The root's stored name is replaced by a localized label, but only in this
                 // client-side copy.
                 root.CategoryName = LanguageService.GetString("peldebex.document.treeviewItemCategory");
-                rootItems.RootItem = new DocumentCategoryItem(root);
-                AddtreeViewItem(rootItems, (DocumentCategoryItem)rootItems.RootItem, listCategory);
+                tree.RootItem = new DocumentCategoryItem(root);
+                AddTreeViewItem(tree, (DocumentCategoryItem)tree.RootItem, listCategory);
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "DataBaseAccess.DocumentCategoryDB.GetTreeView");
                 // A missing root or a server failure both give null instead of a partial tree.
-                rootItems = null;
+                tree = null;
             }
-            return rootItems;
+            return tree;
         }
     }
 }

@@ -47,7 +47,7 @@ namespace EmailAddressCache
             foreach (var emailAddress in emailAddresses)
             {
                 var emailAddressString = emailAddress.Address;
-                var emailaddressName = emailAddress.Name;
+                var emailAddressName = emailAddress.Name;
                 // The lookup uses the address as key, while new entries are stored under
                 // DisplayName. An entry made with a name may therefore be missed here and be added
                 // a second time.
@@ -57,12 +57,12 @@ namespace EmailAddressCache
                     var autoCompleteEntry = _dictionaryEmailAddresses[emailAddressString];
 
                     // If name is null/empty, get first MatchString (which, if it exists, is the lastname)
-                    if (string.IsNullOrEmpty(emailaddressName) && autoCompleteEntry.MatchStrings.Length > 1)
-                        emailaddressName = autoCompleteEntry.MatchStrings[1];
+                    if (string.IsNullOrEmpty(emailAddressName) && autoCompleteEntry.MatchStrings.Length > 1)
+                        emailAddressName = autoCompleteEntry.MatchStrings[1];
 
                     // Recording a Delete followed by an Insert in the MRU log moves the address to
                     // the most recent position, with the new timestamp.
-                    var cacheItem = new EmailAddressCacheItem(DateTime.UtcNow, emailaddressName, emailAddressString);
+                    var cacheItem = new EmailAddressCacheItem(DateTime.UtcNow, emailAddressName, emailAddressString);
                     _log.Insert(new LogEntry<EmailAddressCacheItem>(emailAddressString, LogType.Delete, cacheItem));
                     _log.Insert(new LogEntry<EmailAddressCacheItem>(emailAddressString, LogType.Insert, cacheItem));
 
@@ -71,14 +71,14 @@ namespace EmailAddressCache
                 else
                 {
                     // Insert both name & address
-                    var cacheItem = new EmailAddressCacheItem(DateTime.UtcNow, emailaddressName, emailAddressString);
+                    var cacheItem = new EmailAddressCacheItem(DateTime.UtcNow, emailAddressName, emailAddressString);
                     _logExternal.Insert(new LogEntry<string>(emailAddressString, LogType.Insert, emailAddressString));
 
                     // Name set?
                     AutoCompleteEntry autoCompleteEntry;
                     // When there is no name, the entry matches on the address only. When there is
                     // a name, it matches on the name as well.
-                    if (string.IsNullOrEmpty(emailaddressName))
+                    if (string.IsNullOrEmpty(emailAddressName))
                         autoCompleteEntry = new AutoCompleteEntry(cacheItem.Timestamp, cacheItem.Address, cacheItem.Address);
                     else
                         autoCompleteEntry = new AutoCompleteEntry(cacheItem.Timestamp, cacheItem.Address, cacheItem.Address, cacheItem.Name);
@@ -124,13 +124,13 @@ namespace EmailAddressCache
                 var entries = _log.LoadList(true);
 
                 // Are there surviving log entries?
-                foreach (var list in entries)
+                foreach (var entry in entries)
                 {
                     // Name set?
-                    if (string.IsNullOrEmpty(list.Name))
-                        autoCompleteEntry = new AutoCompleteEntry(list.Timestamp, list.Address, list.Address);
+                    if (string.IsNullOrEmpty(entry.Name))
+                        autoCompleteEntry = new AutoCompleteEntry(entry.Timestamp, entry.Address, entry.Address);
                     else
-                        autoCompleteEntry = new AutoCompleteEntry(list.Timestamp, list.Address, list.Address, list.Name);
+                        autoCompleteEntry = new AutoCompleteEntry(entry.Timestamp, entry.Address, entry.Address, entry.Name);
 
                     // Entries with a blank display name are dropped, so an empty address never
                     // becomes a key.
@@ -148,26 +148,26 @@ namespace EmailAddressCache
                 var entries = _logExternal.LoadList(true);
 
                 // Are there surviving log entries?
-                foreach (var list in entries)
+                foreach (var address in entries)
                 {
                     // An external address is added to the collection and the dictionary, so the
                     // later lookups and Insert find it.
-                    if (!_dictionaryEmailAddresses.ContainsKey(list))
+                    if (!_dictionaryEmailAddresses.ContainsKey(address))
                     {
-                        autoCompleteEntry = new AutoCompleteEntry(DateTime.MinValue, list, list);
-                        _dictionaryEmailAddresses[list] = autoCompleteEntry;
+                        autoCompleteEntry = new AutoCompleteEntry(DateTime.MinValue, address, address);
+                        _dictionaryEmailAddresses[address] = autoCompleteEntry;
                         Collection.Add(autoCompleteEntry);
                     }
 
                     // This records every external address, including ones already in the MRU, so
                     // that the contact pass can find them.
-                    dictionaryExternalEmails[list] = list;
+                    dictionaryExternalEmails[address] = address;
                 }
             }
 
             // SetContactProvider must be called before Load; otherwise this line throws.
-            var emailsAndLastnames = _contactProvider.GetContacts().GetAllItems();
-            foreach (ContactItem contactItem in emailsAndLastnames)
+            var contacts = _contactProvider.GetContacts().GetAllItems();
+            foreach (ContactItem contactItem in contacts)
             {
                 if (contactItem.EmailAddress == null) continue;
 

@@ -44,31 +44,31 @@ namespace EmailAddresses
         /// <summary>
         /// Read all EmailAddresses for object
         /// </summary>
-        /// <param name="ownerId">Host contact</param>
+        /// <param name="owner">Host contact</param>
         /// <returns>Collection of EmailAddresses</returns>
-        public IList<EmailAddress> ReadAll(Entity ownerId)
+        public IList<EmailAddress> ReadAll(Entity owner)
         {
-            return _webService.EmailAddressDB.ReadAll(ownerId);
+            return _webService.EmailAddressDB.ReadAll(owner);
         }
 
         /// <summary>
         /// Read a contact's default EmailAddress
         /// </summary>
-        /// <param name="ownerId">Host contact</param>
+        /// <param name="owner">Host contact</param>
         /// <returns>EmailAddress</returns>
-        public EmailAddress ReadDefault(Entity ownerId)
+        public EmailAddress ReadDefault(Entity owner)
         {
-            return _webService.EmailAddressDB.ReadDefault(ownerId);
+            return _webService.EmailAddressDB.ReadDefault(owner);
         }
 
         /// <summary>
         /// Read all EmailAddresses for object
         /// </summary>
-        /// <param name="ownerIds"></param>
+        /// <param name="owners"></param>
         /// <returns>Collection of EmailAddresses</returns>
-        public IList<EmailAddressLong> ReadDefault(Entity[] ownerIds)
+        public IList<EmailAddressLong> ReadDefault(Entity[] owners)
         {
-            return _webService.EmailAddressDB.ReadDefault(ownerIds);
+            return _webService.EmailAddressDB.ReadDefault(owners);
         }
 
 
@@ -90,14 +90,14 @@ namespace EmailAddresses
         /// <summary>
         /// Insert EmailAddress
         /// </summary>
-        /// <param name="ownerId">Host contact</param>
+        /// <param name="owner">Host contact</param>
         /// <param name="emailAddressItem">EmailAddress to attach</param>
         /// <returns>Item that was successfully inserted/updated</returns>
-        public Guid Insert(Entity ownerId, EmailAddress emailAddressItem)
+        public Guid Insert(Entity owner, EmailAddress emailAddressItem)
         {
             // The address is inserted on the server first. The cached contact is changed only
             // after that call succeeds.
-            var id = _webService.EmailAddressDB.Insert(ownerId, emailAddressItem);
+            var id = _webService.EmailAddressDB.Insert(owner, emailAddressItem);
 
             // A default address is copied onto the cached contact so the cache matches the server
             // without reloading it. This needs SetContactProvider to have been called; otherwise
@@ -105,7 +105,7 @@ namespace EmailAddresses
             // clone, so the changed copy is written back.
             if (emailAddressItem.IsDefault)
             {
-                var item = _contactProvider.GetEntity(ownerId);
+                var item = _contactProvider.GetEntity(owner);
                 item.EmailAddress = emailAddressItem.Email;
                 _contactProvider.UpdateEntity(item);
             }

@@ -21,8 +21,8 @@ namespace EntityStores
         public object GetItem(Guid id)
         {
             // Returns null for an unknown id.
-            m_IdObjectMapping.TryGetValue(id, out IEntityItem t);
-            return t;
+            m_IdObjectMapping.TryGetValue(id, out IEntityItem item);
+            return item;
         }
 
         public virtual IList<T> GetAllItems()
@@ -32,18 +32,18 @@ namespace EntityStores
             return m_IdObjectMapping.Where(e => e.Key == e.Value.Id).Select(e => (T)e.Value).ToList();
         }
 
-        public virtual void Insert(Guid key, IEntityItem t)
+        public virtual void Insert(Guid key, IEntityItem item)
         {
             // An existing key is kept; Insert never overwrites it.
             if (!m_IdObjectMapping.ContainsKey(key))
-                m_IdObjectMapping.Add(key, t);
+                m_IdObjectMapping.Add(key, item);
         }
 
-        public virtual void Update(Guid key, IEntityItem t)
+        public virtual void Update(Guid key, IEntityItem item)
         {
             // An unknown key is ignored; Update never inserts.
             if (m_IdObjectMapping.ContainsKey(key))
-                m_IdObjectMapping[key] = t;
+                m_IdObjectMapping[key] = item;
         }
 
         public virtual void Remove(Guid key)

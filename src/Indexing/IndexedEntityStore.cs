@@ -38,20 +38,20 @@ namespace Indexing
             return Guid.Empty;
         }
 
-        public override void Insert(Guid key, IEntityItem t)
+        public override void Insert(Guid key, IEntityItem item)
         {
             // The base store keeps an existing key, so the indexes keep theirs as well.
             if (GetItem(key) != null)
                 return;
-            base.Insert(key, t);
+            base.Insert(key, item);
 
             // Empty addresses are not indexed.
-            if (!string.IsNullOrEmpty(t.EmailAddress))
+            if (!string.IsNullOrEmpty(item.EmailAddress))
             {
-                m_EntityEmailAddressMapping.TryAdd(key, t.EmailAddress);
+                m_EntityEmailAddressMapping.TryAdd(key, item.EmailAddress);
             }
 
-            var name = t.Name;
+            var name = item.Name;
             if (!m_EntityNameMapping.ContainsKey(name))
             {
                 m_EntityNameMapping.TryAdd(name, new List<Guid>());
@@ -61,7 +61,7 @@ namespace Indexing
             m_EntityNameMapping[name].Add(key);
         }
 
-        public override void Update(Guid key, IEntityItem t)
+        public override void Update(Guid key, IEntityItem item)
         {
             // The old item must be read before base.Update replaces it. An unknown key is ignored,
             // as in the base store.
@@ -70,9 +70,9 @@ namespace Indexing
                 return;
             // Unlike Insert, Update stores null or empty addresses too; GetIdByEmail skips those.
             if (m_EntityEmailAddressMapping.ContainsKey(key))
-                m_EntityEmailAddressMapping[key] = t.EmailAddress;
+                m_EntityEmailAddressMapping[key] = item.EmailAddress;
             else
-                m_EntityEmailAddressMapping.TryAdd(key, t.EmailAddress);
+                m_EntityEmailAddressMapping.TryAdd(key, item.EmailAddress);
 
             var name = oldItem.Name;
             // Removes by the key the item is stored under, which differs from its Id for a system
@@ -80,7 +80,7 @@ namespace Indexing
             if (m_EntityNameMapping.TryGetValue(name, out var oldIds))
                 oldIds.Remove(key);
 
-            name = t.Name;
+            name = item.Name;
             if (!m_EntityNameMapping.ContainsKey(name))
             {
                 m_EntityNameMapping.TryAdd(name, new List<Guid>());
@@ -88,7 +88,7 @@ namespace Indexing
             m_EntityNameMapping[name].Add(key);
 
             // Runs last so GetItem above still returns the previous item.
-            base.Update(key, t);
+            base.Update(key, item);
         }
 
         public override void Remove(Guid key)

@@ -522,33 +522,33 @@ namespace ItemTreeModel
 
             // The two stacks stay in step: every source node is pushed together with its clone, so
             // both are popped as a pair.
-            Stack<ItemTreeNode> itemStack1 = new Stack<ItemTreeNode>();
-            Stack<ItemTreeNode> itemStack2 = new Stack<ItemTreeNode>();
+            Stack<ItemTreeNode> sourceStack = new Stack<ItemTreeNode>();
+            Stack<ItemTreeNode> cloneStack = new Stack<ItemTreeNode>();
 
-            itemStack1.Push(this.rootItem);
-            itemStack2.Push(cloneItem);
+            sourceStack.Push(this.rootItem);
+            cloneStack.Push(cloneItem);
 
-            ArrayList arrayList = new ArrayList();
-            while (itemStack1.Count != 0)
+            ArrayList childItems = new ArrayList();
+            while (sourceStack.Count != 0)
             {
-                ItemTreeNode item = itemStack1.Pop();
-                ItemTreeNode cloneParentItem = itemStack2.Pop();
+                ItemTreeNode item = sourceStack.Pop();
+                ItemTreeNode cloneParentItem = cloneStack.Pop();
 
-                arrayList.Clear();
+                childItems.Clear();
                 // The children are copied before sorting so the source tree's order is left
                 // unchanged.
-                arrayList.AddRange(item.Nodes);
-                arrayList.Sort(clone.itemComparer);
+                childItems.AddRange(item.Nodes);
+                childItems.Sort(clone.itemComparer);
 
-                foreach (ItemTreeNode childItem in arrayList)
+                foreach (ItemTreeNode childItem in childItems)
                 {
-                    itemStack1.Push(childItem);
+                    sourceStack.Push(childItem);
 
-                    ItemTreeNode cloneItem1 = (ItemTreeNode)childItem.Clone();
-                    cloneParentItem.Nodes.Add(cloneItem1);
-                    clone.itemLookup[cloneItem1] = cloneItem1;
+                    ItemTreeNode cloneChildItem = (ItemTreeNode)childItem.Clone();
+                    cloneParentItem.Nodes.Add(cloneChildItem);
+                    clone.itemLookup[cloneChildItem] = cloneChildItem;
 
-                    itemStack2.Push(cloneItem1);
+                    cloneStack.Push(cloneChildItem);
                 }
             }
             return clone;

@@ -20,7 +20,7 @@ namespace PELDEBEX.Client.Access.Cache
         {
             // Lazy creation with no lock; the class holds no state, so a duplicate instance is
             // harmless.
-            return _p ?? (_p = new PermissionDB());
+            return _instance ?? (_instance = new PermissionDB());
         }
 
         public bool IsAuthorized(IOwnerEntity entity, ServerCluster.Entity.AccessRight accessRight)
@@ -78,7 +78,7 @@ namespace PELDEBEX.Client.Access.Cache
         }
 
         #region SingleInstance
-        private static PermissionDB _p;
+        private static PermissionDB _instance;
         #endregion
     }
 }

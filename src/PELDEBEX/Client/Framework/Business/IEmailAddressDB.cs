@@ -12,11 +12,11 @@ namespace PELDEBEX.Client.Framework.Business
 	{
 		EmailAddress Read(Guid id);
 
-		IList<EmailAddress> ReadAll(Entity ownerId);
+		IList<EmailAddress> ReadAll(Entity owner);
 
-		EmailAddress ReadDefault(Entity ownerId);
+		EmailAddress ReadDefault(Entity owner);
 
-		IList<EmailAddressLong> ReadDefault(Entity[] ownerIds);
+		IList<EmailAddressLong> ReadDefault(Entity[] owners);
 
 		Entity FindSenderFromEmailAddress(Guid ownerId, string emailAddress);
 
@@ -24,6 +24,6 @@ namespace PELDEBEX.Client.Framework.Business
 
 		IList<string> ReadAllEmailAddresses(Guid ownerId);
 
-		Guid Insert(Entity ownerId, EmailAddress emailAddressItem);
+		Guid Insert(Entity owner, EmailAddress emailAddressItem);
 	}
 }
